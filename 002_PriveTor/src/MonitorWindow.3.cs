@@ -1,0 +1,701 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Runtime.ExceptionServices;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+sealed partial class MonitorWindow : Form
+{
+    async void ShowPluginUpdate()
+    {
+        BindWorkspace(homePage);
+        if (updatingPlugin || visibleUpdate != null)
+        {
+            WorkspaceStyle.Bring(NavigationDock.TopPanel, visibleUpdate.PrimaryActionName ?? "确认");
+            return;
+        }
+        updatingPlugin = true;
+        visibleUpdate = new OnlineUpdateView(desktopUpdates, async (force, push) =>
+        {
+            BindWorkspace(homePage);
+            await OpenOnlineUpdates(force);
+        }, async push =>
+        {
+            await visibleUpdate.CheckAsync(false, push);
+            if (desktopUpdates.Release == null) RefreshUpdateControl();
+            if (visibleUpdate.PushRequired) panels.ShowBlocking(visibleUpdate, "更新（强制）");
+        });
+        visibleUpdate.Restart = async () => { if (await CanInstallUpdate()) DesktopUpdater.Restart(AppVersion.Monitor.Current); };
+        await desktopUpdates.PrepareForPush();
+        RefreshUpdateControl();
+        try
+        {
+            await visibleUpdate.CheckAsync(true);
+            // A required push restarts only when the desktop package is ready and a restart action
+            // is set. Otherwise a pinned desktop update opens the forced update flow, or a pending
+            // plugin update is shown.
+            if (visibleUpdate.PushRequired && !IsDisposed && desktopUpdates.Ready && visibleUpdate.Restart != null)
+                visibleUpdate.Restart();
+            else if (visibleUpdate.PinDesktop && !IsDisposed && desktopUpdates.HasUpdate)
+                await OpenOnlineUpdates(true);
+            else if (visibleUpdate.Update != null && visibleUpdate.Update.State != PluginUpdateState.UpToDate)
+                panels.ShowBlocking(visibleUpdate, visibleUpdate.PushRequired ? "更新（强制）" : "更新");
+        }
+        finally
+        {
+            // Navigation is exited only if this update view is still the top panel, so a panel
+            // opened meanwhile stays.
+            if (ReferenceEquals(panels.Title, visibleUpdate)) panels.ExitNavigation();
+            visibleUpdate = null;
+            updatingPlugin = false;
+        }
+    }
+
+    void RefreshUpdateControl()
+    {
+        // The update button is not touched once the form is being disposed.
+        if (IsDisposed || Disposing) return;
+        var title = desktopUpdates.Required ? "强制更新" :
+            desktopUpdates.HasUpdate ? "可选更新" : "更新";
+        if (updateButton.Text != title)
+            updateButton.Text = updateButton.AccessibleName = title;
+        updateButton.Primary = desktopUpdates.Required;
+        details.SetToolTip(updateButton, desktopUpdates.HasUpdate
+            ? title + " · v" + desktopUpdates.Release.Desktop.Version
+            : "在线更新");
+        visibleUpdate?.ApplyOfficialRelease();
+    }
+
+    async Task CheckDesktopUpdate()
+    {
+        if (IsDisposed || Disposing || desktopUpdates.Checking) return;
+        // Check failures are ignored. The button is still refreshed with whatever state the
+        // updater holds.
+        try { await desktopUpdates.Check(); } catch { }
+        RefreshUpdateControl();
+    }
+
+    async Task RequireUpdateIfReady()
+    {
+        await CheckDesktopUpdate();
+        // A required desktop update opens the updates page straight after the check.
+        if (desktopUpdates.Required) ShowOnlineUpdates();
+    }
+
+    /// <summary>
+    /// Only one update view may be open at a time, and only when no panel is shown.
+    /// </summary>
+    bool CanOpenUpdate() { return !IsDisposed && !Disposing && !updatingPlugin && visibleUpdate == null && panels.Title == null; }
+
+    // True only when nothing is still rendering.
+    static async Task<bool> CanInstallUpdate()
+    {
+        var jobs = Path.Combine(Path.GetTempPath(), "PriveTor", "jobs");
+        if (!Directory.Exists(jobs)) return true;
+        foreach (var folder in Directory.GetDirectories(jobs))
+        {
+            try
+            {
+                var name = JobFiles.Phase(Path.Combine(folder, "state.json"));
+                if (!(name == null || JobFiles.HasEnded(name) || JobFiles.HasSucceeded(name))) return false;
+            }
+            catch { }
+        }
+        return true;
+    }
+
+    async void ShowOnlineUpdates()
+    {
+        await OpenOnlineUpdates(false);
+    }
+
+    async Task OpenOnlineUpdates(bool force)
+    {
+        BindWorkspace(homePage);
+        updatingPlugin = force;
+        visibleUpdate = new OnlineUpdateView(desktopUpdates, async (required, push) =>
+        {
+            BindWorkspace(homePage);
+            await OpenOnlineUpdates(required);
+        }, null);
+        visibleUpdate.BindUpdater(async () =>
+        {
+            await visibleUpdate.CheckAsync(false);
+            visibleUpdate.BeginInstallingPanels();
+            panels.ShowBlocking(visibleUpdate, "更新（强制）");
+            var result = await PluginUpdater.InstallAsync(pluginRoot.Text, visibleUpdate.ToProgress());
+            await OfferToReopenUpdatedProject(result);
+        });
+        visibleUpdate.Restart = async () => { if (await CanInstallUpdate()) DesktopUpdater.Restart(AppVersion.Monitor.Current); };
+        // In forced mode the desktop package is prepared only when it is already ready.
+        if (!force || desktopUpdates.Ready) desktopUpdates.Prepare();
+        RefreshUpdateControl();
+        try
+        {
+            var enough = panels.ShowPage("更新（强制）", visibleUpdate);
+            await visibleUpdate.CheckAsync(true);
+            // A ready desktop package takes priority over plugin install: it installs and
+            // restarts, and the method returns.
+            if (desktopUpdates.Ready)
+            {
+                await visibleUpdate.BeginInstallingDesktop();
+                visibleUpdate.Restart();
+                return;
+            }
+            if (force)
+            {
+                // After the check, force and the plugin flag follow whether a push is actually
+                // required.
+                force = visibleUpdate.PushRequired;
+                updatingPlugin = visibleUpdate.PushRequired;
+                visibleUpdate.BeginInstallingPanels();
+                var result = await PluginUpdater.InstallAsync(pluginRoot.Text, visibleUpdate.ToProgress());
+                await OfferToReopenUpdatedProject(result);
+                return;
+            }
+            enough.Wait();
+            if (visibleUpdate.PinDesktop)
+                await OpenOnlineUpdates(true);
+            else if (visibleUpdate.ImagePushApply?.Task.Status == TaskStatus.RanToCompletion &&
+                !visibleUpdate.ImagePushApply.Task.Result)
+                await OpenOnlineUpdates(false);
+            else
+                visibleUpdate.DismissFromOptionalUpdate();
+        }
+        catch (OperationCanceledException)
+        {
+        }
+        catch (Exception ex)
+        {
+            // The failure message includes the log file path so the user can find details.
+            if (!IsDisposed)
+                visibleUpdate.ShowMessage("安装失败", ex.Message + "\n\n日志：" + Janitor.LogFile);
+        }
+        finally
+        {
+            // Cleanup always clears the view and the plugin flag, then refreshes the button so it
+            // matches the final updater state.
+            if (ReferenceEquals(panels.Title, visibleUpdate)) panels.ExitNavigation();
+            visibleUpdate = null;
+            updatingPlugin = false;
+            RefreshUpdateControl();
+        }
+    }
+
+    async Task OfferToReopenUpdatedProject(PluginUpdater.InstalledUpdate result)
+    {
+        var sentinel = UnrealEditorProcess.ReopenSentinelPath();
+        // Nothing open and no sentinel: nothing to reopen.
+        var relevant = UnrealEditorProcess.FindForProject(visibleUpdate.ProjectPath, DateTime.MinValue);
+        // With no editor process for the project and no reopen sentinel, only the result is shown.
+        if (relevant.Count == 0 && !File.Exists(sentinel))
+        {
+            visibleUpdate.ShowResult(result.BackupPath);
+            return;
+        }
+        var owner = UnrealEditorProcess.Owner();
+        string status;
+        bool stopped;
+        try
+        {
+            var answer = panels.Question(
+                "更新",
+                "插件已经更新。当前渲染已停止；点「从断点继续」可接着上次进度渲染。",
+                "从断点继续",
+                visibleUpdate.Install,
+                owner == null ? UnrealEditorProcess.RunningQuestion(visibleUpdate.ProjectPath, DateTime.MinValue) :
+                "由这台电脑的 UE 打开\n" + owner.ProjectPath);
+            // A null answer means the question was dismissed, and the result is shown without
+            // closing the project.
+            if (answer == null)
+            {
+                visibleUpdate.ShowResult(result.BackupPath);
+                return;
+            }
+            visibleUpdate.Install = answer.Value;
+            var closed = await visibleUpdate.ConfirmClosingProjectAsync(
+                SteamCloudSync.Suspended(visibleUpdate.ProjectPath));
+            // If closing was not confirmed, the method returns with no result shown. The finally
+            // below still clears the panels.
+            if (closed == null) return;
+            status = closed.Status;
+            stopped = closed.Stopped;
+        }
+        finally
+        {
+            // Panels are cleared whether the question succeeds, is dismissed or throws.
+            panels.Clear();
+        }
+        visibleUpdate.ShowResult(result.BackupPath, status);
+        // Plugin files are resynced only after the project actually stopped and the user chose
+        // install.
+        if (!stopped) return;
+        if (visibleUpdate.Install)
+        {
+            try
+            {
+                await visibleUpdate.InstallInProjectAsync();
+                visibleUpdate.ShowResult(result.BackupPath, status + "\n已重新同步插件文件。");
+            }
+            catch (Exception ex)
+            {
+                visibleUpdate.ShowResult(result.BackupPath, status + "\n重新同步插件未完成：" + ex.Message + "\n\n日志：" + Janitor.LogFile);
+            }
+        }
+    }
+
+    async void RefreshCuda()
+    {
+        // Every call takes a new number. A read that finishes after a newer call started, or after
+        // the path box changed, is dropped, so an older result never overwrites a newer one.
+        var confirmed = ++cudaVersion;
+        var path = cudaPath.ComboBox.Text;
+        try
+        {
+            var status = await StereoCudaRuntime.ReadAsync(path);
+            if (IsDisposed || confirmed != cudaVersion || path != cudaPath.ComboBox.Text) return;
+            cudaStatus.ForeColor = Color.FromArgb(91, 96, 104);
+            cudaStatus.Text = status.Detail;
+            cudaOpen.Enabled = status.CanOpen;
+            cudaOpen.Tag = status.Folder;
+            hardwareMayHaveChanged = true;
+            RefreshHardware();
+        }
+        catch (Exception ex)
+        {
+            if (IsDisposed || confirmed != cudaVersion || path != cudaPath.ComboBox.Text) return;
+            cudaStatus.ForeColor = Color.FromArgb(91, 96, 104);
+            cudaStatus.Text = readable(ex);
+            cudaOpen.Enabled = false;
+        }
+    }
+
+    async void RefreshHardware()
+    {
+        // Same versioning as the CUDA refresh. The forced re-read flag is taken and cleared at
+        // once, so only one read per change asks for fresh hardware data.
+        var confirmed = ++hardwareVersion;
+        var force = hardwareMayHaveChanged;
+        hardwareMayHaveChanged = false;
+        try
+        {
+            var report = await HardwareCapabilities.ReadAsync(force);
+            if (IsDisposed || confirmed != hardwareVersion) return;
+            hardwareStatus.Text = report.Summary;
+            encoderStatus.ForeColor = Color.FromArgb(91, 96, 104);
+            encoderStatus.Text = report.EncoderSummary;
+            localVideoEncoders.ForeColor = Color.FromArgb(91, 96, 104);
+            localVideoEncoders.Text = report.EncoderSummary;
+            cudaStatus.ForeColor = Color.FromArgb(91, 96, 104);
+            cudaStatus.Text = report.CudaTransportSummary;
+        }
+        catch (Exception ex)
+        {
+            if (IsDisposed || confirmed != hardwareVersion) return;
+            hardwareStatus.Text = readable(ex);
+            encoderStatus.ForeColor = Color.FromArgb(126, 73, 13);
+            encoderStatus.Text = readable(ex);
+            localVideoEncoders.ForeColor = Color.FromArgb(126, 73, 13);
+            localVideoEncoders.Text = hardwareStatus.Text;
+        }
+    }
+    void SetDiskPath(string output)
+    {
+        // Without an output folder, the project's folder is used, and with no project, the system
+        // directory.
+        var next = output ?? (project == null ? Environment.SystemDirectory : Path.GetDirectoryName(project));
+        // The comparison ignores case, matching Windows paths. Resetting the poll time below makes
+        // the next refresh read at once instead of waiting out the 5-second throttle.
+        if (String.Equals(next, diskPath, StringComparison.OrdinalIgnoreCase)) return;
+        diskPath = next;
+        nextDiskPoll = DateTime.MinValue;
+        SetStatus(diskValue, "正在读取磁盘空间…", next, false);
+    }
+    async void RefreshDisk()
+    {
+        var path = diskPath;
+        if (path == null || String.IsNullOrWhiteSpace(path)) return;
+        if (DateTime.UtcNow < nextDiskPoll) return;
+        // The next allowed time is set before the await. Ticks arriving within 5 seconds,
+        // including ones during an in-flight read, return early, so reads never overlap.
+        nextDiskPoll = DateTime.UtcNow.AddSeconds(5);
+        try
+        {
+            var result = await Task.Run(() =>
+            {
+                // A path that no longer exists yields null, and the old display is kept as it was.
+                if (!File.Exists(path) && !Directory.Exists(path)) return null;
+                var root = string.Equals(Path.GetPathRoot(path), path, StringComparison.OrdinalIgnoreCase) ?
+                    Path.GetPathRoot(path) : Path.GetDirectoryName(path.TrimEnd('\\', '/')) ?? Path.GetPathRoot(path);
+                if (string.IsNullOrWhiteSpace(root)) return null;
+                var drive = new DriveInfo(root);
+                string detail;
+                if (!drive.IsReady) detail = drive.Name + " 磁盘不可用";
+                else
+                {
+                    var freeBytes = Math.Max(0, drive.AvailableFreeSpace);
+                    // The reserve is a fifth of the free space, clamped to between 8 GB and 64 GB.
+                    // With 100 GB free, 20 GB is reserved and 80 GB shown as usable. With 20 GB
+                    // free, the 8 GB floor applies and 12 GB is usable. With 500 GB free, the
+                    // reserve caps at 64 GB and 436 GB is usable. With 5 GB free, usable is 0.
+                    var reservedBytes = Math.Min(Math.Max(freeBytes / 5, 8_000_000_000), 64_000_000_000);
+                    // Free space at or below the reserve reports 0 usable, never a negative
+                    // number.
+                    var usableBytes = freeBytes > reservedBytes ? freeBytes - reservedBytes : 0;
+                    detail = "可用 " + megabytes(usableBytes) + " · 磁盘剩余 " + megabytes(freeBytes);
+                }
+                return detail;
+            });
+            // The result is discarded if the disk path changed while it was read, or if the local
+            // performance view is showing without a phase badge.
+            if (result == null || IsDisposed || path != diskPath || (!phaseBadge.Visible && ViewingLocalPerformance))
+                return;
+            var full = Path.GetFullPath(path);
+            SetStatus(diskValue, result, full, false);
+        }
+        catch (Exception ex)
+        {
+            if (IsDisposed || path != diskPath)
+                return;
+            SetStatus(diskValue, "磁盘信息暂时无法读取", path + Environment.NewLine + ex.Message, false);
+        }
+    }
+    string SelectedJob()
+    {
+        var index = jobs.SelectedIndex;
+        if (index < 0 || index >= paths.Length) return null;
+        return paths[index];
+    }
+    void RefreshStatus()
+    {
+        try
+        {
+            if (!String.IsNullOrEmpty(project))
+            {
+                var root = Path.Combine(Path.GetDirectoryName(project), "Saved", "SelvefenRender");
+                var found = Directory.Exists(root) ? Directory.GetDirectories(root)
+                    .Select(entry => Path.Combine(entry, "job.json")).Where(File.Exists)
+                    .OrderByDescending(File.GetCreationTimeUtc).ToArray() : new string[0];
+                // The list is rebuilt only when the set or order of job files changes, or when it
+                // is empty. This keeps the user's selection stable between polls.
+                if (!found.SequenceEqual(paths) || jobs.Items.Count == 0)
+                {
+                    // An explicitly requested job wins over the current selection. It is consumed
+                    // here so it applies to one rebuild only.
+                    var previous = requestedJob ?? SelectedJob();
+                    requestedJob = null;
+                    // Held true for the whole rebuild and cleared in finally, even if reading a
+                    // job file throws.
+                    updatingJobs = true;
+                    jobs.BeginUpdate();
+                    try
+                    {
+                        jobs.Items.Clear();
+                        paths = found;
+                        foreach (var path in paths)
+                        {
+                            var job = JobFiles.Read<RenderJob>(path);
+                            // A job with no MRQ entries is labelled "MRQ".
+                            var kind = job.jobs != null && job.jobs.Length > 0 ? job.jobs[0].name : "MRQ";
+                            if (!String.IsNullOrEmpty(job.repair_source)) kind = "补帧 · " + kind;
+                            jobs.Items.Add(File.GetCreationTime(path).ToString("yyyy-MM-dd HH:mm") + "     " + kind);
+                        }
+                        if (paths.Length > 0)
+                            jobs.SelectedIndex = Math.Max(0, Array.FindIndex(paths, path => String.Equals(path, previous, StringComparison.OrdinalIgnoreCase)));
+                        else
+                        {
+                            // A placeholder row is added and the list disabled, so SelectedJob
+                            // still returns null because paths is empty.
+                            jobs.Items.Add("此工程暂无渲染任务");
+                            jobs.SelectedIndex = 0;
+                        }
+                        jobs.Enabled = paths.Length > 0;
+                    }
+                    finally { jobs.EndUpdate(); updatingJobs = false; }
+                }
+            }
+            UpdateView();
+        }
+        catch (Exception ex)
+        {
+            taskSummaryRow.Height = 37;
+            SetPhaseBadge(null);
+            status.Text = ex.Message;
+            ClearWorkspace(ex.Message, true);
+        }
+    }
+    void ClearWorkspace(string message, bool error = false)
+    {
+        if (pages.SelectedPage == homePage) home.Empty(project, message, error);
+        if (pages.SelectedPage == interconnectPage)
+            dispatch.Empty(error ? message : "连接设备并分配帧段后，这里会显示当前任务的分工。");
+        if (pages.SelectedPage == outputPage) outputs.Display(null, new OutputFolder[0]);
+    }
+    void UpdateView()
+    {
+        var job = SelectedJob();
+        open.Enabled = job != null;
+        openOutput.Enabled = false;
+        openEditor.Visible = false;
+        reviewTask.Visible = false;
+        showMrq.Visible = !String.IsNullOrWhiteSpace(project) || job != null;
+        showFailure.Visible = false;
+        outputFolders = new OutputFolder[0];
+        cancel.Enabled = false;
+        logs.Enabled = job != null;
+        // Height 0 hides the summary row when no job is selected. Later steps add 20 for each
+        // extra failure line.
+        taskSummaryRow.Height = job == null ? 0 : 72;
+        renderFields.Visible = job != null;
+        idleRenderHint.Visible = job == null;
+        if (job == null)
+        {
+            ClearWorkspace(project == null
+                ? "在 UE 的影片渲染队列提交后台渲染，或选择已有工程。"
+                : "此工程暂无后台渲染任务。可从 UE 的影片渲染队列提交。");
+            RefreshRecoveryLogs(null);
+            SetDiskPath(null);
+            SetPhaseBadge(null);
+            status.Text = "";
+            details.SetToolTip(status, "");
+            failureKey = null;
+            selectedFailure = null;
+            mrqView = null;
+            SetStatus(logHint, project == null ? "选择工程和任务后，可在这里查看渲染进度和报错。" :
+                "暂无任务日志。在 UE 提交后台渲染后，选择上方任务查看进度和报错。", "", false);
+            log.Clear();
+            return;
+        }
+        try
+        {
+            var task = new RenderTaskSnapshot(job);
+            var folder = task.Review.Folder;
+            var value = task.Job;
+            var state = task.State;
+            var phase = state == null ? "等待控制器" : PhaseText(state.phase);
+            // The interconnect page returns here and skips disk, log and settings updates.
+            if (pages.SelectedPage == interconnectPage)
+            {
+                dispatch.Display(task, phase, Path.Combine(InterconnectResume.StateDirectory, "status.json"), DateTime.UtcNow);
+                return;
+            }
+            var progress = task.Progress;
+            outputFolders = RenderOutputs.Find(job, value, progress == null ? (int?)null :
+                progress.job_index ?? progress.jobs_completed);
+            if (pages.SelectedPage == homePage)
+            {
+                home.Display(task, phase, outputFolders);
+                return;
+            }
+            if (pages.SelectedPage == outputPage)
+            {
+                outputs.Display(task, outputFolders);
+                return;
+            }
+            var selectedOutput = outputFolders.FirstOrDefault(output => Directory.Exists(output.DirectoryPath)) ?? outputFolders.FirstOrDefault();
+            SetDiskPath(selectedOutput == null ? null : selectedOutput.DirectoryPath);
+            if (ViewingLocalPerformance) return;
+            RefreshRecoveryLogs(folder);
+            var progressIssue = task.ProgressIssue;
+            reviewTask.Visible = task.CanReview;
+            var gpu = JobFiles.Find<GpuLog>(Path.Combine(folder, "gpu.json"));
+            var selectedIndex = task.ItemIndex;
+            var settings = task.Item;
+            // Describing render settings is cached. It is redone only when the job, the item index
+            // or the manifest hash changes.
+            var settingsKey = job + "#" + selectedIndex + "#" + value.manifest_sha256;
+            if (settingsKey != renderSettingsKey)
+            {
+                renderSettingsText = RenderSettings.Describe(folder, settings, selectedIndex);
+                renderSettingsKey = settingsKey;
+            }
+            UpdateFailure(job, folder, value, settings, state, progress);
+            if (selectedFailure != null && !String.IsNullOrEmpty(selectedFailure.Preserved))
+                taskSummaryRow.Height += 20;
+            if (selectedFailure != null && !String.IsNullOrWhiteSpace(RenderFailure.DescribeResume(state, progress)))
+                taskSummaryRow.Height += 20;
+            UpdateTaskStatus(state, progress, gpu);
+            // While resuming, the badge shows "resuming" unless the job is cancelling. A failure
+            // that kept a partial panorama is shown as "partial" instead of "failed".
+            var badgePhase = state == null ? null : state.resuming && state.phase != "cancelling" ? "resuming" : state.phase;
+            if (badgePhase == "failed" && selectedFailure != null && selectedFailure.HasPartialPanorama)
+                badgePhase = "partial";
+            SetPhaseBadge(badgePhase, state);
+            openOutput.Enabled = RenderOutputs.CanOpen(outputFolders);
+            openEditor.Visible = state != null && JobFiles.HasSucceeded(state.phase);
+            var folders = String.Join(Environment.NewLine, outputFolders.Select(output => output.Name + "  " + output.DirectoryPath));
+            SetStatus(folderValue, selectedOutput == null ? "—" : selectedOutput.DirectoryPath, folders, openOutput.Enabled);
+            var name = state == null ? "" : state.phase;
+            // The post log is read only in the two post phases, and the file depends on the phase.
+            var post = name == "postprocessing" || name == "encoding_mp4" ? PostProgress.Read(
+                Path.Combine(folder, name == "encoding_mp4" ? "video-export.log" : "post.log")) : null;
+            UpdateRenderDetails(settings, state, progress, post == null ? "" : post.Display);
+            if (progressIssue != null && state != null && state.phase == "rendering")
+                SetStatus(frameValue, "等待进度更新", progressIssue, false);
+            var settingsSummary = Combine(renderSettingsText, progress == null || !progress.stereo_cuda_gpu.HasValue ? "" :
+                "CUDA 拼接 · GPU " + progress.stereo_cuda_gpu.Value);
+            SetStatus(renderSettingValue, ValueOrDash(settingsSummary), settingsSummary, false);
+            mrqView = MrqSettingsView.Describe(settings, progress, state);
+            SetStatus(antiAliasingValue, mrqView.AntiAliasing, "点击「Movie Render Queue 参数详情」查看采样与暖场。", false);
+            SetStatus(gameOverridesValue, mrqView.GameOverrides, "点击「Movie Render Queue 参数详情」查看配置和运行核验。", false);
+            SetStatus(highResolutionValue, mrqView.HighResolution, "点击「Movie Render Queue 参数详情」查看瓦片、重叠和历史设置。", false);
+            var estimated = estimate.Describe(value, state, progress, post, outputFolders.Any(location => location.Name == "视频"), DateTime.UtcNow);
+            SetStatus(estimatedValue, estimated, estimated, false);
+            // Cancel is offered only for a live job that is not already cancelling.
+            cancel.Enabled = state != null && !JobFiles.HasEnded(state.phase) && state.phase != "cancelling";
+            var source = (LogSource)logs.SelectedItem;
+            var filePath = Path.Combine(folder, source.FileName);
+            UpdateLog(source, filePath);
+        }
+        catch (Exception ex)
+        {
+            ClearWorkspace(ex.Message, true);
+            SetPhaseBadge(null);
+            SetDiskPath(null);
+            reviewTask.Visible = false;
+            showFailure.Visible = false;
+            SetStatus(folderValue, "—", "", false);
+            SetStatus(estimatedValue, "—", "", false);
+            SetStatus(renderSettingValue, "—", "", false);
+            SetStatus(antiAliasingValue, "—", "", false);
+            SetStatus(gameOverridesValue, "—", "", false);
+            SetStatus(highResolutionValue, "—", "", false);
+            mrqView = null;
+            UpdateRenderDetails(null, null, null, "");
+            status.Text = ex.Message;
+        }
+    }
+    void UpdateLog(LogSource source, string path)
+    {
+        var text = "";
+        string missing = null;
+        // Only I/O and access errors are treated as a temporarily unreadable log. Other exceptions
+        // reach UpdateView's handler.
+        try { text = JobFiles.Tail(path, 16384); }
+        catch (IOException ex) { missing = ex.Message; }
+        catch (UnauthorizedAccessException ex) { missing = ex.Message; }
+        var hint = missing != null ? "日志暂时无法读取，程序会重新尝试。" : String.IsNullOrEmpty(text) ? "暂无这类日志。" + source.Purpose : source.Purpose;
+        SetStatus(logHint, hint, missing == null ? path : path + Environment.NewLine + missing, false);
+        // Leaving unchanged text alone avoids resetting the caret and scroll position on every
+        // poll.
+        if (text == log.Text) return;
+        log.Text = text;
+        log.SelectionStart = log.TextLength;
+        log.ScrollToCaret();
+    }
+    void RefreshRecoveryLogs(string folder)
+    {
+        var additions = folder == null ? new string[0] : JobFiles.ResumeLogs(folder);
+        // Only the recovery entries after the standard logs are compared, case-insensitively. The
+        // standard entries are never removed.
+        if (logs.Items.Cast<LogSource>().Skip(standardLogCount).Select(item => item.FileName)
+            .SequenceEqual(additions, StringComparer.OrdinalIgnoreCase)) return;
+        var selected = logs.SelectedItem as LogSource;
+        var selectedIndex = Math.Max(0, logs.SelectedIndex);
+        updatingLogList = true;
+        logs.BeginUpdate();
+        try
+        {
+            while (logs.Items.Count > standardLogCount) logs.Items.RemoveAt(logs.Items.Count - 1);
+            foreach (var file in additions)
+            {
+                var kind = file.StartsWith("render-", StringComparison.OrdinalIgnoreCase) ? "UE 渲染" :
+                    file.StartsWith("worker-console-", StringComparison.OrdinalIgnoreCase) ? "离屏进程" :
+                    file.StartsWith("post-", StringComparison.OrdinalIgnoreCase) ? "全景后处理" : "MP4 合成";
+                // Recovery log names must end in three digits and a four-character extension. For
+                // "render-002.log" (length 14), start is 7, so "002" gives attempt 2. Any other
+                // shape makes int.Parse throw, and that exception reaches the caller.
+                var start = file.Length - 7;
+                var attempt = int.Parse(file.Substring(start, 3), System.Globalization.CultureInfo.InvariantCulture);
+                logs.Items.Add(new LogSource(kind + " · 重启 " + attempt + " 前", file, "查看对应进程退出前保留的日志。"));
+            }
+            // If a recovery log was selected, the same file is reselected by name. If it
+            // disappeared, selection falls back to the first log.
+            if (selectedIndex >= standardLogCount)
+            {
+                var matched = selected == null ? -1 : Array.FindIndex(additions, name => String.Equals(name, selected.FileName, StringComparison.OrdinalIgnoreCase));
+                selectedIndex = matched < 0 ? 0 : standardLogCount + matched;
+            }
+            logs.SelectedIndex = selectedIndex;
+        }
+        finally { logs.EndUpdate(); updatingLogList = false; }
+    }
+    void SetPhaseBadge(string phase, Receipt state = null)
+    {
+        phaseBadge.Visible = !String.IsNullOrEmpty(phase);
+        var done = JobFiles.HasSucceeded(phase);
+        var failed = phase == "failed" || phase == "interrupted";
+        switch (phase)
+        {
+            case "rendering": phaseBadge.Text = "渲染中"; break;
+            case "postprocessing": phaseBadge.Text = "渲染中 · 后处理"; break;
+            case "encoding_mp4": phaseBadge.Text = "正在合成 MP4"; break;
+            case "resuming": phaseBadge.Text = state == null || !(state.resume_attempt > 0) ? "正在从断点续跑" :
+                "自动恢复第 " + state.resume_attempt + " 次"; break;
+            case "waiting_editor":
+            case "checking_gpu": phaseBadge.Text = "准备渲染"; break;
+            default: phaseBadge.Text = PhaseText(phase) ?? ""; break;
+        }
+        // A succeeded phase always reads as completed, whatever text the switch chose.
+        if (done) phaseBadge.Text = "已完成";
+        // Only "failed" and "interrupted" get the warning colours.
+        phaseBadge.BackColor = failed ? Color.FromArgb(245, 231, 223) : WorkspaceStyle.Selected;
+        phaseBadge.ForeColor = failed ? Color.FromArgb(126, 55, 43) : WorkspaceStyle.Accent;
+    }
+    void UpdateTaskStatus(Receipt state, Receipt progress, GpuLog gpu)
+    {
+        if (selectedFailure != null)
+        {
+            // This branch reads state.phase, so it relies on state being non-null whenever a
+            // failure is selected.
+            var stopped = state.phase == "cancelled";
+            var partial = state.phase == "images_ready" || selectedFailure.HasPartialPanorama;
+            // Cancelled or partial results use the amber colour, and other failures use red.
+            status.ForeColor = stopped || partial ? Color.FromArgb(126, 73, 13) : Color.FromArgb(151, 42, 40);
+            status.Text = selectedFailure.Stage + "  ·  " + selectedFailure.Summary;
+            if (!String.IsNullOrEmpty(selectedFailure.Preserved)) status.Text += Environment.NewLine + selectedFailure.Preserved;
+            status.Text += Environment.NewLine + selectedFailure.NextStep;
+            var resume = RenderFailure.DescribeResume(state, progress);
+            if (!String.IsNullOrWhiteSpace(resume)) status.Text += Environment.NewLine + resume;
+            details.SetToolTip(status, status.Text);
+            return;
+        }
+        var phase = state == null ? "等待控制器" : PhaseText(state.phase);
+        status.ForeColor = WorkspaceStyle.Ink;
+        status.Text = phase + (progress == null ? "" : "     MRQ " + progress.jobs_completed + "/" + progress.jobs_total + "     文件 " + progress.files_written);
+        if (state != null)
+        {
+            status.Text += Environment.NewLine + state.message;
+            if (state.resuming)
+            {
+                var checkpoint = RenderFailure.DescribeCheckpoint(progress, true);
+                if (!String.IsNullOrWhiteSpace(checkpoint))
+                    status.Text += Environment.NewLine + checkpoint;
+            }
+            else if (!String.IsNullOrWhiteSpace(state.resume_note) && state.phase != "resuming")
+                status.Text += Environment.NewLine + state.resume_note;
+        }
+        if (gpu != null && gpu.before != null && gpu.after != null)
+            status.Text += Environment.NewLine + "GPU 显存 " + gpu.before.used_mib + " → " + gpu.after.used_mib + " MiB";
+        // The tooltip is filled only while resuming or after at least one resume attempt.
+        details.SetToolTip(status, state == null || (!state.resuming && !(state.resume_attempt > 0)) ? "" : status.Text);
+    }
+    static string SequenceName(RenderItem entry)
+    {
+        var result = entry == null ? "" : entry.sequence_name;
+        // When no sequence name is stored, it is taken from the text after the last dot of the
+        // trimmed sequence path, so 'Maps.Shot01' gives "Shot01". With no dot, LastIndexOf is -1
+        // and the whole string is used.
+        if (entry != null && String.IsNullOrWhiteSpace(result) && !String.IsNullOrWhiteSpace(entry.sequence))
+        {
+            var source = entry.sequence.Trim('"', '\'');
+            result = source.Substring(source.LastIndexOf('.') + 1);
+        }
+        return result;
+    }
+}

@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+
+internal sealed partial class MonitorWindow : Form
+{
+    private async void ShowFailureDetails()
+    {
+        if (selectedFailure == null)
+        {
+            return;
+        }
+        FailureDetails d = new FailureDetails();
+        d.report = failureText;
+        string logName = selectedFailure.LogName;
+        d.jobPath = SelectedJob();
+        // The log path is resolved next to the job file, so it stays null when the failure names
+        // no log or no job is selected; File.Exists returns false for null, which disables the
+        // open-log button.
+        d.logPath = String.IsNullOrEmpty(logName) || d.jobPath == null
+            ? null
+            : Path.Combine(Path.GetDirectoryName(d.jobPath), logName);
+        d.failedDirectory = ExistingDirectoryFor(selectedFailure.ProblemPath);
+        d.folders = outputFolders;
+        // Repair is offered only for a failure in the panorama-stitching stage that names a
+        // problem path and has a selected job, since the repair command needs the job file.
+        bool canRepair = d.jobPath != null
+            && selectedFailure.Stage == "全景拼接"
+            && !String.IsNullOrEmpty(selectedFailure.ProblemPath);
+        // The report is split at the evidence heading: the part before it goes to the reason page
+        // and the rest, heading included, to the evidence page. Without the heading, the whole
+        // report is the reason and the evidence comes from the failure record, or is empty.
+        int split = d.report.IndexOf("原始报错与日志证据", StringComparison.Ordinal);
+        string reasonText = split < 0 ? d.report : d.report.Substring(0, split).TrimEnd();
+        string evidenceText = split >= 0
+            ? d.report.Substring(split)
+            : (selectedFailure.Evidence ?? "");
+
+        WorkspacePanel view = new WorkspacePanel { Text = "失败详情" };
+        TableLayoutPanel layout = new TableLayoutPanel();
+        layout.Dock = DockStyle.Fill;
+        layout.ColumnCount = 1;
+        layout.RowCount = 2;
+        layout.Padding = new Padding(12);
+        layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+
+        WorkspaceNavigation pages = new WorkspaceNavigation("失败详情导航", false, 0, true);
+        TextBox text = new TextBox();
+        text.Text = reasonText;
+        text.Dock = DockStyle.Fill;
+        text.ReadOnly = true;
+        text.Multiline = true;
+        text.ScrollBars = ScrollBars.Vertical;
+        text.AccessibleName = "失败原因与处理";
+        text.Tag = DesktopUiSnapshot.PromptText;
+
+        TextBox evidence = new TextBox();
+        evidence.Text = evidenceText;
+        evidence.Dock = DockStyle.Fill;
+        evidence.ReadOnly = true;
+        evidence.Multiline = true;
+        evidence.ScrollBars = ScrollBars.Both;
+        evidence.WordWrap = false;
+        evidence.Font = new System.Drawing.Font("Consolas", 9F);
+        evidence.AccessibleName = "原始日志证据";
+
+        Panel reasonPage = WorkspacePage("原因与处理");
+        Panel evidencePage = WorkspacePage("日志证据");
+        reasonPage.Controls.Add(text);
+        evidencePage.Controls.Add(evidence);
+        pages.SetPages(reasonPage, evidencePage);
+
+        FlowLayoutPanel buttons = new FlowLayoutPanel();
+        buttons.Dock = DockStyle.Fill;
+        buttons.FlowDirection = FlowDirection.RightToLeft;
+        buttons.AutoSize = true;
+        WorkspaceButton copy = WorkspaceStyle.Button("复制详情", null);
+        WorkspaceButton openLog = WorkspaceStyle.Button("打开原始日志", null);
+        openLog.Enabled = File.Exists(d.logPath);
+        WorkspaceButton openFailedDirectory = WorkspaceStyle.Button("打开切片目录", null);
+        openFailedDirectory.Visible = d.failedDirectory != null;
+        WorkspaceButton files = WorkspaceStyle.Button("查看已有成品", null);
+        files.Enabled = RenderOutputs.CanOpen(d.folders);
+        WorkspaceButton retryMp4 = WorkspaceStyle.Button("重试合成 MP4", null);
+        retryMp4.Visible = selectedFailure.CanRetryMp4;
+        WorkspaceButton handoff = WorkspaceStyle.Button("继续已交接任务", null);
+        handoff.Visible = selectedFailure.CanRetryHandoff;
+        WorkspaceButton repair = WorkspaceStyle.Button("渲染缺失的帧", null);
+        repair.Visible = canRepair;
+        repair.Anchor = AnchorStyles.Top | AnchorStyles.Left;
+        buttons.Controls.AddRange(new Control[] {
+            copy,
+            openLog,
+            openFailedDirectory,
+            files,
+            retryMp4
+        });
+
+        copy.Click += (EventHandler)delegate
+        {
+            WorkspaceActionExecutor.CopyText(d.report);
+        };
+        openLog.Click += (EventHandler)delegate { OpenFile(d.logPath); };
+        openFailedDirectory.Click += (EventHandler)delegate
+        {
+            OpenFolder(d.failedDirectory);
+        };
+        files.Click += async delegate
+        {
+            await ShowExistingOutputs(d.folders, view);
+        };
+        retryMp4.Click += (EventHandler)delegate
+        {
+            // The details panel closes only when the retry was actually queued; if it was not, the
+            // panel stays open.
+            if (WorkspaceActionExecutor.QueueRetry(d.jobPath, selectedFailure))
+            {
+                view.Finish(DialogResult.Cancel);
+            }
+        };
+        handoff.Click += (EventHandler)delegate
+        {
+            if (WorkspaceActionExecutor.QueueHandoffRetry(d.jobPath, selectedFailure))
+            {
+                view.Finish(DialogResult.Cancel);
+            }
+        };
+        repair.Click += (EventHandler)delegate
+        {
+            RepairFrames(d.jobPath, view, repair);
+        };
+
+        TableLayoutPanel actionsBar = new TableLayoutPanel();
+        actionsBar.Dock = DockStyle.Fill;
+        actionsBar.ColumnCount = 2;
+        actionsBar.RowCount = 1;
+        actionsBar.AutoSize = true;
+        actionsBar.MinimumSize = new System.Drawing.Size(0, 36);
+        actionsBar.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        actionsBar.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        // The left cell holds a single primary action: repair when frames can be re-rendered,
+        // otherwise handoff, which is left out of the right-hand button row. Only one of the two
+        // is ever added to the form.
+        actionsBar.Controls.Add(canRepair ? repair : handoff, 0, 0);
+        actionsBar.Controls.Add(buttons, 1, 0);
+        layout.Controls.Add(pages, 0, 0);
+        layout.Controls.Add(actionsBar, 0, 1);
+        view.Controls.Add(layout);
+        view.Load += (EventHandler)delegate
+        {
+            WorkspaceActionExecutor.FocusPrimary(repair.Visible ? repair : files, text);
+        };
+        // The panel is disposed even when Show throws, which also releases the buttons the
+        // handlers above captured.
+        try { await panels.Show(view, null); }
+        finally { if (view != null) view.Dispose(); }
+    }
+
+    private sealed class FailureDetails
+    {
+        public string report;
+        public string jobPath;
+        public string logPath;
+        public string failedDirectory;
+        public List<string> folders;
+    }
+
+    private async void RepairFrames(
+        string source,
+        WorkspacePanel view,
+        Button button)
+    {
+        // The button is disabled while the check runs so it cannot start a second inspection. The
+        // finally block restores it unless the panel has already disposed it.
+        button.Enabled = false;
+        button.Text = "正在检查帧…";
+        try
+        {
+            FrameRepairPlan plan =
+                await FrameRepair.Inspect(installDirectory, source);
+            FrameRepairPlan repairPlan = plan;
+            // The panel can be closed while Inspect or the confirm prompt is pending, so
+            // IsDisposed is checked both before and after the prompt. Cancelling returns without
+            // creating a manifest.
+            if (view.IsDisposed || !(await panels.Confirm("确认补渲染", repairPlan.Describe(),
+                    "确认补渲染", "取消")) ||
+                view.IsDisposed)
+            {
+                return;
+            }
+            string manifest = FrameRepair.Create(repairPlan);
+            using (Process process = Process.Start(new ProcessStartInfo(
+                Path.Combine(installDirectory, "PriveTor.exe"),
+                "repair-frames " + Selvefen.Win.Quote(manifest))
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardError = true
+            }))
+            {
+                // Begin draining stderr before anything else awaits; if the child fills the pipe
+                // buffer while nobody reads it, it blocks and WaitForExit never returns.
+                Task<string> errorTask = process.StandardError.ReadToEndAsync();
+                view.Finish(DialogResult.Cancel);
+                RefreshStatus();
+                // The manifest path is looked up in the refreshed job list, so the new repair job
+                // is selected only once RefreshStatus has listed it; otherwise the selection stays
+                // as it was.
+                int jobIndex = Array.IndexOf(paths, manifest);
+                if (jobIndex >= 0)
+                {
+                    jobs.SelectedIndex = jobIndex;
+                }
+                await Task.Run(() => process.WaitForExit());
+                string error = (await errorTask).Trim();
+                // A failure notice needs both a nonzero exit code and some stderr text; a silent
+                // nonzero exit only triggers the refresh below.
+                if (!IsDisposed && process.ExitCode != 0 && error.Length > 0)
+                {
+                    panels.Notify("补渲染未完成", error);
+                }
+                if (!IsDisposed)
+                {
+                    RefreshStatus();
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            // Errors are swallowed silently once the window is gone, because there is nothing left
+            // to show a notice on.
+            if (!IsDisposed)
+            {
+                panels.Notify("无法补渲染", ex.Message);
+            }
+        }
+        finally
+        {
+            if (!button.IsDisposed)
+            {
+                button.Enabled = true;
+                button.Text = "渲染缺失的帧";
+            }
+        }
+    }
+
+    /// <summary>
+    /// Closes the panel as soon as the renderer starts, then waits for it off the UI thread,
+    /// reporting stderr only on a nonzero exit and refreshing the status afterwards.
+    /// </summary>
+    private async void RunRenderCommand(
+        string path,
+        WorkspacePanel view,
+        string command,
+        string errorCaption)
+    {
+        try
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(
+                Path.Combine(installDirectory, "PriveTor.exe"),
+                command + " " + Selvefen.Win.Quote(path))
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                RedirectStandardError = true,
+                StandardErrorEncoding = System.Text.Encoding.UTF8
+            }))
+            {
+                // Start reading stderr before waiting, so a child that writes a lot of error text
+                // cannot block on a full pipe and stall WaitForExit.
+                Task<string> errorTask = process.StandardError.ReadToEndAsync();
+                view.Finish(DialogResult.Cancel);
+                await Task.Run(() => process.WaitForExit());
+                string error = (await errorTask).Trim();
+                if (!IsDisposed && process.ExitCode != 0 && error.Length > 0)
+                {
+                    panels.Notify(errorCaption, error);
+                }
+                if (!IsDisposed)
+                {
+                    RefreshStatus();
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            if (!IsDisposed)
+            {
+                panels.Notify(errorCaption, ex.Message);
+            }
+        }
+    }
+}
