@@ -108,7 +108,7 @@ internal static class SetupCheck {
 
     /* A running renderer from this install keeps the uninstall waiting. */
     private static int CheckUninstall(string target) {
-        Process[] matches = Process.GetProcessesByName("PriveTor");
+        Process[] matches = FindRenderers();
         try {
             foreach (Process process in matches)
                 if (Matches(process, target)) return 4;
@@ -167,7 +167,7 @@ internal static class SetupCheck {
     }
 
     private static bool StopInstalledProcesses(string target) {
-        Process[] all = Process.GetProcessesByName("PriveTor");
+        Process[] all = FindRenderers();
         List<Process> matching = new List<Process>();
         try {
             foreach (Process process in all) if (Matches(process, target)) matching.Add(process);
@@ -201,7 +201,7 @@ internal static class SetupCheck {
             // All processes share one 8 second budget: the timeout shrinks as time passes, e.g.
             // after 5000 ms the next wait gets 3000 ms, and it never goes negative.
             foreach (Process process in matching)
-                if (!process.HasExited) process.WaitForExit((int)Math.Max(0,
+                if (!process.HasExited) WaitForExit(process, (int)Math.Max(0,
                     8000 - graceful.ElapsedMilliseconds));
 
             List<Process> forced = new List<Process>();
@@ -221,7 +221,7 @@ internal static class SetupCheck {
             // Cancellation is recorded only for killed processes that had an active job; a process
             // that ended by itself is left to write its own status.
             foreach (Process process in forced) {
-                if (!process.WaitForExit(3000)) throw new TimeoutException("Selvefen process did not stop.");
+                if (!WaitForExit(process, 3000)) throw new TimeoutException("Selvefen process did not stop.");
                 ActiveJob job;
                 // Keyed by process id, which stays valid here because the Process objects are not
                 // yet disposed.
@@ -233,9 +233,39 @@ internal static class SetupCheck {
         }
     }
 
+    /* Under Mono a renderer's process image is the runtime, not PriveTor.exe; there the renderer
+     * processes and their executable paths come from the Win32_Process rows, which name each
+     * process after the assembly it runs. */
+    private static Process[] FindRenderers() {
+        if (Path.DirectorySeparatorChar == '\\') return Process.GetProcessesByName("PriveTor");
+        List<Process> found = new List<Process>();
+        foreach (int id in ReadCommandLines().Keys) {
+            try { found.Add(Process.GetProcessById(id)); } catch (ArgumentException) { }
+        }
+        return found.ToArray();
+    }
+
+    private static string ImagePath(Process process) {
+        if (Path.DirectorySeparatorChar == '\\') return process.MainModule.FileName;
+        using (ManagementObjectSearcher search = new ManagementObjectSearcher(
+               "SELECT ProcessId, ExecutablePath FROM Win32_Process WHERE Name = 'PriveTor.exe'"))
+        using (ManagementObjectCollection rows = search.Get())
+            foreach (ManagementObject row in rows)
+                using (row) if (Convert.ToInt32(row["ProcessId"]) == process.Id) return row["ExecutablePath"] as string;
+        return null;
+    }
+
+    /* Mono does not wait on a process it did not start; there the wait polls HasExited. */
+    private static bool WaitForExit(Process process, int milliseconds) {
+        if (Path.DirectorySeparatorChar == '\\') return process.WaitForExit(milliseconds);
+        Stopwatch waited = Stopwatch.StartNew();
+        while (!process.HasExited && waited.ElapsedMilliseconds < milliseconds) Thread.Sleep(50);
+        return process.HasExited;
+    }
+
     private static bool Matches(Process process, string target) {
         try {
-            return !process.HasExited && string.Equals(process.MainModule.FileName, target,
+            return !process.HasExited && string.Equals(ImagePath(process), target,
                                                        StringComparison.OrdinalIgnoreCase);
         } catch (InvalidOperationException) { return false; }
           catch (Win32Exception) { return false; }
@@ -268,6 +298,7 @@ internal static class SetupCheck {
         string[] words = WindowsCommandLine.Split(command);
         if (words.Length != 3 ||
             (!string.Equals(words[1], "run", StringComparison.OrdinalIgnoreCase) &&
+             !string.Equals(words[1], "resume-interrupted", StringComparison.OrdinalIgnoreCase) &&
              !string.Equals(words[1], "retry-video", StringComparison.OrdinalIgnoreCase) &&
              !string.Equals(words[1], "repair-frames", StringComparison.OrdinalIgnoreCase)) ||
             !Path.IsPathRooted(words[2]) || !File.Exists(words[2])) return null;
@@ -312,8 +343,8 @@ internal static class SetupCheck {
             phase = imagesReady ? "images_ready" : "cancelled",
             message = imagesReady ? "安装更新停止了 MP4 合成。已验收的成品图像可用于重试。" :
                 "任务已随安装更新停止。输出目录中的文件已保留。",
-            step_key = imagesReady ? "encoding_mp4" : null,
-            updated_at = JobFiles.Utc(),
+            failure_stage = imagesReady ? "encoding_mp4" : null,
+            updated_utc = JobFiles.Utc(),
             controller_pid = pid,
             exit_code = (int?)null,
             success = false

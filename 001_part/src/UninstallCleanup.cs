@@ -62,7 +62,7 @@ internal static class UninstallCleanup
         string updates = Path.Combine(root, "Updates");
         if (IsOrdinaryDirectory(updates))
         {
-            RemoveSettingsFiles(updates, "settings.json");
+            RemoveSettingsFiles(updates, "settings.json", "official-release.json");
             foreach (string child in Directory.GetDirectories(updates))
             {
                 Guid ignored;
@@ -125,13 +125,13 @@ internal static class UninstallCleanup
     }
 
     /// <summary>
-    /// Rejects relative or drive-relative input, and a root shorter than three characters such as
-    /// "C:", so a bad argument cannot resolve against the current directory.
+    /// Rejects relative or drive-relative input, and on Windows a root shorter than three
+    /// characters such as "C:", so a bad argument cannot resolve against the current directory.
     /// </summary>
     private static string AbsolutePath(string path)
     {
         if (string.IsNullOrWhiteSpace(path) || !Path.IsPathRooted(path) ||
-            Path.GetPathRoot(path).Length < 3)
+            (Path.DirectorySeparatorChar == '\\' && Path.GetPathRoot(path).Length < 3))
             throw new ArgumentException("无法确定要清理的 Selvefen 目录。");
         return Path.GetFullPath(path);
     }
