@@ -516,17 +516,19 @@ internal static class JobFiles
 
     public static uint? PreviousHandoffExit(Receipt state)
     {
-        // Only a handoff failure recorded before any worker started is considered; the exit code
-        // is read from the exact message text.
-        if (state == null || state.phase != "failed" || state.failure_stage != "handoff" ||
+        // Only a handoff failure recorded before any worker started is considered; after an
+        // abnormal exit the controller goes on to the GPU check, so a failure there counts too.
+        // The exit code is read from handoff_exit_code, or from the exact message text that
+        // earlier controllers wrote.
+        if (state == null || state.phase != "failed" || (state.failure_stage != "handoff" && state.failure_stage != "gpu") ||
             state.worker_pid.HasValue) return null;
         Match match = Regex.Match(state.message ?? "",
             @"^The original editor exited with code ([0-9]+)$");
         uint code;
+        if (state.handoff_exit_code.HasValue) code = state.handoff_exit_code.Value;
+        else if (!match.Success || !uint.TryParse(match.Groups[1].Value, out code)) return null;
         // Exit codes 0, 1223 and 0xC000013A are excluded and give null.
-        return match.Success && uint.TryParse(match.Groups[1].Value, out code) &&
-            code != 0 && code != 1223 && code != 0xC000013A
-            ? (uint?)code : null;
+        return code != 0 && code != 1223 && code != 0xC000013A ? (uint?)code : null;
     }
 
     public static bool CanRetryVideo(Receipt state)

@@ -300,7 +300,8 @@ internal static class SetupCheck {
             (!string.Equals(words[1], "run", StringComparison.OrdinalIgnoreCase) &&
              !string.Equals(words[1], "resume-interrupted", StringComparison.OrdinalIgnoreCase) &&
              !string.Equals(words[1], "retry-video", StringComparison.OrdinalIgnoreCase) &&
-             !string.Equals(words[1], "repair-frames", StringComparison.OrdinalIgnoreCase)) ||
+             !string.Equals(words[1], "repair-frames", StringComparison.OrdinalIgnoreCase) &&
+             !string.Equals(words[1], "retry-handoff", StringComparison.OrdinalIgnoreCase)) ||
             !Path.IsPathRooted(words[2]) || !File.Exists(words[2])) return null;
         try {
             RenderJob job = JobFiles.Read<RenderJob>(words[2]);

@@ -77,6 +77,7 @@ internal static class WindowsCommandLine
                         case "resume-interrupted":
                         case "retry-video":
                         case "repair-frames":
+                        case "retry-handoff":
                             return true;
                     }
                 }

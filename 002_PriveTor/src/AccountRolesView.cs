@@ -136,7 +136,7 @@ sealed class AccountRolesView : WorkspacePanel
         primary.Text = devices.Length == 0 ? "正在读取设备…"
             : compose == null ? "请选择一台电脑作为主调度。"
             : "当前主调度 · " + DisplayName(compose);
-        if (devices.Length == 1) primary.Text += "。其他电脑登录同一账号后会显示在这里。";
+        if (devices.Length == 1) primary.Text += (primary.Text.EndsWith("。") ? "" : "。") + "其他电脑登录同一账号后会显示在这里。";
         // A changed roster that has a scheduler ends any handoff. The message names the demoted
         // computer only when a handoff was pending.
         if (changed && compose != null)

@@ -1,3 +1,4 @@
+using PriveTor;
 using System;
 using System.Drawing;
 using System.Globalization;

@@ -66,11 +66,11 @@ sealed class Controller
         JobFiles.Write(Here("status.json"), new
             {
                 job_id = job.job_id, phase, message, updated_utc = JobFiles.Utc(), controller_pid = pid,
-                worker_pid = workerPid, editor_reopen_attempted = reopened,
+                worker_pid = workerPid, editor_reopened = reopened,
                 failure_stage = JobFiles.HasIssue(phase) ? failureStage : null,
-                crash_recovery = resumeNote, crash_recovery_active = resuming,
-                resume_stage = resumeStage, resume_attempt = resumeAttempt, resume_attempt_limit = resumeLimit,
-                handoff_ue_exit_code = handoffExitCode
+                resume_note = resumeNote, resuming,
+                resume_stage = resumeStage, resume_attempt = resumeAttempt, resume_limit = resumeLimit,
+                handoff_exit_code = handoffExitCode
             }, false);
         Log(phase + " | " + message);
     }
@@ -179,8 +179,9 @@ sealed class Controller
     }
     GpuSample SampleGpu()
     {
+        // Without a system folder (Mono) the bare name is started, which looks it up on PATH.
         string nvidiaSmi = Path.Combine(Environment.SystemDirectory, "nvidia-smi.exe");
-        if (!File.Exists(nvidiaSmi)) return null;
+        if (Environment.SystemDirectory.Length > 0 && !File.Exists(nvidiaSmi)) return null;
         try
         {
             using (var p = Process.Start(new ProcessStartInfo { FileName = nvidiaSmi, Arguments = "-i " + job.gpu_index + " --query-gpu=memory.used,memory.free --format=csv,noheader,nounits",
@@ -264,7 +265,7 @@ sealed class Controller
                     if (isWorker)
                     {
                         string workerDiagnostic;
-                        RenderProgress record = JobFiles.FindWorkerProgress(folder, job.job_id, out workerDiagnostic);
+                        Receipt record = JobFiles.FindWorkerProgress(folder, job.job_id, out workerDiagnostic);
                         if (workerDiagnostic != null && workerDiagnostic != lastMsg) Log("Worker progress temporarily unavailable. Rendering continues. " + workerDiagnostic);
                         lastMsg = workerDiagnostic;
                         if (record != null)
@@ -302,8 +303,8 @@ sealed class Controller
                                     throw new InvalidOperationException("UE 离屏进程初始化 Selvefen 插件失败。请查看 render.log。");
                             }
                             lastSize = size;
-                            if (watch.Elapsed.TotalMinutes > 30) throw new TimeoutException("UE 后台 30 分钟没有日志和进度心跳。请查看 render.log。");
                         }
+                        if (watch.Elapsed.TotalMinutes > 30) throw new TimeoutException("UE 后台 30 分钟没有日志和进度心跳。请查看 render.log。");
                     }
                 }
                 CheckCancelled(); return p.ExitCode;
@@ -816,7 +817,8 @@ sealed class Controller
                     // files, and those files must verify again on disk. Only then is the exit code
                     // ignored.
                     if (result == null || !result.success || result.files_written != repair.total || !HasVerifiedWorkerOutput())
-                        throw new InvalidDataException(result == null ? "补帧进程退出时缺少结果回执（退出代码 " + code + "）。请查看 UE 日志。" : result.message);
+                        throw new InvalidDataException(result == null ? "补帧进程退出时缺少结果回执（退出代码 " + code + "）。请查看 UE 日志。" : !result.success ? result.message
+                            : "补帧结果未通过核验（计划 " + repair.total + " 张，回执写出 " + result.files_written + " 张）。请查看 UE 日志。");
                     if (code != 0) Log("UE 在写完补帧结果后异常退出（" + code + "），已重新核验成品文件。");
                     string completion = "补帧完成，已核验 " + repair.total + " 张连续全景。";
                     if (AutoMakeMp4()) completion += " " + ExportMp4();
@@ -825,7 +827,7 @@ sealed class Controller
                     {
                         // A reopen failure in a repair downgrades only the reported phase. The
                         // return value stays 0.
-                        if (AutoOpenEditor()) try { Reopen(); } catch (Exception reopenFailure) { Report("completed_reopen_failed", completion + " 无法重开 UE。" + reopenFailure.Message); }
+                        if (AutoOpenEditor()) try { Reopen(); Report("completed", completion); } catch (Exception reopenFailure) { Report("completed_reopen_failed", completion + " 无法重开 UE。" + reopenFailure.Message); }
                         ShowCompletion();
                     }
                     return 0;

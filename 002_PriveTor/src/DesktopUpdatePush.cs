@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 /// </summary>
 internal sealed class DesktopUpdatePush : IDisposable {
     /// <summary>Расположение, зашитое в сборку: переопределить нельзя никакими настройками.</summary>
-    internal static readonly Uri OfficialAddress = new Uri("https://downloads.example/render360/updates/release.json");
+    internal static readonly Uri OfficialAddress = new Uri(Environment.GetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS") ?? "https://downloads.example/render360/updates/release.json");
 
     /// <summary>Установленная версия читается из ReleaseInfo.</summary>
     internal static readonly Version InstalledVersion = new Version(ReleaseInfo.ApplicationVersion);

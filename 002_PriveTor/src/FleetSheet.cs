@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
+using PriveTor;
 
 sealed class FleetSheet:Control{static readonly Color Ink=PerformanceChart.Ink,Muted=PerformanceChart.Muted,Brown=PerformanceChart.Brown,Rule=PerformanceChart.Rule;const int Gap=24;
 internal sealed class Reading{internal FleetMachine Host;internal int Metric;internal string Key,Detail,Unit;internal double?Value,Capacity;}

@@ -41,6 +41,9 @@ sealed class HardwareProbe {
             string smi = Path.Combine(Environment.SystemDirectory, "nvidia-smi.exe");
             if (!File.Exists(smi))
                 smi = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"NVIDIA Corporation\NVSMI\nvidia-smi.exe");
+            // Where neither folder is known (Mono has no system directory) the tool is looked up on PATH.
+            foreach (string folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+                if (!File.Exists(smi) && folder.Trim('"').Length > 0) smi = Path.Combine(folder.Trim('"'), "nvidia-smi.exe");
             if (!File.Exists(smi)) { s.Detail = "找不到 NVIDIA 驱动的 nvidia-smi.exe"; return s; }
             int index = GpuIndex(project);
             string prefix = "-i " + index + @" --format=csv,noheader,nounits --query-gpu=";
@@ -147,11 +150,12 @@ sealed class HardwareProbe {
     }
 
     public static DiskStatus ReadDisks(string output) {
-        string systemRoot = Path.GetPathRoot(Environment.SystemDirectory);
+        // Mono has no system directory; the root file system is then the system disk.
+        string systemRoot = Path.GetPathRoot(Environment.SystemDirectory.Length > 0 ? Environment.SystemDirectory : "/");
         DiskStatus system = ReadDiskOrUnavailable(systemRoot, "系统盘");
         DiskStatus render = ReadDiskOrUnavailable(output, "输出盘");
         // When both paths are on the same volume only one entry is shown.
-        if (String.Equals(system.Root, render.Root, StringComparison.OrdinalIgnoreCase)) return system;
+        if (system.Root != null && String.Equals(system.Root, render.Root, StringComparison.OrdinalIgnoreCase)) return system;
         return new DiskStatus {
             Text = system.Text + "     ·     " + render.Text,
             Detail = system.Detail + Environment.NewLine + Environment.NewLine + render.Detail
@@ -286,7 +290,7 @@ static class NvidiaCoreVoltage {
     [StructLayout(LayoutKind.Explicit, Pack = 4, Size = 76)]
     struct VoltageReading {
         [FieldOffset(0)] public uint Version;
-        [FieldOffset(40)] public ulong Microvolts;
+        [FieldOffset(40)] public uint Microvolts;
     }
 
     [DllImport("nvapi64.dll", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]

@@ -277,6 +277,8 @@ internal sealed class InterconnectView : UserControl {
 
   private bool IsComposer { get { return isComposer; } }
   private bool HasStation { get { return background; } }
+  private new int DeviceDpi { get { using (Graphics graphics = CreateGraphics()) return (int)Math.Round(graphics.DpiX); } }
+  private new int LogicalToDeviceUnits(int value) { return (int)Math.Round(value * DeviceDpi / 96.0); }
 
   /// <summary>
   /// Derives every control's visibility and enabled state from the session flags, then re-lays out

@@ -436,13 +436,17 @@ static class JobFiles
     public static uint? PreviousHandoffExit(Receipt state)
     {
         // A handoff failure that already has a worker PID did not come from the original editor's
-        // exit.
-        if (state == null || state.phase != "failed" || state.failure_stage != "handoff" ||
+        // exit. After an abnormal exit the controller goes on to the GPU check, so a failure there
+        // still comes before any worker.
+        if (state == null || state.phase != "failed" || (state.failure_stage != "handoff" && state.failure_stage != "gpu") ||
             state.worker_pid.HasValue) return null;
         var match = Regex.Match(state.message ?? "", "^The original editor exited with code ([0-9]+)$");
         uint code;
-        return !match.Success || !uint.TryParse(match.Groups[1].Value, out code)
-            || code == 0 || code == 1223 || code == 0xC000013A ? (uint?)null : code;
+        // The controller records the exit in handoff_exit_code; the message form comes from
+        // earlier controllers.
+        if (state.handoff_exit_code.HasValue) code = state.handoff_exit_code.Value;
+        else if (!match.Success || !uint.TryParse(match.Groups[1].Value, out code)) return null;
+        return code == 0 || code == 1223 || code == 0xC000013A ? (uint?)null : code;
     }
 
     public static bool CanRetryVideo(Receipt state)

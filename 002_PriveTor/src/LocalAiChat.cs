@@ -135,6 +135,8 @@ internal sealed class LocalAiChat : UserControl
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
         }
 
+        private new int DeviceDpi { get { using (Graphics graphics = CreateGraphics()) return (int)Math.Round(graphics.DpiX); } }
+
         protected override void OnPaint(PaintEventArgs args)
         {
             base.OnPaint(args);
@@ -162,6 +164,8 @@ internal sealed class LocalAiChat : UserControl
             }
         }
     }
+
+    private new int DeviceDpi { get { using (Graphics graphics = CreateGraphics()) return (int)Math.Round(graphics.DpiX); } }
 
     internal LocalAiChat(string installDirectory, string projectFile)
     {

@@ -11,51 +11,6 @@ using System.Windows.Forms;
 
 sealed partial class MonitorWindow : Form
 {
-    async void ShowPluginUpdate()
-    {
-        BindWorkspace(homePage);
-        if (updatingPlugin || visibleUpdate != null)
-        {
-            WorkspaceStyle.Bring(NavigationDock.TopPanel, visibleUpdate.PrimaryActionName ?? "确认");
-            return;
-        }
-        updatingPlugin = true;
-        visibleUpdate = new OnlineUpdateView(desktopUpdates, async (force, push) =>
-        {
-            BindWorkspace(homePage);
-            await OpenOnlineUpdates(force);
-        }, async push =>
-        {
-            await visibleUpdate.CheckAsync(false, push);
-            if (desktopUpdates.Release == null) RefreshUpdateControl();
-            if (visibleUpdate.PushRequired) panels.ShowBlocking(visibleUpdate, "更新（强制）");
-        });
-        visibleUpdate.Restart = async () => { if (await CanInstallUpdate()) DesktopUpdater.Restart(AppVersion.Monitor.Current); };
-        await desktopUpdates.PrepareForPush();
-        RefreshUpdateControl();
-        try
-        {
-            await visibleUpdate.CheckAsync(true);
-            // A required push restarts only when the desktop package is ready and a restart action
-            // is set. Otherwise a pinned desktop update opens the forced update flow, or a pending
-            // plugin update is shown.
-            if (visibleUpdate.PushRequired && !IsDisposed && desktopUpdates.Ready && visibleUpdate.Restart != null)
-                visibleUpdate.Restart();
-            else if (visibleUpdate.PinDesktop && !IsDisposed && desktopUpdates.HasUpdate)
-                await OpenOnlineUpdates(true);
-            else if (visibleUpdate.Update != null && visibleUpdate.Update.State != PluginUpdateState.UpToDate)
-                panels.ShowBlocking(visibleUpdate, visibleUpdate.PushRequired ? "更新（强制）" : "更新");
-        }
-        finally
-        {
-            // Navigation is exited only if this update view is still the top panel, so a panel
-            // opened meanwhile stays.
-            if (ReferenceEquals(panels.Title, visibleUpdate)) panels.ExitNavigation();
-            visibleUpdate = null;
-            updatingPlugin = false;
-        }
-    }
-
     void RefreshUpdateControl()
     {
         // The update button is not touched once the form is being disposed.
@@ -73,10 +28,10 @@ sealed partial class MonitorWindow : Form
 
     async Task CheckDesktopUpdate()
     {
-        if (IsDisposed || Disposing || desktopUpdates.Checking) return;
+        if (IsDisposed || Disposing) return;
         // Check failures are ignored. The button is still refreshed with whatever state the
-        // updater holds.
-        try { await desktopUpdates.Check(); } catch { }
+        // updater holds. The updater itself spaces network checks five minutes apart.
+        try { await desktopUpdates.CheckIfDue(); } catch { }
         RefreshUpdateControl();
     }
 
@@ -95,18 +50,7 @@ sealed partial class MonitorWindow : Form
     // True only when nothing is still rendering.
     static async Task<bool> CanInstallUpdate()
     {
-        var jobs = Path.Combine(Path.GetTempPath(), "PriveTor", "jobs");
-        if (!Directory.Exists(jobs)) return true;
-        foreach (var folder in Directory.GetDirectories(jobs))
-        {
-            try
-            {
-                var name = JobFiles.Phase(Path.Combine(folder, "state.json"));
-                if (!(name == null || JobFiles.HasEnded(name) || JobFiles.HasSucceeded(name))) return false;
-            }
-            catch { }
-        }
-        return true;
+        return !await OnlineUpdateView.HasActiveWork();
     }
 
     async void ShowOnlineUpdates()
@@ -116,192 +60,128 @@ sealed partial class MonitorWindow : Form
 
     async Task OpenOnlineUpdates(bool force)
     {
-        BindWorkspace(homePage);
         updatingPlugin = force;
-        visibleUpdate = new OnlineUpdateView(desktopUpdates, async (required, push) =>
-        {
-            BindWorkspace(homePage);
-            await OpenOnlineUpdates(required);
-        }, null);
-        visibleUpdate.BindUpdater(async () =>
-        {
-            await visibleUpdate.CheckAsync(false);
-            visibleUpdate.BeginInstallingPanels();
-            panels.ShowBlocking(visibleUpdate, "更新（强制）");
-            var result = await PluginUpdater.InstallAsync(pluginRoot.Text, visibleUpdate.ToProgress());
-            await OfferToReopenUpdatedProject(result);
-        });
-        visibleUpdate.Restart = async () => { if (await CanInstallUpdate()) DesktopUpdater.Restart(AppVersion.Monitor.Current); };
-        // In forced mode the desktop package is prepared only when it is already ready.
-        if (!force || desktopUpdates.Ready) desktopUpdates.Prepare();
+        // With a verified official release the view offers it, as a gate that cannot be left
+        // while a required update waits. Without one the view checks the release list itself.
+        visibleUpdate = desktopUpdates.Release == null ? new OnlineUpdateView(project)
+            : new OnlineUpdateView(project, desktopUpdates, force && desktopUpdates.Required);
         RefreshUpdateControl();
         try
         {
-            var enough = panels.ShowPage("更新（强制）", visibleUpdate);
-            await visibleUpdate.CheckAsync(true);
-            // A ready desktop package takes priority over plugin install: it installs and
-            // restarts, and the method returns.
-            if (desktopUpdates.Ready)
-            {
-                await visibleUpdate.BeginInstallingDesktop();
-                visibleUpdate.Restart();
-                return;
-            }
-            if (force)
-            {
-                // After the check, force and the plugin flag follow whether a push is actually
-                // required.
-                force = visibleUpdate.PushRequired;
-                updatingPlugin = visibleUpdate.PushRequired;
-                visibleUpdate.BeginInstallingPanels();
-                var result = await PluginUpdater.InstallAsync(pluginRoot.Text, visibleUpdate.ToProgress());
-                await OfferToReopenUpdatedProject(result);
-                return;
-            }
-            enough.Wait();
-            if (visibleUpdate.PinDesktop)
-                await OpenOnlineUpdates(true);
-            else if (visibleUpdate.ImagePushApply?.Task.Status == TaskStatus.RanToCompletion &&
-                !visibleUpdate.ImagePushApply.Task.Result)
-                await OpenOnlineUpdates(false);
-            else
-                visibleUpdate.DismissFromOptionalUpdate();
+            await panels.Show(visibleUpdate, updateButton);
+            // A plugin written by the view ends in the offer to reopen the project.
+            if (visibleUpdate.CompletedPluginUpdate != null && !IsDisposed)
+                await OfferToReopenUpdatedProject(visibleUpdate.CompletedPluginUpdate);
         }
         catch (OperationCanceledException)
         {
         }
         catch (Exception ex)
         {
-            // The failure message includes the log file path so the user can find details.
             if (!IsDisposed)
-                visibleUpdate.ShowMessage("安装失败", ex.Message + "\n\n日志：" + Janitor.LogFile);
+                panels.Notify("安装失败", ex.Message);
         }
         finally
         {
             // Cleanup always clears the view and the plugin flag, then refreshes the button so it
             // matches the final updater state.
-            if (ReferenceEquals(panels.Title, visibleUpdate)) panels.ExitNavigation();
+            visibleUpdate.Dispose();
             visibleUpdate = null;
             updatingPlugin = false;
+            nextProjectPoll = DateTime.MinValue;
             RefreshUpdateControl();
         }
     }
 
     async Task OfferToReopenUpdatedProject(PluginUpdater.InstalledUpdate result)
     {
-        var sentinel = UnrealEditorProcess.ReopenSentinelPath();
-        // Nothing open and no sentinel: nothing to reopen.
-        var relevant = UnrealEditorProcess.FindForProject(visibleUpdate.ProjectPath, DateTime.MinValue);
-        // With no editor process for the project and no reopen sentinel, only the result is shown.
-        if (relevant.Count == 0 && !File.Exists(sentinel))
+        var backup = String.IsNullOrEmpty(result.Backup) ? "" : "\n\n原插件已备份到\n" + result.Backup;
+        // An editor that already has the project open keeps it; only the result is shown.
+        var open = await Task.Run(() => ProjectStatus.IsEditorOpen(result.Project));
+        if (IsDisposed) return;
+        if (open)
         {
-            visibleUpdate.ShowResult(result.BackupPath);
+            panels.Notify("更新", "插件已经更新。请保存并重新打开 UE 工程以加载新插件。" + backup);
             return;
         }
-        var owner = UnrealEditorProcess.Owner();
-        string status;
-        bool stopped;
+        if (!await panels.Confirm("更新", "插件已经更新。现在重新打开 UE 工程？" + backup, "重新打开工程", "稍后") || IsDisposed)
+            return;
         try
         {
-            var answer = panels.Question(
-                "更新",
-                "插件已经更新。当前渲染已停止；点「从断点继续」可接着上次进度渲染。",
-                "从断点继续",
-                visibleUpdate.Install,
-                owner == null ? UnrealEditorProcess.RunningQuestion(visibleUpdate.ProjectPath, DateTime.MinValue) :
-                "由这台电脑的 UE 打开\n" + owner.ProjectPath);
-            // A null answer means the question was dismissed, and the result is shown without
-            // closing the project.
-            if (answer == null)
-            {
-                visibleUpdate.ShowResult(result.BackupPath);
-                return;
-            }
-            visibleUpdate.Install = answer.Value;
-            var closed = await visibleUpdate.ConfirmClosingProjectAsync(
-                SteamCloudSync.Suspended(visibleUpdate.ProjectPath));
-            // If closing was not confirmed, the method returns with no result shown. The finally
-            // below still clears the panels.
-            if (closed == null) return;
-            status = closed.Status;
-            stopped = closed.Stopped;
+            // Reopen checks again that the project is idle and starts no second editor.
+            using (var editor = await Task.Run(() => PluginUpdater.Reopen(result)))
+                if (editor == null && !IsDisposed) panels.Notify("更新", "UE 工程已经打开。");
         }
-        finally
+        catch (Exception ex)
         {
-            // Panels are cleared whether the question succeeds, is dismissed or throws.
-            panels.Clear();
-        }
-        visibleUpdate.ShowResult(result.BackupPath, status);
-        // Plugin files are resynced only after the project actually stopped and the user chose
-        // install.
-        if (!stopped) return;
-        if (visibleUpdate.Install)
-        {
-            try
-            {
-                await visibleUpdate.InstallInProjectAsync();
-                visibleUpdate.ShowResult(result.BackupPath, status + "\n已重新同步插件文件。");
-            }
-            catch (Exception ex)
-            {
-                visibleUpdate.ShowResult(result.BackupPath, status + "\n重新同步插件未完成：" + ex.Message + "\n\n日志：" + Janitor.LogFile);
-            }
+            if (!IsDisposed)
+                panels.Notify("重新打开工程未完成", ex.Message);
         }
     }
 
     async void RefreshCuda()
     {
         // Every call takes a new number. A read that finishes after a newer call started, or after
-        // the path box changed, is dropped, so an older result never overwrites a newer one.
+        // the project changed, is dropped, so an older result never overwrites a newer one.
         var confirmed = ++cudaVersion;
-        var path = cudaPath.ComboBox.Text;
+        var path = project;
         try
         {
-            var status = await StereoCudaRuntime.ReadAsync(path);
-            if (IsDisposed || confirmed != cudaVersion || path != cudaPath.ComboBox.Text) return;
-            cudaStatus.ForeColor = Color.FromArgb(91, 96, 104);
-            cudaStatus.Text = status.Detail;
-            cudaOpen.Enabled = status.CanOpen;
-            cudaOpen.Tag = status.Folder;
-            hardwareMayHaveChanged = true;
-            RefreshHardware();
+            var status = await Task.Run(() => HardwareProbe.CheckCuda(installDirectory, path));
+            if (IsDisposed || confirmed != cudaVersion || path != project) return;
+            SetStatus(cudaValue, status.ok ? "CUDA " + status.runtime + " · NVRTC " + status.nvrtc + " · " + status.devices + " 个设备"
+                : "不可用 · " + status.error, status.ok ? "" : status.error, status.ok);
         }
         catch (Exception ex)
         {
-            if (IsDisposed || confirmed != cudaVersion || path != cudaPath.ComboBox.Text) return;
-            cudaStatus.ForeColor = Color.FromArgb(91, 96, 104);
-            cudaStatus.Text = readable(ex);
-            cudaOpen.Enabled = false;
+            if (IsDisposed || confirmed != cudaVersion || path != project) return;
+            SetStatus(cudaValue, readable(ex), ex.Message, false);
         }
     }
 
     async void RefreshHardware()
     {
-        // Same versioning as the CUDA refresh. The forced re-read flag is taken and cleared at
-        // once, so only one read per change asks for fresh hardware data.
+        // Same versioning as the CUDA refresh. A poll that arrives while a read is still running
+        // is skipped, so the probe never samples twice at once.
+        if (readingHardware) return;
+        readingHardware = true;
         var confirmed = ++hardwareVersion;
-        var force = hardwareMayHaveChanged;
-        hardwareMayHaveChanged = false;
+        var path = project;
         try
         {
-            var report = await HardwareCapabilities.ReadAsync(force);
+            double? coreVoltage = null;
+            var report = await Task.Run(() =>
+            {
+                var read = hardware.Read(path);
+                coreVoltage = cpuTelemetry.CoreVoltage();
+                return read;
+            });
             if (IsDisposed || confirmed != hardwareVersion) return;
-            hardwareStatus.Text = report.Summary;
-            encoderStatus.ForeColor = Color.FromArgb(91, 96, 104);
-            encoderStatus.Text = report.EncoderSummary;
-            localVideoEncoders.ForeColor = Color.FromArgb(91, 96, 104);
-            localVideoEncoders.Text = report.EncoderSummary;
-            cudaStatus.ForeColor = Color.FromArgb(91, 96, 104);
-            cudaStatus.Text = report.CudaTransportSummary;
+            // The charts add the GPU temperature and board power of this reading.
+            performanceWorkspace.Apply(report.GpuReading);
+            // Windows has no CPU core voltage; on AMD processors the SMU telemetry supplies it.
+            if (coreVoltage.HasValue)
+            {
+                report.CpuPowerLine = report.CpuPowerLine.Replace("核心电压、电流未提供",
+                    "核心电压 " + coreVoltage.Value.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) + " V · 电流未提供");
+                report.CpuPowerDetail += Environment.NewLine + "核心电压来自 AMD 处理器的 SVI2 遥测。";
+            }
+            SetStatus(performanceValue, report.Performance == null ? report.Gpu : report.Gpu + " · " + report.Performance, report.Detail, false);
+            SetStatus(gpuPowerValue, report.GpuPowerLine, report.GpuPowerDetail, false);
+            SetStatus(hardwareHealthValue, report.Health, report.Health, false);
+            // A triggered thermal or power protection is shown in the warning colour.
+            if (report.HardwareAlert) hardwareHealthValue.ForeColor = Color.FromArgb(151, 42, 40);
+            SetStatus(systemValue, report.System, report.SystemDetail, false);
+            SetStatus(cpuPowerValue, report.CpuPowerLine, report.CpuPowerDetail, false);
         }
         catch (Exception ex)
         {
             if (IsDisposed || confirmed != hardwareVersion) return;
-            hardwareStatus.Text = readable(ex);
-            encoderStatus.ForeColor = Color.FromArgb(126, 73, 13);
-            encoderStatus.Text = readable(ex);
-            localVideoEncoders.ForeColor = Color.FromArgb(126, 73, 13);
-            localVideoEncoders.Text = hardwareStatus.Text;
+            SetStatus(performanceValue, readable(ex), ex.Message, false);
+        }
+        finally
+        {
+            readingHardware = false;
         }
     }
     void SetDiskPath(string output)
@@ -351,9 +231,8 @@ sealed partial class MonitorWindow : Form
                 }
                 return detail;
             });
-            // The result is discarded if the disk path changed while it was read, or if the local
-            // performance view is showing without a phase badge.
-            if (result == null || IsDisposed || path != diskPath || (!phaseBadge.Visible && ViewingLocalPerformance))
+            // The result is discarded if the disk path changed while it was read.
+            if (result == null || IsDisposed || path != diskPath)
                 return;
             var full = Path.GetFullPath(path);
             SetStatus(diskValue, result, full, false);
@@ -697,5 +576,141 @@ sealed partial class MonitorWindow : Form
             result = source.Substring(source.LastIndexOf('.') + 1);
         }
         return result;
+    }
+
+    /// <summary>
+    /// Reads what is due now. The project is read every four seconds and CUDA once a minute; the
+    /// hardware probe runs only while its tab shows. The slow reads report back on their own.
+    /// </summary>
+    void Poll()
+    {
+        if (IsDisposed) return;
+        var now = DateTime.UtcNow;
+        if (project != null && now >= nextProjectPoll) ReadProjectStatus();
+        if (now >= nextCudaPoll)
+        {
+            nextCudaPoll = now.AddMinutes(1);
+            RefreshCuda();
+        }
+        if (ViewingLocalPerformance) RefreshHardware();
+        RefreshStatus();
+        RefreshDisk();
+    }
+
+    async Task RunPollAsync(System.Threading.CancellationToken cancellation)
+    {
+        Poll();
+        // The update check follows the local reads. The updater spaces its own network checks,
+        // and a required update is offered only when nothing is rendering.
+        cancellation.ThrowIfCancellationRequested();
+        await desktopUpdates.CheckIfDue();
+        if (IsDisposed) return;
+        RefreshUpdateControl();
+        await PromptRequiredUpdate();
+    }
+
+    void SetStatus(Label label, string text, string tooltip, bool positive)
+    {
+        // Unchanged text is left alone, so a poll does not repaint every label.
+        if (label.Text != text) label.Text = text;
+        details.SetToolTip(label, tooltip ?? "");
+        // A confirmed state, such as a connected plugin or an existing output folder, is drawn in
+        // the accent colour. Otherwise the log hint keeps its muted colour and the rest use ink.
+        label.ForeColor = positive ? WorkspaceStyle.Accent
+            : ReferenceEquals(label, logHint) ? WorkspaceStyle.Muted : WorkspaceStyle.Ink;
+    }
+
+    static Label StatusValue(string text)
+    {
+        return new Label
+        {
+            Text = text, Dock = DockStyle.Fill, AutoEllipsis = true, UseMnemonic = false,
+            TextAlign = ContentAlignment.MiddleLeft
+        };
+    }
+
+    /// <summary>
+    /// The navigation shows the page's Text as its tab caption.
+    /// </summary>
+    static Panel WorkspacePage(string title)
+    {
+        return new Panel { Text = title, BackColor = WorkspaceStyle.Paper, Margin = Padding.Empty };
+    }
+
+    static string readable(Exception error)
+    {
+        // A failed background read arrives wrapped; its own message is the useful one.
+        return (error is AggregateException ? error.GetBaseException() : error).Message;
+    }
+
+    /// <summary>
+    /// Decimal units, as the disk reserve above counts them: 80,000,000,000 bytes give "80.0 GB",
+    /// and anything under a gigabyte is shown in whole megabytes.
+    /// </summary>
+    static string megabytes(long bytes)
+    {
+        return bytes >= 1_000_000_000
+            ? (bytes / 1e9).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " GB"
+            : (bytes / 1_000_000).ToString(System.Globalization.CultureInfo.InvariantCulture) + " MB";
+    }
+
+    Control BuildRenderDetails()
+    {
+        var panel = new TableLayoutPanel
+        {
+            Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Margin = Padding.Empty,
+            Padding = new Padding(12, 3, 12, 10), BackColor = WorkspaceStyle.Surface
+        };
+        panel.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 41));
+        panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+        panel.Controls.Add(WorkspaceStyle.Label("渲染详情", 12F, true), 0, 0);
+        // One row per value label, in the order of the renderFields rows.
+        var names = new[] { "主序列", "子序列", "摄像机", "输出规格", "输出目录", "渲染进度", "渲染设置", "抗锯齿", "游戏覆盖", "高分辨率", "预计时间" };
+        var values = new[] { sequenceValue, shotValue, cameraValue, outputValue, folderValue, frameValue, renderSettingValue, antiAliasingValue, gameOverridesValue, highResolutionValue, estimatedValue };
+        renderFields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 77));
+        renderFields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        for (var row = 0; row < values.Length; row++)
+        {
+            renderFields.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
+            var name = StatusValue(names[row]);
+            name.ForeColor = WorkspaceStyle.Muted;
+            renderFields.Controls.Add(name, 0, row);
+            renderFields.Controls.Add(values[row], 1, row);
+        }
+        // The fields and the idle hint share one cell, and UpdateView shows one of the two. The
+        // fields keep their height and scroll when the pane is short.
+        var body = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, AutoScroll = true };
+        renderFields.Dock = DockStyle.Top;
+        renderFields.Height = values.Length * 28;
+        idleRenderHint.TextAlign = ContentAlignment.TopLeft;
+        idleRenderHint.ForeColor = WorkspaceStyle.Muted;
+        body.Controls.Add(renderFields);
+        body.Controls.Add(idleRenderHint);
+        panel.Controls.Add(body, 0, 1);
+        return panel;
+    }
+
+    Control BuildPerformancePage()
+    {
+        var names = new[] { "GPU", "GPU 供电", "GPU 保护", "系统", "CPU 供电", "磁盘" };
+        var values = new[] { performanceValue, gpuPowerValue, hardwareHealthValue, systemValue, cpuPowerValue, diskValue };
+        var page = new TableLayoutPanel
+        {
+            Dock = DockStyle.Top, ColumnCount = 2, RowCount = values.Length, Margin = Padding.Empty,
+            Padding = new Padding(24, 8, 24, 8), BackColor = WorkspaceStyle.Surface,
+            Height = values.Length * 29 + 16, AccessibleName = "本机硬件读数"
+        };
+        page.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 86));
+        page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        for (var row = 0; row < values.Length; row++)
+        {
+            page.RowStyles.Add(new RowStyle(SizeType.Absolute, 29));
+            var name = StatusValue(names[row]);
+            name.ForeColor = WorkspaceStyle.Muted;
+            page.Controls.Add(name, 0, row);
+            page.Controls.Add(values[row], 1, row);
+        }
+        return page;
     }
 }

@@ -180,97 +180,6 @@ internal sealed partial class MonitorWindow : Form
         }
         showFailure.Visible = selectedFailure != null;
     }
-    async void ShowFailureDetails() { await panels.ShowDetailAsync("任务详情", failureText); }
-
-    async void StartFrameRepair(string source, WorkspacePanel view, Button button)
-    {
-        Receipt sourceState = JobFiles.Read<Receipt>(source);
-        Receipt sourceProgress = JobFiles.Read<Receipt>(JobFiles.State(source, "progress.json"));
-        // Repair stitching needs a continuous record of the whole batch, so batches limited to a
-        // frame range are refused before any repair UI opens.
-        if(HasFrameRangeSource(sourceProgress))
-        {
-            panels.Notify("该批次使用指定帧范围，不支持补帧重新拼接。",
-                "请重新发起新的小范围渲染或最终质量复核；补帧重新拼接仍要求整批连续渲染记录。");
-            return;
-        }
-        View review = null;
-        try
-        {
-            RepairFailure failure = RepairMission.FailureFor(sourceState);
-            // No repairable failure means the state changed since it was shown; refreshing brings
-            // the view up to date.
-            if(failure == null) { await RefreshNow(); return; }
-            bool confirmed = await panels.Confirm(failure.Title, failure.Sentence,
-                "开始补渲染", "先查看");
-            if(!confirmed) return;
-            // The form may have closed while the confirmation was awaited.
-            if(IsDisposed) return;
-            review = CompletionView.Review(this, source, new[] { failure.Kind });
-            if(review == null) return;
-            RepairQueueResult result = await RepairMission.StartAsync(review, failure.Kind);
-            // When the repair needs review, the review stays open and nothing is started.
-            if(result.NeedsReview)
-            {
-                panels.Notify(result.Message);
-                review.Open();
-                GetRenderJobs();
-                await RefreshNow();
-                return;
-            }
-            // The result folder may be a file path or may not exist; only an existing folder is
-            // validated and started.
-            string folder = ExistingDirectoryFor(result.Folder);
-            if(folder != null) ValidateAndStart(folder);
-            GetRenderJobs();
-            await RefreshNow();
-            if(result.Folder != null && Directory.Exists(result.Folder))
-                panels.Notify(result.Message,
-                    "补帧队列：" + Path.GetFileName(result.Folder));
-            else panels.Notify(result.Message);
-        }
-        catch(Exception error) { panels.Report("无法发起补渲染。", error.Message); }
-        finally { review?.Dispose(); }
-    }
-
-    async void RetryTask(string path, WorkspacePanel  view, string command, string errorCaption)
-    {
-        try
-        {
-            if(!File.Exists(path)) return;
-            view.Open();
-            JobApprovalRequest request;
-            using(var status = panels.ShowStatus("正在发起"
-                + ("reprocess".Equals(command, StringComparison.Ordinal) ? "后处理重试。"
-                : "补渲染。"), "正在读取已验收的成品。"))
-                request = await Task.Run(delegate {
-                    return JobFiles.ApprovalRequest(path, file => {
-                        status.SetItems(new[] { "检查“" + file + "”" }); }); });
-            JobApprovalDecision decision =
-                await panels.ApproveJobAsync(errorCaption, path, request);
-            // Polling stops before the retry request writes job files.
-            progressPoller?.Stop();
-            // Throwing here exits through the empty cancel handler, so a cancelled approval ends
-            // silently without an error report.
-            if(decision == JobApprovalDecision.Cancelled)
-                throw new OperationCanceledException();
-            var result = await Task.Run(delegate {
-                var attempt = JobFiles.RequestRetry(path, command);
-                // In preview mode the attempt is created and then cancelled, so its message and
-                // folder can still be shown.
-                if(decision == JobApprovalDecision.Preview) attempt.Cancel();
-                return attempt;
-            });
-            panels.Notify(result.Message, result.Folder == null ? "" : "队列：" + Path.GetFileName(result.Folder));
-            GetRenderJobs();
-            await RefreshNow();
-        }
-        catch(OperationCanceledException)
-        {
-        }
-        catch(Exception error) { panels.Report(errorCaption, error.Message); }
-    }
-
     /// <summary>
     /// Returns the path itself if it is a directory, else its parent when that exists, else null.
     /// Relative paths are refused, and invalid path characters give null instead of an exception.
@@ -402,7 +311,7 @@ internal sealed partial class MonitorWindow : Form
         nextProjectPoll = nextCudaPoll = nextDiskPoll = DateTime.MinValue;
         Poll();
     }
-    void OpenProject(object sender, EventArgs args) { OpenCurrentProject(); }
+    void OpenProject(object sender, EventArgs args) { OpenSelectedProject(); }
     void PopOutTaskMonitor(object sender, EventArgs args) { OpenTaskFolder(); }
     void ShowOutputs(object sender, EventArgs args)
     {
@@ -410,7 +319,7 @@ internal sealed partial class MonitorWindow : Form
     }
     void OpenPluginUpdate(object sender, LinkLabelLinkClickedEventArgs args)
     {
-        ShowPluginUpdate();
+        ApplyPluginUpdate();
     }
 
     void ShowFailureFull(object sender, EventArgs args) { ShowFailureDetails(); }
@@ -476,9 +385,14 @@ internal sealed partial class MonitorWindow : Form
             await owner.desktopUpdates.Restore();
             await owner.CheckDesktopUpdate();
         }
+
+        /// <summary>
+        /// Runs the launch steps at once, outside any event.
+        /// </summary>
+        public void RunNow() { StartAfterLaunch(owner, EventArgs.Empty); }
     }
 
-    sealed class CommandBarHandlers
+    sealed class CommandBarHandlers : IDisposable
     {
         public LaunchHandlers launch;
         public TableLayoutPanel rows;
@@ -521,6 +435,8 @@ internal sealed partial class MonitorWindow : Form
             launch.owner.details.Dispose();
             overflow.Dispose();
         }
+
+        public void Dispose() { DisposeOnClose(launch.owner, null); }
     }
 
     async void CheckForUpdates(object sender, EventArgs args)
@@ -549,5 +465,146 @@ internal sealed partial class MonitorWindow : Form
         public RenderJob inspectedJob;
         public Receipt progress;
         public MonitorWindow owner;
+    }
+
+    void OpenRenderTasks()
+    {
+        pages.SelectedPage = renderPage;
+        renderTabs.SelectedPage = taskPage;
+    }
+
+    void OpenTaskFolder()
+    {
+        var job = SelectedJob();
+        if(job != null) OpenFolder(Path.GetDirectoryName(job));
+    }
+
+    void OpenFolder(string folder)
+    {
+        try
+        {
+            // Explorer gets the folder as one quoted argument; only the launch is needed, so the
+            // process handle is disposed right away.
+            using(Process.Start("explorer.exe", Selvefen.Win.Quote(folder))) { }
+        }
+        catch(Exception error) { WorkspacePanels.Report(this, "无法打开文件夹", error.Message); }
+    }
+
+    /// <summary>
+    /// Sign-in lives on the connection tab, so that tab is brought up and filled.
+    /// </summary>
+    void OpenAccountSync()
+    {
+        pages.SelectedPage = interconnectPage;
+        interconnectTabs.SelectedPage = connectionPage;
+        PopulateConnectionPage();
+    }
+
+    void PopulateConnectionPage()
+    {
+        var job = SelectedJob();
+        Control next;
+        // A view that is busy, connected or already showing the selected task stays as it is.
+        // Otherwise the tab is rebuilt for that task: with an account service the account view,
+        // which connects through its own interconnect view once signed in, else the manual one.
+        if(RenderAccountClient.IsConfigured())
+        {
+            if(accountSync != null && !accountSync.IsDisposed && accountSync.MatchesTask(job)) return;
+            next = accountSync = new AccountSyncView(job, OutputFolderFor(job));
+        }
+        else
+        {
+            if(interconnect != null && !interconnect.IsDisposed && interconnect.MatchesTask(job)) return;
+            next = interconnect = new InterconnectView(job, OutputFolderFor(job));
+        }
+        var previous = new Control[connectionPage.Controls.Count];
+        connectionPage.Controls.CopyTo(previous, 0);
+        connectionPage.Controls.Add(next);
+        foreach(var old in previous) old.Dispose();
+    }
+
+    /// <summary>
+    /// The first existing output folder of the job, which the interconnect view uses as its image
+    /// folder; null without a job or when none exists yet.
+    /// </summary>
+    static string OutputFolderFor(string job)
+    {
+        if(job == null) return null;
+        try
+        {
+            foreach(var output in RenderOutputs.Find(job, new RenderReview(job).ReadAppliedJob()))
+                if(Directory.Exists(output.DirectoryPath)) return output.DirectoryPath;
+        }
+        // A job that cannot be read leaves the view on its default folder.
+        catch(Exception) { }
+        return null;
+    }
+
+    /// <summary>
+    /// The chat is built when its page first opens and follows the selected project after that.
+    /// </summary>
+    void GetAiChat()
+    {
+        if(aiChat == null || aiChat.IsDisposed)
+        {
+            aiChat = new LocalAiChat(installDirectory, project);
+            aiPage.Controls.Add(aiChat);
+        }
+        else aiChat.SetProject(project);
+    }
+
+    async void ShowWorkspaceSettings()
+    {
+        RenderPreferences preferences;
+        try { preferences = JobFiles.ReadPreferences(); }
+        catch(Exception error) { panels.Notify("无法读取设置", error.Message); return; }
+        using(var view = new WorkspacePanel { Text = "设置" })
+        {
+            var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 8,
+                Padding = new Padding(24, 6, 24, 18) };
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+            foreach(var height in new[] { 34, 30, 34, 30, 34, 30 })
+                layout.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
+            layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
+            var autoOpen = new WorkspaceCheckBox { Text = "渲染完成后自动打开 UE 工程", AutoSize = true,
+                Checked = preferences.auto_open_editor };
+            var resume = new WorkspaceCheckBox { Text = "渲染崩溃后从断点继续", AutoSize = true,
+                Checked = preferences.resume_on_crash };
+            var mp4 = new WorkspaceCheckBox { Text = "渲染完成后自动合成 MP4", AutoSize = true,
+                Checked = preferences.auto_make_mp4 };
+            var row = 0;
+            foreach(var option in new[] {
+                new { Box = (Control)autoOpen, Hint = "关闭时显示完成提示，由你决定何时打开工程。" },
+                new { Box = (Control)resume, Hint = "UE 后台进程意外退出时，从最近的断点自动重启渲染。" },
+                new { Box = (Control)mp4, Hint = "成品图像验收后，用这些图像合成 MP4。" } })
+            {
+                var hint = StatusValue(option.Hint);
+                hint.ForeColor = WorkspaceStyle.Muted;
+                layout.Controls.Add(option.Box, 0, row++);
+                layout.Controls.Add(hint, 0, row++);
+            }
+            var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft,
+                WrapContents = false, Margin = Padding.Empty };
+            var save = WorkspaceStyle.Button("保存", null);
+            save.Primary = true;
+            buttons.Controls.Add(save);
+            buttons.Controls.Add(WorkspaceStyle.Button("取消", () => view.Finish(DialogResult.Cancel)));
+            layout.Controls.Add(buttons, 0, 7);
+            save.Click += delegate
+            {
+                // The panel stays open when the file cannot be written, so nothing chosen is lost.
+                try
+                {
+                    JobFiles.SavePreferences(new RenderPreferences { auto_open_editor = autoOpen.Checked,
+                        resume_on_crash = resume.Checked, auto_make_mp4 = mp4.Checked });
+                    view.Finish(DialogResult.OK);
+                }
+                catch(Exception error) { panels.Notify("无法保存设置", error.Message); }
+            };
+            view.Controls.Add(layout);
+            view.DefaultButton = save;
+            await panels.Show(view, settingsButton);
+        }
     }
 }

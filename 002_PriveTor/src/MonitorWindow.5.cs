@@ -1,6 +1,11 @@
 using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using System.Xml.Linq;
 
 internal sealed partial class MonitorWindow : Form
 {
@@ -16,7 +21,7 @@ internal sealed partial class MonitorWindow : Form
 
         RenderReview review = null;
         RenderJob inspectedJob = new RenderJob { project = project };
-        WorkerProgress progress = null;
+        Receipt progress = null;
         try
         {
             if (selectedJob != null)
@@ -158,7 +163,7 @@ internal sealed partial class MonitorWindow : Form
                 if (!IsDisposed && selected == project)
                 {
                     nextProjectPoll = DateTime.MinValue;
-                    RefreshProject();
+                    ReadProjectStatus();
                 }
             }
             catch (Exception ex)
@@ -305,7 +310,7 @@ internal sealed partial class MonitorWindow : Form
                 // Resetting the poll time forces an immediate status read, because reads are
                 // skipped while updatingPlugin is set.
                 nextProjectPoll = DateTime.MinValue;
-                RefreshProject();
+                ReadProjectStatus();
             }
         }
     }
@@ -340,5 +345,339 @@ internal sealed partial class MonitorWindow : Form
         {
             await OpenOnlineUpdates(true);
         }
+    }
+
+    private void PickProject()
+    {
+        using (OpenFileDialog dialog = new OpenFileDialog { Title = "选择 UE 工程", Filter = "UE 工程 (*.uproject)|*.uproject", CheckFileExists = true })
+        {
+            if (!string.IsNullOrEmpty(project))
+            {
+                dialog.InitialDirectory = Path.GetDirectoryName(project);
+            }
+            if (dialog.ShowDialog(this) != DialogResult.OK)
+            {
+                return;
+            }
+            SetProject(dialog.FileName);
+        }
+        RememberProject();
+        Poll();
+    }
+
+    private void RememberProject()
+    {
+        // The choice is only remembered for the next start; failing to save it changes nothing now.
+        try
+        {
+            JobFiles.RememberProject(project);
+        }
+        catch (Exception ex)
+        {
+            panels.Notify("无法保存工程选择", ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Switches the window to another project. Its job list, plugin state, CUDA check and disk
+    /// reading are all read again on the next poll.
+    /// </summary>
+    private void SetProject(string path)
+    {
+        project = path;
+        selectedJob = null;
+        requestedJob = null;
+        nextProjectPoll = nextCudaPoll = nextDiskPoll = DateTime.MinValue;
+        SetStatus(projectValue, path ?? "请选择 .uproject 工程文件", path ?? "", false);
+        SetStatus(pluginValue, path == null ? "请先选择工程" : "正在读取插件状态…", "", false);
+        SetPluginUpdate(null);
+        openProject.Enabled = path != null && !updatingPlugin && !openingProject;
+        if (aiChat != null && !aiChat.IsDisposed)
+        {
+            aiChat.SetProject(path);
+        }
+    }
+
+    /// <summary>
+    /// The command line may name a project or a job. Without one, the job the launcher opened last
+    /// is selected again, or else the project chosen last time.
+    /// </summary>
+    private void ApplyLaunchSelection(string selection)
+    {
+        string path = selection ?? JobFiles.Latest();
+        if (path != null && path.EndsWith(".uproject", StringComparison.OrdinalIgnoreCase) && File.Exists(path))
+        {
+            SetProject(Path.GetFullPath(path));
+            RememberProject();
+            return;
+        }
+        if (path != null)
+        {
+            try
+            {
+                RenderReview review = new RenderReview(path);
+                SetProject(review.Job.project);
+                requestedJob = review.Path;
+                // Only a job named on the command line is opened on the render page.
+                if (selection != null)
+                {
+                    selectedJob = review.Path;
+                }
+                return;
+            }
+            catch (Exception ex)
+            {
+                // A remembered job that has gone since is passed over without a message.
+                if (selection != null)
+                {
+                    panels.Notify("无法打开任务", selection + Environment.NewLine + ex.Message);
+                }
+            }
+        }
+        SetProject(JobFiles.SelectedProject());
+    }
+
+    /// <summary>
+    /// Selects the job in the list and shows its render page. A job the list does not hold yet is
+    /// selected by the next rebuild.
+    /// </summary>
+    private void OpenJob(string job)
+    {
+        int index = Array.FindIndex(paths, path => string.Equals(path, job, StringComparison.OrdinalIgnoreCase));
+        if (index >= 0)
+        {
+            jobs.SelectedIndex = index;
+        }
+        else
+        {
+            requestedJob = job;
+            RefreshStatus();
+        }
+        OpenRenderTasks();
+    }
+
+    /// <summary>
+    /// True when the application configuration file names a value for the key in appSettings.
+    /// </summary>
+    private static bool Configured(string key)
+    {
+        string file = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile;
+        if (string.IsNullOrEmpty(file) || !File.Exists(file))
+        {
+            return false;
+        }
+        XElement setting = XDocument.Load(file).Descendants("appSettings").Elements("add")
+            .FirstOrDefault(entry => (string)entry.Attribute("key") == key);
+        return setting != null && !string.IsNullOrWhiteSpace((string)setting.Attribute("value"));
+    }
+
+    private string GuessUnreal()
+    {
+        return FindUnrealEditor(project);
+    }
+
+    /// <summary>
+    /// The editor of the engine the project is associated with, or null when no installed engine
+    /// holds one.
+    /// </summary>
+    private static string FindUnrealEditor(string selected)
+    {
+        if (string.IsNullOrEmpty(selected) || !File.Exists(selected))
+        {
+            return null;
+        }
+        string engine = ProjectStatus.FindProjectEngine(selected, JobFiles.Read<ProjectStatus.Descriptor>(selected));
+        string editor = engine == null ? null : Path.Combine(engine, "Engine", "Binaries", "Win64", "UnrealEditor.exe");
+        return editor != null && File.Exists(editor) ? editor : null;
+    }
+
+    private static ProcessStartInfo EditorStart(string selected)
+    {
+        string editor = FindUnrealEditor(selected);
+        if (editor == null)
+        {
+            throw new InvalidOperationException("找不到此工程关联的 Unreal Editor。请确认已安装对应版本的 UE。" + Environment.NewLine + selected);
+        }
+        // The project path is quoted so a path with spaces reaches the editor as one argument.
+        ProcessStartInfo start = new ProcessStartInfo(editor, Selvefen.Win.Quote(selected));
+        start.WorkingDirectory = Path.GetDirectoryName(selected);
+        start.UseShellExecute = false;
+        // The editor must not inherit a render job from this process's environment.
+        start.EnvironmentVariables.Remove("SELVEFEN_WORKER_JOB");
+        start.EnvironmentVariables.Remove("SELVEFEN_RESTORE_JOB");
+        return start;
+    }
+
+    /// <summary>
+    /// Blocks while the editor is looked up and started, so it runs off the UI thread. An editor
+    /// that already has the project is brought to the front instead of starting a second one.
+    /// </summary>
+    private static void LaunchProjectEditor(string selected)
+    {
+        if (ProjectStatus.TryActivateEditor(selected))
+        {
+            return;
+        }
+        using (Process.Start(EditorStart(selected)))
+        {
+        }
+    }
+
+    /// <summary>
+    /// Returns the started editor, or null when none was started: the project is already open or
+    /// the launch failed, which is reported.
+    /// </summary>
+    private Process LaunchUnreal()
+    {
+        try
+        {
+            if (project == null || ProjectStatus.TryActivateEditor(project))
+            {
+                return null;
+            }
+            return Process.Start(EditorStart(project));
+        }
+        catch (Exception ex)
+        {
+            panels.Notify("打开 UE 工程失败", ex.Message);
+            return null;
+        }
+    }
+
+    private void SetPluginUpdate(ProjectStatus.PluginUpdate update)
+    {
+        pluginUpdate = update;
+        pluginUpdateLink.Visible = update != null;
+        if (update == null)
+        {
+            return;
+        }
+        // The link names what ApplyPluginUpdate will do: finish an interrupted replacement,
+        // install the plugin, or update it.
+        pluginUpdateLink.Text = update.Pending ? "继续更新插件" : update.FirstInstall ? "安装插件 " + update.Target : "更新插件至 " + update.Target;
+        details.SetToolTip(pluginUpdateLink, update.Pending ? "上次插件更新未完成，点击继续。"
+            : (update.FirstInstall ? "" : "当前 " + update.Current + Environment.NewLine) + "可用 " + update.Target);
+    }
+
+    private void AddReviewOptions(TableLayoutPanel layout, RenderReview review, out ComboBox tileChoice, out CheckBox cudaStereo, out CheckBox cudaMono, out TextBox firstFrame, out TextBox lastFrame, out ComboBox order)
+    {
+        RenderJob job = review.Job;
+        TableLayoutPanel options = new TableLayoutPanel
+        {
+            Dock = DockStyle.Fill,
+            ColumnCount = 2,
+            RowCount = 5,
+            Margin = new Padding(0, 0, 0, 6),
+            Padding = new Padding(12, 4, 12, 4),
+            BackColor = WorkspaceStyle.Surface
+        };
+        options.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 96f));
+        options.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+        for (int row = 0; row < 4; row++)
+        {
+            options.RowStyles.Add(new RowStyle(SizeType.Absolute, 40f));
+        }
+        options.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+
+        ComboBox tiles = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, AccessibleName = "单帧分块" };
+        foreach (int count in RenderReview.TileChoices)
+        {
+            tiles.Items.Add(RenderReview.TileChoiceLabel(count));
+        }
+        tiles.SelectedIndex = 0;
+        tiles.Enabled = job.frame_tiling != null && job.frame_tiling.enabled;
+        CheckBox stereo = new WorkspaceCheckBox { Text = "CUDA 双目拼接", AutoSize = true };
+        stereo.Enabled = job.stereo_cuda != null && job.stereo_cuda.enabled;
+        CheckBox mono = new WorkspaceCheckBox { Text = "CUDA 单目全景", AutoSize = true };
+        mono.Enabled = job.cuda_mono != null && job.cuda_mono.plan != null;
+        // Only one CUDA panorama mode can be confirmed, so choosing one clears the other.
+        stereo.CheckedChanged += (sender, args) =>
+        {
+            if (stereo.Checked)
+            {
+                mono.Checked = false;
+            }
+        };
+        mono.CheckedChanged += (sender, args) =>
+        {
+            if (mono.Checked)
+            {
+                stereo.Checked = false;
+            }
+        };
+        TextBox first = new TextBox { Width = 90, AccessibleName = "起始帧" };
+        TextBox last = new TextBox { Width = 90, AccessibleName = "结束帧" };
+        int lowest;
+        int highest;
+        bool ranged = RenderReview.TryFrameBounds(job, out lowest, out highest);
+        first.Enabled = last.Enabled = ranged;
+        Label range = StatusValue(ranged ? "可选 " + RenderReview.FrameRangeLabel(lowest, highest) + "，留空则跟随 UE 设置" : "此队列没有可共同应用的帧范围，跟随 UE 设置");
+        range.AutoSize = true;
+        range.Dock = DockStyle.None;
+        range.Anchor = AnchorStyles.Left;
+        range.ForeColor = WorkspaceStyle.Muted;
+        ComboBox sequence = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, AccessibleName = "渲染顺序" };
+        sequence.Items.AddRange(new object[] { "正序", "倒序" });
+        sequence.SelectedIndex = 0;
+        sequence.Enabled = job.reverse_render != null && job.reverse_render.enabled;
+
+        // A job whose standard mode has an issue can only run as CUDA mono, which is then the
+        // starting choice. A suggestion written for this exact job fills the controls instead;
+        // Confirm checks every value again.
+        bool monoOnly = !string.IsNullOrEmpty(job.standard_issue) && mono.Enabled;
+        RenderReview.McpSuggestion suggestion = review.ReadMcpSuggestion();
+        if (suggestion != null)
+        {
+            tiles.SelectedIndex = Math.Max(0, Array.IndexOf(RenderReview.TileChoices, suggestion.frame_tiles ?? 0));
+            stereo.Checked = suggestion.cuda_mode == "stereo";
+            mono.Checked = suggestion.cuda_mode == "mono" || (suggestion.cuda_mode == null && monoOnly);
+            sequence.SelectedIndex = suggestion.render_order == "reverse" ? 1 : 0;
+            first.Text = suggestion.frame_start.HasValue ? suggestion.frame_start.Value.ToString(CultureInfo.InvariantCulture) : "";
+            last.Text = suggestion.frame_end.HasValue ? suggestion.frame_end.Value.ToString(CultureInfo.InvariantCulture) : "";
+        }
+        else
+        {
+            mono.Checked = monoOnly;
+        }
+
+        FlowLayoutPanel cuda = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
+        cuda.Controls.AddRange(new Control[] { stereo, mono });
+        Label to = StatusValue("至");
+        to.AutoSize = true;
+        to.Dock = DockStyle.None;
+        to.Anchor = AnchorStyles.Left;
+        FlowLayoutPanel frames = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
+        frames.Controls.AddRange(new Control[] { first, to, last, range });
+        string[] names = { "单帧分块", "CUDA 全景", "帧范围", "渲染顺序" };
+        Control[] fields = { tiles, cuda, frames, sequence };
+        for (int row = 0; row < fields.Length; row++)
+        {
+            Label name = StatusValue(names[row]);
+            name.ForeColor = WorkspaceStyle.Muted;
+            options.Controls.Add(name, 0, row);
+            options.Controls.Add(fields[row], 1, row);
+        }
+        // The reasons an option is unavailable are listed under the options.
+        string[] issues =
+        {
+            job.standard_issue,
+            job.frame_tiling == null || job.frame_tiling.enabled ? null : job.frame_tiling.issue,
+            job.stereo_cuda == null || job.stereo_cuda.enabled ? null : job.stereo_cuda.issue,
+            job.cuda_mono == null ? null : job.cuda_mono.issue,
+            job.reverse_render == null || job.reverse_render.enabled ? null : job.reverse_render.issue
+        };
+        Label notes = StatusValue(string.Join(Environment.NewLine, issues.Where(issue => !string.IsNullOrWhiteSpace(issue))));
+        notes.TextAlign = System.Drawing.ContentAlignment.TopLeft;
+        notes.ForeColor = WorkspaceStyle.Muted;
+        options.Controls.Add(notes, 0, 4);
+        options.SetColumnSpan(notes, 2);
+        layout.Controls.Add(options, 0, 1);
+
+        tileChoice = tiles;
+        cudaStereo = stereo;
+        cudaMono = mono;
+        firstFrame = first;
+        lastFrame = last;
+        order = sequence;
     }
 }

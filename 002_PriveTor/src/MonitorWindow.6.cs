@@ -104,30 +104,24 @@ internal sealed partial class MonitorWindow : Form
         {
             WorkspaceActionExecutor.CopyText(d.report);
         };
-        openLog.Click += (EventHandler)delegate { OpenFile(d.logPath); };
+        openLog.Click += (EventHandler)delegate { OpenFailureFile(view, d.logPath); };
         openFailedDirectory.Click += (EventHandler)delegate
         {
             OpenFolder(d.failedDirectory);
         };
-        files.Click += async delegate
+        files.Click += (EventHandler)delegate
         {
-            await ShowExistingOutputs(d.folders, view);
+            RenderOutputs.Open(files, d.folders);
         };
         retryMp4.Click += (EventHandler)delegate
         {
-            // The details panel closes only when the retry was actually queued; if it was not, the
-            // panel stays open.
-            if (WorkspaceActionExecutor.QueueRetry(d.jobPath, selectedFailure))
-            {
-                view.Finish(DialogResult.Cancel);
-            }
+            // The details panel closes only when the retry was actually started; if it was not,
+            // the panel stays open.
+            RunRenderCommand(d.jobPath, view, "retry-video", "MP4 重试未完成");
         };
         handoff.Click += (EventHandler)delegate
         {
-            if (WorkspaceActionExecutor.QueueHandoffRetry(d.jobPath, selectedFailure))
-            {
-                view.Finish(DialogResult.Cancel);
-            }
+            RunRenderCommand(d.jobPath, view, "retry-handoff", "继续交接任务未完成");
         };
         repair.Click += (EventHandler)delegate
         {
@@ -166,7 +160,7 @@ internal sealed partial class MonitorWindow : Form
         public string jobPath;
         public string logPath;
         public string failedDirectory;
-        public List<string> folders;
+        public OutputFolder[] folders;
     }
 
     private async void RepairFrames(
@@ -199,7 +193,8 @@ internal sealed partial class MonitorWindow : Form
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,
-                RedirectStandardError = true
+                RedirectStandardError = true,
+                StandardErrorEncoding = System.Text.Encoding.UTF8
             }))
             {
                 // Begin draining stderr before anything else awaits; if the child fills the pipe

@@ -4,6 +4,11 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Drawing.Drawing2D;
 using System.Web.Script.Serialization;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Text;
+using System.Threading.Tasks;
+using PriveTor;
 internal sealed partial class MonitorWindow:Form
 {
 /// <summary>
@@ -21,7 +26,7 @@ readonly Label projectValue,pluginValue,cudaValue,performanceValue,gpuPowerValue
 readonly TableLayoutPanel renderFields;readonly TextBox log;
 readonly Button open,pick,openProject,openOutput,openEditor,showMrq,showFailure,cancel;
 readonly WorkspaceButton reviewTask,settingsButton,deviceRoles,updateButton;
-readonly Timer timer;readonly ToolTip details;readonly HardwareProbe hardware;readonly AmdCpuTelemetry cpuTelemetry=new AmdCpuTelemetry();
+readonly Timer timer;readonly ToolTip details;readonly HardwareProbe hardware;readonly AmdCpuTelemetry cpuTelemetry;
 readonly RenderEstimate estimate;readonly WorkspaceNavigation pages;readonly WorkspacePanels panels;readonly DesktopUpdatePush desktopUpdates;
 readonly Panel homePage,renderPage,interconnectPage,outputPage,aiPage;readonly WorkspaceNavigation renderTabs,interconnectTabs;readonly Panel taskPage,performancePage,dispatchPage,fleetPage,connectionPage;
 readonly PerformanceWorkspace performanceWorkspace;readonly FleetPerformanceView fleetPerformance;readonly LocalRenderPage home;readonly LocalOutputPage outputs;readonly DispatchPage dispatch;readonly string installDirectory;readonly int standardLogCount;
@@ -32,6 +37,17 @@ readonly PerformanceWorkspace performanceWorkspace;readonly FleetPerformanceView
 DateTime nextProjectPoll=DateTime.MinValue,nextCudaPoll=DateTime.MinValue,nextDiskPoll=DateTime.MinValue;bool readingProject,readingCuda,readingHardware,readingDisk,updatingPlugin,openingProject,updatingLogList,updatingJobs;string[] paths;OutputFolder[] outputFolders;string project,requestedJob,diskPath,failureKey,failureText,renderSettingsKey,renderSettingsText;RenderFailure selectedFailure;MrqSettingsView mrqView;ProjectStatus.PluginUpdate pluginUpdate;
 InterconnectView interconnect;AccountSyncView accountSync;LocalAiChat aiChat;
 OnlineUpdateView visibleUpdate;DateTime nextRequiredUpdateCheck;
+/// <summary>
+/// selectedJob is the job named on the command line, opened once the window shows; pollRunning
+/// keeps timer polls from overlapping, and the version numbers drop CUDA and hardware reads that
+/// a newer read has overtaken.
+/// </summary>
+string selectedJob;List<Process> unrealLaunches=new List<Process>();readonly StringBuilder unrealLaunchMessage=new StringBuilder();int pollRunning,cudaVersion,hardwareVersion;Task<bool> unrealPathCheck;
+readonly LaunchHandlers refreshBehavior;readonly IDisposable macContext;
+/// <summary>
+/// True while the render page shows its local performance tab rather than the task tab.
+/// </summary>
+bool ViewingLocalPerformance{get{return ReferenceEquals(pages.SelectedPage,renderPage)&&ReferenceEquals(renderTabs.SelectedPage,performancePage);}}
 
 internal WorkspacePanels Panels{get{return panels;}}
 /// <summary>

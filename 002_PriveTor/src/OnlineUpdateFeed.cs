@@ -134,7 +134,8 @@ internal static class OnlineUpdateFeed {
         Dictionary<string, XElement> root = ReadObject(ReadJson(envelope));
         byte[] payloadBytes = ReadBase64(root, "payload");
         byte[] signature = ReadBase64(root, "signature");
-        using (var key = new RSACng()) {
+        // RSA.Create gives the platform's RSA, which also runs under Mono (RSACng does not there).
+        using (var key = RSA.Create()) {
             key.FromXmlString(publicKeyXml);
             // The signature must be exactly the modulus length. For example, a 2048-bit key needs
             // a 256-byte signature. Keys under 2048 bits are refused before any verification.

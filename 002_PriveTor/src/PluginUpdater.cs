@@ -19,7 +19,7 @@ internal sealed class PluginUpdateBlockedException : InvalidOperationException
 internal static class PluginUpdater
 {
     const string DescriptorFile = "SelvefenCamera360Render.uplugin";
-    const string ModulePath = @"Binaries\Win64\UnrealEditor.modules";
+    static readonly string ModulePath = Path.Combine("Binaries", "Win64", "UnrealEditor.modules");
 
     static string BackupRoot(string project)
     {
@@ -348,7 +348,7 @@ internal static class PluginUpdater
         ProjectStatus.Descriptor descriptor = JobFiles.Read<ProjectStatus.Descriptor>(project);
         string engine = ProjectStatus.FindProjectEngine(project, descriptor);
         string editor = engine == null ? null :
-            Path.Combine(engine, @"Engine\Binaries\Win64\UnrealEditor.exe");
+            Path.Combine(engine, "Engine", "Binaries", "Win64", "UnrealEditor.exe");
         if (!File.Exists(editor))
             throw new FileNotFoundException("找不到此工程关联的 UE 编辑器。" + Environment.NewLine + project);
         return editor;

@@ -29,7 +29,7 @@ internal static class InterconnectResume {
             // Opening with FileShare.None fails only while another process holds the lock; Win32
             // error 32 or 33 (sharing or lock violation) in the low 16 bits of HResult means a
             // supervisor is alive, and any other IO error is rethrown.
-            try { using(new System.IO.FileStream(LockPath,System.IO.FileMode.Open,System.IO.FileAccess.Read,System.IO.FileShare.None)) return false; }
+            try { using(var probe=new System.IO.FileStream(LockPath,System.IO.FileMode.Open,System.IO.FileAccess.ReadWrite,System.IO.FileShare.None)) { probe.Lock(0,1); return false; } }
             catch(System.IO.IOException e){ if((e.HResult & 0xffff)==32 || (e.HResult & 0xffff)==33) return true; throw; }
         }
     }
@@ -130,7 +130,7 @@ internal static class InterconnectResume {
             }
             else {
                 var folder=System.IO.Directory.CreateDirectory(DefaultFolder);
-                id=Start(new {role="render",code=code,local_folder=folder.FullName},false);
+                id=Start(new {role="render",code=code,folder=folder.FullName},false);
             }
             McpBridge.WriteUtf8(System.Console.OpenStandardOutput(),Json.Serialize(new {resume_id=id}));
             return 0;
@@ -203,6 +203,8 @@ internal static class InterconnectResume {
             // Holding this handle for the whole run is what makes Running report true for other
             // processes, so it must stay open until the loop ends.
             agentLock=new System.IO.FileStream(LockPath,System.IO.FileMode.OpenOrCreate,System.IO.FileAccess.ReadWrite,System.IO.FileShare.None);
+            // Mono does not enforce FileShare.None between processes; a byte-range lock is enforced on both systems.
+            agentLock.Lock(0,1);
         } catch(System.IO.IOException e){
             // Another instance already owns the supervisor.
             if((e.HResult & 0xffff)==32 || (e.HResult & 0xffff)==33) return 0;
@@ -261,7 +263,7 @@ internal static class InterconnectResume {
                     // event the backend wrote itself is never overwritten here.
                     if(child.ExitCode!=0 && !System.IO.File.Exists(eventPath) && !string.IsNullOrWhiteSpace(processError)) {
                         // Catches failures that occur before any event was written.
-                        foreach(string secretField in new[]{"code","token","listen_token"}) {object secret;if(configuration.TryGetValue(secretField,out secret) && secret is string && ((string)secret).Length>0) processError=processError.Replace((string)secret,"[已隐藏]");}
+                        foreach(string secretField in new[]{"code","token","listen_token","relay_key"}) {object secret;if(configuration.TryGetValue(secretField,out secret) && secret is string && ((string)secret).Length>0) processError=processError.Replace((string)secret,"[已隐藏]");}
                         System.IO.File.WriteAllText(eventPath,Json.Serialize(new {type="error",message="互联后台未能启动。"+processError.Substring(0,System.Math.Min(350,processError.Length))}),System.Text.Encoding.UTF8);
                     }
                     if(!Enabled || child.ExitCode==0) break;

@@ -34,8 +34,10 @@ internal static class RenderAccountClient
     private static readonly Regex DeviceId = new Regex(@"\A[a-f0-9]{32}\z");
     private const string CodeSendFailure = "验证码未能发送，请核对邮箱地址后重试。";
     private const string InvalidCode = "验证码无效或已过期，请重新获取。";
-    private static Uri signInEndpoint = new Uri("wss://selvefen.example/selvefen/account/login");
-    private static Uri websiteOrigin = new Uri("https://selvefen.example/");
+    // SELVEFEN_ACCOUNT_SERVER (host:port, loopback) points both at a local stand-in without TLS.
+    private static readonly string accountServer = Environment.GetEnvironmentVariable("SELVEFEN_ACCOUNT_SERVER");
+    private static Uri signInEndpoint = new Uri(accountServer == null ? "wss://selvefen.example/selvefen/account/login" : "ws://" + accountServer + "/selvefen/account/login");
+    private static Uri websiteOrigin = new Uri(accountServer == null ? "https://selvefen.example/" : "http://" + accountServer + "/");
     private const string RelayPath = "/selvefen/account/relay";
     private static string machineName = Environment.MachineName;
     private const string WebsiteSessionCookie = "__Secure-selvefen-web-auth.session_token=";
@@ -195,7 +197,7 @@ internal static class RenderAccountClient
         using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(12) })
         using (var request = new HttpRequestMessage(HttpMethod.Post, target))
         {
-            request.Headers.Add("Origin", "https://selvefen.example");
+            request.Headers.Add("Origin", endpoint.GetLeftPart(UriPartial.Authority));
             request.Content = new StringContent(json, Encoding.UTF8, "application/json");
             using (var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
             {

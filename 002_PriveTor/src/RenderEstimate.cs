@@ -25,7 +25,7 @@ internal sealed class RenderEstimate {
 		}
 		if (state.phase == "partial") return "部分全景已保存";
 		if (state.phase == "images_ready") return "成品图像已完成";
-		if (state.phase == "failed" || state.phase == "cancelled") return "任务已停止";
+		if (state.phase == "failed" || state.phase == "cancelled" || state.phase == "interrupted") return "任务已停止";
 		if (state.phase == "resuming") return "正在校验断点";
 		if (state.phase == "repairing") return "正在推进到缺帧位置并采集";
 		if (state.phase == "repair_stitching") return "正在验收和拼接全景";

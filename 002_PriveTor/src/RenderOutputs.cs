@@ -34,11 +34,12 @@ internal static class RenderOutputs {
 			post = OptionalJson<PostPlan>(job.post_config);
 			string parent = Path.GetDirectoryName(job.post_config);
 			if (post != null) {
+				int listed = folders.Count;
 				if (post.stitch != null) Add(folders, "全景 PNG", parent, post.stitch.output_dir);
 				if (post.encode != null) Add(folders, "视频", parent, post.encode.output_dir);
 				// Once the submitted plan names any folder, the per-item render folders are not
 				// listed at all.
-				if (folders.Count > 0) return folders.ToArray();
+				if (folders.Count > listed) return folders.ToArray();
 			}
 		}
 		RenderItem[] jobs = job.jobs ?? new RenderItem[0];

@@ -45,7 +45,8 @@ static class WindowsCommandLine {
 					|| args[1].ToLowerInvariant() == "post"
 					|| args[1].ToLowerInvariant() == "resume-interrupted"
 					|| args[1].ToLowerInvariant() == "retry-video"
-					|| args[1].ToLowerInvariant() == "repair-frames"))
+					|| args[1].ToLowerInvariant() == "repair-frames"
+					|| args[1].ToLowerInvariant() == "retry-handoff"))
 					return true;
 			}
 		return false;

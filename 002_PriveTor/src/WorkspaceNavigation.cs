@@ -317,6 +317,8 @@ sealed class WorkspaceNavigation:UserControl {
     bool panelOpen;
     internal IList<Panel> Pages { get { return pages.AsReadOnly(); } }
     internal bool CycleWithCtrlTab { get; private set; }
+    private new int DeviceDpi { get { using (Graphics graphics = CreateGraphics()) return (int)Math.Round(graphics.DpiX); } }
+    private new int LogicalToDeviceUnits(int value) { return (int)Math.Round(value * DeviceDpi / 96.0); }
     internal WorkspaceNavigation(string name,bool main=false,int inset=24,bool cycleWithCtrlTab=false) {
         CycleWithCtrlTab = cycleWithCtrlTab;
         Dock = DockStyle.Fill;Margin = Padding.Empty;BackColor = WorkspaceStyle.Paper;
@@ -465,6 +467,8 @@ sealed class WorkspaceNavigation:UserControl {
         WorkspaceTween progress;
         WorkspaceButton tab;
         RectangleF previous;
+        private new int DeviceDpi { get { using (Graphics graphics = CreateGraphics()) return (int)Math.Round(graphics.DpiX); } }
+        private new int LogicalToDeviceUnits(int value) { return (int)Math.Round(value * DeviceDpi / 96.0); }
         internal SelectionLine() {
             Dock = DockStyle.Fill;Margin = Padding.Empty;TabStop = false;
             SetStyle(ControlStyles.UserPaint|ControlStyles.ResizeRedraw|ControlStyles.AllPaintingInWmPaint|ControlStyles.OptimizedDoubleBuffer,true);

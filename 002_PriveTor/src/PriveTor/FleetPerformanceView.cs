@@ -177,6 +177,7 @@ internal sealed class FleetPerformanceView : UserControl
         // History for machines that left the snapshot is dropped so the dictionary does not grow
         // across polls.
         foreach (var id in history.Keys.Where(id => !ids.Contains(id)).ToArray()) history.Remove(id);
+        selected.IntersectWith(ids);
         foreach (var machine in data.Machines)
         {
             // Only machines seen for the first time are preselected, and only while fewer than
