@@ -37,16 +37,9 @@ public sealed class SetupCheckTests : IDisposable
         Directory.Delete(root, true);
     }
 
-    internal static string RepoRoot()
-    {
-        string folder = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(folder, "Directory.Build.props"))) folder = Path.GetDirectoryName(folder);
-        return folder;
-    }
-
     static int SetupCheck(string localData, params string[] arguments)
     {
-        string exe = Path.Combine(RepoRoot(), "out", "SetupCheck", "SetupCheck.exe");
+        string exe = Path.Combine(TestInstall.RepoRoot(), "out", "SetupCheck", "SetupCheck.exe");
         StringBuilder line = new StringBuilder("\"" + exe + "\"");
         foreach (string argument in arguments) line.Append(" \"" + argument + "\"");
         ProcessStartInfo start = new ProcessStartInfo("mono", line.ToString()) { UseShellExecute = false };
