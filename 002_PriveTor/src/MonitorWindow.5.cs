@@ -579,7 +579,7 @@ internal sealed partial class MonitorWindow : Form
         }
         options.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
-        ComboBox tiles = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, AccessibleName = "单帧分块" };
+        ComboBox tiles = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, Anchor = AnchorStyles.Left, AccessibleName = "单帧分块" };
         foreach (int count in RenderReview.TileChoices)
         {
             tiles.Items.Add(RenderReview.TileChoiceLabel(count));
@@ -616,7 +616,7 @@ internal sealed partial class MonitorWindow : Form
         range.Dock = DockStyle.None;
         range.Anchor = AnchorStyles.Left;
         range.ForeColor = WorkspaceStyle.Muted;
-        ComboBox sequence = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, AccessibleName = "渲染顺序" };
+        ComboBox sequence = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, Anchor = AnchorStyles.Left, AccessibleName = "渲染顺序" };
         sequence.Items.AddRange(new object[] { "正序", "倒序" });
         sequence.SelectedIndex = 0;
         sequence.Enabled = job.reverse_render != null && job.reverse_render.enabled;
@@ -640,13 +640,13 @@ internal sealed partial class MonitorWindow : Form
             mono.Checked = monoOnly;
         }
 
-        FlowLayoutPanel cuda = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
+        FlowLayoutPanel cuda = new FlowLayoutPanel { AutoSize = true, Anchor = AnchorStyles.Left, WrapContents = false, Margin = Padding.Empty };
         cuda.Controls.AddRange(new Control[] { stereo, mono });
         Label to = StatusValue("至");
         to.AutoSize = true;
         to.Dock = DockStyle.None;
         to.Anchor = AnchorStyles.Left;
-        FlowLayoutPanel frames = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Margin = Padding.Empty };
+        FlowLayoutPanel frames = new FlowLayoutPanel { AutoSize = true, Anchor = AnchorStyles.Left, WrapContents = false, Margin = Padding.Empty };
         frames.Controls.AddRange(new Control[] { first, to, last, range });
         string[] names = { "单帧分块", "CUDA 全景", "帧范围", "渲染顺序" };
         Control[] fields = { tiles, cuda, frames, sequence };
