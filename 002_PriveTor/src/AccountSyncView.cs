@@ -285,11 +285,11 @@ sealed class AccountSyncView : UserControl
         {
             ShowMessage("无法读取当前 Windows 用户的登录状态。");
         }
-        catch (ArgumentException)
+        catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is InvalidCastException)
         {
             ShowMessage("本机的登录状态已失效。请重新登录。");
         }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException || e is InvalidDataException)
         {
             ShowMessage(e.Message);
         }

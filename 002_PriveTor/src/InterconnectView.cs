@@ -144,6 +144,9 @@ internal sealed class InterconnectView : UserControl {
     // The animation callback re-lays out the rows on each frame until the height tween stops
     // moving.
     advancedAnimation = new WorkspaceAnimation(this, AdvanceSettings);
+    // Attached before the first layout: under Mono, DeviceDpi's CreateGraphics creates the handle
+    // and raises Load at once.
+    Load += delegate { StartMonitoring(); };
     viewport.ClientSizeChanged += delegate { FitLayout(advancedHeight.Amount(WorkspaceAnimation.Now)); };
     Controls.Add(viewport);
     // Switching from joiner to starter clears the code that was pasted for joining.
@@ -183,7 +186,6 @@ internal sealed class InterconnectView : UserControl {
     autoVideo.CheckedChanged += delegate { ApplyControlState(); };
     holdWork.CheckedChanged += delegate { if (!loadingProfile && HasStation) SendHold(); };
     backgroundPoll.Tick += delegate { PollBackground(); };
-    Load += delegate { StartMonitoring(); };
     plan.Click += delegate { SendWork("plan"); };
     dispatch.Click += async delegate {
       string message = "核对各渲染电脑的工程资源版本。确认后，已允许自动接单的电脑会开始渲染。";
@@ -658,7 +660,7 @@ internal sealed class InterconnectView : UserControl {
         }
       }
     } catch (IOException) {
-    } catch (ArgumentException error) {
+    } catch (Exception error) when (error is ArgumentException || error is InvalidOperationException) {
       status.Text = "无法读取后台互联。" + error.Message;
     } catch (System.Security.Cryptography.CryptographicException error) {
       status.Text = "无法读取互联连接码。" + error.Message;

@@ -539,7 +539,17 @@ internal sealed class LocalAiChat : UserControl
             }
             // The selection is set while refreshingSessions is true, so the list highlights the
             // active entry without calling ShowConversation again.
-            recent.SelectedItem = active;
+            try
+            {
+                recent.SelectedItem = active;
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                // Mono's ListBox, when its handle exists but it is shorter than one row (as in the
+                // constructor), scrolls past the last item while selecting it and then throws. The
+                // selection is already made, so only the top row is set back.
+                recent.TopIndex = 0;
+            }
         }
         finally
         {
@@ -571,6 +581,9 @@ internal sealed class LocalAiChat : UserControl
             SelectConversation();
             status.Text = options.enabled ? "已保存模型设置。" : "AI 对话已关闭。";
         }
+        // The panel host leaves the panel to its caller, so it is disposed here; that also cancels
+        // a connection test still running.
+        settings.Dispose();
     }
 
     private void StartNewConversation()

@@ -149,23 +149,10 @@ sealed partial class MonitorWindow : Form
         var path = project;
         try
         {
-            double? coreVoltage = null;
-            var report = await Task.Run(() =>
-            {
-                var read = hardware.Read(path);
-                coreVoltage = cpuTelemetry.CoreVoltage();
-                return read;
-            });
+            var report = await Task.Run(() => hardware.Read(path));
             if (IsDisposed || confirmed != hardwareVersion) return;
             // The charts add the GPU temperature and board power of this reading.
             performanceWorkspace.Apply(report.GpuReading);
-            // Windows has no CPU core voltage; on AMD processors the SMU telemetry supplies it.
-            if (coreVoltage.HasValue)
-            {
-                report.CpuPowerLine = report.CpuPowerLine.Replace("核心电压、电流未提供",
-                    "核心电压 " + coreVoltage.Value.ToString("0.000", System.Globalization.CultureInfo.InvariantCulture) + " V · 电流未提供");
-                report.CpuPowerDetail += Environment.NewLine + "核心电压来自 AMD 处理器的 SVI2 遥测。";
-            }
             SetStatus(performanceValue, report.Performance == null ? report.Gpu : report.Gpu + " · " + report.Performance, report.Detail, false);
             SetStatus(gpuPowerValue, report.GpuPowerLine, report.GpuPowerDetail, false);
             SetStatus(hardwareHealthValue, report.Health, report.Health, false);
@@ -188,7 +175,8 @@ sealed partial class MonitorWindow : Form
     {
         // Without an output folder, the project's folder is used, and with no project, the system
         // directory.
-        var next = output ?? (project == null ? Environment.SystemDirectory : Path.GetDirectoryName(project));
+        // Mono has no system directory; the root file system is then the system disk.
+        var next = output ?? (project == null ? (Environment.SystemDirectory.Length > 0 ? Environment.SystemDirectory : "/") : Path.GetDirectoryName(project));
         // The comparison ignores case, matching Windows paths. Resetting the poll time below makes
         // the next refresh read at once instead of waiting out the 5-second throttle.
         if (String.Equals(next, diskPath, StringComparison.OrdinalIgnoreCase)) return;
@@ -275,8 +263,7 @@ sealed partial class MonitorWindow : Form
                     try
                     {
                         jobs.Items.Clear();
-                        paths = found;
-                        foreach (var path in paths)
+                        foreach (var path in found)
                         {
                             var job = JobFiles.Read<RenderJob>(path);
                             // A job with no MRQ entries is labelled "MRQ".
@@ -284,6 +271,9 @@ sealed partial class MonitorWindow : Form
                             if (!String.IsNullOrEmpty(job.repair_source)) kind = "补帧 · " + kind;
                             jobs.Items.Add(File.GetCreationTime(path).ToString("yyyy-MM-dd HH:mm") + "     " + kind);
                         }
+                        // The new list counts only once every job file was read, so a job that
+                        // could not be read makes the next poll rebuild it again.
+                        paths = found;
                         if (paths.Length > 0)
                             jobs.SelectedIndex = Math.Max(0, Array.FindIndex(paths, path => String.Equals(path, previous, StringComparison.OrdinalIgnoreCase)));
                         else
@@ -593,6 +583,9 @@ sealed partial class MonitorWindow : Form
             RefreshCuda();
         }
         if (ViewingLocalPerformance) RefreshHardware();
+        // The fleet tab reads the same interconnect record as the dispatch tab, while it shows.
+        if (pages.SelectedPage == interconnectPage && interconnectTabs.SelectedPage == fleetPage)
+            fleetPerformance.Poll(Path.Combine(InterconnectResume.StateDirectory, "status.json"));
         RefreshStatus();
         RefreshDisk();
     }

@@ -66,7 +66,7 @@ internal sealed partial class MonitorWindow : Form
             planned = "";
             timeline = "";
             if(native != null)
-                stitch = "已验收全景 " + native.completed + "/" + native.expected + " 张";
+                stitch = "已验收全景 " + native.completed + (native.expected == null ? "" : "/" + native.expected) + " 张";
         }
         var postPhaseRunning = state != null
             && (state.phase == "postprocessing" || state.phase == "encoding_mp4");
@@ -500,14 +500,15 @@ internal sealed partial class MonitorWindow : Form
         PopulateConnectionPage();
     }
 
-    void PopulateConnectionPage()
+    void PopulateConnectionPage(bool account = false)
     {
         var job = SelectedJob();
         Control next;
         // A view that is busy, connected or already showing the selected task stays as it is.
-        // Otherwise the tab is rebuilt for that task: with an account service the account view,
-        // which connects through its own interconnect view once signed in, else the manual one.
-        if(RenderAccountClient.IsConfigured())
+        // Otherwise the tab is rebuilt for that task: the account view once sign-in was opened
+        // (OpenAccountSync), which connects through its own interconnect view once signed in, else
+        // the manual one.
+        if(account || accountSync != null && !accountSync.IsDisposed)
         {
             if(accountSync != null && !accountSync.IsDisposed && accountSync.MatchesTask(job)) return;
             next = accountSync = new AccountSyncView(job, OutputFolderFor(job));

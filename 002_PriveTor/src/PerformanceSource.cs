@@ -15,9 +15,9 @@ using System.Threading;
 /// "mem.used/total/free/commit/cache" (GiB), "disk:&lt;disk&gt;.read/.write" (MiB/s),
 /// "net:&lt;interface&gt;.rx/.tx" (Mb/s), and for each GPU "&lt;id&gt;.busy", one key per engine type such as
 /// "&lt;id&gt;.3d" (%), and "&lt;id&gt;.ded/.shr" (GiB).
-/// Processors, disks and GPU engines come from the Windows performance counters, memory from
-/// GlobalMemoryStatusEx, networks from the interface statistics and the GPU list from DXGI. A set
-/// the system does not offer simply leaves its keys out.
+/// Processors and GPU engines come from the Windows performance counters, disks from their raw
+/// counters in WMI, memory from GlobalMemoryStatusEx, networks from the interface statistics and
+/// the GPU list from DXGI. A set the system does not offer simply leaves its keys out.
 /// </summary>
 internal sealed class PerformanceSource : IDisposable
 {
@@ -60,10 +60,11 @@ internal sealed class PerformanceSource : IDisposable
     internal readonly int Cores;
 
     readonly Dictionary<string, PerformanceResource> gpus = new Dictionary<string, PerformanceResource>();
-    readonly CounterSet processors, diskReads, diskWrites, engines, dedicated, shared;
+    readonly CounterSet processors, engines, dedicated, shared;
     readonly PerformanceCounter cache;
     readonly NetworkInterface[] networks;
     readonly Dictionary<string, long[]> networkBytes = new Dictionary<string, long[]>();
+    Dictionary<string, ulong[]> diskBytes;
     readonly Stopwatch clock = Stopwatch.StartNew();
     double networkTime, lastRead = -1;
 
@@ -87,10 +88,9 @@ internal sealed class PerformanceSource : IDisposable
         engines = new CounterSet("GPU Engine", "Utilization Percentage");
         dedicated = new CounterSet("GPU Adapter Memory", "Dedicated Usage");
         shared = new CounterSet("GPU Adapter Memory", "Shared Usage");
-        diskReads = new CounterSet("PhysicalDisk", "Disk Read Bytes/sec");
-        diskWrites = new CounterSet("PhysicalDisk", "Disk Write Bytes/sec");
+        diskBytes = ReadDisks();
         // PhysicalDisk instances read "0 C:" or "1 D: E:": the disk number, then its volumes.
-        foreach (string disk in diskReads.Instances().Where(d => d != "_Total").OrderBy(d => d, StringComparer.Ordinal))
+        foreach (string disk in diskBytes.Keys.OrderBy(d => d, StringComparer.Ordinal))
         {
             int space = disk.IndexOf(' ');
             Resources.Add(new PerformanceResource { Id = "disk:" + disk, Kind = "disk", Title = "磁盘 " + (space < 0 ? disk : disk.Substring(0, space)), Model = space < 0 ? "" : disk.Substring(space + 1), Name = disk });
@@ -142,8 +142,18 @@ internal sealed class PerformanceSource : IDisposable
         }
         if (cache != null) values["mem.cache"] = cache.NextSample().RawValue / GiB;
         ReadGpus(values);
-        foreach (var disk in diskReads.Next().Where(d => d.Key != "_Total")) values["disk:" + disk.Key + ".read"] = Math.Max(0, disk.Value) / MiB;
-        foreach (var disk in diskWrites.Next().Where(d => d.Key != "_Total")) values["disk:" + disk.Key + ".write"] = Math.Max(0, disk.Value) / MiB;
+        var disks = ReadDisks();
+        foreach (var disk in disks)
+        {
+            // Bytes since the previous sample over the time between the two stamps; a counter that
+            // went back counts as no transfer, and a disk new since then has no rate yet.
+            ulong[] before;
+            if (!diskBytes.TryGetValue(disk.Key, out before) || disk.Value[2] <= before[2]) continue;
+            double seconds = (disk.Value[2] - before[2]) / 10000000.0;
+            values["disk:" + disk.Key + ".read"] = (disk.Value[0] >= before[0] ? disk.Value[0] - before[0] : 0) / MiB / seconds;
+            values["disk:" + disk.Key + ".write"] = (disk.Value[1] >= before[1] ? disk.Value[1] - before[1] : 0) / MiB / seconds;
+        }
+        diskBytes = disks;
         ReadNetworks(values);
         return values;
     }
@@ -256,6 +266,30 @@ internal sealed class PerformanceSource : IDisposable
         return list;
     }
 
+    /// <summary>
+    /// Bytes read and written so far and the 100 ns time stamp of each physical disk, from the raw
+    /// PhysicalDisk counters; empty when they cannot be read.
+    /// </summary>
+    static Dictionary<string, ulong[]> ReadDisks()
+    {
+        var disks = new Dictionary<string, ulong[]>();
+        try
+        {
+            var options = new EnumerationOptions { Rewindable = false, Timeout = TimeSpan.FromSeconds(1) };
+            using (var searcher = new ManagementObjectSearcher(@"root\CIMV2", "SELECT Name, DiskReadBytesPersec, DiskWriteBytesPersec, Timestamp_Sys100NS FROM Win32_PerfRawData_PerfDisk_PhysicalDisk", options))
+            using (var items = searcher.Get()) foreach (ManagementObject item in items) using (item)
+            {
+                var name = item["Name"] as string;
+                if (name == null || name == "_Total") continue;
+                disks[name] = new[] { Convert.ToUInt64(item["DiskReadBytesPersec"], CultureInfo.InvariantCulture), Convert.ToUInt64(item["DiskWriteBytesPersec"], CultureInfo.InvariantCulture), Convert.ToUInt64(item["Timestamp_Sys100NS"], CultureInfo.InvariantCulture) };
+            }
+        }
+        catch (ManagementException) { disks.Clear(); }
+        catch (COMException) { disks.Clear(); }
+        catch (UnauthorizedAccessException) { disks.Clear(); }
+        return disks;
+    }
+
     static int CountCores()
     {
         int cores = 0;
@@ -274,7 +308,7 @@ internal sealed class PerformanceSource : IDisposable
 
     public void Dispose()
     {
-        foreach (var set in new[] { processors, diskReads, diskWrites, engines, dedicated, shared }) set.Dispose();
+        foreach (var set in new[] { processors, engines, dedicated, shared }) set.Dispose();
         if (cache != null) cache.Dispose();
     }
 
@@ -295,8 +329,6 @@ internal sealed class PerformanceSource : IDisposable
             if (PerformanceCounterCategory.Exists(category)) this.category = new PerformanceCounterCategory(category);
             this.counter = counter;
         }
-
-        internal string[] Instances() { return category == null ? new string[0] : category.GetInstanceNames(); }
 
         /// <summary>
         /// An instance seen for the first time has no earlier sample and so no value yet.

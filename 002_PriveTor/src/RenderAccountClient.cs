@@ -103,6 +103,10 @@ internal static class RenderAccountClient
 
     private static string BoundKey()
     {
+        // A saved key is read without the profile lock, which InterconnectResume.Start holds while
+        // the session process starts; a role request made meanwhile would fail on it.
+        var saved = InterconnectResume.ReadProtected<DeviceKeyRecord>(DevicePath);
+        if (saved != null && Secret.IsMatch(saved.Key ?? "")) return saved.Key;
         // The profile lock keeps two processes from each writing a different key the first time;
         // the second one reads the key the first one saved.
         using (InterconnectResume.LockProfile())

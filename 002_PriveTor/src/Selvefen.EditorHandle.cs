@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
+using System.IO;
 using System.Management;
 
 namespace Selvefen
@@ -12,6 +14,7 @@ namespace Selvefen
     sealed class EditorHandle : IDisposable
     {
         readonly Process process;
+        uint? unixExit;
 
         /// <summary>
         /// creationTime is the editor's start as a UTC FILETIME (100 ns units since 1601). Throws
@@ -43,7 +46,7 @@ namespace Selvefen
             }
         }
 
-        public bool Exited { get { return process.HasExited; } }
+        public bool Exited { get { return process.HasExited || UnixExit() != null; } }
 
         public uint ExitCode
         {
@@ -51,9 +54,33 @@ namespace Selvefen
             {
                 try { return unchecked((uint)process.ExitCode); }
                 // Unix lets only the parent read a process's exit code, and the editor is not this
-                // process's child. Its exit then counts as a normal one.
-                catch (InvalidOperationException) when (Environment.OSVersion.Platform == PlatformID.Unix) { return 0; }
+                // process's child. The status seen in /proc before the parent reaped the editor is
+                // used; without one its exit counts as a normal one.
+                catch (InvalidOperationException) when (Environment.OSVersion.Platform == PlatformID.Unix) { return UnixExit() ?? unixExit ?? 0; }
             }
+        }
+
+        /// <summary>
+        /// On Unix, an exited process stays in /proc as a zombie until its parent reaps it, and
+        /// /proc/&lt;pid&gt;/stat then shows state Z and its exit_code (field 52, as waitpid reports
+        /// it). Returns the exit code, or 128 + the signal that ended it, as a shell shows it; null
+        /// while the editor runs, after it was reaped, and on Windows. The value is kept for
+        /// ExitCode, since the parent may reap the editor in between.
+        /// </summary>
+        uint? UnixExit()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Unix) return null;
+            string stat;
+            try { stat = File.ReadAllText("/proc/" + process.Id.ToString(CultureInfo.InvariantCulture) + "/stat"); }
+            catch (IOException) { return null; }
+            // The name in parentheses may hold spaces, so the fields are counted after its last
+            // ")": field 3 (state) comes first, so field 52 is the 50th.
+            string[] fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+            if (fields[0] != "Z" || fields.Length < 50) return null;
+            int status = int.Parse(fields[49], CultureInfo.InvariantCulture);
+            // For example 768 is exit code 3, and 9 is SIGKILL, shown as 137.
+            unixExit = (status & 0x7F) == 0 ? (uint)((status >> 8) & 0xFF) : 128u + (uint)(status & 0x7F);
+            return unixExit;
         }
 
         public void Dispose() { process.Dispose(); }

@@ -3,12 +3,15 @@
 # (GET /api/tags, POST /api/chat) and an OpenAI-style cloud API (GET /v1/models,
 # POST /v1/chat/completions, also without the /v1 prefix). It listens on 127.0.0.1 only. There is
 # no model: each answer is computed from the messages received (counts and a digest of the last
-# user message). The cloud endpoints answer 401 unless the Bearer key equals the expected key.
+# user message), written in the markdown the chat transcript shows (heading, list, bold, inline
+# code, code block). The cloud endpoints answer 401 unless the Bearer key equals the expected key.
 #
-#   python3 stubs/ai/server.py PORT [--key KEY] [--model NAME ...]
+#   python3 stubs/ai/server.py PORT [--key KEY] [--model NAME ...] [--delay SECONDS]
 #
 # The expected key comes from --key or SELVEFEN_AI_KEY (default "selvefen-test-key"); --model
-# names the models offered (default qwen3.5:4b, the client's default).
+# names the models offered (default qwen3.5:4b, the client's default); --delay holds each chat
+# answer that long, so a running reply can be stopped. PORT 0 takes a free port; the first line
+# printed names the address.
 import argparse
 import hashlib
 import json
@@ -27,16 +30,16 @@ def digest(messages, model, options):
     last = users[-1] if users else ""
     first_line = last.strip().splitlines()[0] if last.strip() else ""
     system = "".join(item.get("content") or "" for item in messages if item.get("role") == "system")
-    parts = [
-        "模型 " + model + " 收到 " + str(len(messages)) + " 条消息（" +
-        "、".join(role + " " + str(count) for role, count in sorted(roles.items())) + "）。",
-        "最后一条用户消息 " + str(len(last)) + " 个字符、" + str(len(last.splitlines())) + " 行，" +
-        "SHA-256 前 12 位 " + hashlib.sha256(last.encode("utf-8")).hexdigest()[:12] + "：",
+    parts = ["### 模型 " + model + " 收到 " + str(len(messages)) + " 条消息"]
+    parts += ["- " + role + " " + str(count) for role, count in sorted(roles.items())]
+    parts += [
+        "最后一条用户消息 **" + str(len(last)) + "** 个字符、" + str(len(last.splitlines())) + " 行，" +
+        "SHA-256 前 12 位 `" + hashlib.sha256(last.encode("utf-8")).hexdigest()[:12] + "`：",
         "「" + (first_line[:80] + ("…" if len(first_line) > 80 else "")) + "」",
         "系统提示 " + str(len(system)) + " 个字符" + ("，含摘要" if "摘要" in system else "") + "。",
     ]
     if options:
-        parts.append("选项：" + json.dumps(options, ensure_ascii=False, sort_keys=True))
+        parts += ["选项：", "```json", json.dumps(options, ensure_ascii=False, sort_keys=True), "```"]
     return "\n".join(parts)
 
 
@@ -98,6 +101,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def ollama_chat(self):
         request, messages = self.request_fields()
+        time.sleep(self.server.delay)
         if request is None:
             return self.send_json(400, {"error": "model and messages are required"})
         model = request["model"]
@@ -119,6 +123,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def openai_chat(self):
         request, messages = self.request_fields()
+        time.sleep(self.server.delay)
         if request is None:
             return self.send_json(400, {"error": {"message": "model and messages are required", "type": "invalid_request_error"}})
         model = request["model"]
@@ -142,11 +147,13 @@ def main():
     parser.add_argument("port", type=int)
     parser.add_argument("--key", default=os.environ.get("SELVEFEN_AI_KEY", "selvefen-test-key"))
     parser.add_argument("--model", action="append", dest="models")
+    parser.add_argument("--delay", type=float, default=0)
     options = parser.parse_args()
     server = ThreadingHTTPServer(("127.0.0.1", options.port), Handler)
     server.key = options.key
     server.models = options.models or ["qwen3.5:4b"]
-    print("ai stub on http://127.0.0.1:%d (models: %s)" % (options.port, ", ".join(server.models)), flush=True)
+    server.delay = options.delay
+    print("ai stub on http://127.0.0.1:%d (models: %s)" % (server.server_address[1], ", ".join(server.models)), flush=True)
     try:
         server.serve_forever()
     except KeyboardInterrupt:

@@ -1,7 +1,8 @@
 # Part of the stand-in for the install's Post folder (the stitching and encoding tools that can't
 # be had here): reads and writes the slice and panorama images (8-bit RGB/RGBA PNG, 24-bit BMP)
 # and stitches one frame's slices into a panorama, for selvefen_post.py and
-# selvefen_repair_plan.py. Python standard library only.
+# selvefen_repair_plan.py, and for the UE stand-in (stubs/ue), which imports it from here.
+# Python standard library only.
 import os
 import struct
 import zlib

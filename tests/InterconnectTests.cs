@@ -1,0 +1,485 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using PriveTor;
+using Xunit;
+
+// These tests move LOCALAPPDATA (the interconnect state folder) and COMPUTERNAME of this process
+// between "machines", so they run on their own.
+[CollectionDefinition("Interconnect", DisableParallelization = true)]
+public sealed class InterconnectCollection { }
+
+// 互联: two machines on this computer, each its own LOCALAPPDATA and COMPUTERNAME; the sessions run
+// through PriveTor.exe interconnect-resume and the backend stand-in Post/selvefen_interconnect.py.
+[Collection("Interconnect")]
+public sealed class InterconnectTests : IDisposable
+{
+    readonly string root = Path.Combine(Path.GetTempPath(), "interconnect-" + Guid.NewGuid().ToString("N"));
+    readonly string localData = Environment.GetEnvironmentVariable("LOCALAPPDATA"), computer = Environment.GetEnvironmentVariable("COMPUTERNAME");
+    static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+
+    public InterconnectTests() { Directory.CreateDirectory(root); }
+
+    public void Dispose()
+    {
+        // Each machine's session is stopped as 断开 stops it; anything left is killed by pid.
+        foreach (string machine in Directory.GetDirectories(root))
+        {
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", machine);
+            try
+            {
+                var profile = InterconnectResume.Load();
+                if (profile != null) InterconnectResume.Stop((string)profile["resume_id"]);
+                Until(() => !InterconnectResume.Running, 10000);
+            }
+            catch (Exception ignored) when (ignored is IOException || ignored is System.Security.Cryptography.CryptographicException) { }
+        }
+        Kill(Processes(root));
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", localData);
+        Environment.SetEnvironmentVariable("COMPUTERNAME", computer);
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+
+    // ---- jobs ----
+
+    [Fact]
+    public void ConnectOverRelayShowsCodeAndDisconnectStops()
+    {
+        int port = FreePort();
+        using (Process relay = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(TestInstall.RepoRoot(), "stubs", "account", "server.py")
+            + "\" --port " + port + " --relay-key key-1 --codes \"" + Path.Combine(root, "codes.txt") + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            relay.StandardOutput.ReadLine();
+            Machine("A", "主控A");
+            Ui(() =>
+            {
+                var view = new InterconnectView(null, null);
+                Form window = Host(view);
+                Label status = Find<Label>(window, l => l.Text.StartsWith("在一台电脑发起连接"));
+                TextBox pairing = Find<TextBox>(window, t => t.AccessibleName == "互联连接码");
+                Click(window, "高级设置");
+                Find<ComboBox>(window, c => true).SelectedIndex = 1;
+                Find<TextBox>(window, t => t.AccessibleName == "中转地址").Text = "ws://127.0.0.1:" + port + "/selvefen/relay";
+                Find<TextBox>(window, t => t.AccessibleName == "中转服务密钥").Text = "key-1";
+                Click(window, "发起连接");
+                Assert.True(Until(() => status.Text == "连接已创建 · 等待另一台电脑加入" && pairing.TextLength > 0), status.Text);
+                Assert.True(InterconnectResume.LooksLikeCode(pairing.Text) && InterconnectResume.Running);
+                Click(window, "复制连接码");
+                Assert.Equal(pairing.Text, Clipboard.GetText());
+                Click(window, "断开");
+                Assert.True(Until(() => status.Text == "已断开互联。" && !InterconnectResume.Running), status.Text);
+            });
+            relay.Kill();
+        }
+    }
+
+    [Fact]
+    public void JoinByCodeConnectsBothMachines()
+    {
+        Compose(null);
+        string code = InterconnectResume.ConnectionCode((string)InterconnectResume.Load()["resume_id"]);
+        var render = new Dictionary<string, string> { { "LOCALAPPDATA", Path.Combine(root, "B") }, { "COMPUTERNAME", "渲染B" } };
+        TestInstall.Result joined = TestInstall.Run("mono", new[] { TestInstall.Exe, "interconnect-join" }, code, render, 30000);
+        Assert.True(joined.ExitCode == 0, joined.Error);
+        Assert.Matches("^\\{\"resume_id\":\"[0-9a-f]{32}\"\\}$", joined.Output);
+        Assert.True(Until(() => Online(Status("A"), "渲染B") && Field(Status("B"), "state") == "connected"));
+        // Joining again with the same code returns the session that runs.
+        Assert.Equal(joined.Output, TestInstall.Run("mono", new[] { TestInstall.Exe, "interconnect-join" }, code, render, 30000).Output);
+        Machine("B", "渲染B");
+        Assert.Equal(InterconnectResume.DefaultFolder, InterconnectResume.Load()["folder"]);
+    }
+
+    [Fact]
+    public void PlanAndDispatchRepliesInTheView()
+    {
+        string job = Job();
+        Pair(job);
+        Machine("A", "主控A");
+        Ui(() =>
+        {
+            Form window = Host(new InterconnectView(job, null));
+            Click(window, "高级设置");
+            Button plan = Find<Button>(window, b => b.Text == "查看分配");
+            Assert.True(Until(() => plan.Visible && plan.Enabled));
+            plan.PerformClick();
+            TextBox report = null;
+            Assert.True(Until(() => (report = Find<TextBox>(window, t => t.AccessibleName == "互联分配预览", false)) != null));
+            Assert.StartsWith("渲染B · ", report.Text);
+            Assert.EndsWith(" · 帧 0–5 · 型号估算", report.Text);
+            Click(window, "关闭", true);
+            Assert.True(Until(() => Find<Button>(window, b => b.Text == "确认分配渲染" && b.Visible, false) != null));
+            Click(window, "确认分配渲染");
+            Click(window, "确认分配渲染", true);
+            string confirmation = Path.Combine(Path.GetDirectoryName(job), "confirm.json");
+            Assert.True(Until(() => File.Exists(confirmation) && Assignment(Status("A"))?["phase"] as string == "confirming"));
+            var confirmed = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(confirmation));
+            Assert.Equal(new object[] { 0, 5 }, new[] { confirmed["frame_start"], confirmed["frame_end"] });
+        });
+    }
+
+    [Fact]
+    public void DispatchPageShowsTheLiveRecord()
+    {
+        string job = Job();
+        Pair(job);
+        Command("A", "dispatch");
+        string frames = Path.Combine(root, "B", "SelvefenRender", "Interconnect", "Files");
+        for (int frame = 0; frame < 6; frame++)
+            using (var image = new Bitmap(64, 32)) image.Save(Path.Combine(frames, "Demo_01." + frame.ToString("0000") + ".png"));
+        Assert.True(Until(() => Field(Status("A"), "accepted_frames") == "6", 40000));
+        Ui(() =>
+        {
+            var page = new DispatchPage(() => { }, () => { }, () => { });
+            Form window = Host(page);
+            page.Display(new RenderTaskSnapshot(job), "待确认", Path.Combine(root, "A", "SelvefenRender", "Interconnect", "status.json"), DateTime.UtcNow);
+            Assert.NotNull(Find<Label>(window, l => l.Text == "6 / 6 帧"));
+            Assert.NotNull(Find<Label>(window, l => l.Text == "主调度及合成 · 主控A"));
+            ListViewItem row = Find<ListView>(window, l => true).Items.Cast<ListViewItem>().Single();
+            Assert.Equal(new[] { "渲染B", "0–5", "6", "6 帧", "渲染完成" }, row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text));
+            Assert.True(Until(() => Find<PictureBox>(window, p => p.Image != null, false) != null));
+        });
+    }
+
+    [Fact]
+    public void FleetShowsTheMachinesOfTheLiveRecord()
+    {
+        string render = Pair(null);
+        string record = Path.Combine(root, "A", "SelvefenRender", "Interconnect", "status.json");
+        Assert.True(Until(() => Station(Status("A"), "渲染B")?["vitals"] != null));
+        Ui(() =>
+        {
+            var fleet = new FleetPerformanceView();
+            Form window = Host(fleet);
+            fleet.Poll(record);
+            Assert.Equal(new[] { "@local", render }, fleet.SelectedIds);
+            Assert.Equal(new[] { "主控A", "渲染B" }, All(window).OfType<CheckBox>().Where(c => (string)c.Tag != null).Select(c => c.Text));
+        });
+        FleetMachine peer = FleetPerformanceSnapshot.Read(record, DateTimeOffset.Now).Machines[1];
+        Assert.Equal("在线", peer.State);
+        Assert.InRange(peer.Vitals.cpu.Value, 0, 100);
+    }
+
+    // ---- the rules they rest on ----
+
+    [Fact]
+    public void OneSupervisorPerMachineAndBackendErrorsAreStored()
+    {
+        string id = Compose(null);
+        Assert.Equal("已有互联连接，请先断开当前会话。", Assert.Throws<InvalidOperationException>(() => InterconnectResume.Start(new { role = "compose" }, false)).Message);
+        // A second supervisor sees the lock held by the first one and leaves at once.
+        var machine = new Dictionary<string, string> { { "LOCALAPPDATA", Path.Combine(root, "A") } };
+        Assert.Equal(0, TestInstall.Run("mono", new[] { TestInstall.Exe, "interconnect-resume", id }, null, machine, 20000).ExitCode);
+        Assert.False(File.Exists(Path.Combine(InterconnectResume.StateDirectory, "background-" + id + ".json")));
+        Assert.True(InterconnectResume.Running);
+        // The backend's error event ends a session it cannot run, without a restart.
+        Machine("C", "渲染C");
+        string failed = InterconnectResume.Start(new { role = "render", code = "qx1:AAAA", folder = root }, false);
+        string events = Path.Combine(InterconnectResume.StateDirectory, "background-" + failed + ".json");
+        Assert.True(Until(() => File.Exists(events) && !InterconnectResume.Running));
+        Assert.Equal("互联连接码无法识别，请重新复制。", Field(Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(events)), "message"));
+    }
+
+    [Fact]
+    public void FailedBackendStartHidesTheSecrets()
+    {
+        // An install whose backend dies before it writes an event: it echoes what it was given on stderr.
+        string install = Path.Combine(root, "install"), post = Path.Combine(install, "Post");
+        Directory.CreateDirectory(Path.Combine(post, "python"));
+        File.Copy(Path.Combine(TestInstall.Folder, "Post", "python", "python.exe"), Path.Combine(post, "python", "python.exe"));
+        Process.Start("chmod", "+x \"" + Path.Combine(post, "python", "python.exe") + "\"").WaitForExit();
+        File.WriteAllText(Path.Combine(post, "selvefen_interconnect.py"), "import json, sys\np = json.loads(sys.stdin.readline())\n"
+            + "sys.stderr.write('refused %s %s %s %s\\n' % (p['code'], p['relay_key'], p['token'], p['listen_token']))\nsys.exit(3)\n");
+        Machine("D", "主控D");
+        string id = Guid.NewGuid().ToString("N");
+        InterconnectResume.WriteProtected(Path.Combine(InterconnectResume.StateDirectory, "resume.bin"), new Dictionary<string, object> {
+            { "role", "compose" }, { "resume_id", id }, { "code", "qx1:code-9" }, { "relay_key", "relay-9" }, { "token", "token-9" }, { "listen_token", "listen-9" } });
+        Assert.Equal(0, InterconnectResume.Run(install, id));
+        string message = Field(Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(InterconnectResume.StateDirectory, "background-" + id + ".json"))), "message");
+        Assert.Equal("互联后台未能启动。refused [已隐藏] [已隐藏] [已隐藏] [已隐藏]", message);
+    }
+
+    [Fact]
+    public void AutoReconnectRestartsFromTheRunValue()
+    {
+        string id = Compose(null, true);
+        using (var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            Assert.Equal(Selvefen.Win.Quote(typeof(InterconnectResume).Assembly.Location) + " interconnect-resume", run.GetValue("PriveTor.Interconnect"));
+        // The session ends the way a sign-out ends it: its processes are gone, the Run value stays.
+        Kill(Processes(Path.Combine(root, "A")));
+        Assert.True(Until(() => !InterconnectResume.Running));
+        double ended = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+        InterconnectResume.EnsureStarted();
+        Assert.True(Until(() => InterconnectResume.Running && Convert.ToDouble(Status("A")["updated"]) > ended && Field(Status("A"), "resume_id") == id));
+        InterconnectResume.Stop(id);
+        Assert.True(Until(() => !InterconnectResume.Running));
+        Assert.False(InterconnectResume.Enabled);
+    }
+
+    [Fact]
+    public void DispatchRecordCountsOnlyWhenFreshAndForThisJob()
+    {
+        var review = new RenderReview(Job());
+        string file = Path.Combine(root, "status.json");
+        double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+        Func<string, double, string, string> read = (sha, updated, state) =>
+        {
+            File.WriteAllText(file, Json.Serialize(new { state, role = "compose", updated, ready_job = new { id = review.Job.job_id, job_sha256 = sha, first = 0, last = 5 } }));
+            string reason;
+            return DispatchSnapshot.Read(file, review, DateTime.UtcNow, out reason) == null ? reason : "ok";
+        };
+        Assert.Equal("ok", read(review.Sha256.ToLowerInvariant(), now, "connected"));
+        Assert.Equal("此互联会话对应其他任务或另一份任务清单。", read(new string('0', 64), now, "connected"));
+        Assert.Equal("等待互联恢复并上报最新状态。", read(review.Sha256, now - 13, "connected"));
+        Assert.Equal("中转正在重连，等待新的设备回执。", read(review.Sha256, now, "reconnecting"));
+        // Fractional frame numbers are a malformed record, shown as such instead of thrown.
+        File.WriteAllText(file, File.ReadAllText(file).Replace("\"reconnecting\"", "\"connected\"").Replace("\"first\":0", "\"first\":0.5"));
+        Ui(() =>
+        {
+            var page = new DispatchPage(() => { }, () => { }, () => { });
+            Form window = Host(page);
+            page.Display(new RenderTaskSnapshot(review.Path), "待确认", file, DateTime.UtcNow);
+            Assert.NotNull(Find<Label>(window, l => l.Text.StartsWith("互联记录格式有误。")));
+        });
+    }
+
+    [Fact]
+    public void FleetKeepsOneLocalMachineAndPreselectsNewcomers()
+    {
+        string file = Path.Combine(root, "status.json");
+        Func<string[], FleetPerformanceView, string[]> poll = (peers, view) =>
+        {
+            double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+            File.WriteAllText(file, Json.Serialize(new { updated = now, group = "g", state = "connected", local_computer = "主控A",
+                stations = peers.Select(id => new { id, computer = id == "@local" ? "冒名" : "PC-" + id, online = true, heartbeat_age = 1 }) }));
+            view.Poll(file);
+            return view.SelectedIds;
+        };
+        Ui(() =>
+        {
+            var view = new FleetPerformanceView();
+            Host(view);
+            // A peer calling itself "@local" does not become a second local machine.
+            Assert.Equal(new[] { "@local", "p1", "p2" }, poll(new[] { "@local", "p1", "p2" }, view));
+            Assert.Equal(new[] { "主控A" }, FleetPerformanceSnapshot.Read(file, DateTimeOffset.Now).Machines.Where(m => m.Id == "@local").Select(m => m.Name));
+            // Machines that left free their places for the ones that came.
+            Assert.Equal(new[] { "@local", "p3", "p4" }, poll(new[] { "p3", "p4" }, view));
+        });
+    }
+
+    [Fact]
+    public void MalformedStatusInThePollIsReported()
+    {
+        Machine("E", "主控E");
+        string state = InterconnectResume.StateDirectory;
+        Directory.CreateDirectory(state);
+        // This process holds the supervisor's lock, so the view adopts the stored session.
+        using (var held = new FileStream(Path.Combine(state, "resume.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+        {
+            held.Lock(0, 1);
+            InterconnectResume.WriteProtected(Path.Combine(state, "resume.bin"), new Dictionary<string, object> { { "role", "compose" }, { "resume_id", Guid.NewGuid().ToString("N") } });
+            File.WriteAllText(Path.Combine(state, "status.json"), "{bad");
+            Ui(() =>
+            {
+                Form window = Host(new InterconnectView(null, null));
+                Assert.True(Until(() => Find<Label>(window, l => l.Text.StartsWith("无法读取后台互联。"), false) != null));
+            });
+        }
+    }
+
+    // ---- machines, sessions and records ----
+
+    void Machine(string folder, string name)
+    {
+        Environment.SetEnvironmentVariable("LOCALAPPDATA", Path.Combine(root, folder));
+        Environment.SetEnvironmentVariable("COMPUTERNAME", name);
+    }
+
+    /// <summary>发起连接 over 局域网 on machine A, as the view sends it; this machine's LAN address is loopback here.</summary>
+    string Compose(string job, bool autoReconnect = false)
+    {
+        Machine("A", "主控A");
+        string folder = InterconnectResume.DefaultFolder;
+        Directory.CreateDirectory(folder);
+        string id = InterconnectResume.Start(new { role = "compose", listen = true, endpoint = "ws://127.0.0.1:" + FreePort() + "/selvefen/relay",
+            folder, job, render_pool = new string[0] }, autoReconnect);
+        Assert.True(Until(() => InterconnectResume.ConnectionCode(id) != null && Field(Status("A"), "state") == "connected"));
+        return id;
+    }
+
+    /// <summary>A composer on A and a render machine on B that joined with its code, allowed to take work on the job.</summary>
+    string Pair(string job)
+    {
+        string code = InterconnectResume.ConnectionCode(Compose(job));
+        Machine("B", "渲染B");
+        string folder = InterconnectResume.DefaultFolder;
+        Directory.CreateDirectory(folder);
+        string id = InterconnectResume.Start(new { role = "render", code, folder, job, allow_work = true, render_pool = new string[0] }, false);
+        Assert.True(Until(() => Online(Status("A"), "渲染B") && Field(Station(Status("A"), "渲染B"), "ready_issue") == (job == null ? "未选择当前 MRQ 任务" : "")));
+        return id;
+    }
+
+    /// <summary>A request as the view writes it: commands/&lt;guid&gt;.json, moved into place; returns the reply.</summary>
+    Dictionary<string, object> Command(string machine, string action)
+    {
+        string commands = Path.Combine(root, machine, "SelvefenRender", "Interconnect", "commands"), token = Path.Combine(commands, Guid.NewGuid().ToString("N"));
+        File.WriteAllText(token + ".tmp", Json.Serialize(new { action, first = 0, last = 5, min_free_vram_mib = 0, segments = false, confirm = true, group = Field(Status(machine), "group") }));
+        File.Move(token + ".tmp", token + ".json");
+        Assert.True(Until(() => File.Exists(token + ".reply")));
+        var reply = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(token + ".reply"));
+        Assert.True(Field(reply, "ok") == "True", Field(reply, "error"));
+        return reply;
+    }
+
+    string Job() { return TestInstall.Submit(TestInstall.DemoProject(Path.Combine(root, "project"), "--frames", "6")); }
+
+    Dictionary<string, object> Status(string machine)
+    {
+        try { return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(root, machine, "SelvefenRender", "Interconnect", "status.json"))); }
+        catch (Exception missing) when (missing is IOException || missing is ArgumentException) { return null; }
+    }
+
+    static string Field(Dictionary<string, object> item, string key) { object value; return item != null && item.TryGetValue(key, out value) && value != null ? Convert.ToString(value) : null; }
+    static Dictionary<string, object> Station(Dictionary<string, object> status, string name)
+    {
+        return status == null ? null : ((System.Collections.ArrayList)status["stations"]).Cast<Dictionary<string, object>>().FirstOrDefault(s => Field(s, "computer") == name);
+    }
+    static bool Online(Dictionary<string, object> status, string name) { return Field(Station(status, name), "online") == "True"; }
+    static Dictionary<string, object> Assignment(Dictionary<string, object> status)
+    {
+        return status == null ? null : ((System.Collections.ArrayList)status["assignments"]).Cast<Dictionary<string, object>>().FirstOrDefault();
+    }
+
+    static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
+    }
+
+    /// <summary>Processes other than this one whose command line or environment names the folder.</summary>
+    static IEnumerable<int> Processes(string folder)
+    {
+        int self = Process.GetCurrentProcess().Id;
+        foreach (string entry in Directory.GetDirectories("/proc"))
+        {
+            int pid;
+            if (!int.TryParse(Path.GetFileName(entry), out pid) || pid == self) continue;
+            string seen;
+            try { seen = File.ReadAllText(Path.Combine(entry, "cmdline")) + File.ReadAllText(Path.Combine(entry, "environ")); }
+            catch (Exception gone) when (gone is IOException || gone is UnauthorizedAccessException) { continue; }
+            if (seen.Split('\0').Any(part => part.Contains(folder + "/") || part.EndsWith(folder))) yield return pid;
+        }
+    }
+
+    static void Kill(IEnumerable<int> pids)
+    {
+        foreach (int pid in pids.ToArray())
+            try { using (Process left = Process.GetProcessById(pid)) left.Kill(); }
+            catch (Exception gone) when (gone is ArgumentException || gone is InvalidOperationException || gone is System.ComponentModel.Win32Exception) { }
+    }
+
+    // ---- the window: controls on a UI thread with a message loop and a panel host ----
+
+    sealed class Loop : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted = new System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+        public override void Post(SendOrPostCallback callback, object state) { posted.Enqueue(Tuple.Create(callback, state)); }
+        internal void Run() { Tuple<SendOrPostCallback, object> next; while (posted.TryDequeue(out next)) next.Item1(next.Item2); }
+    }
+
+    [ThreadStatic] static Loop loop;
+    [ThreadStatic] static List<Form> windows;
+
+    static void Ui(Action body)
+    {
+        Exception failure = null;
+        var thread = new Thread(() =>
+        {
+            bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+            ThreadExceptionEventHandler escaped = (sender, args) => failure = failure ?? args.Exception;
+            Application.ThreadException += escaped;
+            windows = new List<Form>();
+            try
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(loop = new Loop());
+                body();
+            }
+            catch (Exception ex) { failure = failure ?? ex; }
+            finally
+            {
+                foreach (Form window in windows) window.Dispose();
+                Application.ThreadException -= escaped;
+                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure != null) throw new Exception(failure.GetType().Name + ": " + failure.Message, failure);
+    }
+
+    /// <summary>The view on a page of a window with the panel host reports and confirmations use.</summary>
+    static Form Host(Control view)
+    {
+        var window = new Form { ClientSize = new Size(1100, 800) };
+        var navigation = new WorkspaceNavigation("互联", true);
+        var page = new Panel { Text = "连接设备" };
+        page.Controls.Add(view);
+        navigation.SetPages(page);
+        window.Controls.Add(navigation);
+        var panels = new WorkspacePanels(window, navigation);
+        windows.Add(window);
+        window.Show();
+        panels.AttachTo(window);
+        Until(() => false, 300);
+        return window;
+    }
+
+    static bool Until(Func<bool> done, int milliseconds = 20000)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < milliseconds)
+        {
+            Application.DoEvents();
+            if (loop != null) loop.Run();
+            if (done()) return true;
+            Thread.Sleep(30);
+        }
+        return done();
+    }
+
+    static IEnumerable<Control> All(Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            yield return child;
+            foreach (Control inner in All(child)) yield return inner;
+        }
+    }
+
+    static T Find<T>(Control parent, Func<T, bool> match, bool required = true) where T : Control
+    {
+        T found = All(parent).OfType<T>().FirstOrDefault(match);
+        if (required) Assert.True(found != null, typeof(T).Name + " not found");
+        return found;
+    }
+
+    /// <summary>Clicks the visible button with this text, on the page or, with inPanel, on the open panel.</summary>
+    static void Click(Form window, string text, bool inPanel = false)
+    {
+        Button button = null;
+        Assert.True(Until(() => (button = Find<Button>(window, b => b.Text == text && b.Visible && b.Enabled
+            && (All(window).OfType<WorkspacePanel>().Any(p => All(p).Contains(b)) == inPanel), false)) != null), text);
+        button.PerformClick();
+        Until(() => false, 200);
+    }
+}

@@ -1,0 +1,425 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using Xunit;
+
+// These tests change SELVEFEN_UPDATE_ADDRESS and XDG_DATA_HOME of this process, so they run on their own.
+[CollectionDefinition("Updates", DisableParallelization = true)]
+public sealed class UpdatesCollection : ICollectionFixture<UpdateFeed> { }
+
+/// <summary>
+/// The update feed as the README serves it: stubs/updates/make-feed's folder under /good, served by
+/// python3 -m http.server on 127.0.0.1, beside feeds derived from it: /required (re-signed with a
+/// minimumDesktopVersion), /tampered (the same change under the old signature) and /badhash (the
+/// assets' bytes changed, the signed manifest kept).
+/// </summary>
+public sealed class UpdateFeed : IDisposable
+{
+    internal readonly string Root = Path.Combine(Path.GetTempPath(), "updates-" + Guid.NewGuid().ToString("N"));
+    internal readonly string Address;
+    readonly Process server;
+    readonly string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public UpdateFeed()
+    {
+        // User data (the view's Updates folder, read once per process) goes to this folder.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        string good = Path.Combine(Root, "feed", "good"), stubs = Path.Combine(TestInstall.RepoRoot(), "stubs");
+        TestInstall.Result made = TestInstall.Run("python3", new[] { Path.Combine(stubs, "updates", "make-feed"), good, "--engine", Path.Combine(stubs, "ue") });
+        Assert.True(made.ExitCode == 0, made.Output + made.Error);
+        byte[] envelope = File.ReadAllBytes(Path.Combine(good, "release.json"));
+        string payload = Encoding.UTF8.GetString(Convert.FromBase64String(Field(envelope, "payload")));
+        string required = "{\"minimumDesktopVersion\":\"1.0.1\"," + payload.Substring(1);
+        Feed("required", required, Sign(required));
+        Feed("tampered", required, Field(envelope, "signature"));
+        Feed("badhash", payload, Field(envelope, "signature"));
+        foreach (string asset in Directory.GetFiles(Path.Combine(Root, "feed", "badhash", "releases"), "*", SearchOption.AllDirectories))
+        {
+            byte[] bytes = File.ReadAllBytes(asset);
+            bytes[bytes.Length / 2] ^= 0xFF;
+            File.WriteAllBytes(asset, bytes);
+        }
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        server = Process.Start(new ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1 --directory " + Path.Combine(Root, "feed"))
+            { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+        server.ErrorDataReceived += delegate { };
+        server.BeginErrorReadLine();
+        Address = "http://127.0.0.1:" + port + "/";
+        for (int attempt = 0; ; attempt++)
+            try { using (var client = new TcpClient("127.0.0.1", port)) break; }
+            catch (SocketException) { if (attempt > 100) throw; Thread.Sleep(100); }
+    }
+
+    static string Field(byte[] envelope, string name)
+    {
+        var fields = (Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(envelope));
+        return (string)fields[name];
+    }
+
+    /// <summary>A copy of the good feed with this payload and signature as its release.json.</summary>
+    void Feed(string name, string payload, string signature)
+    {
+        string from = Path.Combine(Root, "feed", "good"), to = Path.Combine(Root, "feed", name);
+        foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+        {
+            string copy = to + file.Substring(from.Length);
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            File.Copy(file, copy);
+        }
+        File.WriteAllText(Path.Combine(to, "release.json"), "{\"payload\":\"" + Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)) +
+            "\",\"signature\":\"" + signature + "\"}");
+    }
+
+    /// <summary>Signs as make-feed does, with the test-only private key in stubs/updates.</summary>
+    static string Sign(string payload)
+    {
+        using (RSA key = RSA.Create())
+        {
+            key.FromXmlString(XDocument.Load(Path.Combine(TestInstall.RepoRoot(), "stubs", "updates", "update-signing-key.xml")).Root.ToString());
+            return Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+        try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { }
+        server.Dispose();
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
+
+// 更新, the background push and 插件更新, through the view, the push and the updater the window uses.
+[Collection("Updates")]
+public sealed class UpdateTests : IDisposable
+{
+    readonly UpdateFeed feed;
+    readonly string root = Path.Combine(Path.GetTempPath(), "updatetests-" + Guid.NewGuid().ToString("N"));
+    readonly string[] downloads;
+    readonly byte[] settings;
+
+    public UpdateTests(UpdateFeed feed)
+    {
+        this.feed = feed;
+        Directory.CreateDirectory(root);
+        // The view keeps its folder from its first use in this process, which may have been
+        // elsewhere; what a test adds there is removed again in Dispose.
+        downloads = Directory.Exists(OnlineUpdateView.UpdateDirectory) ? Directory.GetDirectories(OnlineUpdateView.UpdateDirectory) : new string[0];
+        string saved = Path.Combine(OnlineUpdateView.UpdateDirectory, "settings.json");
+        settings = File.Exists(saved) ? File.ReadAllBytes(saved) : null;
+    }
+
+    public void Dispose()
+    {
+        if (Directory.Exists(OnlineUpdateView.UpdateDirectory))
+            foreach (string added in Directory.GetDirectories(OnlineUpdateView.UpdateDirectory).Except(downloads))
+                Directory.Delete(added, true);
+        string saved = Path.Combine(OnlineUpdateView.UpdateDirectory, "settings.json");
+        if (settings != null) File.WriteAllBytes(saved, settings); else File.Delete(saved);
+        // Editors a test started carry this test's folder in their command line.
+        foreach (Process process in Process.GetProcesses())
+            using (process)
+                try { if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(root)) process.Kill(); }
+                catch (Exception gone) when (gone is IOException || gone is InvalidOperationException || gone is System.ComponentModel.Win32Exception) { }
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public void ManualCheckVerifiesTheFeedAndShowsBothVersions()
+    {
+        string project = TestInstall.DemoProject(Path.Combine(root, "check"));
+        View(() => new OnlineUpdateView(project), feed.Address + "good", view =>
+        {
+            Assert.True(Pump(30000, () => Status(view).StartsWith("发布清单签名已通过校验")), Status(view));
+            Assert.Equal("当前 v1.0.0   发布 v1.0.1   可选更新", Label(view, "当前 v1.0.0   发布 v1.0.1   "));
+            Assert.StartsWith("当前 v1.0.0   发布 v1.0.1" + Environment.NewLine + "工程 UE 5.3.2 · 发布适用 UE 5.3", Label(view, "当前 v1.0.0   发布 v1.0.1" + Environment.NewLine));
+            Assert.True(Button(view, "下载并打开安装向导").Enabled && Button(view, "下载并更新插件").Enabled);
+        });
+        // The directory address is saved as the manifest's, before the request.
+        Assert.Contains("\"address\":\"" + feed.Address + "good/release.json\"", File.ReadAllText(Path.Combine(OnlineUpdateView.UpdateDirectory, "settings.json")));
+    }
+
+    [Fact]
+    public void DesktopDownloadIsVerifiedAndStartsTheInstaller()
+    {
+        View(() => new OnlineUpdateView(null), feed.Address + "good/release.json", view =>
+        {
+            Assert.True(Pump(30000, () => Button(view, "下载并打开安装向导").Enabled), Status(view));
+            Button(view, "下载并打开安装向导").PerformClick();
+            Assert.True(Pump(60000, () => Status(view).StartsWith("安装向导已打开")), Status(view));
+        });
+        // The installer stand-in records its arguments in the download folder it was started in.
+        string record = null;
+        Assert.True(SpinWait.SpinUntil(() => (record = Directory.GetDirectories(OnlineUpdateView.UpdateDirectory).Except(downloads)
+            .Select(folder => Path.Combine(folder, "installer-args.txt")).FirstOrDefault(File.Exists)) != null && File.ReadAllText(record).EndsWith("\n"), 30000));
+        string[] fields = File.ReadAllText(record).TrimEnd().Split('\t');
+        Assert.Equal("1.0.1", fields[1]);
+        Assert.Equal(Path.Combine(Path.GetDirectoryName(record), "PriveTor-1.0.1-x64-setup.exe"), fields[2]);
+        Assert.Equal("/SELVEFEN_UPDATE", fields[3]);
+    }
+
+    [Fact]
+    public void PluginDownloadIsAppliedToTheProject()
+    {
+        string project = TestInstall.DemoProject(Path.Combine(root, "online"));
+        View(() => new OnlineUpdateView(project), feed.Address + "good", view =>
+        {
+            Assert.True(Pump(30000, () => Button(view, "下载并更新插件") != null && Button(view, "下载并更新插件").Enabled), Status(view));
+            Button(view, "下载并更新插件").PerformClick();
+            Assert.True(Pump(60000, () => view.CompletedPluginUpdate != null), Status(view));
+            PluginUpdater.InstalledUpdate installed = view.CompletedPluginUpdate;
+            Assert.Equal("v1.0.1", installed.Version);
+            Assert.Contains("\"VersionName\": \"1.0.1\"", File.ReadAllText(Path.Combine(installed.Directory, "SelvefenCamera360Render.uplugin")));
+            // The replaced folder is kept as the undo copy, and the journal is gone.
+            Assert.Contains("\"VersionName\": \"1.0.0\"", File.ReadAllText(Path.Combine(installed.Backup, "SelvefenCamera360Render.uplugin")));
+            Assert.False(PluginUpdater.HasPendingUpdate(project));
+        });
+    }
+
+    [Fact]
+    public void PackagedPluginUpdatesAnOlderProjectPlugin()
+    {
+        string project = OlderProject("packaged");
+        Assert.Equal("v1.0.0", ProjectStatus.Inspect(project, false).Update.Target);
+        PluginUpdater.InstalledUpdate installed = PluginUpdater.Apply(project);
+        Assert.Equal("v1.0.0", installed.Version);
+        Assert.Equal(File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "002_PriveTor", "Resources", "Selvefen.PackagedPlugin.uplugin")),
+            File.ReadAllText(Path.Combine(installed.Directory, "SelvefenCamera360Render.uplugin")));
+        Assert.Contains("\"VersionName\": \"0.9.0\"", File.ReadAllText(Path.Combine(installed.Backup, "SelvefenCamera360Render.uplugin")));
+        // The task page's link goes away: nothing more to install.
+        Assert.Null(ProjectStatus.Inspect(project, false).Update);
+        Assert.Null(PluginUpdater.Apply(project));
+    }
+
+    [Fact]
+    public void PushRestoresTheCacheThenChecksWhenDue()
+    {
+        string cache = Path.Combine(root, "push");
+        Directory.CreateDirectory(cache);
+        File.Copy(Path.Combine(feed.Root, "feed", "good", "release.json"), Path.Combine(cache, "official-release.json"));
+        // The official address is read once per AppDomain, so the push runs in one of its own.
+        string address = Environment.GetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS");
+        Environment.SetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS", feed.Address + "required/release.json");
+        AppDomain domain = AppDomain.CreateDomain("push", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+        try
+        {
+            domain.SetData("cache", cache);
+            domain.DoCallBack(Push);
+            Assert.Equal("1.0.1 update", domain.GetData("restored"));
+            Assert.Equal("1.0.1 update required", domain.GetData("checked"));
+        }
+        finally
+        {
+            AppDomain.Unload(domain);
+            Environment.SetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS", address);
+        }
+        // The checked envelope replaced the cache, which the next start restores.
+        Assert.Equal(File.ReadAllBytes(Path.Combine(feed.Root, "feed", "required", "release.json")), File.ReadAllBytes(Path.Combine(cache, "official-release.json")));
+        Assert.Empty(Directory.GetFiles(cache, "*.tmp"));
+    }
+
+    static void Push()
+    {
+        AppDomain domain = AppDomain.CurrentDomain;
+        using (var push = new DesktopUpdatePush((string)domain.GetData("cache")))
+        {
+            Func<string> state = () => push.Release == null ? null : push.Release.Desktop.Version + (push.HasUpdate ? " update" : "") + (push.Required ? " required" : "");
+            push.Restore().Wait();
+            domain.SetData("restored", state());
+            push.CheckIfDue().Wait();
+            domain.SetData("checked", state());
+        }
+    }
+
+    [Fact]
+    public void ChangedManifestFailsItsSignatureOnlineAndFromTheCache()
+    {
+        var error = Assert.Throws<AggregateException>(() => OnlineUpdateFeed.CheckAsync(new Uri(feed.Address + "tampered/release.json"), CancellationToken.None).Wait());
+        Assert.Equal("在线更新清单签名验证失败。", error.InnerException.Message);
+        Assert.Equal("在线更新清单签名验证失败。", Assert.Throws<InvalidDataException>(() =>
+            OnlineUpdateFeed.ReadCachedRelease(Path.Combine(feed.Root, "feed", "tampered", "release.json"))).Message);
+        // The same change, signed, passes.
+        Assert.Equal(new Version(1, 0, 1), OnlineUpdateFeed.CheckAsync(new Uri(feed.Address + "required/release.json"), CancellationToken.None).Result.MinimumDesktopVersion);
+    }
+
+    [Fact]
+    public void WrongHashIsRefusedAndLeavesNothing()
+    {
+        OnlineRelease release = OnlineUpdateFeed.CheckAsync(new Uri(feed.Address + "badhash/"), CancellationToken.None).Result;
+        string target = Path.Combine(root, "download");
+        foreach (OnlineUpdateAsset asset in new[] { release.Desktop, release.Plugin })
+        {
+            var error = Assert.Throws<AggregateException>(() => OnlineUpdateFeed.DownloadAsync(new Uri(feed.Address + "badhash/"), asset, target, null, CancellationToken.None).Wait());
+            Assert.Equal("更新包 SHA-256 校验失败。", error.InnerException.Message);
+        }
+        Assert.Empty(Directory.GetFileSystemEntries(target));
+        // A plug-in zip whose bytes differ from the signed record is not installed.
+        string project = TestInstall.DemoProject(Path.Combine(root, "badzip"));
+        string zip = Directory.GetFiles(Path.Combine(feed.Root, "feed", "badhash", "releases", "plugin"), "*.zip", SearchOption.AllDirectories).Single();
+        Assert.Equal("在线插件包的 SHA-256 与已签名的发布清单不一致。", Assert.Throws<InvalidDataException>(() => PluginUpdater.ApplyOnline(project, release.Plugin, zip)).Message);
+        Assert.Contains("\"VersionName\": \"1.0.0\"", File.ReadAllText(Path.Combine(Path.GetDirectoryName(project), "Plugins", "SelvefenCamera360Render", "SelvefenCamera360Render.uplugin")));
+        Assert.False(PluginUpdater.HasPendingUpdate(project));
+    }
+
+    [Fact]
+    public void PlainHttpIsAcceptedOnlyForTheLoopbackLiteral()
+    {
+        Assert.Equal("http://127.0.0.1:8080/feed/release.json", OnlineUpdateFeed.NormalizeAddress(" http://127.0.0.1:8080/feed ").AbsoluteUri);
+        Assert.Equal("https://updates.example/a/release.json", OnlineUpdateFeed.NormalizeAddress("https://updates.example/a/").AbsoluteUri);
+        foreach (string address in new[] { "http://updates.example/", "http://localhost:8080/", "http://10.0.0.1/" })
+            Assert.StartsWith("在线更新需要 HTTPS，本机测试可使用 IPv4 环回地址。", Assert.Throws<ArgumentException>(() => OnlineUpdateFeed.NormalizeAddress(address)).Message);
+        foreach (string address in new[] { "http://127.1:8080/", "https://user@updates.example/", "https://updates.example/?v=1", "ftp://updates.example/" })
+            Assert.Throws<ArgumentException>(() => OnlineUpdateFeed.NormalizeAddress(address));
+        // Refused before any request is made.
+        Assert.IsType<ArgumentException>(Assert.Throws<AggregateException>(() =>
+            OnlineUpdateFeed.CheckAsync(new Uri(feed.Address.Replace("127.0.0.1", "localhost") + "good/"), CancellationToken.None).Wait()).InnerException);
+    }
+
+    [Fact]
+    public void PluginInUseByTheEditorIsBlockedUntilItCloses()
+    {
+        string project = TestInstall.DemoProject(Path.Combine(root, "blocked"));
+        OnlineRelease release = OnlineUpdateFeed.CheckAsync(new Uri(feed.Address + "good/"), CancellationToken.None).Result;
+        string zip = Directory.GetFiles(Path.Combine(feed.Root, "feed", "good", "releases", "plugin"), "*.zip", SearchOption.AllDirectories).Single();
+        string descriptor = Path.Combine(Path.GetDirectoryName(project), "Plugins", "SelvefenCamera360Render", "SelvefenCamera360Render.uplugin");
+        using (Process editor = Process.Start(new ProcessStartInfo(Path.Combine(TestInstall.RepoRoot(), "stubs", "ue", "Engine", "Binaries", "Win64", "UnrealEditor.exe"), project) { UseShellExecute = false }))
+        {
+            Assert.True(SpinWait.SpinUntil(() => ProjectStatus.IsEditorOpen(project), 10000));
+            var blocked = Assert.Throws<PluginUpdateBlockedException>(() => PluginUpdater.ApplyOnline(project, release.Plugin, zip));
+            Assert.StartsWith("所选工程正在 UE 中运行。" + Environment.NewLine + "UnrealEditor.exe（PID " + editor.Id + "）", blocked.Message);
+            Assert.Contains("\"VersionName\": \"1.0.0\"", File.ReadAllText(descriptor));
+            editor.Kill();
+            editor.WaitForExit();
+        }
+        // The retry with the same download goes through once the editor is closed.
+        Assert.Equal("v1.0.1", PluginUpdater.ApplyOnline(project, release.Plugin, zip).Version);
+        Assert.Contains("\"VersionName\": \"1.0.1\"", File.ReadAllText(descriptor));
+    }
+
+    [Fact]
+    public void InterruptedReplacementIsRolledBackThenCompleted()
+    {
+        string project = OlderProject("pending");
+        string plugin = Path.Combine(Path.GetDirectoryName(project), "Plugins", "SelvefenCamera360Render");
+        // The journal of a swap stopped between its two moves: the old folder is in the backup.
+        string id = Guid.NewGuid().ToString("N"), previous = Path.Combine(Path.GetDirectoryName(project), "Saved", "SelvefenPluginBackups", id, "previous", "SelvefenCamera360Render");
+        Directory.CreateDirectory(Path.GetDirectoryName(previous));
+        Directory.Move(plugin, previous);
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(project), "Saved", "SelvefenPluginBackups", "pending.json"), "{\"Id\":\"" + id + "\",\"Target\":\"" + plugin + "\"}");
+        ProjectStatus status = ProjectStatus.Inspect(project, false);
+        Assert.True(status.Update.Pending);
+        Assert.Equal("插件更新待继续", status.Text);
+        PluginUpdater.InstalledUpdate installed = PluginUpdater.Apply(project);
+        Assert.False(PluginUpdater.HasPendingUpdate(project));
+        Assert.Equal("v1.0.0", installed.Version);
+        Assert.NotEqual(previous, installed.Backup);
+        Assert.Contains("\"VersionName\": \"0.9.0\"", File.ReadAllText(Path.Combine(installed.Backup, "SelvefenCamera360Render.uplugin")));
+        Assert.Contains("\"VersionName\": \"1.0.0\"", File.ReadAllText(Path.Combine(plugin, "SelvefenCamera360Render.uplugin")));
+    }
+
+    /// <summary>A demo project whose plug-in is 0.9.0 (revision 0), older than the packaged one.</summary>
+    string OlderProject(string name)
+    {
+        string descriptor = File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "002_PriveTor", "Resources", "Selvefen.PackagedPlugin.uplugin"))
+            .Replace("\"Version\": 1,", "\"Version\": 0,").Replace("\"VersionName\": \"1.0.0\"", "\"VersionName\": \"0.9.0\"");
+        string old = Path.Combine(root, name + ".uplugin");
+        File.WriteAllText(old, descriptor);
+        return TestInstall.DemoProject(Path.Combine(root, name), "--plugin", old);
+    }
+
+    /// <summary>The status line, the row under the two version rows.</summary>
+    static string Status(OnlineUpdateView view)
+    {
+        return ((TableLayoutPanel)view.Controls[0]).GetControlFromPosition(0, 4).Text;
+    }
+
+    static string Label(OnlineUpdateView view, string start)
+    {
+        return All(view).OfType<Label>().Select(label => label.Text).Single(text => text.StartsWith(start));
+    }
+
+    static Button Button(OnlineUpdateView view, string text)
+    {
+        return All(view).OfType<Button>().SingleOrDefault(button => button.Text == text);
+    }
+
+    static IEnumerable<Control> All(Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            yield return child;
+            foreach (Control grandchild in All(child)) yield return grandchild;
+        }
+    }
+
+    /// <summary>
+    /// The UI thread's context. Mono posts every WindowsFormsSynchronizationContext to the thread
+    /// that made the first one in the process, so the view's awaits come back here instead.
+    /// </summary>
+    sealed class Loop : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<Action> posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        public override void Post(SendOrPostCallback callback, object state) { posted.Enqueue(() => callback(state)); }
+        public override void Send(SendOrPostCallback callback, object state) { callback(state); }
+        internal void Run() { Action next; while (posted.TryDequeue(out next)) next(); }
+    }
+
+    static bool Pump(int milliseconds, Func<bool> done)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < milliseconds)
+        {
+            Application.DoEvents();
+            ((Loop)SynchronizationContext.Current).Run();
+            if (done()) return true;
+            Thread.Sleep(50);
+        }
+        return done();
+    }
+
+    /// <summary>
+    /// The view made and shown in a window of its own on a UI thread, with the address typed in before it loads;
+    /// loading checks that address, as the window's 更新 does.
+    /// </summary>
+    static void View(Func<OnlineUpdateView> create, string address, Action<OnlineUpdateView> body)
+    {
+        Exception failure = null;
+        bool install = WindowsFormsSynchronizationContext.AutoInstall;
+        var thread = new Thread(() =>
+        {
+            try
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new Loop());
+                using (var form = new Form { Width = 900, Height = 600 })
+                using (OnlineUpdateView view = create())
+                {
+                    view.Dock = DockStyle.Fill;
+                    All(view).OfType<TextBox>().Single(box => box.Name == "UpdateAddress").Text = address;
+                    form.Controls.Add(view);
+                    form.Show();
+                    try { body(view); }
+                    finally { form.Close(); }
+                }
+            }
+            catch (Exception ex) { failure = ex; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        WindowsFormsSynchronizationContext.AutoInstall = install;
+        if (failure != null) throw new Exception(failure.Message, failure);
+    }
+}
