@@ -1,7 +1,8 @@
 // Stand-in for Windows WMI under Mono: parses the WQL the code sends,
 //   SELECT a, b FROM Class [WHERE Prop = 'x' | WHERE Prop LIKE 'x%']
-// and answers it from the only class with a Linux source, Win32_Process. Any other class has no
-// source here and returns no rows, as a class with no instances does on Windows.
+// and answers it from the classes with a Linux source, Win32_Process and
+// Win32_PerfRawData_PerfDisk_PhysicalDisk. Any other class has no source here and returns no rows,
+// as a class with no instances does on Windows.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -21,11 +22,15 @@ namespace System.Management
             if (!match.Success) throw new ManagementException("Invalid query ");
             string[] selected = match.Groups["props"].Value.Split(',').Select(p => p.Trim()).ToArray();
             var rows = new List<ManagementObject>();
-            if (!string.Equals(match.Groups["class"].Value, "Win32_Process", StringComparison.OrdinalIgnoreCase))
-                return rows;
+            string table = match.Groups["class"].Value;
+            HashSet<string> properties;
+            Func<IEnumerable<Dictionary<string, object>>> read;
+            if (string.Equals(table, "Win32_Process", StringComparison.OrdinalIgnoreCase)) { properties = ProcessTable.Properties; read = ProcessTable.Read; }
+            else if (string.Equals(table, "Win32_PerfRawData_PerfDisk_PhysicalDisk", StringComparison.OrdinalIgnoreCase)) { properties = DiskTable.Properties; read = DiskTable.Read; }
+            else return rows;
 
             string filtered = match.Groups["prop"].Success ? match.Groups["prop"].Value : null;
-            if (selected.Concat(new[] { filtered }).Any(p => p != null && !ProcessTable.Properties.Contains(p)))
+            if (selected.Concat(new[] { filtered }).Any(p => p != null && !properties.Contains(p)))
                 throw new ManagementException("Invalid query ");
             Func<object, bool> test = _ => true;
             if (filtered != null)
@@ -40,7 +45,7 @@ namespace System.Management
                 test = v => v != null && pattern.IsMatch(Convert.ToString(v, Globalization.CultureInfo.InvariantCulture));
             }
 
-            foreach (Dictionary<string, object> process in ProcessTable.Read())
+            foreach (Dictionary<string, object> process in read())
             {
                 if (filtered != null && !test(process[filtered])) continue;
                 var row = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);

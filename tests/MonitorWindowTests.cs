@@ -1,0 +1,514 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+// The window changes PATH, XDG_DATA_HOME and the stand-ins' settings of this process, so these
+// tests run on their own.
+[CollectionDefinition("MonitorWindow", DisableParallelization = true)]
+public sealed class MonitorWindowCollection { }
+
+// The main window's render work, clicked through its own buttons on jobs the UE stand-in submits.
+[Collection("MonitorWindow")]
+public sealed class MonitorWindowTests : IDisposable
+{
+    static readonly string[] Offscreen = { "-RenderOffScreen", "-Unattended", "-SelvefenNoReopen" };
+    readonly string root = Path.Combine(Path.GetTempPath(), "monitorwindow-" + Guid.NewGuid().ToString("N"));
+    readonly Dictionary<string, string> variables = new Dictionary<string, string>();
+    readonly Dictionary<FieldInfo, object> dataFiles = new Dictionary<FieldInfo, object>();
+
+    public MonitorWindowTests()
+    {
+        string bin = Path.Combine(root, "bin"), data = Path.Combine(root, "data", "SelvefenRender");
+        Directory.CreateDirectory(bin);
+        // The explorer.exe stand-in, with the folders it was asked to open kept for the checks.
+        File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\n\"" + Path.Combine(TestInstall.RepoRoot(), "stubs", "bin", "explorer.exe") + "\" \"$@\" >> \"" + Opened + "\"\n");
+        Process.Start("chmod", "+x \"" + Path.Combine(bin, "explorer.exe") + "\"").WaitForExit();
+        Variable("PATH", bin + ":" + Path.Combine(TestInstall.RepoRoot(), "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Variable("XDG_DATA_HOME", Path.GetDirectoryName(data));
+        Variable("SELVEFEN_STANDIN_FRAME_SECONDS", "0.05");
+        // JobFiles keeps the data folder of its first use; this window's files go to this test's.
+        foreach (var name in new[] { "History", "Selection", "Preferences" })
+        {
+            FieldInfo field = typeof(JobFiles).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+            dataFiles[field] = field.GetValue(null);
+            field.SetValue(null, Path.Combine(data, Path.GetFileName((string)dataFiles[field])));
+        }
+    }
+
+    string Opened { get { return Path.Combine(root, "opened.txt"); } }
+
+    void Variable(string name, string value)
+    {
+        if (!variables.ContainsKey(name)) variables[name] = Environment.GetEnvironmentVariable(name);
+        Environment.SetEnvironmentVariable(name, value);
+    }
+
+    public void Dispose()
+    {
+        // Editors left waiting for a confirmation, and anything else started on this test's jobs.
+        foreach (string process in Directory.GetDirectories("/proc"))
+        {
+            int id;
+            try
+            {
+                if (int.TryParse(Path.GetFileName(process), out id) && File.ReadAllText(Path.Combine(process, "cmdline")).Contains(root))
+                    using (Process running = Process.GetProcessById(id)) running.Kill();
+            }
+            catch (Exception) { }
+        }
+        foreach (var pair in variables) Environment.SetEnvironmentVariable(pair.Key, pair.Value);
+        foreach (var pair in dataFiles) pair.Key.SetValue(null, pair.Value);
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+
+    // ---- jobs from the stand-ins -------------------------------------------------------------
+
+    string Project(string name, params string[] options) { return TestInstall.DemoProject(Path.Combine(root, name), options); }
+
+    static string Confirmed(string project)
+    {
+        string job = TestInstall.Submit(project, Offscreen);
+        new RenderReview(job).Confirm(0);
+        return job;
+    }
+
+    static int Run(string job, string path = null)
+    {
+        var environment = new Dictionary<string, string>();
+        if (path != null) environment["PATH"] = path + ":" + Environment.GetEnvironmentVariable("PATH");
+        return TestInstall.Run("mono", new[] { TestInstall.Exe, "run", job }, null, environment).ExitCode;
+    }
+
+    static string Folder(string job) { return Path.GetDirectoryName(job); }
+    static Receipt Status(string job) { return JobFiles.Read<Receipt>(Path.Combine(Folder(job), "status.json")); }
+
+    // ---- the window on a UI thread, its async handlers run by Pump ----------------------------
+
+    sealed class Loop : SynchronizationContext
+    {
+        readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+        public override void Post(SendOrPostCallback callback, object state) { posted.Enqueue(Tuple.Create(callback, state)); }
+        internal void Run() { Tuple<SendOrPostCallback, object> next; while (posted.TryDequeue(out next)) next.Item1(next.Item2); }
+    }
+
+    [ThreadStatic] static Loop loop;
+
+    static void Window(string selection, Action<MonitorWindow> body)
+    {
+        Exception failure = null;
+        var errors = new List<Exception>();
+        var thread = new Thread(() =>
+        {
+            bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+            ThreadExceptionEventHandler caught = (sender, args) => errors.Add(args.Exception);
+            Application.ThreadException += caught;
+            try
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(loop = new Loop());
+                using (var window = new MonitorWindow(selection, TestInstall.Folder))
+                {
+                    window.Show();
+                    Pump(1000);
+                    body(window);
+                }
+            }
+            catch (Exception ex) { failure = ex; }
+            finally
+            {
+                Application.ThreadException -= caught;
+                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
+            }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+        Assert.Empty(errors);
+    }
+
+    static bool Pump(int milliseconds, Func<bool> done = null)
+    {
+        Stopwatch waited = Stopwatch.StartNew();
+        do
+        {
+            Application.DoEvents();
+            loop.Run();
+            if (done != null && done()) return true;
+            Thread.Sleep(20);
+        } while (waited.ElapsedMilliseconds < milliseconds);
+        return done == null;
+    }
+
+    static IEnumerable<Control> All(Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            yield return child;
+            foreach (Control inner in All(child)) yield return inner;
+        }
+    }
+
+    static T Get<T>(MonitorWindow window, string field)
+    {
+        return (T)typeof(MonitorWindow).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window);
+    }
+
+    static string Text(MonitorWindow window, string label) { return Get<Control>(window, label).Text; }
+    static string Panel(MonitorWindow window) { return Get<WorkspacePanels>(window, "panels").Title; }
+
+    static TextBox Box(MonitorWindow window, string name)
+    {
+        return All(window).OfType<TextBox>().First(box => box.AccessibleName == name && box.Visible);
+    }
+
+    /// <summary>Clicks the visible button with this text, then waits until done holds.</summary>
+    static void Click(MonitorWindow window, string text, Func<bool> done = null, int milliseconds = 15000)
+    {
+        Button button = All(window).OfType<Button>().FirstOrDefault(b => b.Text == text && b.Visible && b.Enabled);
+        Assert.True(button != null, "no button " + text);
+        button.PerformClick();
+        Assert.True(Pump(done == null ? 300 : milliseconds, done), "after " + text + ": " + Text(window, "status") + " / " + Panel(window));
+    }
+
+    static void Badge(MonitorWindow window, string text, int milliseconds = 30000)
+    {
+        Assert.True(Pump(milliseconds, () => Text(window, "phaseBadge") == text), Text(window, "phaseBadge") + " / " + Text(window, "status"));
+    }
+
+    // ---- the window and its pages --------------------------------------------------------------
+
+    [Fact]
+    public void WindowOpensEveryPageAndTab()
+    {
+        Window(null, window =>
+        {
+            foreach (string page in new[] { "渲染", "任务与日志", "本机性能", "互联", "设备分工", "多机同屏", "连接设备", "输出", "AI 对话", "首页" })
+            {
+                Click(window, page, () => All(window).OfType<Panel>().Any(shown => shown.Text == page && shown.Visible));
+            }
+            foreach (string command in new[] { "设置", "更新" })
+            {
+                Click(window, command, () => Panel(window) != null);
+                Click(window, "‹ 返回", () => Panel(window) == null);
+            }
+        });
+    }
+
+    [Fact]
+    public void PickedProjectShowsItsEngineAndPluginAndOpensInTheEditor()
+    {
+        string project = Project("pick");
+        string version = File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "stubs", "ue", "Engine", "Build", "Build.version"));
+        version = string.Join(".", new[] { "MajorVersion", "MinorVersion", "PatchVersion" }.Select(key =>
+            System.Text.RegularExpressions.Regex.Match(version, "\"" + key + "\"\\s*:\\s*([0-9]+)").Groups[1].Value));
+        Window(null, window =>
+        {
+            Click(window, "渲染");
+            // The file dialog runs its own loop; the file is chosen in it as a user would.
+            var chooser = new System.Windows.Forms.Timer { Interval = 200 };
+            chooser.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != window && form.Visible);
+                if (dialog == null) return;
+                chooser.Stop();
+                Button accept = All(dialog).OfType<Button>().First(button => button.Text == "Open");
+                All(dialog).OfType<ComboBox>().First(box => box.GetType() == typeof(ComboBox) && box.Top == accept.Top).Text = project;
+                accept.PerformClick();
+            };
+            chooser.Start();
+            Click(window, "选择工程…");
+            chooser.Dispose();
+            Assert.Equal(project, JobFiles.SelectedProject());
+            Assert.True(Pump(15000, () => Text(window, "projectValue").StartsWith("Unreal Engine " + version + " ") &&
+                Text(window, "pluginValue").StartsWith("插件已安装 · 等待打开此 UE 工程")), Text(window, "projectValue") + " / " + Text(window, "pluginValue"));
+
+            Click(window, "打开工程");
+            string log = Path.Combine(Path.GetDirectoryName(project), "Saved", "Logs", "Demo.log");
+            Assert.True(Pump(20000, () => File.Exists(log) && JobFiles.ReadText(log).Contains("LogSlate: Editor open: Demo")), "the editor did not open");
+            Click(window, "重新检测", () => Text(window, "pluginValue").StartsWith("已连接 Demo"));
+        });
+    }
+
+    [Fact]
+    public void JobListFollowsTheJobsWithStatusAndEveryLog()
+    {
+        Preferences("{\"auto_make_mp4\":false}");
+        string project = Project("list", "--frames", "2"), done = Confirmed(project), folder = Folder(done);
+        Assert.Equal(0, Run(done));
+        File.WriteAllText(Path.Combine(folder, "gpu.json"), "{\"before\":{\"used_mib\":100},\"after\":{\"used_mib\":900}}");
+        // Kept by the controller before each automatic restart: the first one also unnumbered.
+        File.Copy(Path.Combine(folder, "render.log"), Path.Combine(folder, "render-before-resume.log"));
+        File.WriteAllText(Path.Combine(folder, "render-before-resume-002.log"), "second crash\n");
+        Window(project, window =>
+        {
+            Click(window, "渲染");
+            Badge(window, "已完成");
+            Assert.Contains("MRQ 1/1", Text(window, "status"));
+            Assert.Contains("GPU 显存 100 → 900 MiB", Text(window, "status"));
+            Assert.StartsWith("实际完成 ", Text(window, "estimatedValue"));
+            Assert.True(Directory.Exists(Text(window, "folderValue")));
+            var logs = Get<ComboBox>(window, "logs");
+            var shown = new Dictionary<string, string>();
+            for (int index = 0; index < logs.Items.Count; index++)
+            {
+                logs.SelectedIndex = index;
+                shown[logs.Items[index].ToString()] = Text(window, "log");
+            }
+            Assert.Equal(JobFiles.Tail(Path.Combine(folder, "controller.log")), shown["控制器日志（controller.log）"]);
+            Assert.Equal(JobFiles.Tail(Path.Combine(folder, "render.log")), shown["续渲染前的 UE 日志（render-before-resume.log）"]);
+            Assert.Equal("second crash\n", shown["UE 渲染 · 重启 2 前（render-before-resume-002.log）"]);
+            Assert.Equal("", shown["CUDA 和编码日志（post.log）"]);
+
+            // A job submitted now is listed by the 2-second poll, newest first, and selected on request.
+            string waiting = TestInstall.Submit(project, Offscreen);
+            var jobs = Get<ComboBox>(window, "jobs");
+            Assert.True(Pump(10000, () => jobs.Items.Count == 2), jobs.Items.Count + " jobs");
+            Assert.EndsWith("     Demo_01", jobs.Items[0].ToString());
+            Assert.Equal(1, jobs.SelectedIndex);
+            jobs.SelectedIndex = 0;
+            Badge(window, "待确认");
+            Assert.True(All(window).OfType<Button>().Any(button => button.Text == "核对并确认…" && button.Visible));
+        });
+    }
+
+    [Fact]
+    public void ReviewRefusesAWrongRangeAndConfirmsForTheRun()
+    {
+        string job = TestInstall.Submit(Project("review", "--frames", "4"), Offscreen);
+        string confirmation = Path.Combine(Folder(job), "confirm.json");
+        Window(job, window =>
+        {
+            Badge(window, "待确认");
+            Click(window, "核对并确认…", () => Panel(window) == "确认后台渲染 · Movie Render Queue 参数详情");
+            Click(window, "暂不渲染", () => Panel(window) == null);
+            Assert.False(File.Exists(confirmation));
+
+            Click(window, "核对并确认…", () => Panel(window) != null);
+            Box(window, "起始帧").Text = "2";
+            Box(window, "结束帧").Text = "9";
+            Click(window, "没问题，开始渲染", () => Panel(window) == "任务尚未开始");
+            Assert.Contains("0000 至 0003", Box(window, "任务尚未开始").Text);
+            Click(window, "知道了", () => Panel(window) != "任务尚未开始");
+            Box(window, "结束帧").Text = "3";
+            Click(window, "没问题，开始渲染", () => Panel(window) == null);
+        });
+        RenderReview.Receipt confirmed = JobFiles.Read<RenderReview.Receipt>(confirmation);
+        Assert.Equal(new int?[] { 2, 3 }, new[] { confirmed.frame_start, confirmed.frame_end });
+        Assert.Equal(0, Run(job));
+        Assert.Equal("completed", Status(job).phase);
+    }
+
+    [Fact]
+    public void CancelAsksFirstAndTheRunEndsCancelled()
+    {
+        Variable("SELVEFEN_STANDIN_FRAME_SECONDS", "0.5");
+        string job = Confirmed(Project("cancel", "--frames", "40"));
+        Task<int> run = Task.Run(() => Run(job));
+        Window(job, window =>
+        {
+            Badge(window, "渲染中", 60000);
+            Click(window, "取消选中任务", () => Panel(window) == "取消任务");
+            Click(window, "保留任务", () => Panel(window) == null);
+            Assert.False(File.Exists(Path.Combine(Folder(job), "cancel.request")));
+            Click(window, "取消选中任务", () => Panel(window) == "取消任务");
+            Click(window, "确认取消", () => File.Exists(Path.Combine(Folder(job), "cancel.request")));
+            Assert.Equal(3, run.Result);
+            Badge(window, "已取消");
+            Click(window, "查看失败详情", () => Panel(window) == "失败详情");
+            Assert.StartsWith("已取消", Box(window, "失败原因与处理").Text);
+        });
+    }
+
+    // ---- failure details -----------------------------------------------------------------------
+
+    [Fact]
+    public void FailureDetailsRetryTheMp4FromTheVerifiedImages()
+    {
+        string broken = Path.Combine(root, "broken");
+        Directory.CreateDirectory(broken);
+        File.WriteAllText(Path.Combine(broken, "ffmpeg"), "#!/bin/sh\nexit 1\n");
+        Process.Start("chmod", "+x \"" + Path.Combine(broken, "ffmpeg") + "\"").WaitForExit();
+        string job = Confirmed(Project("video", "--frames", "2"));
+        Assert.Equal(6, Run(job, broken));
+        Window(job, window =>
+        {
+            Badge(window, "图像完成 · MP4 待合成");
+            Click(window, "查看失败详情", () => Panel(window) == "失败详情");
+            string reason = Box(window, "失败原因与处理").Text;
+            foreach (string part in new[] { "成品图像已经验收，只有 MP4 合成出错。", "下一步", "点击「重试合成 MP4」", "发生阶段  MP4 合成" })
+                Assert.Contains(part, reason);
+            Click(window, "日志证据");
+            Assert.Contains("video-export.log", Box(window, "原始日志证据").Text);
+            Click(window, "复制详情");
+            Assert.Equal(Get<string>(window, "failureText"), Clipboard.GetText());
+            Click(window, "查看已有成品", () => File.Exists(Opened));
+            Assert.Contains(JobFiles.Read<RenderJob>(job).jobs[0].output_root, File.ReadAllText(Opened));
+            Click(window, "重试合成 MP4", () => Panel(window) == null);
+            Badge(window, "已完成", 60000);
+        });
+    }
+
+    [Fact]
+    public void FailureDetailsContinueAHandedOverJob()
+    {
+        // The editor crashes while closing after the handoff; the run then fails in the GPU step.
+        Preferences("{\"auto_make_mp4\":false}");
+        Variable("SELVEFEN_STANDIN_EDITOR_EXIT", "3");
+        string job = Confirmed(Project("handoff", "--frames", "2")), blocked = Path.Combine(Folder(job), "gpu.json");
+        Directory.CreateDirectory(blocked);
+        Assert.Equal(1, Run(job));
+        Directory.Delete(blocked);
+        Window(job, window =>
+        {
+            Badge(window, "失败");
+            Click(window, "查看失败详情", () => Panel(window) == "失败详情");
+            Assert.Contains("点击「继续已交接任务」", Box(window, "失败原因与处理").Text);
+            Click(window, "继续已交接任务", () => Panel(window) == null);
+            Badge(window, "已完成", 60000);
+        });
+        Assert.Equal(3u, Status(job).handoff_exit_code);
+    }
+
+    [Fact]
+    public void FailureDetailsRenderTheMissingFrames()
+    {
+        Preferences("{\"auto_make_mp4\":false}");
+        string job = Confirmed(Project("repair", "--frames", "4")), folder = Folder(job);
+        Assert.Equal(0, Run(job));
+        // As the controller leaves a stitch that stopped after two panoramas.
+        Receipt result = JobFiles.Read<Receipt>(Path.Combine(folder, "result.json")), state = Status(job);
+        result.success = false;
+        result.native_stitch.completed = 2;
+        result.message = state.message = "全景拼接在第 3 帧停止。";
+        state.phase = "partial";
+        state.failure_stage = "stitching";
+        JobFiles.Write(Path.Combine(folder, "result.json"), result);
+        JobFiles.Write(Path.Combine(folder, "status.json"), state);
+        string output = result.native_stitch.path;
+        foreach (string frame in Directory.GetFiles(output, "*.png").OrderBy(name => name).Skip(2)) File.Delete(frame);
+        Window(job, window =>
+        {
+            Badge(window, "部分成品已保存");
+            Click(window, "查看失败详情", () => Panel(window) == "失败详情");
+            Assert.Contains("已拼好的全景 2 / 4 张保留在输出目录。", Box(window, "失败原因与处理").Text);
+            Click(window, "打开切片目录", () => File.Exists(Opened));
+            Assert.Equal(output, File.ReadAllText(Opened).Trim());
+            Click(window, "渲染缺失的帧", () => Panel(window) == "确认补渲染", 30000);
+            Assert.Contains("补齐后的全景总数  4 张", Box(window, "确认补渲染").Text);
+            var jobs = Get<ComboBox>(window, "jobs");
+            Click(window, "确认补渲染", () => jobs.Text.EndsWith("补帧 · Demo_01"));
+            Badge(window, "已完成", 60000);
+        });
+        Assert.Equal(4, Directory.GetFiles(Path.Combine(output, "SelvefenRepair"), "*.png", SearchOption.AllDirectories).Length);
+    }
+
+    // ---- home, output and settings -------------------------------------------------------------
+
+    [Fact]
+    public void HomeAndOutputPagesOpenTheFinishedJobsFolder()
+    {
+        Preferences("{\"auto_make_mp4\":false}");
+        string job = Confirmed(Project("output", "--frames", "2"));
+        Assert.Equal(0, Run(job));
+        string output = JobFiles.Read<RenderJob>(job).jobs[0].output_root;
+        Window(job, window =>
+        {
+            var pages = Get<WorkspaceNavigation>(window, "pages");
+            Click(window, "首页", () => Text(window, "home").Length >= 0 && All(pages.SelectedPage).OfType<Label>().Any(label => label.Text == "已完成" && label.Visible));
+            Click(window, "查看渲染", () => pages.SelectedPage.Text == "渲染");
+            Click(window, "首页");
+            Click(window, "查看输出", () => pages.SelectedPage.Text == "输出");
+            ListView list = All(pages.SelectedPage).OfType<ListView>().First();
+            Assert.Equal(new[] { "渲染文件", "已建立", output }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(cell => cell.Text));
+            Click(window, "打开文件夹", () => File.Exists(Opened));
+            Assert.Equal(output, File.ReadAllText(Opened).Trim());
+            Click(window, "切换任务", () => pages.SelectedPage.Text == "渲染");
+        });
+    }
+
+    [Fact]
+    public void SettingsSaveThePreferencesTheControllerReads()
+    {
+        Window(null, window =>
+        {
+            Click(window, "设置", () => Panel(window) == "设置");
+            CheckBox[] boxes = All(window).OfType<CheckBox>().Where(box => box.Visible).ToArray();
+            Assert.Equal(new[] { false, false, true }, boxes.Select(box => box.Checked));
+            foreach (CheckBox box in boxes) box.Checked = !box.Checked;
+            Click(window, "取消", () => Panel(window) == null);
+            Assert.False(File.Exists(Path.Combine(root, "data", "SelvefenRender", "preferences.json")));
+            Click(window, "设置", () => Panel(window) == "设置");
+            foreach (CheckBox box in All(window).OfType<CheckBox>().Where(box => box.Visible)) box.Checked = !box.Checked;
+            Click(window, "保存", () => Panel(window) == null);
+        });
+        RenderPreferences saved = JobFiles.Read<RenderPreferences>(Path.Combine(root, "data", "SelvefenRender", "preferences.json"));
+        Assert.Equal(new[] { true, true, false }, new[] { saved.auto_open_editor, saved.resume_on_crash, saved.auto_make_mp4 });
+    }
+
+    void Preferences(string json)
+    {
+        Directory.CreateDirectory(Path.Combine(root, "data", "SelvefenRender"));
+        File.WriteAllText(Path.Combine(root, "data", "SelvefenRender", "preferences.json"), json);
+    }
+
+    // ---- what the poll shows -------------------------------------------------------------------
+
+    [Fact]
+    public void UnreadableJobKeepsItsErrorUntilItIsMended()
+    {
+        string project = Project("broken");
+        string job = TestInstall.Submit(project, Offscreen);
+        string older = Path.Combine(Path.GetDirectoryName(Folder(job)), "0123456789abcdef0123456789abcdef", "job.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(older));
+        File.WriteAllText(older, "{");
+        File.SetLastWriteTimeUtc(older, DateTime.UtcNow.AddHours(-1));
+        Window(project, window =>
+        {
+            Click(window, "渲染");
+            Assert.True(Pump(10000, () => Text(window, "status").Length > 0));
+            string error = Text(window, "status");
+            // Polls after the first read the list again rather than keep the half-built one.
+            Pump(4500);
+            Assert.Equal(error, Text(window, "status"));
+            File.Copy(job, older, true);
+            Assert.True(Pump(10000, () => Get<ComboBox>(window, "jobs").Items.Count == 2 && Text(window, "phaseBadge") == "待确认"), Text(window, "status"));
+        });
+    }
+
+    [Fact]
+    public void StatusShowsWhatTheReceiptsHold()
+    {
+        string project = Project("receipts");
+        string stopped = TestInstall.Submit(project, Offscreen), repairing = TestInstall.Submit(project, Offscreen);
+        // A render whose controller and worker are gone, last heard of a minute ago.
+        Receipt state = Status(stopped);
+        state.phase = "rendering";
+        state.controller_pid = int.MaxValue;
+        state.updated_utc = DateTime.UtcNow.AddMinutes(-1).ToString("o");
+        JobFiles.Write(Path.Combine(Folder(stopped), "status.json"), state);
+        // A repair stitch whose worker has not counted the panoramas it expects.
+        state = Status(repairing);
+        state.phase = "repair_stitching";
+        JobFiles.Write(Path.Combine(Folder(repairing), "status.json"), state);
+        File.WriteAllText(Path.Combine(Folder(repairing), "worker_progress.json"), "{\"job_id\":\"" + state.job_id +
+            "\",\"phase\":\"repair_stitching\",\"native_stitch\":{\"completed\":3,\"job_index\":0}}");
+        Window(repairing, window =>
+        {
+            Badge(window, "正在拼接缺失全景");
+            Assert.Equal("已验收全景 3 张", Text(window, "frameValue"));
+            Get<ComboBox>(window, "jobs").SelectedIndex = 1;
+            Badge(window, "渲染已中断");
+            Click(window, "查看失败详情", () => Panel(window) == "失败详情");
+            Assert.Contains("控制器和 UE 后台进程都已退出，任务没有写出最终状态。", Box(window, "失败原因与处理").Text);
+        });
+    }
+}
