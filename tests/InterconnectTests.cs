@@ -134,7 +134,7 @@ public sealed class InterconnectTests : IDisposable
         string frames = Path.Combine(root, "B", "SelvefenRender", "Interconnect", "Files");
         for (int frame = 0; frame < 6; frame++)
             using (var image = new Bitmap(64, 32)) image.Save(Path.Combine(frames, "Demo_01." + frame.ToString("0000") + ".png"));
-        Assert.True(Until(() => Field(Status("A"), "accepted_frames") == "6", 40000));
+        Assert.True(Until(() => Field(Status("A"), "accepted_frames") == "6" && Field(Assignment(Status("A")), "phase") == "completed", 40000));
         Ui(() =>
         {
             var page = new DispatchPage(() => { }, () => { }, () => { });

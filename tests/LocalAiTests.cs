@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -48,17 +49,12 @@ public sealed class LocalAiTests : IDisposable
         return server.StandardOutput.ReadLine().Split(' ')[3];
     }
 
-    static LocalAiOptions Local(string address, string model = "qwen3.5:4b")
-    {
-        return new LocalAiOptions { enabled = true, address = address, model = model };
-    }
+    static LocalAiOptions Local(string address) { return new LocalAiOptions { enabled = true, address = address }; }
 
     static LocalAiOptions Cloud(string address, string key)
     {
         return new LocalAiOptions { enabled = true, provider = "cloud", cloud_address = address, cloud_model = "qwen3.5:4b", protected_key = LocalAiOptions.ProtectKey(key) };
     }
-
-    // ---- the window: controls on a UI thread with a message loop, as Program runs them ----
 
     /// <summary>
     /// Continuations the controls' async handlers post, run by Pump on the UI thread. Mono's
@@ -67,8 +63,7 @@ public sealed class LocalAiTests : IDisposable
     /// </summary>
     sealed class Loop : SynchronizationContext
     {
-        readonly System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted =
-            new System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+        readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
         public override void Post(SendOrPostCallback callback, object state) { posted.Enqueue(Tuple.Create(callback, state)); }
         internal void Run()
         {
@@ -157,6 +152,21 @@ public sealed class LocalAiTests : IDisposable
 
     static string Transcript(LocalAiChat chat) { return Named(chat, "对话消息").Text; }
 
+    /// <summary>模型设置 on its own in a window, over the options given.</summary>
+    static void View(LocalAiOptions current, Action<LocalAiSettingsView> body)
+    {
+        Ui(() =>
+        {
+            using (var form = new Form())
+            {
+                var view = new LocalAiSettingsView(new LocalAiClient(TestInstall.Folder), current);
+                form.Controls.Add(view);
+                form.Show();
+                body(view);
+            }
+        });
+    }
+
     static LocalAiSettingsView Settings(Form form, LocalAiChat chat)
     {
         Button(chat, "模型设置").PerformClick();
@@ -169,21 +179,20 @@ public sealed class LocalAiTests : IDisposable
 
     static void Option(Control view, string text, bool value) { All(view).OfType<CheckBox>().First(c => c.Text == text).Checked = value; }
 
-    static Process[] Scripts()
+    /// <summary>The client's python.exe processes: children of this process running the script.</summary>
+    static string[] Scripts()
     {
-        // The client's python.exe runs the script as a child of this process.
-        int self = Process.GetCurrentProcess().Id;
-        return Directory.GetDirectories("/proc").Select(entry =>
+        string self = Process.GetCurrentProcess().Id.ToString();
+        return Directory.GetDirectories("/proc").Where(entry =>
         {
             try
             {
                 string stat = File.ReadAllText(Path.Combine(entry, "stat"));
-                bool ours = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] == self.ToString()
+                return stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] == self
                     && File.ReadAllText(Path.Combine(entry, "cmdline")).Contains("selvefen_local_ai.py");
-                return ours ? Process.GetProcessById(int.Parse(Path.GetFileName(entry))) : null;
             }
-            catch (Exception gone) when (gone is IOException || gone is ArgumentException || gone is UnauthorizedAccessException) { return null; }
-        }).Where(p => p != null).ToArray();
+            catch (IOException) { return false; }
+        }).ToArray();
     }
 
     // ---- the jobs ----
@@ -191,8 +200,7 @@ public sealed class LocalAiTests : IDisposable
     [Fact]
     public void ChatRoundTripShowsTheAnswerAndSendsTheContextNextTurn()
     {
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)).FullName, "local-ai.json"),
-            "{\"enabled\":true,\"provider\":\"local\",\"address\":\"" + Server() + "/\",\"model\":\"qwen3.5:4b\"}");
+        Local(Server() + "/").Save();
         Chat("/tmp/Demo/Demo.uproject", (form, chat) =>
         {
             Send(chat, "列出任务\n第二行");
@@ -219,8 +227,7 @@ public sealed class LocalAiTests : IDisposable
     [Fact]
     public void StopEndsTheRunningReplyAndGivesTheTextBack()
     {
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)).FullName, "local-ai.json"),
-            "{\"enabled\":true,\"address\":\"" + Server("--delay 60") + "\",\"model\":\"qwen3.5:4b\"}");
+        Local(Server("--delay 60")).Save();
         Chat("/tmp/Demo/Demo.uproject", (form, chat) =>
         {
             Send(chat, "慢一点");
@@ -263,21 +270,15 @@ public sealed class LocalAiTests : IDisposable
     public void TestConnectionNamesTheModelOrTheFailure()
     {
         string address = Server();
-        Ui(() =>
+        View(Local(address), view =>
         {
-            using (var form = new Form())
-            {
-                var view = new LocalAiSettingsView(new LocalAiClient(TestInstall.Folder), Local(address));
-                form.Controls.Add(view);
-                form.Show();
-                Button(view, "测试连接").PerformClick();
-                Assert.True(Pump(20000, () => Labels(view).Contains("已连接 qwen3.5:4b。")), Labels(view));
-                Field(view, "本地模型", "llama9");
-                Button(view, "测试连接").PerformClick();
-                Assert.True(Pump(20000, () => Labels(view).Contains("本机 Ollama 中没有模型 llama9。可用模型：qwen3.5:4b")), Labels(view));
-                Option(view, "启用 AI 对话", false);
-                Assert.False(Button(view, "测试连接").Enabled);
-            }
+            Button(view, "测试连接").PerformClick();
+            Assert.True(Pump(20000, () => Labels(view).Contains("已连接 qwen3.5:4b。")), Labels(view));
+            Field(view, "本地模型", "llama9");
+            Button(view, "测试连接").PerformClick();
+            Assert.True(Pump(20000, () => Labels(view).Contains("本机 Ollama 中没有模型 llama9。可用模型：qwen3.5:4b")), Labels(view));
+            Option(view, "启用 AI 对话", false);
+            Assert.False(Button(view, "测试连接").Enabled);
         });
         Assert.False(File.Exists(SettingsFile));
     }
@@ -286,23 +287,17 @@ public sealed class LocalAiTests : IDisposable
     public void A401OnANewKeyBlocksSavingUntilTheKeyChanges()
     {
         string address = Server();
-        Ui(() =>
+        View(Cloud(address, null), view =>
         {
-            using (var form = new Form())
-            {
-                var view = new LocalAiSettingsView(new LocalAiClient(TestInstall.Folder), Cloud(address, null));
-                form.Controls.Add(view);
-                form.Show();
-                Field(view, "API 密钥", "sk-wrong");
-                Button(view, "测试连接").PerformClick();
-                Assert.True(Pump(20000, () => Labels(view).Contains("API 密钥未通过认证（HTTP 401）")), Labels(view));
-                Button(view, "保存").PerformClick();
-                Assert.Contains("此密钥未通过认证（HTTP 401）。请输入可用的 API 密钥。", Labels(view));
-                Assert.False(File.Exists(SettingsFile));
-                Field(view, "API 密钥", Key);
-                Button(view, "保存").PerformClick();
-                Assert.Equal(Key, view.Result.ReadKey());
-            }
+            Field(view, "API 密钥", "sk-wrong");
+            Button(view, "测试连接").PerformClick();
+            Assert.True(Pump(20000, () => Labels(view).Contains("API 密钥未通过认证（HTTP 401）")), Labels(view));
+            Button(view, "保存").PerformClick();
+            Assert.Contains("此密钥未通过认证（HTTP 401）。请输入可用的 API 密钥。", Labels(view));
+            Assert.False(File.Exists(SettingsFile));
+            Field(view, "API 密钥", Key);
+            Button(view, "保存").PerformClick();
+            Assert.Equal(Key, view.Result.ReadKey());
         });
         Assert.Equal(Key, LocalAiOptions.Load().ReadKey());
     }
@@ -316,17 +311,11 @@ public sealed class LocalAiTests : IDisposable
         Func<Action<LocalAiSettingsView>, LocalAiSettingsView> edit = change =>
         {
             LocalAiSettingsView result = null;
-            Ui(() =>
+            View(saved, view =>
             {
-                using (var form = new Form())
-                {
-                    result = new LocalAiSettingsView(new LocalAiClient(TestInstall.Folder), saved);
-                    form.Controls.Add(result);
-                    form.Show();
-                    change(result);
-                    Button(result, "保存").PerformClick();
-                    result.Tag = Labels(result) + "|" + All(result).OfType<CheckBox>().First(c => c.Text == "移除已保存的密钥").Visible;
-                }
+                change(result = view);
+                Button(view, "保存").PerformClick();
+                view.Tag = Labels(view) + "|" + All(view).OfType<CheckBox>().First(c => c.Text == "移除已保存的密钥").Visible;
             });
             return result;
         };
@@ -382,7 +371,7 @@ public sealed class LocalAiTests : IDisposable
         string address = Server();
         servers[0].Kill();
         servers[0].WaitForExit();
-        new LocalAiOptions { enabled = true, address = address, model = "qwen3.5:4b" }.Save();
+        Local(address).Save();
         Chat("/tmp/Demo/Demo.uproject", (form, chat) =>
         {
             Send(chat, "在吗");
@@ -394,8 +383,7 @@ public sealed class LocalAiTests : IDisposable
     [Fact]
     public void NewConversationStartersAndSwitchingKeepEachSession()
     {
-        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.GetDirectoryName(SettingsFile)).FullName, "local-ai.json"),
-            "{\"enabled\":true,\"address\":\"" + Server() + "\",\"model\":\"qwen3.5:4b\"}");
+        Local(Server()).Save();
         Chat("/tmp/Demo/Demo.uproject", (form, chat) =>
         {
             var recent = (ListBox)Named(chat, "最近对话");

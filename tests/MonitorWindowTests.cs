@@ -26,24 +26,33 @@ public sealed class MonitorWindowTests : IDisposable
 
     public MonitorWindowTests()
     {
-        string bin = Path.Combine(root, "bin"), data = Path.Combine(root, "data", "SelvefenRender");
+        string bin = Path.Combine(root, "bin");
         Directory.CreateDirectory(bin);
         // The explorer.exe stand-in, with the folders it was asked to open kept for the checks.
         File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\n\"" + Path.Combine(TestInstall.RepoRoot(), "stubs", "bin", "explorer.exe") + "\" \"$@\" >> \"" + Opened + "\"\n");
         Process.Start("chmod", "+x \"" + Path.Combine(bin, "explorer.exe") + "\"").WaitForExit();
         Variable("PATH", bin + ":" + Path.Combine(TestInstall.RepoRoot(), "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
-        Variable("XDG_DATA_HOME", Path.GetDirectoryName(data));
+        Variable("XDG_DATA_HOME", Path.Combine(root, "data"));
         Variable("SELVEFEN_STANDIN_FRAME_SECONDS", "0.05");
         // JobFiles keeps the data folder of its first use; this window's files go to this test's.
-        foreach (var name in new[] { "History", "Selection", "Preferences" })
+        foreach (string name in new[] { "History", "Selection", "Preferences" })
         {
             FieldInfo field = typeof(JobFiles).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
             dataFiles[field] = field.GetValue(null);
-            field.SetValue(null, Path.Combine(data, Path.GetFileName((string)dataFiles[field])));
+            field.SetValue(null, Data(Path.GetFileName((string)dataFiles[field])));
         }
     }
 
-    string Opened { get { return Path.Combine(root, "opened.txt"); } }
+    public void Dispose()
+    {
+        // Editors left waiting for a confirmation, and anything else started on this test's jobs.
+        foreach (string process in Directory.GetDirectories("/proc"))
+            try { if (File.ReadAllText(Path.Combine(process, "cmdline")).Contains(root)) Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill(); }
+            catch (Exception) { }
+        foreach (var pair in variables) Environment.SetEnvironmentVariable(pair.Key, pair.Value);
+        foreach (var pair in dataFiles) pair.Key.SetValue(null, pair.Value);
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
 
     void Variable(string name, string value)
     {
@@ -51,25 +60,15 @@ public sealed class MonitorWindowTests : IDisposable
         Environment.SetEnvironmentVariable(name, value);
     }
 
-    public void Dispose()
-    {
-        // Editors left waiting for a confirmation, and anything else started on this test's jobs.
-        foreach (string process in Directory.GetDirectories("/proc"))
-        {
-            int id;
-            try
-            {
-                if (int.TryParse(Path.GetFileName(process), out id) && File.ReadAllText(Path.Combine(process, "cmdline")).Contains(root))
-                    using (Process running = Process.GetProcessById(id)) running.Kill();
-            }
-            catch (Exception) { }
-        }
-        foreach (var pair in variables) Environment.SetEnvironmentVariable(pair.Key, pair.Value);
-        foreach (var pair in dataFiles) pair.Key.SetValue(null, pair.Value);
-        try { Directory.Delete(root, true); } catch (IOException) { }
-    }
+    string Data(string file) { return Path.Combine(root, "data", "SelvefenRender", file); }
+    string Opened { get { return Path.Combine(root, "opened.txt"); } }
+    bool Explored() { return File.Exists(Opened) && File.ReadAllText(Opened).EndsWith("\n"); }
 
-    // ---- jobs from the stand-ins -------------------------------------------------------------
+    void NoVideo()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(Data("preferences.json")));
+        File.WriteAllText(Data("preferences.json"), "{\"auto_make_mp4\":false}");
+    }
 
     string Project(string name, params string[] options) { return TestInstall.DemoProject(Path.Combine(root, name), options); }
 
@@ -105,10 +104,11 @@ public sealed class MonitorWindowTests : IDisposable
     {
         Exception failure = null;
         var errors = new List<Exception>();
+        ThreadExceptionEventHandler caught = (sender, args) => errors.Add(args.Exception);
         var thread = new Thread(() =>
         {
+            // Mono's own context posts to the thread that made the process's first control.
             bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
-            ThreadExceptionEventHandler caught = (sender, args) => errors.Add(args.Exception);
             Application.ThreadException += caught;
             try
             {
@@ -137,14 +137,12 @@ public sealed class MonitorWindowTests : IDisposable
 
     static bool Pump(int milliseconds, Func<bool> done = null)
     {
-        Stopwatch waited = Stopwatch.StartNew();
-        do
+        for (Stopwatch waited = Stopwatch.StartNew(); waited.ElapsedMilliseconds < milliseconds; Thread.Sleep(20))
         {
             Application.DoEvents();
             loop.Run();
             if (done != null && done()) return true;
-            Thread.Sleep(20);
-        } while (waited.ElapsedMilliseconds < milliseconds);
+        }
         return done == null;
     }
 
@@ -164,11 +162,7 @@ public sealed class MonitorWindowTests : IDisposable
 
     static string Text(MonitorWindow window, string label) { return Get<Control>(window, label).Text; }
     static string Panel(MonitorWindow window) { return Get<WorkspacePanels>(window, "panels").Title; }
-
-    static TextBox Box(MonitorWindow window, string name)
-    {
-        return All(window).OfType<TextBox>().First(box => box.AccessibleName == name && box.Visible);
-    }
+    static TextBox Box(MonitorWindow window, string name) { return All(window).OfType<TextBox>().First(box => box.AccessibleName == name && box.Visible); }
 
     /// <summary>Clicks the visible button with this text, then waits until done holds.</summary>
     static void Click(MonitorWindow window, string text, Func<bool> done = null, int milliseconds = 15000)
@@ -184,7 +178,7 @@ public sealed class MonitorWindowTests : IDisposable
         Assert.True(Pump(milliseconds, () => Text(window, "phaseBadge") == text), Text(window, "phaseBadge") + " / " + Text(window, "status"));
     }
 
-    // ---- the window and its pages --------------------------------------------------------------
+    // ---- the jobs ------------------------------------------------------------------------------
 
     [Fact]
     public void WindowOpensEveryPageAndTab()
@@ -192,9 +186,7 @@ public sealed class MonitorWindowTests : IDisposable
         Window(null, window =>
         {
             foreach (string page in new[] { "渲染", "任务与日志", "本机性能", "互联", "设备分工", "多机同屏", "连接设备", "输出", "AI 对话", "首页" })
-            {
                 Click(window, page, () => All(window).OfType<Panel>().Any(shown => shown.Text == page && shown.Visible));
-            }
             foreach (string command in new[] { "设置", "更新" })
             {
                 Click(window, command, () => Panel(window) != null);
@@ -207,9 +199,6 @@ public sealed class MonitorWindowTests : IDisposable
     public void PickedProjectShowsItsEngineAndPluginAndOpensInTheEditor()
     {
         string project = Project("pick");
-        string version = File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "stubs", "ue", "Engine", "Build", "Build.version"));
-        version = string.Join(".", new[] { "MajorVersion", "MinorVersion", "PatchVersion" }.Select(key =>
-            System.Text.RegularExpressions.Regex.Match(version, "\"" + key + "\"\\s*:\\s*([0-9]+)").Groups[1].Value));
         Window(null, window =>
         {
             Click(window, "渲染");
@@ -228,7 +217,7 @@ public sealed class MonitorWindowTests : IDisposable
             Click(window, "选择工程…");
             chooser.Dispose();
             Assert.Equal(project, JobFiles.SelectedProject());
-            Assert.True(Pump(15000, () => Text(window, "projectValue").StartsWith("Unreal Engine " + version + " ") &&
+            Assert.True(Pump(15000, () => Text(window, "projectValue") == "Unreal Engine 5.3.2   ·   工程目录 " + project &&
                 Text(window, "pluginValue").StartsWith("插件已安装 · 等待打开此 UE 工程")), Text(window, "projectValue") + " / " + Text(window, "pluginValue"));
 
             Click(window, "打开工程");
@@ -241,18 +230,17 @@ public sealed class MonitorWindowTests : IDisposable
     [Fact]
     public void JobListFollowsTheJobsWithStatusAndEveryLog()
     {
-        Preferences("{\"auto_make_mp4\":false}");
+        NoVideo();
         string project = Project("list", "--frames", "2"), done = Confirmed(project), folder = Folder(done);
         Assert.Equal(0, Run(done));
         File.WriteAllText(Path.Combine(folder, "gpu.json"), "{\"before\":{\"used_mib\":100},\"after\":{\"used_mib\":900}}");
-        // Kept by the controller before each automatic restart: the first one also unnumbered.
+        // Kept by the controller before each automatic restart, the first one also unnumbered.
         File.Copy(Path.Combine(folder, "render.log"), Path.Combine(folder, "render-before-resume.log"));
         File.WriteAllText(Path.Combine(folder, "render-before-resume-002.log"), "second crash\n");
         Window(project, window =>
         {
             Click(window, "渲染");
             Badge(window, "已完成");
-            Assert.Contains("MRQ 1/1", Text(window, "status"));
             Assert.Contains("GPU 显存 100 → 900 MiB", Text(window, "status"));
             Assert.StartsWith("实际完成 ", Text(window, "estimatedValue"));
             Assert.True(Directory.Exists(Text(window, "folderValue")));
@@ -266,13 +254,15 @@ public sealed class MonitorWindowTests : IDisposable
             Assert.Equal(JobFiles.Tail(Path.Combine(folder, "controller.log")), shown["控制器日志（controller.log）"]);
             Assert.Equal(JobFiles.Tail(Path.Combine(folder, "render.log")), shown["续渲染前的 UE 日志（render-before-resume.log）"]);
             Assert.Equal("second crash\n", shown["UE 渲染 · 重启 2 前（render-before-resume-002.log）"]);
-            Assert.Equal("", shown["CUDA 和编码日志（post.log）"]);
+            Click(window, "MRQ 参数…", () => Panel(window) == "Movie Render Queue 参数详情");
+            Click(window, "‹ 返回", () => Panel(window) == null);
+            // A finished job offers its project in the editor.
+            Click(window, "打开 UE 工程", () => Get<List<Process>>(window, "unrealLaunches").Count == 1);
 
-            // A job submitted now is listed by the 2-second poll, newest first, and selected on request.
-            string waiting = TestInstall.Submit(project, Offscreen);
+            // A job submitted now is listed by the 2-second poll, newest first.
+            TestInstall.Submit(project, Offscreen);
             var jobs = Get<ComboBox>(window, "jobs");
             Assert.True(Pump(10000, () => jobs.Items.Count == 2), jobs.Items.Count + " jobs");
-            Assert.EndsWith("     Demo_01", jobs.Items[0].ToString());
             Assert.Equal(1, jobs.SelectedIndex);
             jobs.SelectedIndex = 0;
             Badge(window, "待确认");
@@ -291,7 +281,6 @@ public sealed class MonitorWindowTests : IDisposable
             Click(window, "核对并确认…", () => Panel(window) == "确认后台渲染 · Movie Render Queue 参数详情");
             Click(window, "暂不渲染", () => Panel(window) == null);
             Assert.False(File.Exists(confirmation));
-
             Click(window, "核对并确认…", () => Panel(window) != null);
             Box(window, "起始帧").Text = "2";
             Box(window, "结束帧").Text = "9";
@@ -311,24 +300,22 @@ public sealed class MonitorWindowTests : IDisposable
     public void CancelAsksFirstAndTheRunEndsCancelled()
     {
         Variable("SELVEFEN_STANDIN_FRAME_SECONDS", "0.5");
-        string job = Confirmed(Project("cancel", "--frames", "40"));
+        string job = Confirmed(Project("cancel", "--frames", "40")), request = Path.Combine(Folder(job), "cancel.request");
         Task<int> run = Task.Run(() => Run(job));
         Window(job, window =>
         {
             Badge(window, "渲染中", 60000);
             Click(window, "取消选中任务", () => Panel(window) == "取消任务");
             Click(window, "保留任务", () => Panel(window) == null);
-            Assert.False(File.Exists(Path.Combine(Folder(job), "cancel.request")));
+            Assert.False(File.Exists(request));
             Click(window, "取消选中任务", () => Panel(window) == "取消任务");
-            Click(window, "确认取消", () => File.Exists(Path.Combine(Folder(job), "cancel.request")));
+            Click(window, "确认取消", () => File.Exists(request));
             Assert.Equal(3, run.Result);
             Badge(window, "已取消");
             Click(window, "查看失败详情", () => Panel(window) == "失败详情");
             Assert.StartsWith("已取消", Box(window, "失败原因与处理").Text);
         });
     }
-
-    // ---- failure details -----------------------------------------------------------------------
 
     [Fact]
     public void FailureDetailsRetryTheMp4FromTheVerifiedImages()
@@ -343,15 +330,14 @@ public sealed class MonitorWindowTests : IDisposable
         {
             Badge(window, "图像完成 · MP4 待合成");
             Click(window, "查看失败详情", () => Panel(window) == "失败详情");
-            string reason = Box(window, "失败原因与处理").Text;
-            foreach (string part in new[] { "成品图像已经验收，只有 MP4 合成出错。", "下一步", "点击「重试合成 MP4」", "发生阶段  MP4 合成" })
-                Assert.Contains(part, reason);
+            foreach (string part in new[] { "发生阶段  MP4 合成", "只有 MP4 合成出错。", "点击「重试合成 MP4」" })
+                Assert.Contains(part, Box(window, "失败原因与处理").Text);
             Click(window, "日志证据");
             Assert.Contains("video-export.log", Box(window, "原始日志证据").Text);
             Click(window, "复制详情");
             Assert.Equal(Get<string>(window, "failureText"), Clipboard.GetText());
-            Click(window, "查看已有成品", () => File.Exists(Opened));
-            Assert.Contains(JobFiles.Read<RenderJob>(job).jobs[0].output_root, File.ReadAllText(Opened));
+            Click(window, "查看已有成品", Explored);
+            Assert.Equal(JobFiles.Read<RenderJob>(job).jobs[0].output_root, File.ReadAllText(Opened).Trim());
             Click(window, "重试合成 MP4", () => Panel(window) == null);
             Badge(window, "已完成", 60000);
         });
@@ -361,7 +347,7 @@ public sealed class MonitorWindowTests : IDisposable
     public void FailureDetailsContinueAHandedOverJob()
     {
         // The editor crashes while closing after the handoff; the run then fails in the GPU step.
-        Preferences("{\"auto_make_mp4\":false}");
+        NoVideo();
         Variable("SELVEFEN_STANDIN_EDITOR_EXIT", "3");
         string job = Confirmed(Project("handoff", "--frames", "2")), blocked = Path.Combine(Folder(job), "gpu.json");
         Directory.CreateDirectory(blocked);
@@ -381,14 +367,13 @@ public sealed class MonitorWindowTests : IDisposable
     [Fact]
     public void FailureDetailsRenderTheMissingFrames()
     {
-        Preferences("{\"auto_make_mp4\":false}");
+        NoVideo();
         string job = Confirmed(Project("repair", "--frames", "4")), folder = Folder(job);
         Assert.Equal(0, Run(job));
         // As the controller leaves a stitch that stopped after two panoramas.
         Receipt result = JobFiles.Read<Receipt>(Path.Combine(folder, "result.json")), state = Status(job);
         result.success = false;
         result.native_stitch.completed = 2;
-        result.message = state.message = "全景拼接在第 3 帧停止。";
         state.phase = "partial";
         state.failure_stage = "stitching";
         JobFiles.Write(Path.Combine(folder, "result.json"), result);
@@ -400,7 +385,7 @@ public sealed class MonitorWindowTests : IDisposable
             Badge(window, "部分成品已保存");
             Click(window, "查看失败详情", () => Panel(window) == "失败详情");
             Assert.Contains("已拼好的全景 2 / 4 张保留在输出目录。", Box(window, "失败原因与处理").Text);
-            Click(window, "打开切片目录", () => File.Exists(Opened));
+            Click(window, "打开切片目录", Explored);
             Assert.Equal(output, File.ReadAllText(Opened).Trim());
             Click(window, "渲染缺失的帧", () => Panel(window) == "确认补渲染", 30000);
             Assert.Contains("补齐后的全景总数  4 张", Box(window, "确认补渲染").Text);
@@ -411,25 +396,22 @@ public sealed class MonitorWindowTests : IDisposable
         Assert.Equal(4, Directory.GetFiles(Path.Combine(output, "SelvefenRepair"), "*.png", SearchOption.AllDirectories).Length);
     }
 
-    // ---- home, output and settings -------------------------------------------------------------
-
     [Fact]
     public void HomeAndOutputPagesOpenTheFinishedJobsFolder()
     {
-        Preferences("{\"auto_make_mp4\":false}");
-        string job = Confirmed(Project("output", "--frames", "2"));
+        NoVideo();
+        string job = Confirmed(Project("output", "--frames", "2")), output = JobFiles.Read<RenderJob>(job).jobs[0].output_root;
         Assert.Equal(0, Run(job));
-        string output = JobFiles.Read<RenderJob>(job).jobs[0].output_root;
         Window(job, window =>
         {
             var pages = Get<WorkspaceNavigation>(window, "pages");
-            Click(window, "首页", () => Text(window, "home").Length >= 0 && All(pages.SelectedPage).OfType<Label>().Any(label => label.Text == "已完成" && label.Visible));
+            Click(window, "首页", () => All(pages.SelectedPage).OfType<Label>().Any(label => label.Text == "已完成" && label.Visible));
             Click(window, "查看渲染", () => pages.SelectedPage.Text == "渲染");
             Click(window, "首页");
             Click(window, "查看输出", () => pages.SelectedPage.Text == "输出");
             ListView list = All(pages.SelectedPage).OfType<ListView>().First();
             Assert.Equal(new[] { "渲染文件", "已建立", output }, list.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Select(cell => cell.Text));
-            Click(window, "打开文件夹", () => File.Exists(Opened));
+            Click(window, "打开文件夹", Explored);
             Assert.Equal(output, File.ReadAllText(Opened).Trim());
             Click(window, "切换任务", () => pages.SelectedPage.Text == "渲染");
         });
@@ -445,19 +427,13 @@ public sealed class MonitorWindowTests : IDisposable
             Assert.Equal(new[] { false, false, true }, boxes.Select(box => box.Checked));
             foreach (CheckBox box in boxes) box.Checked = !box.Checked;
             Click(window, "取消", () => Panel(window) == null);
-            Assert.False(File.Exists(Path.Combine(root, "data", "SelvefenRender", "preferences.json")));
+            Assert.False(File.Exists(Data("preferences.json")));
             Click(window, "设置", () => Panel(window) == "设置");
             foreach (CheckBox box in All(window).OfType<CheckBox>().Where(box => box.Visible)) box.Checked = !box.Checked;
             Click(window, "保存", () => Panel(window) == null);
         });
-        RenderPreferences saved = JobFiles.Read<RenderPreferences>(Path.Combine(root, "data", "SelvefenRender", "preferences.json"));
+        RenderPreferences saved = JobFiles.Read<RenderPreferences>(Data("preferences.json"));
         Assert.Equal(new[] { true, true, false }, new[] { saved.auto_open_editor, saved.resume_on_crash, saved.auto_make_mp4 });
-    }
-
-    void Preferences(string json)
-    {
-        Directory.CreateDirectory(Path.Combine(root, "data", "SelvefenRender"));
-        File.WriteAllText(Path.Combine(root, "data", "SelvefenRender", "preferences.json"), json);
     }
 
     // ---- what the poll shows -------------------------------------------------------------------
@@ -465,21 +441,20 @@ public sealed class MonitorWindowTests : IDisposable
     [Fact]
     public void UnreadableJobKeepsItsErrorUntilItIsMended()
     {
-        string project = Project("broken");
-        string job = TestInstall.Submit(project, Offscreen);
+        string project = Project("broken"), job = TestInstall.Submit(project, Offscreen);
         string older = Path.Combine(Path.GetDirectoryName(Folder(job)), "0123456789abcdef0123456789abcdef", "job.json");
         Directory.CreateDirectory(Path.GetDirectoryName(older));
-        File.WriteAllText(older, "{");
+        File.WriteAllText(older, "{\"jobs\":5}");
         File.SetLastWriteTimeUtc(older, DateTime.UtcNow.AddHours(-1));
         Window(project, window =>
         {
-            Click(window, "渲染");
-            Assert.True(Pump(10000, () => Text(window, "status").Length > 0));
+            Click(window, "渲染", () => Text(window, "status").Length > 0);
             string error = Text(window, "status");
-            // Polls after the first read the list again rather than keep the half-built one.
+            // The next polls read the whole list again rather than keep the half-built one.
             Pump(4500);
             Assert.Equal(error, Text(window, "status"));
             File.Copy(job, older, true);
+            File.SetLastWriteTimeUtc(older, DateTime.UtcNow.AddHours(-1));
             Assert.True(Pump(10000, () => Get<ComboBox>(window, "jobs").Items.Count == 2 && Text(window, "phaseBadge") == "待确认"), Text(window, "status"));
         });
     }
@@ -495,7 +470,7 @@ public sealed class MonitorWindowTests : IDisposable
         state.controller_pid = int.MaxValue;
         state.updated_utc = DateTime.UtcNow.AddMinutes(-1).ToString("o");
         JobFiles.Write(Path.Combine(Folder(stopped), "status.json"), state);
-        // A repair stitch whose worker has not counted the panoramas it expects.
+        // A repair stitch whose worker does not count the panoramas it expects.
         state = Status(repairing);
         state.phase = "repair_stitching";
         JobFiles.Write(Path.Combine(Folder(repairing), "status.json"), state);

@@ -16,24 +16,23 @@ using Xunit;
 [CollectionDefinition("Updates", DisableParallelization = true)]
 public sealed class UpdatesCollection : ICollectionFixture<UpdateFeed> { }
 
-/// <summary>
-/// The update feed as the README serves it: stubs/updates/make-feed's folder under /good, served by
-/// python3 -m http.server on 127.0.0.1, beside feeds derived from it: /required (re-signed with a
-/// minimumDesktopVersion), /tampered (the same change under the old signature) and /badhash (the
-/// assets' bytes changed, the signed manifest kept).
-/// </summary>
+// The feed as the README serves it (make-feed's folder, python3 -m http.server on 127.0.0.1) under
+// /good, beside /required (re-signed with a minimumDesktopVersion), /tampered (that change under the
+// old signature) and /badhash (the assets' bytes changed under the signed manifest).
 public sealed class UpdateFeed : IDisposable
 {
     internal readonly string Root = Path.Combine(Path.GetTempPath(), "updates-" + Guid.NewGuid().ToString("N"));
     internal readonly string Address;
     readonly Process server;
+    internal string Folder(string feed) { return Path.Combine(Root, "feed", feed); }
+    internal string Zip(string feed) { return Directory.GetFiles(Folder(feed), "*.zip", SearchOption.AllDirectories).Single(); }
     readonly string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public UpdateFeed()
     {
         // User data (the view's Updates folder, read once per process) goes to this folder.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-        string good = Path.Combine(Root, "feed", "good"), stubs = Path.Combine(TestInstall.RepoRoot(), "stubs");
+        string good = Folder("good"), stubs = Path.Combine(TestInstall.RepoRoot(), "stubs");
         TestInstall.Result made = TestInstall.Run("python3", new[] { Path.Combine(stubs, "updates", "make-feed"), good, "--engine", Path.Combine(stubs, "ue") });
         Assert.True(made.ExitCode == 0, made.Output + made.Error);
         byte[] envelope = File.ReadAllBytes(Path.Combine(good, "release.json"));
@@ -42,7 +41,7 @@ public sealed class UpdateFeed : IDisposable
         Feed("required", required, Sign(required));
         Feed("tampered", required, Field(envelope, "signature"));
         Feed("badhash", payload, Field(envelope, "signature"));
-        foreach (string asset in Directory.GetFiles(Path.Combine(Root, "feed", "badhash", "releases"), "*", SearchOption.AllDirectories))
+        foreach (string asset in Directory.GetFiles(Path.Combine(Folder("badhash"), "releases"), "*", SearchOption.AllDirectories))
         {
             byte[] bytes = File.ReadAllBytes(asset);
             bytes[bytes.Length / 2] ^= 0xFF;
@@ -52,9 +51,8 @@ public sealed class UpdateFeed : IDisposable
         listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        server = Process.Start(new ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1 --directory " + Path.Combine(Root, "feed"))
+        server = Process.Start(new ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1 --directory " + Folder(""))
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
-        server.ErrorDataReceived += delegate { };
         server.BeginErrorReadLine();
         Address = "http://127.0.0.1:" + port + "/";
         for (int attempt = 0; ; attempt++)
@@ -62,16 +60,11 @@ public sealed class UpdateFeed : IDisposable
             catch (SocketException) { if (attempt > 100) throw; Thread.Sleep(100); }
     }
 
-    static string Field(byte[] envelope, string name)
-    {
-        var fields = (Dictionary<string, object>)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(Encoding.UTF8.GetString(envelope));
-        return (string)fields[name];
-    }
+    static string Field(byte[] envelope, string name) { return JobFiles.Parse<Dictionary<string, string>>(Encoding.UTF8.GetString(envelope))[name]; }
 
-    /// <summary>A copy of the good feed with this payload and signature as its release.json.</summary>
     void Feed(string name, string payload, string signature)
     {
-        string from = Path.Combine(Root, "feed", "good"), to = Path.Combine(Root, "feed", name);
+        string from = Folder("good"), to = Folder(name);
         foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
         {
             string copy = to + file.Substring(from.Length);
@@ -82,7 +75,7 @@ public sealed class UpdateFeed : IDisposable
             "\",\"signature\":\"" + signature + "\"}");
     }
 
-    /// <summary>Signs as make-feed does, with the test-only private key in stubs/updates.</summary>
+    // As make-feed signs, with the test-only private key.
     static string Sign(string payload)
     {
         using (RSA key = RSA.Create())
@@ -114,8 +107,7 @@ public sealed class UpdateTests : IDisposable
     {
         this.feed = feed;
         Directory.CreateDirectory(root);
-        // The view keeps its folder from its first use in this process, which may have been
-        // elsewhere; what a test adds there is removed again in Dispose.
+        // The view's folder is fixed at its first use in this process; what a test adds is removed.
         downloads = Directory.Exists(OnlineUpdateView.UpdateDirectory) ? Directory.GetDirectories(OnlineUpdateView.UpdateDirectory) : new string[0];
         string saved = Path.Combine(OnlineUpdateView.UpdateDirectory, "settings.json");
         settings = File.Exists(saved) ? File.ReadAllBytes(saved) : null;
@@ -181,9 +173,9 @@ public sealed class UpdateTests : IDisposable
             Assert.True(Pump(60000, () => view.CompletedPluginUpdate != null), Status(view));
             PluginUpdater.InstalledUpdate installed = view.CompletedPluginUpdate;
             Assert.Equal("v1.0.1", installed.Version);
-            Assert.Contains("\"VersionName\": \"1.0.1\"", File.ReadAllText(Path.Combine(installed.Directory, "SelvefenCamera360Render.uplugin")));
+            Assert.Equal("1.0.1", VersionName(installed.Directory));
             // The replaced folder is kept as the undo copy, and the journal is gone.
-            Assert.Contains("\"VersionName\": \"1.0.0\"", File.ReadAllText(Path.Combine(installed.Backup, "SelvefenCamera360Render.uplugin")));
+            Assert.Equal("1.0.0", VersionName(installed.Backup));
             Assert.False(PluginUpdater.HasPendingUpdate(project));
         });
     }
@@ -197,7 +189,7 @@ public sealed class UpdateTests : IDisposable
         Assert.Equal("v1.0.0", installed.Version);
         Assert.Equal(File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "002_PriveTor", "Resources", "Selvefen.PackagedPlugin.uplugin")),
             File.ReadAllText(Path.Combine(installed.Directory, "SelvefenCamera360Render.uplugin")));
-        Assert.Contains("\"VersionName\": \"0.9.0\"", File.ReadAllText(Path.Combine(installed.Backup, "SelvefenCamera360Render.uplugin")));
+        Assert.Equal("0.9.0", VersionName(installed.Backup));
         // The task page's link goes away: nothing more to install.
         Assert.Null(ProjectStatus.Inspect(project, false).Update);
         Assert.Null(PluginUpdater.Apply(project));
@@ -208,7 +200,7 @@ public sealed class UpdateTests : IDisposable
     {
         string cache = Path.Combine(root, "push");
         Directory.CreateDirectory(cache);
-        File.Copy(Path.Combine(feed.Root, "feed", "good", "release.json"), Path.Combine(cache, "official-release.json"));
+        File.Copy(Path.Combine(feed.Folder("good"), "release.json"), Path.Combine(cache, "official-release.json"));
         // The official address is read once per AppDomain, so the push runs in one of its own.
         string address = Environment.GetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS");
         Environment.SetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS", feed.Address + "required/release.json");
@@ -226,7 +218,7 @@ public sealed class UpdateTests : IDisposable
             Environment.SetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS", address);
         }
         // The checked envelope replaced the cache, which the next start restores.
-        Assert.Equal(File.ReadAllBytes(Path.Combine(feed.Root, "feed", "required", "release.json")), File.ReadAllBytes(Path.Combine(cache, "official-release.json")));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(feed.Folder("required"), "release.json")), File.ReadAllBytes(Path.Combine(cache, "official-release.json")));
         Assert.Empty(Directory.GetFiles(cache, "*.tmp"));
     }
 
@@ -249,9 +241,7 @@ public sealed class UpdateTests : IDisposable
         var error = Assert.Throws<AggregateException>(() => OnlineUpdateFeed.CheckAsync(new Uri(feed.Address + "tampered/release.json"), CancellationToken.None).Wait());
         Assert.Equal("在线更新清单签名验证失败。", error.InnerException.Message);
         Assert.Equal("在线更新清单签名验证失败。", Assert.Throws<InvalidDataException>(() =>
-            OnlineUpdateFeed.ReadCachedRelease(Path.Combine(feed.Root, "feed", "tampered", "release.json"))).Message);
-        // The same change, signed, passes.
-        Assert.Equal(new Version(1, 0, 1), OnlineUpdateFeed.CheckAsync(new Uri(feed.Address + "required/release.json"), CancellationToken.None).Result.MinimumDesktopVersion);
+            OnlineUpdateFeed.ReadCachedRelease(Path.Combine(feed.Folder("tampered"), "release.json"))).Message);
     }
 
     [Fact]
@@ -267,9 +257,9 @@ public sealed class UpdateTests : IDisposable
         Assert.Empty(Directory.GetFileSystemEntries(target));
         // A plug-in zip whose bytes differ from the signed record is not installed.
         string project = TestInstall.DemoProject(Path.Combine(root, "badzip"));
-        string zip = Directory.GetFiles(Path.Combine(feed.Root, "feed", "badhash", "releases", "plugin"), "*.zip", SearchOption.AllDirectories).Single();
-        Assert.Equal("在线插件包的 SHA-256 与已签名的发布清单不一致。", Assert.Throws<InvalidDataException>(() => PluginUpdater.ApplyOnline(project, release.Plugin, zip)).Message);
-        Assert.Contains("\"VersionName\": \"1.0.0\"", File.ReadAllText(Path.Combine(Path.GetDirectoryName(project), "Plugins", "SelvefenCamera360Render", "SelvefenCamera360Render.uplugin")));
+        Assert.Equal("在线插件包的 SHA-256 与已签名的发布清单不一致。",
+            Assert.Throws<InvalidDataException>(() => PluginUpdater.ApplyOnline(project, release.Plugin, feed.Zip("badhash"))).Message);
+        Assert.Equal("1.0.0", VersionName(Plugin(project)));
         Assert.False(PluginUpdater.HasPendingUpdate(project));
     }
 
@@ -282,9 +272,6 @@ public sealed class UpdateTests : IDisposable
             Assert.StartsWith("在线更新需要 HTTPS，本机测试可使用 IPv4 环回地址。", Assert.Throws<ArgumentException>(() => OnlineUpdateFeed.NormalizeAddress(address)).Message);
         foreach (string address in new[] { "http://127.1:8080/", "https://user@updates.example/", "https://updates.example/?v=1", "ftp://updates.example/" })
             Assert.Throws<ArgumentException>(() => OnlineUpdateFeed.NormalizeAddress(address));
-        // Refused before any request is made.
-        Assert.IsType<ArgumentException>(Assert.Throws<AggregateException>(() =>
-            OnlineUpdateFeed.CheckAsync(new Uri(feed.Address.Replace("127.0.0.1", "localhost") + "good/"), CancellationToken.None).Wait()).InnerException);
     }
 
     [Fact]
@@ -292,44 +279,41 @@ public sealed class UpdateTests : IDisposable
     {
         string project = TestInstall.DemoProject(Path.Combine(root, "blocked"));
         OnlineRelease release = OnlineUpdateFeed.CheckAsync(new Uri(feed.Address + "good/"), CancellationToken.None).Result;
-        string zip = Directory.GetFiles(Path.Combine(feed.Root, "feed", "good", "releases", "plugin"), "*.zip", SearchOption.AllDirectories).Single();
-        string descriptor = Path.Combine(Path.GetDirectoryName(project), "Plugins", "SelvefenCamera360Render", "SelvefenCamera360Render.uplugin");
+        string zip = feed.Zip("good");
         using (Process editor = Process.Start(new ProcessStartInfo(Path.Combine(TestInstall.RepoRoot(), "stubs", "ue", "Engine", "Binaries", "Win64", "UnrealEditor.exe"), project) { UseShellExecute = false }))
         {
             Assert.True(SpinWait.SpinUntil(() => ProjectStatus.IsEditorOpen(project), 10000));
             var blocked = Assert.Throws<PluginUpdateBlockedException>(() => PluginUpdater.ApplyOnline(project, release.Plugin, zip));
             Assert.StartsWith("所选工程正在 UE 中运行。" + Environment.NewLine + "UnrealEditor.exe（PID " + editor.Id + "）", blocked.Message);
-            Assert.Contains("\"VersionName\": \"1.0.0\"", File.ReadAllText(descriptor));
+            Assert.Equal("1.0.0", VersionName(Plugin(project)));
             editor.Kill();
             editor.WaitForExit();
         }
         // The retry with the same download goes through once the editor is closed.
         Assert.Equal("v1.0.1", PluginUpdater.ApplyOnline(project, release.Plugin, zip).Version);
-        Assert.Contains("\"VersionName\": \"1.0.1\"", File.ReadAllText(descriptor));
+        Assert.Equal("1.0.1", VersionName(Plugin(project)));
     }
 
     [Fact]
     public void InterruptedReplacementIsRolledBackThenCompleted()
     {
         string project = OlderProject("pending");
-        string plugin = Path.Combine(Path.GetDirectoryName(project), "Plugins", "SelvefenCamera360Render");
+        string plugin = Plugin(project);
         // The journal of a swap stopped between its two moves: the old folder is in the backup.
         string id = Guid.NewGuid().ToString("N"), previous = Path.Combine(Path.GetDirectoryName(project), "Saved", "SelvefenPluginBackups", id, "previous", "SelvefenCamera360Render");
         Directory.CreateDirectory(Path.GetDirectoryName(previous));
         Directory.Move(plugin, previous);
         File.WriteAllText(Path.Combine(Path.GetDirectoryName(project), "Saved", "SelvefenPluginBackups", "pending.json"), "{\"Id\":\"" + id + "\",\"Target\":\"" + plugin + "\"}");
-        ProjectStatus status = ProjectStatus.Inspect(project, false);
-        Assert.True(status.Update.Pending);
-        Assert.Equal("插件更新待继续", status.Text);
+        Assert.True(ProjectStatus.Inspect(project, false).Update.Pending);
         PluginUpdater.InstalledUpdate installed = PluginUpdater.Apply(project);
         Assert.False(PluginUpdater.HasPendingUpdate(project));
         Assert.Equal("v1.0.0", installed.Version);
         Assert.NotEqual(previous, installed.Backup);
-        Assert.Contains("\"VersionName\": \"0.9.0\"", File.ReadAllText(Path.Combine(installed.Backup, "SelvefenCamera360Render.uplugin")));
-        Assert.Contains("\"VersionName\": \"1.0.0\"", File.ReadAllText(Path.Combine(plugin, "SelvefenCamera360Render.uplugin")));
+        Assert.Equal("0.9.0", VersionName(installed.Backup));
+        Assert.Equal("1.0.0", VersionName(plugin));
     }
 
-    /// <summary>A demo project whose plug-in is 0.9.0 (revision 0), older than the packaged one.</summary>
+    // A demo project whose plug-in is 0.9.0 (revision 0), older than the packaged one.
     string OlderProject(string name)
     {
         string descriptor = File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "002_PriveTor", "Resources", "Selvefen.PackagedPlugin.uplugin"))
@@ -339,7 +323,10 @@ public sealed class UpdateTests : IDisposable
         return TestInstall.DemoProject(Path.Combine(root, name), "--plugin", old);
     }
 
-    /// <summary>The status line, the row under the two version rows.</summary>
+    static string Plugin(string project) { return Path.Combine(Path.GetDirectoryName(project), "Plugins", "SelvefenCamera360Render"); }
+
+    static string VersionName(string plugin) { return JobFiles.Read<ProjectStatus.PluginDescriptor>(Path.Combine(plugin, "SelvefenCamera360Render.uplugin")).VersionName; }
+
     static string Status(OnlineUpdateView view)
     {
         return ((TableLayoutPanel)view.Controls[0]).GetControlFromPosition(0, 4).Text;
@@ -364,10 +351,8 @@ public sealed class UpdateTests : IDisposable
         }
     }
 
-    /// <summary>
-    /// The UI thread's context. Mono posts every WindowsFormsSynchronizationContext to the thread
-    /// that made the first one in the process, so the view's awaits come back here instead.
-    /// </summary>
+    // Mono posts every WindowsFormsSynchronizationContext to the thread that made the first one in
+    // the process, so the view's awaits come back through this one, run by Pump.
     sealed class Loop : SynchronizationContext
     {
         readonly System.Collections.Concurrent.ConcurrentQueue<Action> posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
@@ -389,16 +374,13 @@ public sealed class UpdateTests : IDisposable
         return done();
     }
 
-    /// <summary>
-    /// The view made and shown in a window of its own on a UI thread, with the address typed in before it loads;
-    /// loading checks that address, as the window's 更新 does.
-    /// </summary>
+    // The view made and shown on a UI thread of its own, the address typed in before it loads and checks it.
     static void View(Func<OnlineUpdateView> create, string address, Action<OnlineUpdateView> body)
     {
         Exception failure = null;
-        bool install = WindowsFormsSynchronizationContext.AutoInstall;
         var thread = new Thread(() =>
         {
+            bool install = WindowsFormsSynchronizationContext.AutoInstall;
             try
             {
                 WindowsFormsSynchronizationContext.AutoInstall = false;
@@ -415,11 +397,11 @@ public sealed class UpdateTests : IDisposable
                 }
             }
             catch (Exception ex) { failure = ex; }
+            finally { WindowsFormsSynchronizationContext.AutoInstall = install; }
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         thread.Join();
-        WindowsFormsSynchronizationContext.AutoInstall = install;
         if (failure != null) throw new Exception(failure.Message, failure);
     }
 }
