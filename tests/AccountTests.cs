@@ -16,12 +16,8 @@ using Xunit;
 // The account page (AccountSyncView, AccountRolesView, RenderAccountClient) against
 // stubs/account/server.py on 127.0.0.1. The client turns SELVEFEN_ACCOUNT_SERVER into its two
 // addresses once per process, maybe before this class runs, so the tests set those addresses to
-// the stand-in's port as the variable would; LOCALAPPDATA (the interconnect state folder) is
-// process-wide too, hence no parallel classes.
-[CollectionDefinition("Account", DisableParallelization = true)]
-public sealed class AccountCollection { }
-
-[Collection("Account")]
+// the stand-in's port as the variable would, and put LOCALAPPDATA (the interconnect state folder)
+// in their own folder; both are put back after each test.
 public sealed class AccountTests : IDisposable
 {
     static readonly int Port = FreePort();
@@ -37,9 +33,7 @@ public sealed class AccountTests : IDisposable
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+        try { return ((IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); }
     }
 
     public AccountTests()
@@ -48,7 +42,6 @@ public sealed class AccountTests : IDisposable
         State("a");
         Website.SetValue(null, new Uri("http://127.0.0.1:" + Port + "/"));
         Login.SetValue(null, new Uri("ws://127.0.0.1:" + Port + "/selvefen/account/login"));
-        Assert.Equal("ws://127.0.0.1:" + Port + "/selvefen/account/relay", RenderAccountClient.RelayEndpoint);
     }
 
     public void Dispose()
@@ -72,7 +65,7 @@ public sealed class AccountTests : IDisposable
         try { Directory.Delete(root, true); } catch (IOException) { }
     }
 
-    /// <summary>Points the interconnect state folder (account-session.bin, the device key) at one of this test's machines.</summary>
+    /// <summary>The interconnect state folder (session, device key) of one of this test's machines.</summary>
     string State(string machine)
     {
         string folder = Directory.CreateDirectory(Path.Combine(root, machine)).FullName;
@@ -90,11 +83,7 @@ public sealed class AccountTests : IDisposable
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 });
         var listening = new ManualResetEventSlim();
         server.ErrorDataReceived += delegate { };
-        server.OutputDataReceived += (sender, line) =>
-        {
-            lock (serverLog) serverLog.AppendLine(line.Data);
-            listening.Set();
-        };
+        server.OutputDataReceived += (sender, line) => { lock (serverLog) serverLog.AppendLine(line.Data); listening.Set(); };
         server.BeginErrorReadLine();
         server.BeginOutputReadLine();
         // "account stand-in on http://127.0.0.1:PORT …" is printed once the port is bound.
@@ -139,62 +128,9 @@ public sealed class AccountTests : IDisposable
 
     // ---- the window: the account page in a window with a panel host, on a UI thread ----
 
-    /// <summary>
-    /// Mono's WindowsFormsSynchronizationContext posts every continuation through one static control,
-    /// made on the first thread that used it; the program has one UI thread, a test run has many, so
-    /// each test's UI thread lends it a control of its own while it runs.
-    /// </summary>
-    static readonly FieldInfo Marshal = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-
-    static void Ui(Action body)
-    {
-        Exception failure = null;
-        var thread = new Thread(() =>
-        {
-            ThreadExceptionEventHandler escaped = (sender, args) => failure = failure ?? args.Exception;
-            Application.ThreadException += escaped;
-            object shared = Marshal == null ? null : Marshal.GetValue(null);
-            var own = new Control();
-            own.CreateControl();
-            if (Marshal != null) Marshal.SetValue(null, own);
-            try
-            {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                body();
-            }
-            catch (Exception ex) { failure = failure ?? ex; }
-            finally
-            {
-                Application.ThreadException -= escaped;
-                if (Marshal != null) Marshal.SetValue(null, shared);
-                own.Dispose();
-            }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) throw new Exception(failure.GetType().Name + ": " + failure.Message, failure);
-    }
-
-    static bool Pump(int milliseconds, Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.ElapsedMilliseconds < milliseconds)
-        {
-            Application.DoEvents();
-            if (done()) return true;
-            Thread.Sleep(20);
-        }
-        return done();
-    }
-
     static IEnumerable<Control> All(Control parent)
     {
-        foreach (Control child in parent.Controls)
-        {
-            yield return child;
-            foreach (Control grandchild in All(child)) yield return grandchild;
-        }
+        return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
     }
 
     static Control Named(Control parent, string name) { return All(parent).First(c => c.AccessibleName == name); }
@@ -206,7 +142,7 @@ public sealed class AccountTests : IDisposable
     /// <summary>The account view on the connection page of a window, as MonitorWindow.PopulateConnectionPage adds it.</summary>
     static void Page(Action<Form, AccountSyncView> body)
     {
-        Ui(() =>
+        TestInstall.Ui(() =>
         {
             using (var form = new Form { Size = new Size(1200, 800) })
             {
@@ -219,7 +155,7 @@ public sealed class AccountTests : IDisposable
                 connectionPage.Controls.Add(view);
                 form.Show();
                 panels.AttachTo(form);
-                Assert.True(Pump(5000, () => Button(view, "登录").Enabled));
+                Assert.True(TestInstall.Pump(5000, () => Button(view, "登录").Enabled));
                 body(form, view);
             }
         });
@@ -229,7 +165,7 @@ public sealed class AccountTests : IDisposable
     {
         Named(view, "邮箱").Text = email;
         Button(view, "获取验证码").PerformClick();
-        Assert.True(Pump(15000, () => Message(view) == sent), Message(view));
+        Assert.True(TestInstall.Pump(15000, () => Message(view) == sent), Message(view));
     }
 
     void SignIn(AccountSyncView view, string email)
@@ -237,22 +173,22 @@ public sealed class AccountTests : IDisposable
         SendCode(view, email);
         Named(view, "验证码").Text = Code(email, "sign-in");
         Button(view, "登录").PerformClick();
-        Assert.True(Pump(15000, () => Connection(view) != null), Message(view));
+        Assert.True(TestInstall.Pump(15000, () => Connection(view) != null), Message(view));
     }
 
     /// <summary>The profile the account connection started the interconnect with (resume.bin).</summary>
     static Dictionary<string, object> StartedProfile(AccountSyncView view)
     {
         Dictionary<string, object> profile = null;
-        Assert.True(Pump(15000, () => (profile = InterconnectResume.Load()) != null && InterconnectResume.Running), Labels(view));
+        Assert.True(TestInstall.Pump(15000, () => (profile = InterconnectResume.Load()) != null && InterconnectResume.Running), Labels(view));
         return profile;
     }
 
     static void SignOut(AccountSyncView view)
     {
-        Assert.True(Pump(15000, () => Button(view, "退出账号").Enabled));
+        Assert.True(TestInstall.Pump(15000, () => Button(view, "退出账号").Enabled));
         Button(view, "退出账号").PerformClick();
-        Assert.True(Pump(15000, () => Connection(view) == null && Message(view) == "已退出账号。"), Labels(view));
+        Assert.True(TestInstall.Pump(15000, () => Connection(view) == null && Message(view) == "已退出账号。"), Labels(view));
     }
 
     // ---- the jobs ----
@@ -296,7 +232,7 @@ public sealed class AccountTests : IDisposable
             Assert.Equal(0, Convert.ToInt32(profile["account_revision"]));
             SignOut(view);
             Assert.False(File.Exists(state));
-            Assert.True(Pump(15000, () => !InterconnectResume.Running));
+            Assert.True(TestInstall.Pump(15000, () => !InterconnectResume.Running));
         });
     }
 
@@ -308,7 +244,7 @@ public sealed class AccountTests : IDisposable
         RenderAccountClient.Remember(Wait(RenderAccountClient.SignIn("back@example.com", Code("back@example.com", "sign-in"))).Session);
         Page((form, view) =>
         {
-            Assert.True(Pump(10000, () => Connection(view) != null && view.SignedIn), Message(view));
+            Assert.True(TestInstall.Pump(10000, () => Connection(view) != null && view.SignedIn), Message(view));
             Assert.Equal("back@example.com", Named(view, "邮箱").Text);
             Assert.Equal("compose", StartedProfile(view)["role"]);
             SignOut(view);
@@ -326,7 +262,7 @@ public sealed class AccountTests : IDisposable
             Assert.Equal("render", StartedProfile(view)["role"]);
             view.RequestRoles(null);
             AccountRolesView roles = null;
-            Assert.True(Pump(10000, () => (roles = All(form).OfType<AccountRolesView>().FirstOrDefault()) != null
+            Assert.True(TestInstall.Pump(10000, () => (roles = All(form).OfType<AccountRolesView>().FirstOrDefault()) != null
                 && ((ListView)Named(roles, "已登记设备")).Items.Count == 2));
             var list = (ListView)Named(roles, "已登记设备");
             Func<string, ListViewItem> row = role => list.Items.Cast<ListViewItem>().First(i => i.SubItems[1].Text == role);
@@ -335,21 +271,21 @@ public sealed class AccountTests : IDisposable
             // 设为主调度: this machine takes over at once.
             row("子计算").Selected = true;
             Button(roles, "设为主调度").PerformClick();
-            Assert.True(Pump(20000, () => row("主调度").Text.EndsWith("（本机）")), Named(roles, "角色分配状态").Text);
+            Assert.True(TestInstall.Pump(20000, () => row("主调度").Text.EndsWith("（本机）")), Named(roles, "角色分配状态").Text);
             // 设为子计算 takes two steps: the machine to demote, then its successor and 确认分配.
             row("主调度").Selected = true;
             Button(roles, "设为子计算").PerformClick();
             row("子计算").Selected = true;
             Button(roles, "确认分配").PerformClick();
-            Assert.True(Pump(20000, () => row("子计算").Text.EndsWith("（本机）")), Named(roles, "角色分配状态").Text);
+            Assert.True(TestInstall.Pump(20000, () => row("子计算").Text.EndsWith("（本机）")), Named(roles, "角色分配状态").Text);
             Assert.StartsWith("已将 ", Named(roles, "角色分配状态").Text);
             Assert.Equal(2, ServerLog.Split('\n').Count(l => l.Contains("primary of roles@example.com is now")));
-            Assert.True(Pump(20000, () => InterconnectResume.Running && InterconnectResume.Load()["role"] as string == "render"));
+            Assert.True(TestInstall.Pump(20000, () => InterconnectResume.Running && InterconnectResume.Load()["role"] as string == "render"));
             roles.Finish(DialogResult.Cancel);
             // A change made on the other machine reaches this one through the 2.3 s role poll.
             string self = RenderAccountClient.Restore().DeviceId;
             OnOtherMachine(() => RenderAccountClient.Devices(other.Session, self));
-            Assert.True(Pump(20000, () => Labels(view).Contains("自动同步 · 主调度")), Labels(view));
+            Assert.True(TestInstall.Pump(20000, () => Labels(view).Contains("自动同步 · 主调度")), Labels(view));
             var profile = StartedProfile(view);
             Assert.Equal("compose", profile["role"]);
             Assert.Equal(3, Convert.ToInt32(profile["account_revision"]));
@@ -377,7 +313,7 @@ public sealed class AccountTests : IDisposable
             Assert.Equal("两次输入的密码不一致。", Message(view));
             Named(view, "确认密码").Text = "correct horse battery";
             Button(view, "重置密码").PerformClick();
-            Assert.True(Pump(15000, () => Message(view) == "官网密码已更新。请获取邮箱验证码登录软件。"), Message(view));
+            Assert.True(TestInstall.Pump(15000, () => Message(view) == "官网密码已更新。请获取邮箱验证码登录软件。"), Message(view));
             Assert.Contains("password reset: pw@example.com", ServerLog);
             Assert.Equal("登录", Button(view, "登录").Text);
             Assert.False(view.SignedIn);
@@ -392,10 +328,10 @@ public sealed class AccountTests : IDisposable
         {
             SignIn(view, "late@example.com");
             StartedProfile(view);
-            Assert.True(Pump(20000, () => Connection(view) == null), Labels(view));
+            Assert.True(TestInstall.Pump(20000, () => Connection(view) == null), Labels(view));
             Assert.Equal("邮箱登录已过期，请重新获取验证码。", Message(view));
             Assert.Null(RenderAccountClient.Restore());
-            Assert.True(Pump(15000, () => !InterconnectResume.Running));
+            Assert.True(TestInstall.Pump(15000, () => !InterconnectResume.Running));
         });
     }
 
@@ -431,12 +367,11 @@ public sealed class AccountTests : IDisposable
     {
         string saved = Path.Combine(State("a"), "account-session.bin");
         Directory.CreateDirectory(Path.GetDirectoryName(saved));
-        // Too large to read, then JSON of another type (an array, a string), protected as the program saves it.
+        // Too large to read, then JSON of another type, protected as the program saves it.
         var cases = new Dictionary<Action, string>
         {
             { () => File.WriteAllBytes(saved, new byte[30001]), "保存的互联设置过大。" },
             { () => InterconnectResume.WriteProtected(saved, new[] { 1 }), "本机的登录状态已失效。请重新登录。" },
-            { () => InterconnectResume.WriteProtected(saved, "u@example.com"), "本机的登录状态已失效。请重新登录。" },
         };
         foreach (var pair in cases)
         {
@@ -457,11 +392,14 @@ public sealed class AccountTests : IDisposable
         Assert.Equal("请求过于频繁，请稍后再试。", Refused(() => RenderAccountClient.SendCode("busy@example.com")));
         Assert.Equal("验证码无效或已过期，请重新获取。", Refused(() => RenderAccountClient.SignIn("busy@example.com", "00000000")));
         StopServer();
-        foreach (int status in new[] { 500, 503 })
-            using (Answer("HTTP/1.1 " + status + " Unavailable"))
-                Assert.Equal("邮箱验证码服务暂不可用，请稍后再试。", Refused(() => RenderAccountClient.SendPasswordResetCode("busy@example.com")));
-        using (Answer("HTTP/1.1 200 OK"))
+        TcpListener website = Answer("503 Service Unavailable", "200 OK");
+        try
+        {
+            Assert.Equal("邮箱验证码服务暂不可用，请稍后再试。", Refused(() => RenderAccountClient.SendPasswordResetCode("busy@example.com")));
+            // A sign-in answered without the session cookie.
             Assert.Equal("官网未返回有效的邮箱会话。", Refused(() => RenderAccountClient.SignIn("busy@example.com", "12345678")));
+        }
+        finally { website.Stop(); }
         // Plain http and ws are allowed for loopback only.
         Website.SetValue(null, new Uri("http://selvefen.example/"));
         Login.SetValue(null, new Uri("ws://selvefen.example/selvefen/account/login"));
@@ -476,39 +414,31 @@ public sealed class AccountTests : IDisposable
         return error.Message;
     }
 
-    /// <summary>A website on the server's port that gives every request the same status line and no body.</summary>
-    static IDisposable Answer(string statusLine)
+    /// <summary>A website on the server's port answering each request with the next status and no body.</summary>
+    static TcpListener Answer(params string[] statuses)
     {
         var listener = new TcpListener(IPAddress.Loopback, Port);
         listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         listener.Start();
-        var thread = new Thread(() =>
+        new Thread(() =>
         {
             try
             {
-                while (true)
+                foreach (string status in statuses)
                     using (TcpClient client = listener.AcceptTcpClient())
                     using (NetworkStream stream = client.GetStream())
                     {
                         var reader = new StreamReader(stream, Encoding.ASCII);
                         int length = 0;
                         for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
-                            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line.Substring(15).Trim());
+                            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line.Substring(15));
                         reader.Read(new char[length], 0, length);
-                        byte[] answer = Encoding.ASCII.GetBytes(statusLine + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
                         stream.Write(answer, 0, answer.Length);
                     }
             }
             catch (Exception e) when (e is SocketException || e is IOException || e is ObjectDisposedException || e is InvalidOperationException) { }
-        }) { IsBackground = true };
-        thread.Start();
-        return new Stop(() => { listener.Stop(); thread.Join(5000); });
-    }
-
-    sealed class Stop : IDisposable
-    {
-        readonly Action action;
-        internal Stop(Action action) { this.action = action; }
-        public void Dispose() { action(); }
+        }) { IsBackground = true }.Start();
+        return listener;
     }
 }

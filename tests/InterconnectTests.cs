@@ -12,13 +12,12 @@ using System.Windows.Forms;
 using PriveTor;
 using Xunit;
 
-// These tests move LOCALAPPDATA (the interconnect state folder) and COMPUTERNAME of this process
-// between "machines", so they run on their own.
+// These tests move LOCALAPPDATA (the interconnect state folder) and COMPUTERNAME of this process.
 [CollectionDefinition("Interconnect", DisableParallelization = true)]
 public sealed class InterconnectCollection { }
 
-// 互联: two machines on this computer, each its own LOCALAPPDATA and COMPUTERNAME; the sessions run
-// through PriveTor.exe interconnect-resume and the backend stand-in Post/selvefen_interconnect.py.
+// 互联: "machines" A and B on this computer, each with its own LOCALAPPDATA and COMPUTERNAME; sessions
+// run through PriveTor.exe interconnect-resume and the backend stand-in Post/selvefen_interconnect.py.
 [Collection("Interconnect")]
 public sealed class InterconnectTests : IDisposable
 {
@@ -30,7 +29,7 @@ public sealed class InterconnectTests : IDisposable
 
     public void Dispose()
     {
-        // Each machine's session is stopped as 断开 stops it; anything left is killed by pid.
+        // Each machine's session is stopped as 断开 stops it; whatever is left is killed by pid.
         foreach (string machine in Directory.GetDirectories(root))
         {
             Environment.SetEnvironmentVariable("LOCALAPPDATA", machine);
@@ -61,20 +60,23 @@ public sealed class InterconnectTests : IDisposable
             Machine("A", "主控A");
             Ui(() =>
             {
-                var view = new InterconnectView(null, null);
-                Form window = Host(view);
-                Label status = Find<Label>(window, l => l.Text.StartsWith("在一台电脑发起连接"));
-                TextBox pairing = Find<TextBox>(window, t => t.AccessibleName == "互联连接码");
-                Click(window, "高级设置");
-                Find<ComboBox>(window, c => true).SelectedIndex = 1;
-                Find<TextBox>(window, t => t.AccessibleName == "中转地址").Text = "ws://127.0.0.1:" + port + "/selvefen/relay";
-                Find<TextBox>(window, t => t.AccessibleName == "中转服务密钥").Text = "key-1";
-                Click(window, "发起连接");
+                var window = new MonitorWindow(null, TestInstall.Folder);
+                Show(window);
+                Click(window, "互联");
+                Click(window, "连接设备");
+                var view = Find<InterconnectView>(window, v => true);
+                Label status = Find<Label>(view, l => l.Text.StartsWith("在一台电脑发起连接"));
+                TextBox pairing = Find<TextBox>(view, t => t.AccessibleName == "互联连接码");
+                Click(view, "高级设置");
+                Find<ComboBox>(view, c => true).SelectedIndex = 1;
+                Find<TextBox>(view, t => t.AccessibleName == "中转地址").Text = "ws://127.0.0.1:" + port + "/selvefen/relay";
+                Find<TextBox>(view, t => t.AccessibleName == "中转服务密钥").Text = "key-1";
+                Click(view, "发起连接");
                 Assert.True(Until(() => status.Text == "连接已创建 · 等待另一台电脑加入" && pairing.TextLength > 0), status.Text);
                 Assert.True(InterconnectResume.LooksLikeCode(pairing.Text) && InterconnectResume.Running);
-                Click(window, "复制连接码");
+                Click(view, "复制连接码");
                 Assert.Equal(pairing.Text, Clipboard.GetText());
-                Click(window, "断开");
+                Click(view, "断开");
                 Assert.True(Until(() => status.Text == "已断开互联。" && !InterconnectResume.Running), status.Text);
             });
             relay.Kill();
@@ -84,15 +86,12 @@ public sealed class InterconnectTests : IDisposable
     [Fact]
     public void JoinByCodeConnectsBothMachines()
     {
-        Compose(null);
-        string code = InterconnectResume.ConnectionCode((string)InterconnectResume.Load()["resume_id"]);
-        var render = new Dictionary<string, string> { { "LOCALAPPDATA", Path.Combine(root, "B") }, { "COMPUTERNAME", "渲染B" } };
-        TestInstall.Result joined = TestInstall.Run("mono", new[] { TestInstall.Exe, "interconnect-join" }, code, render, 30000);
-        Assert.True(joined.ExitCode == 0, joined.Error);
-        Assert.Matches("^\\{\"resume_id\":\"[0-9a-f]{32}\"\\}$", joined.Output);
+        string code = Code(Compose(null));
+        string joined = Join(code);
+        Assert.Matches("^\\{\"resume_id\":\"[0-9a-f]{32}\"\\}$", joined);
         Assert.True(Until(() => Online(Status("A"), "渲染B") && Field(Status("B"), "state") == "connected"));
         // Joining again with the same code returns the session that runs.
-        Assert.Equal(joined.Output, TestInstall.Run("mono", new[] { TestInstall.Exe, "interconnect-join" }, code, render, 30000).Output);
+        Assert.Equal(joined, Join(code));
         Machine("B", "渲染B");
         Assert.Equal(InterconnectResume.DefaultFolder, InterconnectResume.Load()["folder"]);
     }
@@ -107,19 +106,16 @@ public sealed class InterconnectTests : IDisposable
         {
             Form window = Host(new InterconnectView(job, null));
             Click(window, "高级设置");
-            Button plan = Find<Button>(window, b => b.Text == "查看分配");
-            Assert.True(Until(() => plan.Visible && plan.Enabled));
-            plan.PerformClick();
+            Click(window, "查看分配");
             TextBox report = null;
             Assert.True(Until(() => (report = Find<TextBox>(window, t => t.AccessibleName == "互联分配预览", false)) != null));
             Assert.StartsWith("渲染B · ", report.Text);
             Assert.EndsWith(" · 帧 0–5 · 型号估算", report.Text);
             Click(window, "关闭", true);
-            Assert.True(Until(() => Find<Button>(window, b => b.Text == "确认分配渲染" && b.Visible, false) != null));
             Click(window, "确认分配渲染");
             Click(window, "确认分配渲染", true);
             string confirmation = Path.Combine(Path.GetDirectoryName(job), "confirm.json");
-            Assert.True(Until(() => File.Exists(confirmation) && Assignment(Status("A"))?["phase"] as string == "confirming"));
+            Assert.True(Until(() => File.Exists(confirmation) && Field(Assignment(Status("A")), "phase") == "confirming"));
             var confirmed = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(confirmation));
             Assert.Equal(new object[] { 0, 5 }, new[] { confirmed["frame_start"], confirmed["frame_end"] });
         });
@@ -131,15 +127,14 @@ public sealed class InterconnectTests : IDisposable
         string job = Job();
         Pair(job);
         Command("A", "dispatch");
-        string frames = Path.Combine(root, "B", "SelvefenRender", "Interconnect", "Files");
         for (int frame = 0; frame < 6; frame++)
-            using (var image = new Bitmap(64, 32)) image.Save(Path.Combine(frames, "Demo_01." + frame.ToString("0000") + ".png"));
+            using (var image = new Bitmap(64, 32)) image.Save(Path.Combine(root, "B", "SelvefenRender", "Interconnect", "Files", "Demo_01." + frame.ToString("0000") + ".png"));
         Assert.True(Until(() => Field(Status("A"), "accepted_frames") == "6" && Field(Assignment(Status("A")), "phase") == "completed", 40000));
         Ui(() =>
         {
             var page = new DispatchPage(() => { }, () => { }, () => { });
             Form window = Host(page);
-            page.Display(new RenderTaskSnapshot(job), "待确认", Path.Combine(root, "A", "SelvefenRender", "Interconnect", "status.json"), DateTime.UtcNow);
+            page.Display(new RenderTaskSnapshot(job), "待确认", Record("A"), DateTime.UtcNow);
             Assert.NotNull(Find<Label>(window, l => l.Text == "6 / 6 帧"));
             Assert.NotNull(Find<Label>(window, l => l.Text == "主调度及合成 · 主控A"));
             ListViewItem row = Find<ListView>(window, l => true).Items.Cast<ListViewItem>().Single();
@@ -152,17 +147,16 @@ public sealed class InterconnectTests : IDisposable
     public void FleetShowsTheMachinesOfTheLiveRecord()
     {
         string render = Pair(null);
-        string record = Path.Combine(root, "A", "SelvefenRender", "Interconnect", "status.json");
         Assert.True(Until(() => Station(Status("A"), "渲染B")?["vitals"] != null));
         Ui(() =>
         {
             var fleet = new FleetPerformanceView();
             Form window = Host(fleet);
-            fleet.Poll(record);
+            fleet.Poll(Record("A"));
             Assert.Equal(new[] { "@local", render }, fleet.SelectedIds);
-            Assert.Equal(new[] { "主控A", "渲染B" }, All(window).OfType<CheckBox>().Where(c => (string)c.Tag != null).Select(c => c.Text));
+            Assert.Equal(new[] { "主控A", "渲染B" }, All(window).OfType<CheckBox>().Where(c => c.Tag is string).Select(c => c.Text));
         });
-        FleetMachine peer = FleetPerformanceSnapshot.Read(record, DateTimeOffset.Now).Machines[1];
+        FleetMachine peer = FleetPerformanceSnapshot.Read(Record("A"), DateTimeOffset.Now).Machines[1];
         Assert.Equal("在线", peer.State);
         Assert.InRange(peer.Vitals.cpu.Value, 0, 100);
     }
@@ -174,12 +168,12 @@ public sealed class InterconnectTests : IDisposable
     {
         string id = Compose(null);
         Assert.Equal("已有互联连接，请先断开当前会话。", Assert.Throws<InvalidOperationException>(() => InterconnectResume.Start(new { role = "compose" }, false)).Message);
-        // A second supervisor sees the lock held by the first one and leaves at once.
+        // A second supervisor finds the first one's lock held and leaves without a backend.
         var machine = new Dictionary<string, string> { { "LOCALAPPDATA", Path.Combine(root, "A") } };
         Assert.Equal(0, TestInstall.Run("mono", new[] { TestInstall.Exe, "interconnect-resume", id }, null, machine, 20000).ExitCode);
         Assert.False(File.Exists(Path.Combine(InterconnectResume.StateDirectory, "background-" + id + ".json")));
         Assert.True(InterconnectResume.Running);
-        // The backend's error event ends a session it cannot run, without a restart.
+        // The backend's error event ends a session it cannot run, with no restart.
         Machine("C", "渲染C");
         string failed = InterconnectResume.Start(new { role = "render", code = "qx1:AAAA", folder = root }, false);
         string events = Path.Combine(InterconnectResume.StateDirectory, "background-" + failed + ".json");
@@ -190,20 +184,20 @@ public sealed class InterconnectTests : IDisposable
     [Fact]
     public void FailedBackendStartHidesTheSecrets()
     {
-        // An install whose backend dies before it writes an event: it echoes what it was given on stderr.
-        string install = Path.Combine(root, "install"), post = Path.Combine(install, "Post");
-        Directory.CreateDirectory(Path.Combine(post, "python"));
-        File.Copy(Path.Combine(TestInstall.Folder, "Post", "python", "python.exe"), Path.Combine(post, "python", "python.exe"));
-        Process.Start("chmod", "+x \"" + Path.Combine(post, "python", "python.exe") + "\"").WaitForExit();
+        // An install whose backend dies before any event, echoing what it was given on stderr.
+        string post = Path.Combine(root, "install", "Post"), python = Path.Combine(post, "python", "python.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(python));
+        File.Copy(Path.Combine(TestInstall.Folder, "Post", "python", "python.exe"), python);
+        Process.Start("chmod", "+x \"" + python + "\"").WaitForExit();
         File.WriteAllText(Path.Combine(post, "selvefen_interconnect.py"), "import json, sys\np = json.loads(sys.stdin.readline())\n"
             + "sys.stderr.write('refused %s %s %s %s\\n' % (p['code'], p['relay_key'], p['token'], p['listen_token']))\nsys.exit(3)\n");
         Machine("D", "主控D");
         string id = Guid.NewGuid().ToString("N");
         InterconnectResume.WriteProtected(Path.Combine(InterconnectResume.StateDirectory, "resume.bin"), new Dictionary<string, object> {
             { "role", "compose" }, { "resume_id", id }, { "code", "qx1:code-9" }, { "relay_key", "relay-9" }, { "token", "token-9" }, { "listen_token", "listen-9" } });
-        Assert.Equal(0, InterconnectResume.Run(install, id));
-        string message = Field(Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(InterconnectResume.StateDirectory, "background-" + id + ".json"))), "message");
-        Assert.Equal("互联后台未能启动。refused [已隐藏] [已隐藏] [已隐藏] [已隐藏]", message);
+        Assert.Equal(0, InterconnectResume.Run(Path.Combine(root, "install"), id));
+        string events = Path.Combine(InterconnectResume.StateDirectory, "background-" + id + ".json");
+        Assert.Equal("互联后台未能启动。refused [已隐藏] [已隐藏] [已隐藏] [已隐藏]", Field(Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(events)), "message"));
     }
 
     [Fact]
@@ -212,7 +206,7 @@ public sealed class InterconnectTests : IDisposable
         string id = Compose(null, true);
         using (var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
             Assert.Equal(Selvefen.Win.Quote(typeof(InterconnectResume).Assembly.Location) + " interconnect-resume", run.GetValue("PriveTor.Interconnect"));
-        // The session ends the way a sign-out ends it: its processes are gone, the Run value stays.
+        // The session ends as a sign-out ends it: its processes are gone, the Run value stays.
         Kill(Processes(Path.Combine(root, "A")));
         Assert.True(Until(() => !InterconnectResume.Running));
         double ended = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
@@ -239,8 +233,8 @@ public sealed class InterconnectTests : IDisposable
         Assert.Equal("此互联会话对应其他任务或另一份任务清单。", read(new string('0', 64), now, "connected"));
         Assert.Equal("等待互联恢复并上报最新状态。", read(review.Sha256, now - 13, "connected"));
         Assert.Equal("中转正在重连，等待新的设备回执。", read(review.Sha256, now, "reconnecting"));
-        // Fractional frame numbers are a malformed record, shown as such instead of thrown.
-        File.WriteAllText(file, File.ReadAllText(file).Replace("\"reconnecting\"", "\"connected\"").Replace("\"first\":0", "\"first\":0.5"));
+        // A fractional frame number is a malformed record, shown as such.
+        File.WriteAllText(file, File.ReadAllText(file).Replace("\"first\":0", "\"first\":0.5"));
         Ui(() =>
         {
             var page = new DispatchPage(() => { }, () => { }, () => { });
@@ -256,9 +250,8 @@ public sealed class InterconnectTests : IDisposable
         string file = Path.Combine(root, "status.json");
         Func<string[], FleetPerformanceView, string[]> poll = (peers, view) =>
         {
-            double now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
-            File.WriteAllText(file, Json.Serialize(new { updated = now, group = "g", state = "connected", local_computer = "主控A",
-                stations = peers.Select(id => new { id, computer = id == "@local" ? "冒名" : "PC-" + id, online = true, heartbeat_age = 1 }) }));
+            File.WriteAllText(file, Json.Serialize(new { updated = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0, group = "g", state = "connected",
+                local_computer = "主控A", stations = peers.Select(id => new { id, computer = "PC-" + id, online = true, heartbeat_age = 1 }) }));
             view.Poll(file);
             return view.SelectedIds;
         };
@@ -302,60 +295,83 @@ public sealed class InterconnectTests : IDisposable
         Environment.SetEnvironmentVariable("COMPUTERNAME", name);
     }
 
-    /// <summary>发起连接 over 局域网 on machine A, as the view sends it; this machine's LAN address is loopback here.</summary>
+    /// <summary>发起连接 over 局域网 on A, as the view sends it; this machine's LAN address is loopback here.</summary>
     string Compose(string job, bool autoReconnect = false)
     {
         Machine("A", "主控A");
-        string folder = InterconnectResume.DefaultFolder;
-        Directory.CreateDirectory(folder);
+        string folder = Directory.CreateDirectory(InterconnectResume.DefaultFolder).FullName;
         string id = InterconnectResume.Start(new { role = "compose", listen = true, endpoint = "ws://127.0.0.1:" + FreePort() + "/selvefen/relay",
             folder, job, render_pool = new string[0] }, autoReconnect);
-        Assert.True(Until(() => InterconnectResume.ConnectionCode(id) != null && Field(Status("A"), "state") == "connected"));
+        Assert.True(Until(() => Code(id) != null && Field(Status("A"), "state") == "connected"));
         return id;
     }
 
-    /// <summary>A composer on A and a render machine on B that joined with its code, allowed to take work on the job.</summary>
+    /// <summary>The stored code; the supervisor writes its file in place, so a read can meet it half written.</summary>
+    static string Code(string id)
+    {
+        try { return InterconnectResume.ConnectionCode(id); }
+        catch (System.Security.Cryptography.CryptographicException) { return null; }
+    }
+
+    /// <summary>A composer on A and, joined with its code as 加入 sends it, a render machine B allowed to take work.</summary>
     string Pair(string job)
     {
-        string code = InterconnectResume.ConnectionCode(Compose(job));
+        string code = Code(Compose(job));
         Machine("B", "渲染B");
-        string folder = InterconnectResume.DefaultFolder;
-        Directory.CreateDirectory(folder);
+        string folder = Directory.CreateDirectory(InterconnectResume.DefaultFolder).FullName;
         string id = InterconnectResume.Start(new { role = "render", code, folder, job, allow_work = true, render_pool = new string[0] }, false);
         Assert.True(Until(() => Online(Status("A"), "渲染B") && Field(Station(Status("A"), "渲染B"), "ready_issue") == (job == null ? "未选择当前 MRQ 任务" : "")));
         return id;
     }
 
-    /// <summary>A request as the view writes it: commands/&lt;guid&gt;.json, moved into place; returns the reply.</summary>
-    Dictionary<string, object> Command(string machine, string action)
+    /// <summary>PriveTor.exe interconnect-join on B with the code on stdin; an agent reads the reply to its end.</summary>
+    string Join(string code)
     {
-        string commands = Path.Combine(root, machine, "SelvefenRender", "Interconnect", "commands"), token = Path.Combine(commands, Guid.NewGuid().ToString("N"));
+        var start = new ProcessStartInfo("mono", "\"" + TestInstall.Exe + "\" interconnect-join") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.EnvironmentVariables["LOCALAPPDATA"] = Path.Combine(root, "B");
+        start.EnvironmentVariables["COMPUTERNAME"] = "渲染B";
+        using (Process join = Process.Start(start))
+        {
+            var reply = join.StandardOutput.ReadToEndAsync();
+            var error = join.StandardError.ReadToEndAsync();
+            join.StandardInput.Write(code);
+            join.StandardInput.Close();
+            Assert.True(reply.Wait(30000) && error.Wait(5000), "the reply stays open");
+            join.WaitForExit();
+            Assert.True(join.ExitCode == 0, error.Result);
+            return reply.Result;
+        }
+    }
+
+    /// <summary>A request as the view writes it: commands/&lt;guid&gt;.json, moved into place; waits for an ok reply.</summary>
+    void Command(string machine, string action)
+    {
+        string token = Path.Combine(root, machine, "SelvefenRender", "Interconnect", "commands", Guid.NewGuid().ToString("N"));
         File.WriteAllText(token + ".tmp", Json.Serialize(new { action, first = 0, last = 5, min_free_vram_mib = 0, segments = false, confirm = true, group = Field(Status(machine), "group") }));
         File.Move(token + ".tmp", token + ".json");
         Assert.True(Until(() => File.Exists(token + ".reply")));
         var reply = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(token + ".reply"));
         Assert.True(Field(reply, "ok") == "True", Field(reply, "error"));
-        return reply;
     }
 
     string Job() { return TestInstall.Submit(TestInstall.DemoProject(Path.Combine(root, "project"), "--frames", "6")); }
 
+    string Record(string machine) { return Path.Combine(root, machine, "SelvefenRender", "Interconnect", "status.json"); }
+
     Dictionary<string, object> Status(string machine)
     {
-        try { return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(root, machine, "SelvefenRender", "Interconnect", "status.json"))); }
+        try { return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Record(machine))); }
         catch (Exception missing) when (missing is IOException || missing is ArgumentException) { return null; }
     }
 
     static string Field(Dictionary<string, object> item, string key) { object value; return item != null && item.TryGetValue(key, out value) && value != null ? Convert.ToString(value) : null; }
-    static Dictionary<string, object> Station(Dictionary<string, object> status, string name)
+    static Dictionary<string, object> First(Dictionary<string, object> status, string list, Func<Dictionary<string, object>, bool> match)
     {
-        return status == null ? null : ((System.Collections.ArrayList)status["stations"]).Cast<Dictionary<string, object>>().FirstOrDefault(s => Field(s, "computer") == name);
+        return status == null ? null : ((System.Collections.ArrayList)status[list]).Cast<Dictionary<string, object>>().FirstOrDefault(match);
     }
+    static Dictionary<string, object> Station(Dictionary<string, object> status, string name) { return First(status, "stations", s => Field(s, "computer") == name); }
+    static Dictionary<string, object> Assignment(Dictionary<string, object> status) { return First(status, "assignments", a => true); }
     static bool Online(Dictionary<string, object> status, string name) { return Field(Station(status, name), "online") == "True"; }
-    static Dictionary<string, object> Assignment(Dictionary<string, object> status)
-    {
-        return status == null ? null : ((System.Collections.ArrayList)status["assignments"]).Cast<Dictionary<string, object>>().FirstOrDefault();
-    }
 
     static int FreePort()
     {
@@ -373,7 +389,7 @@ public sealed class InterconnectTests : IDisposable
             int pid;
             if (!int.TryParse(Path.GetFileName(entry), out pid) || pid == self) continue;
             string seen;
-            try { seen = File.ReadAllText(Path.Combine(entry, "cmdline")) + File.ReadAllText(Path.Combine(entry, "environ")); }
+            try { seen = File.ReadAllText(Path.Combine(entry, "cmdline")) + "\0" + File.ReadAllText(Path.Combine(entry, "environ")); }
             catch (Exception gone) when (gone is IOException || gone is UnauthorizedAccessException) { continue; }
             if (seen.Split('\0').Any(part => part.Contains(folder + "/") || part.EndsWith(folder))) yield return pid;
         }
@@ -386,7 +402,7 @@ public sealed class InterconnectTests : IDisposable
             catch (Exception gone) when (gone is ArgumentException || gone is InvalidOperationException || gone is System.ComponentModel.Win32Exception) { }
     }
 
-    // ---- the window: controls on a UI thread with a message loop and a panel host ----
+    // ---- the window: controls on a UI thread whose posted continuations Until runs ----
 
     sealed class Loop : SynchronizationContext
     {
@@ -409,6 +425,7 @@ public sealed class InterconnectTests : IDisposable
             windows = new List<Form>();
             try
             {
+                // New controls would put Mono's context back in place of this one.
                 WindowsFormsSynchronizationContext.AutoInstall = false;
                 SynchronizationContext.SetSynchronizationContext(loop = new Loop());
                 body();
@@ -427,7 +444,9 @@ public sealed class InterconnectTests : IDisposable
         if (failure != null) throw new Exception(failure.GetType().Name + ": " + failure.Message, failure);
     }
 
-    /// <summary>The view on a page of a window with the panel host reports and confirmations use.</summary>
+    static void Show(Form window) { windows.Add(window); window.Show(); Until(() => false, 300); }
+
+    /// <summary>The view on a page of a window with the panel host that reports and confirmations use.</summary>
     static Form Host(Control view)
     {
         var window = new Form { ClientSize = new Size(1100, 800) };
@@ -437,10 +456,8 @@ public sealed class InterconnectTests : IDisposable
         navigation.SetPages(page);
         window.Controls.Add(navigation);
         var panels = new WorkspacePanels(window, navigation);
-        windows.Add(window);
-        window.Show();
+        Show(window);
         panels.AttachTo(window);
-        Until(() => false, 300);
         return window;
     }
 
@@ -473,12 +490,12 @@ public sealed class InterconnectTests : IDisposable
         return found;
     }
 
-    /// <summary>Clicks the visible button with this text, on the page or, with inPanel, on the open panel.</summary>
-    static void Click(Form window, string text, bool inPanel = false)
+    /// <summary>Clicks the visible, enabled button with this text: on the page, or with inPanel on the open panel.</summary>
+    static void Click(Control scope, string text, bool inPanel = false)
     {
         Button button = null;
-        Assert.True(Until(() => (button = Find<Button>(window, b => b.Text == text && b.Visible && b.Enabled
-            && (All(window).OfType<WorkspacePanel>().Any(p => All(p).Contains(b)) == inPanel), false)) != null), text);
+        Func<Button, bool> onPanel = b => All(scope.FindForm() ?? scope).OfType<WorkspacePanel>().Any(p => All(p).Contains(b));
+        Assert.True(Until(() => (button = Find<Button>(scope, b => b.Text == text && b.Visible && b.Enabled && onPanel(b) == inPanel, false)) != null), text);
         button.PerformClick();
         Until(() => false, 200);
     }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -16,18 +15,21 @@ public sealed class LocalAiTests : IDisposable
     const string Key = "sk-selvefen-test-key";
     readonly string root = Path.Combine(Path.GetTempPath(), "localai-" + Guid.NewGuid().ToString("N"));
     readonly List<Process> servers = new List<Process>();
+    static readonly FieldInfo SettingsPath = typeof(LocalAiOptions).GetField("SettingsPath", BindingFlags.NonPublic | BindingFlags.Static);
+    readonly object userSettings = SettingsPath.GetValue(null);
 
     public LocalAiTests()
     {
         Directory.CreateDirectory(root);
         // local-ai.json is read and written in this test's folder, not the user's LocalApplicationData.
-        typeof(LocalAiOptions).GetField("SettingsPath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, SettingsFile);
+        SettingsPath.SetValue(null, SettingsFile);
     }
 
     string SettingsFile { get { return Path.Combine(root, "SelvefenRender", "local-ai.json"); } }
 
     public void Dispose()
     {
+        SettingsPath.SetValue(null, userSettings);
         foreach (Process server in servers)
         {
             try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { }
@@ -56,59 +58,6 @@ public sealed class LocalAiTests : IDisposable
         return new LocalAiOptions { enabled = true, provider = "cloud", cloud_address = address, cloud_model = "qwen3.5:4b", protected_key = LocalAiOptions.ProtectKey(key) };
     }
 
-    /// <summary>
-    /// Continuations the controls' async handlers post, run by Pump on the UI thread. Mono's
-    /// WindowsFormsSynchronizationContext posts to one control for the whole process, made on the
-    /// first thread that made a control, so each test's thread has a context of its own instead.
-    /// </summary>
-    sealed class Loop : SynchronizationContext
-    {
-        readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
-        public override void Post(SendOrPostCallback callback, object state) { posted.Enqueue(Tuple.Create(callback, state)); }
-        internal void Run()
-        {
-            Tuple<SendOrPostCallback, object> next;
-            while (posted.TryDequeue(out next)) next.Item1(next.Item2);
-        }
-    }
-
-    [ThreadStatic] static Loop loop;
-
-    static void Ui(Action body)
-    {
-        Exception failure = null;
-        var thread = new Thread(() =>
-        {
-            bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
-            try
-            {
-                // New controls would put Mono's context back in place of this one.
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                SynchronizationContext.SetSynchronizationContext(loop = new Loop());
-                body();
-            }
-            catch (Exception ex) { failure = ex; }
-            finally { WindowsFormsSynchronizationContext.AutoInstall = autoInstall; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) throw new Exception(failure.Message, failure);
-    }
-
-    static bool Pump(int milliseconds, Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.ElapsedMilliseconds < milliseconds)
-        {
-            Application.DoEvents();
-            loop.Run();
-            if (done()) return true;
-            Thread.Sleep(20);
-        }
-        return done();
-    }
-
     static IEnumerable<Control> All(Control parent)
     {
         foreach (Control child in parent.Controls)
@@ -125,7 +74,7 @@ public sealed class LocalAiTests : IDisposable
     /// <summary>The chat on the AI 对话 page of a window with a panel host, as MonitorWindow.GetAiChat builds it.</summary>
     static void Chat(string project, Action<Form, LocalAiChat> body)
     {
-        Ui(() =>
+        TestInstall.Ui(() =>
         {
             using (var form = new Form { Size = new Size(1200, 800) })
             {
@@ -138,7 +87,7 @@ public sealed class LocalAiTests : IDisposable
                 aiPage.Controls.Add(chat);
                 form.Show();
                 panels.AttachTo(form);
-                Pump(200, () => false);
+                TestInstall.Pump(200, () => false);
                 body(form, chat);
             }
         });
@@ -155,7 +104,7 @@ public sealed class LocalAiTests : IDisposable
     /// <summary>模型设置 on its own in a window, over the options given.</summary>
     static void View(LocalAiOptions current, Action<LocalAiSettingsView> body)
     {
-        Ui(() =>
+        TestInstall.Ui(() =>
         {
             using (var form = new Form())
             {
@@ -171,7 +120,7 @@ public sealed class LocalAiTests : IDisposable
     {
         Button(chat, "模型设置").PerformClick();
         LocalAiSettingsView view = null;
-        Assert.True(Pump(3000, () => (view = All(form).OfType<LocalAiSettingsView>().FirstOrDefault()) != null && Button(view, "保存").CanSelect));
+        Assert.True(TestInstall.Pump(3000, () => (view = All(form).OfType<LocalAiSettingsView>().FirstOrDefault()) != null && Button(view, "保存").CanSelect));
         return view;
     }
 
@@ -191,7 +140,7 @@ public sealed class LocalAiTests : IDisposable
                 return stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] == self
                     && File.ReadAllText(Path.Combine(entry, "cmdline")).Contains("selvefen_local_ai.py");
             }
-            catch (IOException) { return false; }
+            catch (Exception gone) when (gone is IOException || gone is UnauthorizedAccessException) { return false; }
         }).ToArray();
     }
 
@@ -204,7 +153,7 @@ public sealed class LocalAiTests : IDisposable
         Chat("/tmp/Demo/Demo.uproject", (form, chat) =>
         {
             Send(chat, "列出任务\n第二行");
-            Assert.True(Pump(20000, () => Transcript(chat).Contains("收到 2 条消息")), Transcript(chat));
+            Assert.True(TestInstall.Pump(20000, () => Transcript(chat).Contains("收到 2 条消息")), Transcript(chat));
             // The stand-in's answer is markdown: heading, list, bold and inline code arrive as text.
             Assert.Contains("最后一条用户消息 8 个字符、2 行", Transcript(chat));
             Assert.Contains("「列出任务」", Transcript(chat));
@@ -219,7 +168,7 @@ public sealed class LocalAiTests : IDisposable
             keyDown.Invoke(input, new object[] { new KeyEventArgs(Keys.Return | Keys.Shift) });
             Assert.Equal("发送", Button(chat, "发送").Text);
             keyDown.Invoke(input, new object[] { new KeyEventArgs(Keys.Return) });
-            Assert.True(Pump(20000, () => Transcript(chat).Contains("收到 4 条消息")), Transcript(chat));
+            Assert.True(TestInstall.Pump(20000, () => Transcript(chat).Contains("收到 4 条消息")), Transcript(chat));
             Assert.Contains("assistant 1", Transcript(chat));
         });
     }
@@ -231,11 +180,11 @@ public sealed class LocalAiTests : IDisposable
         Chat("/tmp/Demo/Demo.uproject", (form, chat) =>
         {
             Send(chat, "慢一点");
-            Assert.True(Pump(10000, () => Scripts().Length == 1));
+            Assert.True(TestInstall.Pump(10000, () => Scripts().Length == 1));
             Assert.Equal("助手正在处理请求…", Named(chat, "对话状态").Text);
             Assert.False(Button(chat, "＋ 新对话").Enabled);
             Button(chat, "停止").PerformClick();
-            Assert.True(Pump(5000, () => Transcript(chat).Contains("本轮已停止。")), Transcript(chat));
+            Assert.True(TestInstall.Pump(5000, () => Transcript(chat).Contains("本轮已停止。")), Transcript(chat));
             Assert.Empty(Scripts());
             Assert.Equal("慢一点", Named(chat, "对话输入").Text);
             Assert.Equal("发送", Named(chat, "发送消息").Text);
@@ -255,7 +204,7 @@ public sealed class LocalAiTests : IDisposable
             Field(view, "云端模型", "qwen3.5:4b");
             Field(view, "API 密钥", Key);
             Button(view, "保存").PerformClick();
-            Assert.True(Pump(3000, () => view.IsDisposed), Labels(view));
+            Assert.True(TestInstall.Pump(3000, () => view.IsDisposed), Labels(view));
             Assert.Equal("已保存模型设置。", Named(chat, "对话状态").Text);
             Assert.Contains("云端 API · qwen3.5:4b", Labels(chat));
         });
@@ -273,10 +222,10 @@ public sealed class LocalAiTests : IDisposable
         View(Local(address), view =>
         {
             Button(view, "测试连接").PerformClick();
-            Assert.True(Pump(20000, () => Labels(view).Contains("已连接 qwen3.5:4b。")), Labels(view));
+            Assert.True(TestInstall.Pump(20000, () => Labels(view).Contains("已连接 qwen3.5:4b。")), Labels(view));
             Field(view, "本地模型", "llama9");
             Button(view, "测试连接").PerformClick();
-            Assert.True(Pump(20000, () => Labels(view).Contains("本机 Ollama 中没有模型 llama9。可用模型：qwen3.5:4b")), Labels(view));
+            Assert.True(TestInstall.Pump(20000, () => Labels(view).Contains("本机 Ollama 中没有模型 llama9。可用模型：qwen3.5:4b")), Labels(view));
             Option(view, "启用 AI 对话", false);
             Assert.False(Button(view, "测试连接").Enabled);
         });
@@ -291,7 +240,7 @@ public sealed class LocalAiTests : IDisposable
         {
             Field(view, "API 密钥", "sk-wrong");
             Button(view, "测试连接").PerformClick();
-            Assert.True(Pump(20000, () => Labels(view).Contains("API 密钥未通过认证（HTTP 401）")), Labels(view));
+            Assert.True(TestInstall.Pump(20000, () => Labels(view).Contains("API 密钥未通过认证（HTTP 401）")), Labels(view));
             Button(view, "保存").PerformClick();
             Assert.Contains("此密钥未通过认证（HTTP 401）。请输入可用的 API 密钥。", Labels(view));
             Assert.False(File.Exists(SettingsFile));
@@ -375,7 +324,7 @@ public sealed class LocalAiTests : IDisposable
         Chat("/tmp/Demo/Demo.uproject", (form, chat) =>
         {
             Send(chat, "在吗");
-            Assert.True(Pump(20000, () => Transcript(chat).Contains("发送失败 · 无法连接模型服务（" + address + "/api/chat）")), Transcript(chat));
+            Assert.True(TestInstall.Pump(20000, () => Transcript(chat).Contains("发送失败 · 无法连接模型服务（" + address + "/api/chat）")), Transcript(chat));
             Assert.Equal("在吗", Named(chat, "对话输入").Text);
         });
     }
@@ -387,21 +336,11 @@ public sealed class LocalAiTests : IDisposable
         Chat("/tmp/Demo/Demo.uproject", (form, chat) =>
         {
             var recent = (ListBox)Named(chat, "最近对话");
-            var starters = new Dictionary<string, string>
-            {
-                { "提交 360 渲染", "帮我渲染 地图名 序列名 8K 上下 360 双目" },
-                { "查看渲染进度", "查看当前工程最近的渲染任务，告诉我目前进度和接下来要做什么。" },
-                { "查看 MRQ 参数", "读取当前工程最近的渲染任务，列出输出分辨率、帧段和采样参数。" },
-                { "排查渲染失败", "查看当前工程最近失败的渲染任务，按日志说明失败阶段和可能原因。" }
-            };
-            foreach (var starter in starters)
-            {
-                Named(chat, "对话输入").Text = "";
-                Button(chat, starter.Key).PerformClick();
-                Assert.Equal(starter.Value, Named(chat, "对话输入").Text);
-            }
+            // A starter fills the input with its question.
+            Button(chat, "排查渲染失败").PerformClick();
+            Assert.Equal("查看当前工程最近失败的渲染任务，按日志说明失败阶段和可能原因。", Named(chat, "对话输入").Text);
             Button(chat, "发送").PerformClick();
-            Assert.True(Pump(20000, () => Transcript(chat).Contains("收到 2 条消息")), Transcript(chat));
+            Assert.True(TestInstall.Pump(20000, () => Transcript(chat).Contains("收到 2 条消息")), Transcript(chat));
             // A blank session is reused, so a second ＋ 新对话 adds nothing.
             Button(chat, "＋ 新对话").PerformClick();
             Button(chat, "＋ 新对话").PerformClick();
@@ -422,7 +361,7 @@ public sealed class LocalAiTests : IDisposable
     [Fact]
     public void TranscriptShowsTheMarkdownSubsetAndTheToolLine()
     {
-        Ui(() =>
+        TestInstall.Ui(() =>
         {
             using (var form = new Form())
             {

@@ -31,16 +31,19 @@ public sealed class MonitorWindowTests : IDisposable
         // The explorer.exe stand-in, with the folders it was asked to open kept for the checks.
         File.WriteAllText(Path.Combine(bin, "explorer.exe"), "#!/bin/sh\n\"" + Path.Combine(TestInstall.RepoRoot(), "stubs", "bin", "explorer.exe") + "\" \"$@\" >> \"" + Opened + "\"\n");
         Process.Start("chmod", "+x \"" + Path.Combine(bin, "explorer.exe") + "\"").WaitForExit();
+        // The data files keep the folder of their first use (read here, before XDG_DATA_HOME
+        // changes); this window's go to this test's.
+        foreach (string[] file in new[] { new[] { "JobFiles", "History", "latest.json" }, new[] { "JobFiles", "Selection", "selected-project.json" },
+            new[] { "JobFiles", "Preferences", "preferences.json" }, new[] { "OnlineUpdateView", "UpdateDirectory", "Updates" },
+            new[] { "OnlineUpdateView", "SettingsPath", "Updates/settings.json" }, new[] { "LocalAiOptions", "SettingsPath", "local-ai.json" } })
+        {
+            FieldInfo field = typeof(JobFiles).Assembly.GetType(file[0]).GetField(file[1], BindingFlags.NonPublic | BindingFlags.Static);
+            dataFiles[field] = field.GetValue(null);
+            field.SetValue(null, Data(file[2]));
+        }
         Variable("PATH", bin + ":" + Path.Combine(TestInstall.RepoRoot(), "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         Variable("XDG_DATA_HOME", Path.Combine(root, "data"));
         Variable("SELVEFEN_STANDIN_FRAME_SECONDS", "0.05");
-        // JobFiles keeps the data folder of its first use; this window's files go to this test's.
-        foreach (string name in new[] { "History", "Selection", "Preferences" })
-        {
-            FieldInfo field = typeof(JobFiles).GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
-            dataFiles[field] = field.GetValue(null);
-            field.SetValue(null, Data(Path.GetFileName((string)dataFiles[field])));
-        }
     }
 
     public void Dispose()

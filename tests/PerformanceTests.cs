@@ -5,17 +5,11 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using System.Windows.Forms;
 using PriveTor;
 using Xunit;
 
-// The window changes PATH and XDG_DATA_HOME of this process, so these tests run on their own.
-[CollectionDefinition("Performance", DisableParallelization = true)]
-public sealed class PerformanceCollection { }
-
 // 渲染 › 本机性能: the local readings of this machine, through the window's own classes.
-[Collection("Performance")]
 public sealed class PerformanceTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "performance-" + Guid.NewGuid().ToString("N"));
@@ -75,7 +69,7 @@ public sealed class PerformanceTests : IDisposable
                 return table.GetControlFromPosition(1, table.GetRow(label)).Text;
             };
             List<PerformanceChart> charts = null;
-            bool ready = Pump(20000, () =>
+            bool ready = TestInstall.Pump(20000, () =>
             {
                 charts = All(window).OfType<PerformanceChart>().ToList();
                 return charts.Count >= 3 && charts.All(c => (c.AccessibleDescription ?? "").EndsWith("，最近六十秒", StringComparison.Ordinal)) &&
@@ -192,41 +186,18 @@ public sealed class PerformanceTests : IDisposable
         }
     }
 
-    /// <summary>Runs the window's message loop until done says so or the time is up.</summary>
-    static bool Pump(int milliseconds, Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.ElapsedMilliseconds < milliseconds)
-        {
-            Application.DoEvents();
-            if (done()) return true;
-            Thread.Sleep(50);
-        }
-        return done();
-    }
-
-    /// <summary>The monitor window with no project, shown on a thread of its own as Program starts it.</summary>
+    /// <summary>The monitor window with no project, shown on a UI thread of its own as Program starts it.</summary>
     static void Window(Action<MonitorWindow> body)
     {
-        Exception failure = null;
-        var thread = new Thread(() =>
+        TestInstall.Ui(() =>
         {
-            try
+            using (var window = new MonitorWindow(null, TestInstall.Folder))
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-                using (var window = new MonitorWindow(null, TestInstall.Folder))
-                {
-                    window.Show();
-                    Pump(1500, () => false);
-                    try { body(window); }
-                    finally { window.Close(); }
-                }
+                window.Show();
+                TestInstall.Pump(1500, () => false);
+                try { body(window); }
+                finally { window.Close(); }
             }
-            catch (Exception ex) { failure = ex; }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) throw new Exception(failure.Message, failure);
     }
 }

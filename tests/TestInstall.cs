@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 // The build output as the README starts it: out/PriveTor is the install, stubs/bin is on PATH.
@@ -75,5 +77,55 @@ static class TestInstall
         Result submitted = Run(Path.Combine(RepoRoot(), "stubs", "ue", "submit-job"), all);
         Assert.True(submitted.ExitCode == 0, submitted.Error);
         return submitted.Output.Trim();
+    }
+
+    /// <summary>
+    /// Continuations that the controls' async handlers post, run by Pump on the test's UI thread.
+    /// Mono's WindowsFormsSynchronizationContext posts to one control for the whole process, made on
+    /// the first thread that made a control, so each UI thread has a context of its own instead.
+    /// </summary>
+    sealed class Loop : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<Action> posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        public override void Post(SendOrPostCallback callback, object state) { posted.Enqueue(() => callback(state)); }
+        public override void Send(SendOrPostCallback callback, object state) { callback(state); }
+        internal void Run() { Action next; while (posted.TryDequeue(out next)) next(); }
+    }
+
+    /// <summary>Runs body on an STA thread of its own with the Loop context; rethrows its failure.</summary>
+    internal static void Ui(Action body)
+    {
+        Exception failure = null;
+        var thread = new Thread(() =>
+        {
+            bool install = WindowsFormsSynchronizationContext.AutoInstall;
+            try
+            {
+                // New controls would put Mono's context back in place of this one.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new Loop());
+                body();
+            }
+            catch (Exception ex) { failure = ex; }
+            finally { WindowsFormsSynchronizationContext.AutoInstall = install; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure != null) throw new Exception(failure.Message, failure);
+    }
+
+    /// <summary>Pumps window messages and posted continuations until done, or the time is up.</summary>
+    internal static bool Pump(int milliseconds, Func<bool> done)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < milliseconds)
+        {
+            Application.DoEvents();
+            ((Loop)SynchronizationContext.Current).Run();
+            if (done()) return true;
+            Thread.Sleep(20);
+        }
+        return done();
     }
 }

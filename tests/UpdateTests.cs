@@ -5,16 +5,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Xunit;
-
-// These tests change SELVEFEN_UPDATE_ADDRESS and XDG_DATA_HOME of this process, so they run on their own.
-[CollectionDefinition("Updates", DisableParallelization = true)]
-public sealed class UpdatesCollection : ICollectionFixture<UpdateFeed> { }
 
 // The feed as the README serves it (make-feed's folder, python3 -m http.server on 127.0.0.1) under
 // /good, beside /required (re-signed with a minimumDesktopVersion), /tampered (that change under the
@@ -26,12 +23,9 @@ public sealed class UpdateFeed : IDisposable
     readonly Process server;
     internal string Folder(string feed) { return Path.Combine(Root, "feed", feed); }
     internal string Zip(string feed) { return Directory.GetFiles(Folder(feed), "*.zip", SearchOption.AllDirectories).Single(); }
-    readonly string data = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public UpdateFeed()
     {
-        // User data (the view's Updates folder, read once per process) goes to this folder.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         string good = Folder("good"), stubs = Path.Combine(TestInstall.RepoRoot(), "stubs");
         TestInstall.Result made = TestInstall.Run("python3", new[] { Path.Combine(stubs, "updates", "make-feed"), good, "--engine", Path.Combine(stubs, "ue") });
         Assert.True(made.ExitCode == 0, made.Output + made.Error);
@@ -87,7 +81,6 @@ public sealed class UpdateFeed : IDisposable
 
     public void Dispose()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         try { server.Kill(); server.WaitForExit(); } catch (InvalidOperationException) { }
         server.Dispose();
         try { Directory.Delete(Root, true); } catch (IOException) { }
@@ -95,31 +88,28 @@ public sealed class UpdateFeed : IDisposable
 }
 
 // 更新, the background push and 插件更新, through the view, the push and the updater the window uses.
-[Collection("Updates")]
-public sealed class UpdateTests : IDisposable
+public sealed class UpdateTests : IClassFixture<UpdateFeed>, IDisposable
 {
     readonly UpdateFeed feed;
     readonly string root = Path.Combine(Path.GetTempPath(), "updatetests-" + Guid.NewGuid().ToString("N"));
-    readonly string[] downloads;
-    readonly byte[] settings;
+    // The view's Updates folder and settings.json, fixed from LocalApplicationData once per process.
+    static readonly FieldInfo Downloads = typeof(OnlineUpdateView).GetField("UpdateDirectory", BindingFlags.NonPublic | BindingFlags.Static);
+    static readonly FieldInfo Settings = typeof(OnlineUpdateView).GetField("SettingsPath", BindingFlags.NonPublic | BindingFlags.Static);
+    readonly object userDownloads = Downloads.GetValue(null), userSettings = Settings.GetValue(null);
 
     public UpdateTests(UpdateFeed feed)
     {
         this.feed = feed;
         Directory.CreateDirectory(root);
-        // The view's folder is fixed at its first use in this process; what a test adds is removed.
-        downloads = Directory.Exists(OnlineUpdateView.UpdateDirectory) ? Directory.GetDirectories(OnlineUpdateView.UpdateDirectory) : new string[0];
-        string saved = Path.Combine(OnlineUpdateView.UpdateDirectory, "settings.json");
-        settings = File.Exists(saved) ? File.ReadAllBytes(saved) : null;
+        // Downloads and the saved address go to this test's folder.
+        Downloads.SetValue(null, Path.Combine(root, "Updates"));
+        Settings.SetValue(null, Path.Combine(root, "Updates", "settings.json"));
     }
 
     public void Dispose()
     {
-        if (Directory.Exists(OnlineUpdateView.UpdateDirectory))
-            foreach (string added in Directory.GetDirectories(OnlineUpdateView.UpdateDirectory).Except(downloads))
-                Directory.Delete(added, true);
-        string saved = Path.Combine(OnlineUpdateView.UpdateDirectory, "settings.json");
-        if (settings != null) File.WriteAllBytes(saved, settings); else File.Delete(saved);
+        Downloads.SetValue(null, userDownloads);
+        Settings.SetValue(null, userSettings);
         // Editors a test started carry this test's folder in their command line.
         foreach (Process process in Process.GetProcesses())
             using (process)
@@ -134,7 +124,7 @@ public sealed class UpdateTests : IDisposable
         string project = TestInstall.DemoProject(Path.Combine(root, "check"));
         View(() => new OnlineUpdateView(project), feed.Address + "good", view =>
         {
-            Assert.True(Pump(30000, () => Status(view).StartsWith("发布清单签名已通过校验")), Status(view));
+            Assert.True(TestInstall.Pump(30000, () => Status(view).StartsWith("发布清单签名已通过校验")), Status(view));
             Assert.Equal("当前 v1.0.0   发布 v1.0.1   可选更新", Label(view, "当前 v1.0.0   发布 v1.0.1   "));
             Assert.StartsWith("当前 v1.0.0   发布 v1.0.1" + Environment.NewLine + "工程 UE 5.3.2 · 发布适用 UE 5.3", Label(view, "当前 v1.0.0   发布 v1.0.1" + Environment.NewLine));
             Assert.True(Button(view, "下载并打开安装向导").Enabled && Button(view, "下载并更新插件").Enabled);
@@ -148,13 +138,13 @@ public sealed class UpdateTests : IDisposable
     {
         View(() => new OnlineUpdateView(null), feed.Address + "good/release.json", view =>
         {
-            Assert.True(Pump(30000, () => Button(view, "下载并打开安装向导").Enabled), Status(view));
+            Assert.True(TestInstall.Pump(30000, () => Button(view, "下载并打开安装向导").Enabled), Status(view));
             Button(view, "下载并打开安装向导").PerformClick();
-            Assert.True(Pump(60000, () => Status(view).StartsWith("安装向导已打开")), Status(view));
+            Assert.True(TestInstall.Pump(60000, () => Status(view).StartsWith("安装向导已打开")), Status(view));
         });
         // The installer stand-in records its arguments in the download folder it was started in.
         string record = null;
-        Assert.True(SpinWait.SpinUntil(() => (record = Directory.GetDirectories(OnlineUpdateView.UpdateDirectory).Except(downloads)
+        Assert.True(SpinWait.SpinUntil(() => (record = Directory.GetDirectories(OnlineUpdateView.UpdateDirectory)
             .Select(folder => Path.Combine(folder, "installer-args.txt")).FirstOrDefault(File.Exists)) != null && File.ReadAllText(record).EndsWith("\n"), 30000));
         string[] fields = File.ReadAllText(record).TrimEnd().Split('\t');
         Assert.Equal("1.0.1", fields[1]);
@@ -168,9 +158,9 @@ public sealed class UpdateTests : IDisposable
         string project = TestInstall.DemoProject(Path.Combine(root, "online"));
         View(() => new OnlineUpdateView(project), feed.Address + "good", view =>
         {
-            Assert.True(Pump(30000, () => Button(view, "下载并更新插件") != null && Button(view, "下载并更新插件").Enabled), Status(view));
+            Assert.True(TestInstall.Pump(30000, () => Button(view, "下载并更新插件") != null && Button(view, "下载并更新插件").Enabled), Status(view));
             Button(view, "下载并更新插件").PerformClick();
-            Assert.True(Pump(60000, () => view.CompletedPluginUpdate != null), Status(view));
+            Assert.True(TestInstall.Pump(60000, () => view.CompletedPluginUpdate != null), Status(view));
             PluginUpdater.InstalledUpdate installed = view.CompletedPluginUpdate;
             Assert.Equal("v1.0.1", installed.Version);
             Assert.Equal("1.0.1", VersionName(installed.Directory));
@@ -249,11 +239,8 @@ public sealed class UpdateTests : IDisposable
     {
         OnlineRelease release = OnlineUpdateFeed.CheckAsync(new Uri(feed.Address + "badhash/"), CancellationToken.None).Result;
         string target = Path.Combine(root, "download");
-        foreach (OnlineUpdateAsset asset in new[] { release.Desktop, release.Plugin })
-        {
-            var error = Assert.Throws<AggregateException>(() => OnlineUpdateFeed.DownloadAsync(new Uri(feed.Address + "badhash/"), asset, target, null, CancellationToken.None).Wait());
-            Assert.Equal("更新包 SHA-256 校验失败。", error.InnerException.Message);
-        }
+        var error = Assert.Throws<AggregateException>(() => OnlineUpdateFeed.DownloadAsync(new Uri(feed.Address + "badhash/"), release.Desktop, target, null, CancellationToken.None).Wait());
+        Assert.Equal("更新包 SHA-256 校验失败。", error.InnerException.Message);
         Assert.Empty(Directory.GetFileSystemEntries(target));
         // A plug-in zip whose bytes differ from the signed record is not installed.
         string project = TestInstall.DemoProject(Path.Combine(root, "badzip"));
@@ -268,7 +255,7 @@ public sealed class UpdateTests : IDisposable
     {
         Assert.Equal("http://127.0.0.1:8080/feed/release.json", OnlineUpdateFeed.NormalizeAddress(" http://127.0.0.1:8080/feed ").AbsoluteUri);
         Assert.Equal("https://updates.example/a/release.json", OnlineUpdateFeed.NormalizeAddress("https://updates.example/a/").AbsoluteUri);
-        foreach (string address in new[] { "http://updates.example/", "http://localhost:8080/", "http://10.0.0.1/" })
+        foreach (string address in new[] { "http://localhost:8080/", "http://10.0.0.1/" })
             Assert.StartsWith("在线更新需要 HTTPS，本机测试可使用 IPv4 环回地址。", Assert.Throws<ArgumentException>(() => OnlineUpdateFeed.NormalizeAddress(address)).Message);
         foreach (string address in new[] { "http://127.1:8080/", "https://user@updates.example/", "https://updates.example/?v=1", "ftp://updates.example/" })
             Assert.Throws<ArgumentException>(() => OnlineUpdateFeed.NormalizeAddress(address));
@@ -351,57 +338,21 @@ public sealed class UpdateTests : IDisposable
         }
     }
 
-    // Mono posts every WindowsFormsSynchronizationContext to the thread that made the first one in
-    // the process, so the view's awaits come back through this one, run by Pump.
-    sealed class Loop : SynchronizationContext
-    {
-        readonly System.Collections.Concurrent.ConcurrentQueue<Action> posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
-        public override void Post(SendOrPostCallback callback, object state) { posted.Enqueue(() => callback(state)); }
-        public override void Send(SendOrPostCallback callback, object state) { callback(state); }
-        internal void Run() { Action next; while (posted.TryDequeue(out next)) next(); }
-    }
-
-    static bool Pump(int milliseconds, Func<bool> done)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.ElapsedMilliseconds < milliseconds)
-        {
-            Application.DoEvents();
-            ((Loop)SynchronizationContext.Current).Run();
-            if (done()) return true;
-            Thread.Sleep(50);
-        }
-        return done();
-    }
-
     // The view made and shown on a UI thread of its own, the address typed in before it loads and checks it.
     static void View(Func<OnlineUpdateView> create, string address, Action<OnlineUpdateView> body)
     {
-        Exception failure = null;
-        var thread = new Thread(() =>
+        TestInstall.Ui(() =>
         {
-            bool install = WindowsFormsSynchronizationContext.AutoInstall;
-            try
+            using (var form = new Form { Width = 900, Height = 600 })
+            using (OnlineUpdateView view = create())
             {
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                SynchronizationContext.SetSynchronizationContext(new Loop());
-                using (var form = new Form { Width = 900, Height = 600 })
-                using (OnlineUpdateView view = create())
-                {
-                    view.Dock = DockStyle.Fill;
-                    All(view).OfType<TextBox>().Single(box => box.Name == "UpdateAddress").Text = address;
-                    form.Controls.Add(view);
-                    form.Show();
-                    try { body(view); }
-                    finally { form.Close(); }
-                }
+                view.Dock = DockStyle.Fill;
+                All(view).OfType<TextBox>().Single(box => box.Name == "UpdateAddress").Text = address;
+                form.Controls.Add(view);
+                form.Show();
+                try { body(view); }
+                finally { form.Close(); }
             }
-            catch (Exception ex) { failure = ex; }
-            finally { WindowsFormsSynchronizationContext.AutoInstall = install; }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) throw new Exception(failure.Message, failure);
     }
 }

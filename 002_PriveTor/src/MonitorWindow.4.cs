@@ -200,8 +200,9 @@ internal sealed partial class MonitorWindow : Form
     {
         try
         {
-            var start = new ProcessStartInfo(path) { UseShellExecute = true };
-            // The process handle is disposed right away, because only the shell launch is needed.
+            // Explorer opens the file with the program the shell associates with it, as a shell
+            // launch does. The process handle is disposed right away, because only the launch is needed.
+            var start = new ProcessStartInfo("explorer.exe", Selvefen.Win.Quote(path));
             using(Process.Start(start)) { }
         }
         catch(Exception error) { WorkspacePanels.Report(owner, "无法打开文件", error.Message); }

@@ -98,6 +98,9 @@ internal static class InterconnectResume {
     }
     private static System.Diagnostics.Process Launch(string arguments) {
         var info=new System.Diagnostics.ProcessStartInfo(AppPath,arguments){UseShellExecute=true,WindowStyle=System.Diagnostics.ProcessWindowStyle.Hidden,WorkingDirectory=System.IO.Path.GetDirectoryName(AppPath)};
+        // Mono's shell execute hands this process's standard handles to the supervisor, so a caller
+        // reading a verb's reply to its end would wait for the whole session; Windows passes none.
+        if(System.Environment.OSVersion.Platform==System.PlatformID.Unix) { info.UseShellExecute=false;info.RedirectStandardInput=info.RedirectStandardOutput=info.RedirectStandardError=true; }
         return System.Diagnostics.Process.Start(info);
     }
     private static void LaunchSession(string id) {
