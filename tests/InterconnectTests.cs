@@ -61,7 +61,7 @@ public sealed class InterconnectTests : IDisposable
             Ui(() =>
             {
                 var window = new MonitorWindow(null, TestInstall.Folder);
-                Show(window);
+                Open(window);
                 Click(window, "互联");
                 Click(window, "连接设备");
                 var view = Find<InterconnectView>(window, v => true);
@@ -295,7 +295,7 @@ public sealed class InterconnectTests : IDisposable
         Environment.SetEnvironmentVariable("COMPUTERNAME", name);
     }
 
-    /// <summary>发起连接 over 局域网 on A, as the view sends it; this machine's LAN address is loopback here.</summary>
+    // 发起连接 over 局域网 on A, as the view sends it; the LAN address is loopback here.
     string Compose(string job, bool autoReconnect = false)
     {
         Machine("A", "主控A");
@@ -306,14 +306,14 @@ public sealed class InterconnectTests : IDisposable
         return id;
     }
 
-    /// <summary>The stored code; the supervisor writes its file in place, so a read can meet it half written.</summary>
+    // The supervisor writes the code's file in place, so a read can meet it half written.
     static string Code(string id)
     {
         try { return InterconnectResume.ConnectionCode(id); }
         catch (System.Security.Cryptography.CryptographicException) { return null; }
     }
 
-    /// <summary>A composer on A and, joined with its code as 加入 sends it, a render machine B allowed to take work.</summary>
+    // A composer on A and, joined with its code as 加入 sends it, a render machine B allowed to take work.
     string Pair(string job)
     {
         string code = Code(Compose(job));
@@ -324,7 +324,7 @@ public sealed class InterconnectTests : IDisposable
         return id;
     }
 
-    /// <summary>PriveTor.exe interconnect-join on B with the code on stdin; an agent reads the reply to its end.</summary>
+    // PriveTor.exe interconnect-join on B with the code on stdin; an agent reads the reply to its end.
     string Join(string code)
     {
         var start = new ProcessStartInfo("mono", "\"" + TestInstall.Exe + "\" interconnect-join") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -343,7 +343,7 @@ public sealed class InterconnectTests : IDisposable
         }
     }
 
-    /// <summary>A request as the view writes it: commands/&lt;guid&gt;.json, moved into place; waits for an ok reply.</summary>
+    // A request as the view writes it: commands/<guid>.json, moved into place; then its ok reply.
     void Command(string machine, string action)
     {
         string token = Path.Combine(root, machine, "SelvefenRender", "Interconnect", "commands", Guid.NewGuid().ToString("N"));
@@ -380,7 +380,7 @@ public sealed class InterconnectTests : IDisposable
         try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
     }
 
-    /// <summary>Processes other than this one whose command line or environment names the folder.</summary>
+    // Processes other than this one whose command line or environment names the folder.
     static IEnumerable<int> Processes(string folder)
     {
         int self = Process.GetCurrentProcess().Id;
@@ -425,7 +425,6 @@ public sealed class InterconnectTests : IDisposable
             windows = new List<Form>();
             try
             {
-                // New controls would put Mono's context back in place of this one.
                 WindowsFormsSynchronizationContext.AutoInstall = false;
                 SynchronizationContext.SetSynchronizationContext(loop = new Loop());
                 body();
@@ -444,9 +443,7 @@ public sealed class InterconnectTests : IDisposable
         if (failure != null) throw new Exception(failure.GetType().Name + ": " + failure.Message, failure);
     }
 
-    static void Show(Form window) { windows.Add(window); window.Show(); Until(() => false, 300); }
-
-    /// <summary>The view on a page of a window with the panel host that reports and confirmations use.</summary>
+    // The view on a page of a window with the panel host that reports and confirmations use.
     static Form Host(Control view)
     {
         var window = new Form { ClientSize = new Size(1100, 800) };
@@ -456,9 +453,16 @@ public sealed class InterconnectTests : IDisposable
         navigation.SetPages(page);
         window.Controls.Add(navigation);
         var panels = new WorkspacePanels(window, navigation);
-        Show(window);
+        Open(window);
         panels.AttachTo(window);
         return window;
+    }
+
+    static void Open(Form window)
+    {
+        windows.Add(window);
+        window.Show();
+        Until(() => false, 300);
     }
 
     static bool Until(Func<bool> done, int milliseconds = 20000)
@@ -490,7 +494,7 @@ public sealed class InterconnectTests : IDisposable
         return found;
     }
 
-    /// <summary>Clicks the visible, enabled button with this text: on the page, or with inPanel on the open panel.</summary>
+    // Clicks the visible, enabled button with this text: on the page, or with inPanel on the open panel.
     static void Click(Control scope, string text, bool inPanel = false)
     {
         Button button = null;
