@@ -498,7 +498,7 @@ internal sealed partial class MonitorWindow : Form
     {
         pages.SelectedPage = interconnectPage;
         interconnectTabs.SelectedPage = connectionPage;
-        PopulateConnectionPage();
+        PopulateConnectionPage(true);
     }
 
     void PopulateConnectionPage(bool account = false)
