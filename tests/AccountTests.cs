@@ -1,17 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static TestInstall;
 
 // The account page (AccountSyncView, AccountRolesView, RenderAccountClient) against
 // stubs/account/server.py on 127.0.0.1. The client turns SELVEFEN_ACCOUNT_SERVER into its two
@@ -20,7 +19,7 @@ using Xunit;
 // in their own folder; both are put back after each test.
 public sealed class AccountTests : IDisposable
 {
-    static readonly int Port = FreePort();
+    static readonly int Port = TestInstall.FreePort();
     static readonly FieldInfo Website = typeof(RenderAccountClient).GetField("websiteOrigin", BindingFlags.NonPublic | BindingFlags.Static);
     static readonly FieldInfo Login = typeof(RenderAccountClient).GetField("signInEndpoint", BindingFlags.NonPublic | BindingFlags.Static);
     readonly object fixedWebsite = Website.GetValue(null), fixedLogin = Login.GetValue(null);
@@ -28,13 +27,6 @@ public sealed class AccountTests : IDisposable
     readonly string previousState = Environment.GetEnvironmentVariable("LOCALAPPDATA");
     readonly StringBuilder serverLog = new StringBuilder();
     Process server;
-
-    static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        try { return ((IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); }
-    }
 
     public AccountTests()
     {
@@ -47,17 +39,7 @@ public sealed class AccountTests : IDisposable
     public void Dispose()
     {
         // A session still running is stopped the way 退出账号 stops it, then the server goes.
-        foreach (string folder in Directory.GetDirectories(root))
-        {
-            Environment.SetEnvironmentVariable("LOCALAPPDATA", folder);
-            try
-            {
-                var profile = InterconnectResume.Load();
-                if (profile != null) InterconnectResume.Stop((string)profile["resume_id"]);
-                for (int wait = 0; InterconnectResume.Running && wait < 150; wait++) Thread.Sleep(100);
-            }
-            catch (Exception e) when (e is IOException || e is InvalidDataException || e is CryptographicException) { }
-        }
+        TestInstall.StopSessions(root);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", previousState);
         Website.SetValue(null, fixedWebsite);
         Login.SetValue(null, fixedLogin);
@@ -128,36 +110,18 @@ public sealed class AccountTests : IDisposable
 
     // ---- the window: the account page in a window with a panel host, on a UI thread ----
 
-    static IEnumerable<Control> All(Control parent)
-    {
-        return parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
-    }
-
-    static Control Named(Control parent, string name) { return All(parent).First(c => c.AccessibleName == name); }
-    static Button Button(Control parent, string text) { return All(parent).OfType<Button>().First(b => b.Text == text); }
     static string Message(AccountSyncView view) { return Named(view, "登录状态").Text; }
     static InterconnectView Connection(AccountSyncView view) { return All(view).OfType<InterconnectView>().FirstOrDefault(); }
-    static string Labels(Control parent) { return string.Join("\n", All(parent).OfType<Label>().Select(l => l.Text)); }
 
     /// <summary>The account view on the connection page of a window, as MonitorWindow.PopulateConnectionPage adds it.</summary>
     static void Page(Action<Form, AccountSyncView> body)
     {
         TestInstall.Ui(() =>
         {
-            using (var form = new Form { Size = new Size(1200, 800) })
-            {
-                var pages = new WorkspaceNavigation("主导航", true, 24);
-                var connectionPage = new Panel { Text = "连接设备" };
-                pages.SetPages(connectionPage);
-                form.Controls.Add(pages);
-                var panels = new WorkspacePanels(form, pages);
-                var view = new AccountSyncView(null, null);
-                connectionPage.Controls.Add(view);
-                form.Show();
-                panels.AttachTo(form);
-                Assert.True(TestInstall.Pump(5000, () => Button(view, "登录").Enabled));
-                body(form, view);
-            }
+            var view = new AccountSyncView(null, null);
+            Form form = TestInstall.Host(view);
+            Assert.True(TestInstall.Pump(5000, () => Button(view, "登录").Enabled));
+            body(form, view);
         });
     }
 

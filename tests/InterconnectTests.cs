@@ -4,13 +4,11 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using PriveTor;
 using Xunit;
+using static TestInstall;
 
 // These tests move LOCALAPPDATA (the interconnect state folder) and COMPUTERNAME of this process.
 [CollectionDefinition("Interconnect", DisableParallelization = true)]
@@ -30,18 +28,8 @@ public sealed class InterconnectTests : IDisposable
     public void Dispose()
     {
         // Each machine's session is stopped as 断开 stops it; whatever is left is killed by pid.
-        foreach (string machine in Directory.GetDirectories(root))
-        {
-            Environment.SetEnvironmentVariable("LOCALAPPDATA", machine);
-            try
-            {
-                var profile = InterconnectResume.Load();
-                if (profile != null) InterconnectResume.Stop((string)profile["resume_id"]);
-                Until(() => !InterconnectResume.Running, 10000);
-            }
-            catch (Exception ignored) when (ignored is IOException || ignored is System.Security.Cryptography.CryptographicException) { }
-        }
-        Kill(Processes(root));
+        StopSessions(root);
+        Kill(root);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", localData);
         Environment.SetEnvironmentVariable("COMPUTERNAME", computer);
         try { Directory.Delete(root, true); } catch (IOException) { }
@@ -58,10 +46,8 @@ public sealed class InterconnectTests : IDisposable
         {
             relay.StandardOutput.ReadLine();
             Machine("A", "主控A");
-            Ui(() =>
+            Window(null, window =>
             {
-                var window = new MonitorWindow(null, TestInstall.Folder);
-                Open(window);
                 Click(window, "互联");
                 Click(window, "连接设备");
                 var view = Find<InterconnectView>(window, v => true);
@@ -207,7 +193,7 @@ public sealed class InterconnectTests : IDisposable
         using (var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
             Assert.Equal(Selvefen.Win.Quote(typeof(InterconnectResume).Assembly.Location) + " interconnect-resume", run.GetValue("PriveTor.Interconnect"));
         // The session ends as a sign-out ends it: its processes are gone, the Run value stays.
-        Kill(Processes(Path.Combine(root, "A")));
+        Kill(Path.Combine(root, "A"));
         Assert.True(Until(() => !InterconnectResume.Running));
         double ended = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
         InterconnectResume.EnsureStarted();
@@ -373,119 +359,9 @@ public sealed class InterconnectTests : IDisposable
     static Dictionary<string, object> Assignment(Dictionary<string, object> status) { return First(status, "assignments", a => true); }
     static bool Online(Dictionary<string, object> status, string name) { return Field(Station(status, name), "online") == "True"; }
 
-    static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        try { return ((IPEndPoint)listener.LocalEndpoint).Port; } finally { listener.Stop(); }
-    }
-
-    // Processes other than this one whose command line or environment names the folder.
-    static IEnumerable<int> Processes(string folder)
-    {
-        int self = Process.GetCurrentProcess().Id;
-        foreach (string entry in Directory.GetDirectories("/proc"))
-        {
-            int pid;
-            if (!int.TryParse(Path.GetFileName(entry), out pid) || pid == self) continue;
-            string seen;
-            try { seen = File.ReadAllText(Path.Combine(entry, "cmdline")) + "\0" + File.ReadAllText(Path.Combine(entry, "environ")); }
-            catch (Exception gone) when (gone is IOException || gone is UnauthorizedAccessException) { continue; }
-            if (seen.Split('\0').Any(part => part.Contains(folder + "/") || part.EndsWith(folder))) yield return pid;
-        }
-    }
-
-    static void Kill(IEnumerable<int> pids)
-    {
-        foreach (int pid in pids.ToArray())
-            try { using (Process left = Process.GetProcessById(pid)) left.Kill(); }
-            catch (Exception gone) when (gone is ArgumentException || gone is InvalidOperationException || gone is System.ComponentModel.Win32Exception) { }
-    }
-
     // ---- the window: controls on a UI thread whose posted continuations Until runs ----
 
-    sealed class Loop : SynchronizationContext
-    {
-        readonly System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted = new System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
-        public override void Post(SendOrPostCallback callback, object state) { posted.Enqueue(Tuple.Create(callback, state)); }
-        internal void Run() { Tuple<SendOrPostCallback, object> next; while (posted.TryDequeue(out next)) next.Item1(next.Item2); }
-    }
-
-    [ThreadStatic] static Loop loop;
-    [ThreadStatic] static List<Form> windows;
-
-    static void Ui(Action body)
-    {
-        Exception failure = null;
-        var thread = new Thread(() =>
-        {
-            bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
-            ThreadExceptionEventHandler escaped = (sender, args) => failure = failure ?? args.Exception;
-            Application.ThreadException += escaped;
-            windows = new List<Form>();
-            try
-            {
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                SynchronizationContext.SetSynchronizationContext(loop = new Loop());
-                body();
-            }
-            catch (Exception ex) { failure = failure ?? ex; }
-            finally
-            {
-                foreach (Form window in windows) window.Dispose();
-                Application.ThreadException -= escaped;
-                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
-            }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) throw new Exception(failure.GetType().Name + ": " + failure.Message, failure);
-    }
-
-    // The view on a page of a window with the panel host that reports and confirmations use.
-    static Form Host(Control view)
-    {
-        var window = new Form { ClientSize = new Size(1100, 800) };
-        var navigation = new WorkspaceNavigation("互联", true);
-        var page = new Panel { Text = "连接设备" };
-        page.Controls.Add(view);
-        navigation.SetPages(page);
-        window.Controls.Add(navigation);
-        var panels = new WorkspacePanels(window, navigation);
-        Open(window);
-        panels.AttachTo(window);
-        return window;
-    }
-
-    static void Open(Form window)
-    {
-        windows.Add(window);
-        window.Show();
-        Until(() => false, 300);
-    }
-
-    static bool Until(Func<bool> done, int milliseconds = 20000)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.ElapsedMilliseconds < milliseconds)
-        {
-            Application.DoEvents();
-            if (loop != null) loop.Run();
-            if (done()) return true;
-            Thread.Sleep(30);
-        }
-        return done();
-    }
-
-    static IEnumerable<Control> All(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            yield return child;
-            foreach (Control inner in All(child)) yield return inner;
-        }
-    }
+    static bool Until(Func<bool> done, int milliseconds = 20000) { return Pump(milliseconds, done); }
 
     static T Find<T>(Control parent, Func<T, bool> match, bool required = true) where T : Control
     {

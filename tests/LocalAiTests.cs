@@ -1,13 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static TestInstall;
 
 // AI 对话 and 模型设置 against stubs/ai/server.py, through Post/selvefen_local_ai.py of the install.
 public sealed class LocalAiTests : IDisposable
@@ -58,38 +58,13 @@ public sealed class LocalAiTests : IDisposable
         return new LocalAiOptions { enabled = true, provider = "cloud", cloud_address = address, cloud_model = "qwen3.5:4b", protected_key = LocalAiOptions.ProtectKey(key) };
     }
 
-    static IEnumerable<Control> All(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            yield return child;
-            foreach (Control grandchild in All(child)) yield return grandchild;
-        }
-    }
-
-    static Control Named(Control parent, string name) { return All(parent).First(c => c.AccessibleName == name); }
-    static Button Button(Control parent, string text) { return All(parent).OfType<Button>().First(b => b.Text == text); }
-    static string Labels(Control parent) { return string.Join("\n", All(parent).OfType<Label>().Select(l => l.Text)); }
-
     /// <summary>The chat on the AI 对话 page of a window with a panel host, as MonitorWindow.GetAiChat builds it.</summary>
     static void Chat(string project, Action<Form, LocalAiChat> body)
     {
         TestInstall.Ui(() =>
         {
-            using (var form = new Form { Size = new Size(1200, 800) })
-            {
-                var pages = new WorkspaceNavigation("主导航", true, 24);
-                var aiPage = new Panel { Text = "AI 对话" };
-                pages.SetPages(aiPage);
-                form.Controls.Add(pages);
-                var panels = new WorkspacePanels(form, pages);
-                var chat = new LocalAiChat(TestInstall.Folder, project);
-                aiPage.Controls.Add(chat);
-                form.Show();
-                panels.AttachTo(form);
-                TestInstall.Pump(200, () => false);
-                body(form, chat);
-            }
+            var chat = new LocalAiChat(TestInstall.Folder, project);
+            body(TestInstall.Host(chat, "AI 对话"), chat);
         });
     }
 

@@ -1,14 +1,13 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
+using static TestInstall;
 
 // The window changes PATH, XDG_DATA_HOME and the stand-ins' settings of this process, so these
 // tests run on their own.
@@ -49,9 +48,7 @@ public sealed class MonitorWindowTests : IDisposable
     public void Dispose()
     {
         // Editors left waiting for a confirmation, and anything else started on this test's jobs.
-        foreach (string process in Directory.GetDirectories("/proc"))
-            try { if (File.ReadAllText(Path.Combine(process, "cmdline")).Contains(root)) Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill(); }
-            catch (Exception) { }
+        Kill(root);
         foreach (var pair in variables) Environment.SetEnvironmentVariable(pair.Key, pair.Value);
         foreach (var pair in dataFiles) pair.Key.SetValue(null, pair.Value);
         try { Directory.Delete(root, true); } catch (IOException) { }
@@ -92,71 +89,7 @@ public sealed class MonitorWindowTests : IDisposable
     static string Folder(string job) { return Path.GetDirectoryName(job); }
     static Receipt Status(string job) { return JobFiles.Read<Receipt>(Path.Combine(Folder(job), "status.json")); }
 
-    // ---- the window on a UI thread, its async handlers run by Pump ----------------------------
-
-    sealed class Loop : SynchronizationContext
-    {
-        readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
-        public override void Post(SendOrPostCallback callback, object state) { posted.Enqueue(Tuple.Create(callback, state)); }
-        internal void Run() { Tuple<SendOrPostCallback, object> next; while (posted.TryDequeue(out next)) next.Item1(next.Item2); }
-    }
-
-    [ThreadStatic] static Loop loop;
-
-    static void Window(string selection, Action<MonitorWindow> body)
-    {
-        Exception failure = null;
-        var errors = new List<Exception>();
-        ThreadExceptionEventHandler caught = (sender, args) => errors.Add(args.Exception);
-        var thread = new Thread(() =>
-        {
-            // Mono's own context posts to the thread that made the process's first control.
-            bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
-            Application.ThreadException += caught;
-            try
-            {
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                SynchronizationContext.SetSynchronizationContext(loop = new Loop());
-                using (var window = new MonitorWindow(selection, TestInstall.Folder))
-                {
-                    window.Show();
-                    Pump(1000);
-                    body(window);
-                }
-            }
-            catch (Exception ex) { failure = ex; }
-            finally
-            {
-                Application.ThreadException -= caught;
-                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
-            }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
-        Assert.Empty(errors);
-    }
-
-    static bool Pump(int milliseconds, Func<bool> done = null)
-    {
-        for (Stopwatch waited = Stopwatch.StartNew(); waited.ElapsedMilliseconds < milliseconds; Thread.Sleep(20))
-        {
-            Application.DoEvents();
-            loop.Run();
-            if (done != null && done()) return true;
-        }
-        return done == null;
-    }
-
-    static IEnumerable<Control> All(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            yield return child;
-            foreach (Control inner in All(child)) yield return inner;
-        }
-    }
+    // ---- the window on a UI thread (TestInstall.Window), its async handlers run by Pump ---------
 
     static T Get<T>(MonitorWindow window, string field)
     {

@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using PriveTor;
 using Xunit;
+using static TestInstall;
 
 // 渲染 › 本机性能: the local readings of this machine, through the window's own classes.
 public sealed class PerformanceTests : IDisposable
@@ -56,7 +57,7 @@ public sealed class PerformanceTests : IDisposable
     [Fact]
     public void PageBindsItsReadings()
     {
-        Window(window =>
+        Window(null, window =>
         {
             var navigations = All(window).OfType<WorkspaceNavigation>().ToList();
             Select(navigations, "渲染");
@@ -175,29 +176,5 @@ public sealed class PerformanceTests : IDisposable
     {
         WorkspaceNavigation navigation = navigations.First(n => n.Pages.Any(p => p.Text == title));
         navigation.SelectedPage = navigation.Pages.First(p => p.Text == title);
-    }
-
-    static IEnumerable<Control> All(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            yield return child;
-            foreach (Control grandchild in All(child)) yield return grandchild;
-        }
-    }
-
-    /// <summary>The monitor window with no project, shown on a UI thread of its own as Program starts it.</summary>
-    static void Window(Action<MonitorWindow> body)
-    {
-        TestInstall.Ui(() =>
-        {
-            using (var window = new MonitorWindow(null, TestInstall.Folder))
-            {
-                window.Show();
-                TestInstall.Pump(1500, () => false);
-                try { body(window); }
-                finally { window.Close(); }
-            }
-        });
     }
 }

@@ -26,14 +26,7 @@ public sealed class RenderVerbTests : IDisposable
     {
         // Stand-ins a test left running (an editor still waiting for its handoff or reopened, a
         // stalled encoder) carry this test's folder in their command line.
-        int self = Process.GetCurrentProcess().Id;
-        foreach (string entry in Directory.GetDirectories("/proc"))
-        {
-            int pid;
-            if (!int.TryParse(Path.GetFileName(entry), out pid) || pid == self) continue;
-            try { if (File.ReadAllText(Path.Combine(entry, "cmdline")).Contains(root)) using (Process left = Process.GetProcessById(pid)) left.Kill(); }
-            catch (Exception gone) when (gone is IOException || gone is ArgumentException || gone is InvalidOperationException || gone is System.ComponentModel.Win32Exception) { }
-        }
+        TestInstall.Kill(root);
         try { Directory.Delete(root, true); } catch (IOException) { }
     }
 
@@ -49,10 +42,7 @@ public sealed class RenderVerbTests : IDisposable
     string Confirmed(string name, string[] projectOptions, params string[] editorArguments)
     {
         string project = TestInstall.DemoProject(Path.Combine(root, name), projectOptions);
-        TestInstall.Result submitted = TestInstall.Run(Path.Combine(TestInstall.RepoRoot(), "stubs", "ue", "submit-job"),
-            new[] { project }.Concat(editorArguments), null, environment);
-        Assert.True(submitted.ExitCode == 0, submitted.Error);
-        string job = submitted.Output.Trim();
+        string job = TestInstall.Ue("submit-job", project, editorArguments, environment);
         new RenderReview(job).Confirm(0);
         return job;
     }
@@ -71,6 +61,16 @@ public sealed class RenderVerbTests : IDisposable
         string folder = Path.Combine(root, "data", "SelvefenRender");
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "preferences.json"), json);
+    }
+
+    /// <summary>Puts an ffmpeg that runs this shell script first on the verbs' PATH.</summary>
+    void Ffmpeg(string name, string script)
+    {
+        string bin = Path.Combine(root, name);
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "ffmpeg"), "#!/bin/sh\n" + script + "\n");
+        Process.Start("chmod", "+x " + Path.Combine(bin, "ffmpeg")).WaitForExit();
+        environment["PATH"] = bin + ":" + Path.Combine(TestInstall.RepoRoot(), "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
     }
 
     static void WaitForPhase(string job, string phase)
@@ -127,12 +127,8 @@ public sealed class RenderVerbTests : IDisposable
     public void RetryVideoEncodesImagesReadyAgain()
     {
         // An ffmpeg that always fails leaves the verified images ready for the retry.
-        string broken = Path.Combine(root, "broken");
-        Directory.CreateDirectory(broken);
-        File.WriteAllText(Path.Combine(broken, "ffmpeg"), "#!/bin/sh\nexit 1\n");
-        Process.Start("chmod", "+x " + Path.Combine(broken, "ffmpeg")).WaitForExit();
         string job = SubmitConfirmed("--frames", "4");
-        environment["PATH"] = broken + ":" + Path.Combine(TestInstall.RepoRoot(), "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+        Ffmpeg("broken", "exit 1");
         Assert.Equal(6, Verb("run", job).ExitCode);
         Assert.Equal("images_ready", Status(job).phase);
         Assert.True(JobFiles.CanRetryVideo(Status(job)));
@@ -291,13 +287,9 @@ public sealed class RenderVerbTests : IDisposable
     public void CancelDuringEncodingKeepsTheImagesAndStopMarkersGateTheRetry()
     {
         // An encoder that never finishes holds the run in encoding_mp4.
-        string slow = Path.Combine(root, "slow");
-        Directory.CreateDirectory(slow);
-        File.WriteAllText(Path.Combine(slow, "ffmpeg"), "#!/bin/sh\nwhile :; do sleep 0.2; done\n");
-        Process.Start("chmod", "+x " + Path.Combine(slow, "ffmpeg")).WaitForExit();
         string job = Confirmed("demo", new[] { "--frames", "2" }, Offscreen);
         string folder = Path.GetDirectoryName(job);
-        environment["PATH"] = slow + ":" + Path.Combine(TestInstall.RepoRoot(), "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH");
+        Ffmpeg("slow", "while :; do sleep 0.2; done");
         Task<TestInstall.Result> run = Task.Run(() => Verb("run", job));
         WaitForPhase(job, "encoding_mp4");
         JobFiles.Cancel(folder);

@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.ExceptionServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -60,23 +66,59 @@ static class TestInstall
     }
 
     /// <summary>Makes the demo project with stubs/ue and returns its .uproject.</summary>
-    internal static string DemoProject(string folder, params string[] options)
-    {
-        List<string> all = new List<string> { folder };
-        all.AddRange(options);
-        Result made = Run(Path.Combine(RepoRoot(), "stubs", "ue", "make-demo-project"), all);
-        Assert.True(made.ExitCode == 0, made.Error);
-        return made.Output.Trim();
-    }
+    internal static string DemoProject(string folder, params string[] options) { return Ue("make-demo-project", folder, options); }
 
     /// <summary>Submits a job from the editor stand-in and returns its job.json.</summary>
-    internal static string Submit(string project, params string[] editorArguments)
+    internal static string Submit(string project, params string[] editorArguments) { return Ue("submit-job", project, editorArguments); }
+
+    /// <summary>Runs a stubs/ue script on first and the rest; returns what it printed.</summary>
+    internal static string Ue(string script, string first, string[] rest, IDictionary<string, string> environment = null)
     {
-        List<string> all = new List<string> { project };
-        all.AddRange(editorArguments);
-        Result submitted = Run(Path.Combine(RepoRoot(), "stubs", "ue", "submit-job"), all);
-        Assert.True(submitted.ExitCode == 0, submitted.Error);
-        return submitted.Output.Trim();
+        Result done = Run(Path.Combine(RepoRoot(), "stubs", "ue", script), new[] { first }.Concat(rest), null, environment);
+        Assert.True(done.ExitCode == 0, done.Error);
+        return done.Output.Trim();
+    }
+
+    internal static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        try { return ((IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); }
+    }
+
+    /// <summary>Kills the processes other than this one whose command line or environment names the folder.</summary>
+    internal static void Kill(string folder)
+    {
+        int self = Process.GetCurrentProcess().Id;
+        foreach (string entry in Directory.GetDirectories("/proc"))
+        {
+            int pid;
+            if (!int.TryParse(Path.GetFileName(entry), out pid) || pid == self) continue;
+            try
+            {
+                string seen = File.ReadAllText(Path.Combine(entry, "cmdline")) + "\0" + File.ReadAllText(Path.Combine(entry, "environ"));
+                if (seen.Split('\0').Any(part => part.Contains(folder + "/") || part.EndsWith(folder)))
+                    using (Process left = Process.GetProcessById(pid)) left.Kill();
+            }
+            catch (Exception gone) when (gone is IOException || gone is UnauthorizedAccessException || gone is ArgumentException
+                || gone is InvalidOperationException || gone is System.ComponentModel.Win32Exception) { }
+        }
+    }
+
+    /// <summary>Stops the interconnect session of each machine (a LOCALAPPDATA folder) below root as 断开 stops it.</summary>
+    internal static void StopSessions(string root)
+    {
+        foreach (string folder in Directory.GetDirectories(root))
+        {
+            Environment.SetEnvironmentVariable("LOCALAPPDATA", folder);
+            try
+            {
+                var profile = InterconnectResume.Load();
+                if (profile != null) InterconnectResume.Stop((string)profile["resume_id"]);
+                for (int wait = 0; InterconnectResume.Running && wait < 150; wait++) Thread.Sleep(100);
+            }
+            catch (Exception e) when (e is IOException || e is InvalidDataException || e is CryptographicException) { }
+        }
     }
 
     /// <summary>
@@ -92,13 +134,21 @@ static class TestInstall
         internal void Run() { Action next; while (posted.TryDequeue(out next)) next(); }
     }
 
-    /// <summary>Runs body on an STA thread of its own with the Loop context; rethrows its failure.</summary>
+    [ThreadStatic] static List<Form> shown;
+
+    /// <summary>
+    /// Runs body on an STA thread of its own with the Loop context; rethrows its failure, or the
+    /// first exception the message loop caught in an event handler. Forms Host made are disposed.
+    /// </summary>
     internal static void Ui(Action body)
     {
         Exception failure = null;
         var thread = new Thread(() =>
         {
             bool install = WindowsFormsSynchronizationContext.AutoInstall;
+            ThreadExceptionEventHandler escaped = (sender, args) => failure = failure ?? args.Exception;
+            Application.ThreadException += escaped;
+            shown = new List<Form>();
             try
             {
                 // New controls would put Mono's context back in place of this one.
@@ -106,26 +156,82 @@ static class TestInstall
                 SynchronizationContext.SetSynchronizationContext(new Loop());
                 body();
             }
-            catch (Exception ex) { failure = ex; }
-            finally { WindowsFormsSynchronizationContext.AutoInstall = install; }
+            catch (Exception ex) { failure = failure ?? ex; }
+            finally
+            {
+                foreach (Form form in shown) form.Dispose();
+                Application.ThreadException -= escaped;
+                WindowsFormsSynchronizationContext.AutoInstall = install;
+            }
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         thread.Join();
-        if (failure != null) throw new Exception(failure.Message, failure);
+        if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
-    /// <summary>Pumps window messages and posted continuations until done, or the time is up.</summary>
-    internal static bool Pump(int milliseconds, Func<bool> done)
+    /// <summary>
+    /// Pumps window messages and, on a Ui thread, posted continuations until done, or the time is
+    /// up; without done, for the whole time.
+    /// </summary>
+    internal static bool Pump(int milliseconds, Func<bool> done = null)
     {
         var clock = Stopwatch.StartNew();
         while (clock.ElapsedMilliseconds < milliseconds)
         {
             Application.DoEvents();
-            ((Loop)SynchronizationContext.Current).Run();
-            if (done()) return true;
+            (SynchronizationContext.Current as Loop)?.Run();
+            if (done != null && done()) return true;
             Thread.Sleep(20);
         }
-        return done();
+        return done == null || done();
     }
+
+    /// <summary>The monitor window on a Ui thread, shown as Program starts it; closed after body.</summary>
+    internal static void Window(string selection, Action<MonitorWindow> body)
+    {
+        Ui(() =>
+        {
+            using (var window = new MonitorWindow(selection, Folder))
+            {
+                window.Show();
+                Pump(1000);
+                try { body(window); }
+                finally { window.Close(); }
+            }
+        });
+    }
+
+    /// <summary>
+    /// The view on a page of a shown window with the panel host that panels and confirmations use,
+    /// as MonitorWindow adds its pages. The window is disposed when Ui ends.
+    /// </summary>
+    internal static Form Host(Control view, string page = "连接设备")
+    {
+        var form = new Form { Size = new Size(1200, 800) };
+        var pages = new WorkspaceNavigation("主导航", true, 24);
+        var host = new Panel { Text = page };
+        pages.SetPages(host);
+        form.Controls.Add(pages);
+        var panels = new WorkspacePanels(form, pages);
+        host.Controls.Add(view);
+        shown.Add(form);
+        form.Show();
+        panels.AttachTo(form);
+        Pump(200);
+        return form;
+    }
+
+    internal static IEnumerable<Control> All(Control parent)
+    {
+        foreach (Control child in parent.Controls)
+        {
+            yield return child;
+            foreach (Control inner in All(child)) yield return inner;
+        }
+    }
+
+    internal static Control Named(Control parent, string name) { return All(parent).First(c => c.AccessibleName == name); }
+    internal static Button Button(Control parent, string text) { return All(parent).OfType<Button>().First(b => b.Text == text); }
+    internal static string Labels(Control parent) { return string.Join("\n", All(parent).OfType<Label>().Select(l => l.Text)); }
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -12,6 +11,7 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Xunit;
+using static TestInstall;
 
 // The feed as the README serves it (make-feed's folder, python3 -m http.server on 127.0.0.1) under
 // /good, beside /required (re-signed with a minimumDesktopVersion), /tampered (that change under the
@@ -41,10 +41,7 @@ public sealed class UpdateFeed : IDisposable
             bytes[bytes.Length / 2] ^= 0xFF;
             File.WriteAllBytes(asset, bytes);
         }
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = TestInstall.FreePort();
         server = Process.Start(new ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1 --directory " + Folder(""))
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
         server.BeginErrorReadLine();
@@ -111,10 +108,7 @@ public sealed class UpdateTests : IClassFixture<UpdateFeed>, IDisposable
         Downloads.SetValue(null, userDownloads);
         Settings.SetValue(null, userSettings);
         // Editors a test started carry this test's folder in their command line.
-        foreach (Process process in Process.GetProcesses())
-            using (process)
-                try { if (File.ReadAllText("/proc/" + process.Id + "/cmdline").Contains(root)) process.Kill(); }
-                catch (Exception gone) when (gone is IOException || gone is InvalidOperationException || gone is System.ComponentModel.Win32Exception) { }
+        TestInstall.Kill(root);
         try { Directory.Delete(root, true); } catch (IOException) { }
     }
 
@@ -327,15 +321,6 @@ public sealed class UpdateTests : IClassFixture<UpdateFeed>, IDisposable
     static Button Button(OnlineUpdateView view, string text)
     {
         return All(view).OfType<Button>().SingleOrDefault(button => button.Text == text);
-    }
-
-    static IEnumerable<Control> All(Control parent)
-    {
-        foreach (Control child in parent.Controls)
-        {
-            yield return child;
-            foreach (Control grandchild in All(child)) yield return grandchild;
-        }
     }
 
     // The view made and shown on a UI thread of its own, the address typed in before it loads and checks it.

@@ -663,14 +663,7 @@ sealed partial class MonitorWindow : Form
         var values = new[] { sequenceValue, shotValue, cameraValue, outputValue, folderValue, frameValue, renderSettingValue, antiAliasingValue, gameOverridesValue, highResolutionValue, estimatedValue };
         renderFields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 77));
         renderFields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
-        for (var row = 0; row < values.Length; row++)
-        {
-            renderFields.RowStyles.Add(new RowStyle(SizeType.Absolute, 28));
-            var name = StatusValue(names[row]);
-            name.ForeColor = WorkspaceStyle.Muted;
-            renderFields.Controls.Add(name, 0, row);
-            renderFields.Controls.Add(values[row], 1, row);
-        }
+        AddValueRows(renderFields, names, values, 28);
         // The fields and the idle hint share one cell, and UpdateView shows one of the two. The
         // fields keep their height and scroll when the pane is short.
         var body = new Panel { Dock = DockStyle.Fill, Margin = Padding.Empty, AutoScroll = true };
@@ -696,14 +689,20 @@ sealed partial class MonitorWindow : Form
         };
         page.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 86));
         page.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        AddValueRows(page, names, values, 29);
+        return page;
+    }
+
+    /// <summary>Fills a two-column table with one muted name and its value per row.</summary>
+    static void AddValueRows(TableLayoutPanel table, string[] names, Control[] values, int height)
+    {
         for (var row = 0; row < values.Length; row++)
         {
-            page.RowStyles.Add(new RowStyle(SizeType.Absolute, 29));
+            table.RowStyles.Add(new RowStyle(SizeType.Absolute, height));
             var name = StatusValue(names[row]);
             name.ForeColor = WorkspaceStyle.Muted;
-            page.Controls.Add(name, 0, row);
-            page.Controls.Add(values[row], 1, row);
+            table.Controls.Add(name, 0, row);
+            table.Controls.Add(values[row], 1, row);
         }
-        return page;
     }
 }

@@ -31,8 +31,12 @@ import time
 import traceback
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
+# The WebSocket framing is the interconnect backend's, in ../post (no __pycache__ left there).
+sys.dont_write_bytecode = True
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "post"))
+import selvefen_interconnect
+
 COOKIE = "__Secure-selvefen-web-auth.session_token"
-WS_GUID = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"
 EMAIL = re.compile(r"\A[^@\s<>()\[\],;:\"]+@[^@\s<>()\[\],;:\"]+\.[^@\s<>()\[\],;:\"]+\Z")
 DEVICE_KEY = re.compile(r"\A[A-Za-z0-9_-]{43}\Z")
 GROUP = re.compile(r"\Aaccount_[0-9a-f]{24}\Z")
@@ -46,96 +50,12 @@ def now():
     return time.time()
 
 
-def unmask(data, key):
-    if not data:
-        return data
-    stream = (key * (len(data) // 4 + 1))[:len(data)]
-    return (int.from_bytes(data, "big") ^ int.from_bytes(stream, "big")).to_bytes(len(data), "big")
-
-
-def accept_key(key):
-    return base64.b64encode(hashlib.sha1((key + WS_GUID).encode("ascii")).digest()).decode("ascii")
-
-
-class WebSocket(object):
+class WebSocket(selvefen_interconnect.WebSocket):
     """The server end of RFC 6455 text messages; client frames arrive masked."""
 
-    def __init__(self, sock, reader):
-        self.sock = sock
-        self.reader = reader
-        self.lock = threading.Lock()
-        self.closed = False
-
-    def frame(self, opcode, payload):
-        header = bytearray([0x80 | opcode])
-        if len(payload) < 126:
-            header.append(len(payload))
-        elif len(payload) < 65536:
-            header.append(126)
-            header += struct.pack("!H", len(payload))
-        else:
-            header.append(127)
-            header += struct.pack("!Q", len(payload))
-        with self.lock:
-            self.sock.sendall(bytes(header) + payload)
-
-    def send_text(self, text):
-        self.frame(0x1, text.encode("utf-8"))
-
-    def read(self, count):
-        data = self.reader.read(count)
-        if data is None or len(data) < count:
-            raise EOFError("connection closed")
-        return data
-
-    def receive(self, limit):
-        """Returns the next text message, or None once the client closed."""
-        parts, size, opcode = [], 0, None
-        while True:
-            head = self.read(2)
-            final, code, masked, length = head[0] & 0x80, head[0] & 0x0F, head[1] & 0x80, head[1] & 0x7F
-            if length == 126:
-                length = struct.unpack("!H", self.read(2))[0]
-            elif length == 127:
-                length = struct.unpack("!Q", self.read(8))[0]
-            key = self.read(4) if masked else None
-            if code >= 0x8:
-                data = self.read(length)
-                if key:
-                    data = unmask(data, key)
-                if code == 0x8:
-                    if not self.closed:
-                        self.closed = True
-                        try:
-                            self.frame(0x8, data[:2])
-                        except OSError:
-                            pass
-                    return None
-                if code == 0x9:
-                    self.frame(0xA, data)
-                continue
-            if size + length > limit:
-                raise ValueError("message too long")
-            data = self.read(length)
-            if key:
-                data = unmask(data, key)
-            if code != 0:
-                opcode = code
-            parts.append(data)
-            size += length
-            if final:
-                break
-        if opcode != 0x1:
-            raise ValueError("text messages only")
-        return b"".join(parts).decode("utf-8")
-
     def close(self, code=1000):
-        if not self.closed:
-            self.closed = True
-            try:
-                self.frame(0x8, struct.pack("!H", code))
-            except OSError:
-                pass
+        # The handler closes the socket itself once linger is done.
+        self.end(struct.pack("!H", code))
 
     def linger(self):
         # Waits briefly for the client's own close before the socket goes away.
@@ -513,10 +433,10 @@ class Handler(BaseHTTPRequestHandler):
         self.send_response(101, "Switching Protocols")
         self.send_header("Upgrade", "websocket")
         self.send_header("Connection", "Upgrade")
-        self.send_header("Sec-WebSocket-Accept", accept_key(key))
+        self.send_header("Sec-WebSocket-Accept", selvefen_interconnect.accept_key(key))
         self.end_headers()
         self.close_connection = True
-        ws = WebSocket(self.connection, self.rfile)
+        ws = WebSocket(self.connection, self.rfile, False)
         self.connection.settimeout(15)
         try:
             if path == "/selvefen/account/login":

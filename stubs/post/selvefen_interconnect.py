@@ -156,11 +156,7 @@ class WebSocket(object):
                 if key:
                     data = unmask(data, key)
                 if code == 0x8:
-                    try:
-                        self.frame(0x8, data[:2])
-                    except OSError:
-                        pass
-                    self.closed = True
+                    self.end(data[:2])
                     return None
                 if code == 0x9:
                     self.frame(0xA, data)
@@ -180,13 +176,17 @@ class WebSocket(object):
             raise ValueError("only text messages are used")
         return b"".join(parts).decode("utf-8")
 
-    def close(self):
+    def end(self, payload=struct.pack("!H", 1000)):
+        """Sends the close frame, once."""
         if not self.closed:
             self.closed = True
             try:
-                self.frame(0x8, struct.pack("!H", 1000))
+                self.frame(0x8, payload)
             except OSError:
                 pass
+
+    def close(self):
+        self.end()
         try:
             self.sock.shutdown(socket.SHUT_RDWR)
         except OSError:
@@ -198,6 +198,16 @@ def accept_key(key):
     return base64.b64encode(hashlib.sha1((key + WS_GUID).encode("ascii")).digest()).decode("ascii")
 
 
+def read_headers(reader):
+    headers = {}
+    while True:
+        line = reader.readline(8192)
+        if line in (b"\r\n", b"\n", b""):
+            return headers
+        name, _, value = line.decode("latin-1").partition(":")
+        headers[name.strip().lower()] = value.strip()
+
+
 def ws_connect(host, port, path, timeout):
     sock = socket.create_connection((host, port), timeout)
     try:
@@ -207,13 +217,7 @@ def ws_connect(host, port, path, timeout):
                       "Sec-WebSocket-Key: %s\r\nSec-WebSocket-Version: 13\r\n\r\n" % (path, authority, key)).encode("ascii"))
         reader = sock.makefile("rb")
         status = reader.readline(8192).decode("latin-1")
-        headers = {}
-        while True:
-            line = reader.readline(8192)
-            if line in (b"\r\n", b"\n", b""):
-                break
-            name, _, value = line.decode("latin-1").partition(":")
-            headers[name.strip().lower()] = value.strip()
+        headers = read_headers(reader)
         if status.split(" ")[1:2] != ["101"] or headers.get("sec-websocket-accept") != accept_key(key):
             raise ValueError("服务器未接受 WebSocket 连接（%s）" % status.strip())
         return WebSocket(sock, reader, True)
@@ -225,13 +229,7 @@ def ws_connect(host, port, path, timeout):
 def ws_accept(sock, path):
     reader = sock.makefile("rb")
     request = reader.readline(8192).decode("latin-1").split()
-    headers = {}
-    while True:
-        line = reader.readline(8192)
-        if line in (b"\r\n", b"\n", b""):
-            break
-        name, _, value = line.decode("latin-1").partition(":")
-        headers[name.strip().lower()] = value.strip()
+    headers = read_headers(reader)
     key = headers.get("sec-websocket-key")
     if len(request) < 2 or request[0] != "GET" or urllib.parse.urlsplit(request[1]).path != path \
             or "websocket" not in headers.get("upgrade", "").lower() or not key:
