@@ -471,54 +471,52 @@ internal sealed partial class MonitorWindow : Form
         return setting != null && !string.IsNullOrWhiteSpace((string)setting.Attribute("value"));
     }
 
-    private string GuessUnreal()
-    {
-        return FindUnrealEditor(project);
-    }
-
     /// <summary>
     /// The editor of the engine the project is associated with, or null when no installed engine
     /// holds one.
     /// </summary>
-    private static string FindUnrealEditor(string selected)
+    private string GuessUnreal()
     {
-        if (string.IsNullOrEmpty(selected) || !File.Exists(selected))
+        try
+        {
+            return project == null ? null : PluginUpdater.ResolveEditor(project);
+        }
+        catch (FileNotFoundException)
         {
             return null;
         }
-        string engine = ProjectStatus.FindProjectEngine(selected, JobFiles.Read<ProjectStatus.Descriptor>(selected));
-        string editor = engine == null ? null : Path.Combine(engine, "Engine", "Binaries", "Win64", "UnrealEditor.exe");
-        return editor != null && File.Exists(editor) ? editor : null;
+        catch (DirectoryNotFoundException)
+        {
+            return null;
+        }
     }
 
-    private static ProcessStartInfo EditorStart(string selected)
+    /// <summary>
+    /// Starts the project's editor and returns it, or null when an editor that already has the
+    /// project was brought to the front instead.
+    /// </summary>
+    private static Process StartEditor(string selected)
     {
-        string editor = FindUnrealEditor(selected);
-        if (editor == null)
+        if (ProjectStatus.TryActivateEditor(selected))
         {
-            throw new InvalidOperationException("找不到此工程关联的 Unreal Editor。请确认已安装对应版本的 UE。" + Environment.NewLine + selected);
+            return null;
         }
         // The project path is quoted so a path with spaces reaches the editor as one argument.
-        ProcessStartInfo start = new ProcessStartInfo(editor, Selvefen.Win.Quote(selected));
+        ProcessStartInfo start = new ProcessStartInfo(PluginUpdater.ResolveEditor(selected), Selvefen.Win.Quote(selected));
         start.WorkingDirectory = Path.GetDirectoryName(selected);
         start.UseShellExecute = false;
         // The editor must not inherit a render job from this process's environment.
         start.EnvironmentVariables.Remove("SELVEFEN_WORKER_JOB");
         start.EnvironmentVariables.Remove("SELVEFEN_RESTORE_JOB");
-        return start;
+        return Process.Start(start);
     }
 
     /// <summary>
-    /// Blocks while the editor is looked up and started, so it runs off the UI thread. An editor
-    /// that already has the project is brought to the front instead of starting a second one.
+    /// Blocks while the editor is looked up and started, so it runs off the UI thread.
     /// </summary>
     private static void LaunchProjectEditor(string selected)
     {
-        if (ProjectStatus.TryActivateEditor(selected))
-        {
-            return;
-        }
-        using (Process.Start(EditorStart(selected)))
+        using (StartEditor(selected))
         {
         }
     }
@@ -531,11 +529,7 @@ internal sealed partial class MonitorWindow : Form
     {
         try
         {
-            if (project == null || ProjectStatus.TryActivateEditor(project))
-            {
-                return null;
-            }
-            return Process.Start(EditorStart(project));
+            return project == null ? null : StartEditor(project);
         }
         catch (Exception ex)
         {

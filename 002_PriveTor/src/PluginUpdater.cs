@@ -343,7 +343,7 @@ internal static class PluginUpdater
         }
     }
 
-    static string ResolveEditor(string project)
+    internal static string ResolveEditor(string project)
     {
         ProjectStatus.Descriptor descriptor = JobFiles.Read<ProjectStatus.Descriptor>(project);
         string engine = ProjectStatus.FindProjectEngine(project, descriptor);
