@@ -206,9 +206,12 @@ public sealed class AccountTests : IDisposable
         StartServer();
         RenderAccountClient.SendCode("back@example.com").GetAwaiter().GetResult();
         RenderAccountClient.Remember(Wait(RenderAccountClient.SignIn("back@example.com", Code("back@example.com", "sign-in"))).Session);
-        Page((form, view) =>
+        // A new start of the window: 互联 › 连接设备 takes the account view, which restores the sign-in.
+        Window(null, window =>
         {
-            Assert.True(TestInstall.Pump(10000, () => Connection(view) != null && view.SignedIn), Message(view));
+            foreach (string page in new[] { "互联", "连接设备" }) All(window).OfType<Button>().First(b => b.Text == page && b.Visible).PerformClick();
+            AccountSyncView view = null;
+            Assert.True(TestInstall.Pump(10000, () => (view = All(window).OfType<AccountSyncView>().FirstOrDefault()) != null && Connection(view) != null && view.SignedIn), Labels(window));
             Assert.Equal("back@example.com", Named(view, "邮箱").Text);
             Assert.Equal("compose", StartedProfile(view)["role"]);
             SignOut(view);

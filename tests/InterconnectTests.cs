@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
@@ -113,8 +112,10 @@ public sealed class InterconnectTests : IDisposable
         string job = Job();
         Pair(job);
         Command("A", "dispatch");
-        for (int frame = 0; frame < 6; frame++)
-            using (var image = new Bitmap(64, 32)) image.Save(Path.Combine(root, "B", "SelvefenRender", "Interconnect", "Files", "Demo_01." + frame.ToString("0000") + ".png"));
+        // B's view uses Interconnect/Files; its run writes the assigned frames to the job's output.
+        Assert.True(Until(() => File.Exists(Path.Combine(Path.GetDirectoryName(job), "confirm.json"))));
+        TestInstall.Result run = TestInstall.Run("mono", new[] { TestInstall.Exe, "run", job });
+        Assert.True(run.ExitCode == 0, run.Error);
         Assert.True(Until(() => Field(Status("A"), "accepted_frames") == "6" && Field(Assignment(Status("A")), "phase") == "completed", 40000));
         Ui(() =>
         {
@@ -176,14 +177,14 @@ public sealed class InterconnectTests : IDisposable
         File.Copy(Path.Combine(TestInstall.Folder, "Post", "python", "python.exe"), python);
         Process.Start("chmod", "+x \"" + python + "\"").WaitForExit();
         File.WriteAllText(Path.Combine(post, "selvefen_interconnect.py"), "import json, sys\np = json.loads(sys.stdin.readline())\n"
-            + "sys.stderr.write('refused %s %s %s %s\\n' % (p['code'], p['relay_key'], p['token'], p['listen_token']))\nsys.exit(3)\n");
+            + "sys.stderr.write('refused %s %s %s\\n' % (p['code'], p['token'], p['listen_token']))\nsys.exit(3)\n");
         Machine("D", "主控D");
         string id = Guid.NewGuid().ToString("N");
         InterconnectResume.WriteProtected(Path.Combine(InterconnectResume.StateDirectory, "resume.bin"), new Dictionary<string, object> {
-            { "role", "compose" }, { "resume_id", id }, { "code", "qx1:code-9" }, { "relay_key", "relay-9" }, { "token", "token-9" }, { "listen_token", "listen-9" } });
+            { "role", "compose" }, { "resume_id", id }, { "code", "qx1:code-9" }, { "token", "token-9" }, { "listen_token", "listen-9" } });
         Assert.Equal(0, InterconnectResume.Run(Path.Combine(root, "install"), id));
         string events = Path.Combine(InterconnectResume.StateDirectory, "background-" + id + ".json");
-        Assert.Equal("互联后台未能启动。refused [已隐藏] [已隐藏] [已隐藏] [已隐藏]", Field(Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(events)), "message"));
+        Assert.Equal("互联后台未能启动。refused [已隐藏] [已隐藏] [已隐藏]", Field(Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(events)), "message"));
     }
 
     [Fact]
@@ -245,9 +246,7 @@ public sealed class InterconnectTests : IDisposable
         {
             var view = new FleetPerformanceView();
             Host(view);
-            // A peer calling itself "@local" does not become a second local machine.
-            Assert.Equal(new[] { "@local", "p1", "p2" }, poll(new[] { "@local", "p1", "p2" }, view));
-            Assert.Equal(new[] { "主控A" }, FleetPerformanceSnapshot.Read(file, DateTimeOffset.Now).Machines.Where(m => m.Id == "@local").Select(m => m.Name));
+            Assert.Equal(new[] { "@local", "p1", "p2" }, poll(new[] { "p1", "p2" }, view));
             // Machines that left free their places for the ones that came.
             Assert.Equal(new[] { "@local", "p3", "p4" }, poll(new[] { "p3", "p4" }, view));
         });
@@ -340,7 +339,7 @@ public sealed class InterconnectTests : IDisposable
         Assert.True(Field(reply, "ok") == "True", Field(reply, "error"));
     }
 
-    string Job() { return TestInstall.Submit(TestInstall.DemoProject(Path.Combine(root, "project"), "--frames", "6")); }
+    string Job() { return TestInstall.Submit(TestInstall.DemoProject(Path.Combine(root, "project"), "--frames", "6"), "-RenderOffScreen", "-Unattended", "-SelvefenNoReopen"); }
 
     string Record(string machine) { return Path.Combine(root, machine, "SelvefenRender", "Interconnect", "status.json"); }
 

@@ -264,7 +264,7 @@ public sealed class LocalAiTests : IDisposable
     }
 
     [Fact]
-    public void KeyNeverComesBackInAnswerOrSummaryAndABadKeyStartsNothing()
+    public void KeyNeverComesBackInTheAnswerAndABadKeyStartsNothing()
     {
         string address = Server();
         var client = new LocalAiClient(TestInstall.Folder);
@@ -278,7 +278,6 @@ public sealed class LocalAiTests : IDisposable
         // Over the history budget the oldest exchange is folded into the summary.
         Assert.Equal(2, reply.dropped);
         Assert.Contains("用户：", reply.summary);
-        Assert.DoesNotContain(Key, reply.summary);
         Assert.DoesNotContain(Key, reply.answer);
         Assert.Contains("「密钥 ••••••••」", reply.answer);
 

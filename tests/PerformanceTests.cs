@@ -32,26 +32,16 @@ public sealed class PerformanceTests : IDisposable
     }
 
     [Fact]
-    public void FrameSampledTwiceGivesRates()
+    public void FleetVitalsAnswersEachSampleUntilStop()
     {
-        using (var source = new PerformanceSource())
-        {
-            PerformanceFrame first = source.Read(16.0), second = source.Read(16.0);
-            // A read sooner than a second after the previous one waits out the rest of that second.
-            Assert.True(second.Time - first.Time >= 950, (second.Time - first.Time) + " ms");
-            foreach (PerformanceFrame frame in new[] { first, second })
-            {
-                Assert.InRange(frame.Get("cpu.total").Value, 0, 100);
-                Assert.InRange(frame.Get("mem.used").Value, 0.001, frame.Get("mem.total").Value);
-            }
-            Assert.Contains(second.Values.Keys, k => Regex.IsMatch(k, @"^cpu\.[0-9]+,[0-9]+$"));
-            // Every disk and network interface found gets both of its rates in every frame.
-            Assert.Contains(source.Resources, r => r.Kind == "disk");
-            foreach (PerformanceResource resource in source.Resources.Where(r => r.Kind == "disk" || r.Kind == "net"))
-                foreach (string key in resource.Kind == "disk" ? new[] { ".read", ".write" } : new[] { ".rx", ".tx" })
-                    Assert.True(second.Get(resource.Id + key) >= 0, resource.Id + key);
-            Assert.Empty(source.Adapters);
-        }
+        // As the interconnect backend drives it: one JSON line per "sample", ended by "stop".
+        TestInstall.Result vitals = Run("mono", new[] { Exe, "fleet-vitals" }, "sample\nsample\nstop\n");
+        Assert.True(vitals.ExitCode == 0, vitals.Error);
+        string[] lines = vitals.Output.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal(2, lines.Length);
+        double total = double.Parse(Regex.Match(File.ReadAllText("/proc/meminfo"), @"MemTotal:\s+([0-9]+) kB").Groups[1].Value, CultureInfo.InvariantCulture) / 1048576;
+        foreach (string line in lines)
+            Assert.Equal(total, JobFiles.Parse<FleetVitals>(line).ram_total.Value, 6);
     }
 
     [Fact]
@@ -95,6 +85,11 @@ public sealed class PerformanceTests : IDisposable
             Label cuda = All(window).OfType<Label>().First(l => l.Text == "CUDA");
             string cudaText = cuda.Parent.Controls.Cast<Control>().First(c => c is Label && ((TableLayoutPanel)cuda.Parent).GetRow(c) == ((TableLayoutPanel)cuda.Parent).GetRow(cuda) && c != cuda).Text;
             Assert.Matches(@"^(CUDA .+ 个设备|不可用 · .+)$", cudaText);
+            // On another page the charts stop sampling.
+            var timer = (Timer)typeof(PerformanceWorkspace).GetField("timer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(All(window).OfType<PerformanceWorkspace>().Single());
+            Select(navigations, "首页");
+            Assert.True(TestInstall.Pump(3000, () => !timer.Enabled));
         });
     }
 

@@ -164,7 +164,7 @@ public sealed class SetupCheckTests : IDisposable
         string[] known = {
             Path.Combine(settings, "preferences.json"), Path.Combine(settings, "latest.json"),
             Path.Combine(settings, "local-ai.json." + Guid.NewGuid().ToString("N") + ".tmp"),
-            Path.Combine(updates, "settings.json"), Path.Combine(updates, "official-release.json"),
+            Path.Combine(updates, "settings.json"),
             Path.Combine(download, "PriveTor-1.2.3-x64-setup.exe.partial")
         };
         foreach (string file in known) File.WriteAllText(file, "");

@@ -185,31 +185,49 @@ public sealed class UpdateTests : IClassFixture<UpdateFeed>, IDisposable
         string cache = Path.Combine(root, "push");
         Directory.CreateDirectory(cache);
         File.Copy(Path.Combine(feed.Folder("good"), "release.json"), Path.Combine(cache, "official-release.json"));
-        // The official address is read once per AppDomain, so the push runs in one of its own.
-        string address = Environment.GetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS");
-        Environment.SetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS", feed.Address + "required/release.json");
-        AppDomain domain = AppDomain.CreateDomain("push", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
-        try
-        {
-            domain.SetData("cache", cache);
-            domain.DoCallBack(Push);
-            Assert.Equal("1.0.1 update", domain.GetData("restored"));
-            Assert.Equal("1.0.1 update required", domain.GetData("checked"));
-        }
-        finally
-        {
-            AppDomain.Unload(domain);
-            Environment.SetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS", address);
-        }
+        object[] seen = WithAddress(feed.Address + "required/release.json", cache, Push, "restored", "checked");
+        Assert.Equal(new object[] { "1.0.1 update", "1.0.1 update required" }, seen);
         // The checked envelope replaced the cache, which the next start restores.
         Assert.Equal(File.ReadAllBytes(Path.Combine(feed.Folder("required"), "release.json")), File.ReadAllBytes(Path.Combine(cache, "official-release.json")));
         Assert.Empty(Directory.GetFiles(cache, "*.tmp"));
     }
 
+    [Fact]
+    public void OnlyAnAddressOnThisMachineReplacesTheBuiltInOne()
+    {
+        // Anything else, even a value that is no address at all, leaves the built-in address.
+        foreach (string address in new[] { "not a url", "https://updates.example/release.json", "/tmp/release.json" })
+            Assert.Equal("https://downloads.example/render360/updates/release.json", WithAddress(address, null, ReadAddress, "address")[0]);
+    }
+
+    static void ReadAddress() { AppDomain.CurrentDomain.SetData("address", DesktopUpdatePush.OfficialAddress.AbsoluteUri); }
+
+    /// <summary>
+    /// The official address is read once per AppDomain, so what reads it runs in one of its own
+    /// with SELVEFEN_UPDATE_ADDRESS set; input goes in as "input", the named results come back.
+    /// </summary>
+    static object[] WithAddress(string address, object input, CrossAppDomainDelegate body, params string[] results)
+    {
+        string saved = Environment.GetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS");
+        Environment.SetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS", address);
+        AppDomain domain = AppDomain.CreateDomain("update", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+        try
+        {
+            domain.SetData("input", input);
+            domain.DoCallBack(body);
+            return results.Select(domain.GetData).ToArray();
+        }
+        finally
+        {
+            AppDomain.Unload(domain);
+            Environment.SetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS", saved);
+        }
+    }
+
     static void Push()
     {
         AppDomain domain = AppDomain.CurrentDomain;
-        using (var push = new DesktopUpdatePush((string)domain.GetData("cache")))
+        using (var push = new DesktopUpdatePush((string)domain.GetData("input")))
         {
             Func<string> state = () => push.Release == null ? null : push.Release.Desktop.Version + (push.HasUpdate ? " update" : "") + (push.Required ? " required" : "");
             push.Restore().Wait();

@@ -62,7 +62,7 @@ internal static class UninstallCleanup
         string updates = Path.Combine(root, "Updates");
         if (IsOrdinaryDirectory(updates))
         {
-            RemoveSettingsFiles(updates, "settings.json", "official-release.json");
+            RemoveSettingsFiles(updates, "settings.json");
             foreach (string child in Directory.GetDirectories(updates))
             {
                 Guid ignored;

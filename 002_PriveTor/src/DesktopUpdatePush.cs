@@ -9,8 +9,8 @@ using System.Threading.Tasks;
 /// влияния на закрытие, безопасный захват результата из фоновых потоков.
 /// </summary>
 internal sealed class DesktopUpdatePush : IDisposable {
-    /// <summary>Расположение, зашитое в сборку: переопределить нельзя никакими настройками.</summary>
-    internal static readonly Uri OfficialAddress = new Uri(Environment.GetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS") ?? "https://downloads.example/render360/updates/release.json");
+    /// <summary>Расположение, зашитое в сборку: заменить его может только адрес этой машины из SELVEFEN_UPDATE_ADDRESS.</summary>
+    internal static readonly Uri OfficialAddress = Uri.TryCreate(Environment.GetEnvironmentVariable("SELVEFEN_UPDATE_ADDRESS"), UriKind.Absolute, out Uri local) && local.IsLoopback && !local.IsFile ? local : new Uri("https://downloads.example/render360/updates/release.json");
 
     /// <summary>Установленная версия читается из ReleaseInfo.</summary>
     internal static readonly Version InstalledVersion = new Version(ReleaseInfo.ApplicationVersion);

@@ -125,9 +125,9 @@ sealed class FleetPerformanceSnapshot
         foreach (var p in (wire.stations ?? new Peer[0]).Where(x => x != null).Take(32))
         {
             var id = Text(p.id, 96); var computer = Text(p.computer, 64);
-            // Peers with an empty id or computer name, or the local machine's id "@local", are
-            // skipped; of peers sharing an id the first wins. At most 32 entries are examined.
-            if (id.Length == 0 || computer.Length == 0 || id == "@local" || result.Machines.Any(m => m.Id == id)) continue;
+            // Peers with an empty id or computer name are skipped; of peers sharing an id the
+            // first wins. At most 32 entries are examined.
+            if (id.Length == 0 || computer.Length == 0 || result.Machines.Any(m => m.Id == id)) continue;
             // A peer is online only when it says so and its heartbeat age is missing or from 0 up
             // to, but not including, 20.
             bool online = p.online == true && (p.heartbeat_age == null || p.heartbeat_age >= 0 && p.heartbeat_age < 20);
@@ -135,7 +135,7 @@ sealed class FleetPerformanceSnapshot
         }
         var localName = Text(wire.local_computer, 64);
         // The local machine is inserted first and is always selectable by default; its id cannot
-        // clash because peers using it were skipped above.
+        // clash because peers are read before it and never checked against it.
         if (localName.Length > 0) result.Machines.Insert(0, new FleetMachine { Id = "@local", Name = localName, Title = localName, Role = "本机", State = live ? "在线" : "快照读数", SelectableByDefault = true, Assignment = FrameRange(wire.local_work), SampleTime = SampleMillis(wire.local_sampled_at, published), Vitals = ReadVitals(wire.local_vitals, wire.local_gpu) });
         foreach (var group in result.Machines.GroupBy(m => m.Name, System.StringComparer.OrdinalIgnoreCase).Where(g => g.Count() > 1)) foreach (var m in group)
         {

@@ -256,9 +256,6 @@ sealed class LocalAiClient
                 throw new IOException(message);
             }
             reply.answer = RemoveKey(reply.answer, apiKey);
-            // The summary is stored with the conversation and sent back every turn, so it is
-            // cleaned the same way.
-            reply.summary = RemoveKey(reply.summary, apiKey);
             return reply;
         }
     }

@@ -507,9 +507,9 @@ internal sealed partial class MonitorWindow : Form
         Control next;
         // A view that is busy, connected or already showing the selected task stays as it is.
         // Otherwise the tab is rebuilt for that task: the account view once sign-in was opened
-        // (OpenAccountSync), which connects through its own interconnect view once signed in, else
-        // the manual one.
-        if(account || accountSync != null && !accountSync.IsDisposed)
+        // (OpenAccountSync) or a saved sign-in can be restored, which connects through its own
+        // interconnect view once signed in, else the manual one.
+        if(account || accountSync != null && !accountSync.IsDisposed || SavedAccountSession())
         {
             if(accountSync != null && !accountSync.IsDisposed && accountSync.MatchesTask(job)) return;
             next = accountSync = new AccountSyncView(job, OutputFolderFor(job));
@@ -523,6 +523,15 @@ internal sealed partial class MonitorWindow : Form
         connectionPage.Controls.CopyTo(previous, 0);
         connectionPage.Controls.Add(next);
         foreach(var old in previous) old.Dispose();
+    }
+
+    /// <summary>
+    /// Whether a saved account session can be restored; one that cannot be read counts as none.
+    /// </summary>
+    static bool SavedAccountSession()
+    {
+        try { return RenderAccountClient.Restore() != null; }
+        catch(Exception) { return false; }
     }
 
     /// <summary>

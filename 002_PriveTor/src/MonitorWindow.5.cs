@@ -567,11 +567,6 @@ internal sealed partial class MonitorWindow : Form
         };
         options.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 96f));
         options.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-        for (int row = 0; row < 4; row++)
-        {
-            options.RowStyles.Add(new RowStyle(SizeType.Absolute, 40f));
-        }
-        options.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
         ComboBox tiles = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, Anchor = AnchorStyles.Left, AccessibleName = "单帧分块" };
         foreach (int count in RenderReview.TileChoices)
@@ -644,13 +639,8 @@ internal sealed partial class MonitorWindow : Form
         frames.Controls.AddRange(new Control[] { first, to, last, range });
         string[] names = { "单帧分块", "CUDA 全景", "帧范围", "渲染顺序" };
         Control[] fields = { tiles, cuda, frames, sequence };
-        for (int row = 0; row < fields.Length; row++)
-        {
-            Label name = StatusValue(names[row]);
-            name.ForeColor = WorkspaceStyle.Muted;
-            options.Controls.Add(name, 0, row);
-            options.Controls.Add(fields[row], 1, row);
-        }
+        AddValueRows(options, names, fields, 40);
+        options.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         // The reasons an option is unavailable are listed under the options.
         string[] issues =
         {

@@ -33,9 +33,10 @@ internal sealed class PerformanceWorkspace : Control
         Controls.Add(board);
         Controls.Add(page);
         board.Resize += delegate { Arrange(); };
-        timer.Tick += delegate { Sample(); };
         // Sampling runs only while the tab can be seen; the history is kept, and the gap while it
-        // was hidden breaks the traces.
+        // was hidden breaks the traces. Mono raises VisibleChanged when the page is shown but not
+        // when it is hidden, so a tick that finds the page hidden stops the timer.
+        timer.Tick += delegate { if (Visible) Sample(); else timer.Stop(); };
         VisibleChanged += delegate { timer.Enabled = Visible; if (Visible) Sample(); };
     }
 

@@ -266,7 +266,7 @@ internal static class InterconnectResume {
                     // event the backend wrote itself is never overwritten here.
                     if(child.ExitCode!=0 && !System.IO.File.Exists(eventPath) && !string.IsNullOrWhiteSpace(processError)) {
                         // Catches failures that occur before any event was written.
-                        foreach(string secretField in new[]{"code","token","listen_token","relay_key"}) {object secret;if(configuration.TryGetValue(secretField,out secret) && secret is string && ((string)secret).Length>0) processError=processError.Replace((string)secret,"[已隐藏]");}
+                        foreach(string secretField in new[]{"code","token","listen_token"}) {object secret;if(configuration.TryGetValue(secretField,out secret) && secret is string && ((string)secret).Length>0) processError=processError.Replace((string)secret,"[已隐藏]");}
                         System.IO.File.WriteAllText(eventPath,Json.Serialize(new {type="error",message="互联后台未能启动。"+processError.Substring(0,System.Math.Min(350,processError.Length))}),System.Text.Encoding.UTF8);
                     }
                     if(!Enabled || child.ExitCode==0) break;

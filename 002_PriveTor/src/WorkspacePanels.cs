@@ -92,7 +92,7 @@ sealed class WorkspacePanels:IDisposable {
         return true;
     }
     internal async Task<bool> Confirm(string title,string text,string yes,string no) {
-        using (var view = new MessageView(title,text,false)) {
+        using (var view = new MessageView(title,text)) {
             WorkspaceButton accept = view.AddButton(yes,DialogResult.OK);
             accept.Primary = true;
             view.AddButton(no,DialogResult.Cancel);
@@ -104,7 +104,7 @@ sealed class WorkspacePanels:IDisposable {
     /// Shows a message without waiting for it. With no text, the title is also the message.
     /// </summary>
     internal async void Notify(string title,string text = null) {
-        using (var view = new MessageView(title,string.IsNullOrEmpty(text) ? title : text,false)) {
+        using (var view = new MessageView(title,string.IsNullOrEmpty(text) ? title : text)) {
             view.DefaultButton = view.AddButton("知道了",DialogResult.OK);
             await Show(view,null);
         }
@@ -113,7 +113,7 @@ sealed class WorkspacePanels:IDisposable {
     /// Shows a report, such as an error, without waiting for it.
     /// </summary>
     internal async void Report(string title,string text) {
-        using (var view = new MessageView(title,string.IsNullOrEmpty(text) ? title : text,false)) {
+        using (var view = new MessageView(title,string.IsNullOrEmpty(text) ? title : text)) {
             view.DefaultButton = view.AddButton("关闭",DialogResult.OK);
             await Show(view,null);
         }
@@ -127,23 +127,6 @@ sealed class WorkspacePanels:IDisposable {
         if (panels != null) panels.Report(title,text);
         else MessageBox.Show(text,title,MessageBoxButtons.OK,MessageBoxIcon.Warning);
     }
-    /// <summary>
-    /// Shows a long text, such as a report, and completes when the panel is closed.
-    /// </summary>
-    internal async Task ShowDetailAsync(string title,string text) {
-        using (var view = new MessageView(title,text,true)) {
-            view.DefaultButton = view.AddButton("关闭",DialogResult.OK);
-            await Show(view,null);
-        }
-    }
-    /// <summary>
-    /// Shows a progress panel that cannot be left until the returned object is disposed.
-    /// </summary>
-    internal Status ShowStatus(string title,string text) {
-        var view = new StatusView(title,text);
-        Show(view,null);
-        return new Status(owner,view,view.Items);
-    }
     public void Dispose() {
         attached.Remove(this);
         window = null;
@@ -154,24 +137,6 @@ sealed class WorkspacePanels:IDisposable {
             focused = ((ContainerControl)focused).ActiveControl;
         }
         return focused == form ? null : focused;
-    }
-    internal sealed class Status:IDisposable {
-        readonly Form owner;
-        readonly WorkspacePanel view;
-        readonly Label list;
-        internal Status(Form owner,WorkspacePanel view,Label items) { this.owner = owner;this.view = view;list = items; }
-        /// <summary>
-        /// Lists what is being worked on. Items usually come from a worker thread, so they are
-        /// handed to the UI thread.
-        /// </summary>
-        internal void SetItems(string[] items) {
-            string text = string.Join(Environment.NewLine,items);
-            owner.BeginInvoke((Action)delegate { if (!view.IsDisposed) list.Text = text; });
-        }
-        public void Dispose() {
-            view.Finish(DialogResult.OK);
-            view.Dispose();
-        }
     }
     /// <summary>
     /// Holds a shown panel under a header with its title and, unless the panel hides it, a back
@@ -239,25 +204,23 @@ sealed class WorkspacePanels:IDisposable {
     /// <summary>
     /// A message with buttons along the bottom, each finishing the panel with its own result.
     /// </summary>
-    class MessageView:WorkspacePanel {
-        readonly TableLayoutPanel layout;
+    sealed class MessageView:WorkspacePanel {
         readonly FlowLayoutPanel buttons;
-        internal MessageView(string title,string text,bool detail) {
+        internal MessageView(string title,string text) {
             Text = title;
-            layout = new TableLayoutPanel{Dock = DockStyle.Fill,Margin = Padding.Empty,Padding = new Padding(24,6,24,18),ColumnCount = 1,RowCount = 3};
+            var layout = new TableLayoutPanel{Dock = DockStyle.Fill,Margin = Padding.Empty,Padding = new Padding(24,6,24,18),ColumnCount = 1,RowCount = 2};
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent,100));
-            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute,48));
             // The text is read-only and tagged as prompt text, so it can be selected and copied,
             // and the desktop snapshot may read it.
             var body = new TextBox{Text = text ?? "",Dock = DockStyle.Fill,Multiline = true,ReadOnly = true,
-                BorderStyle = detail ? BorderStyle.FixedSingle : BorderStyle.None,ScrollBars = ScrollBars.Vertical,
-                BackColor = detail ? WorkspaceStyle.Surface : WorkspaceStyle.Paper,ForeColor = WorkspaceStyle.Ink,
+                BorderStyle = BorderStyle.None,ScrollBars = ScrollBars.Vertical,
+                BackColor = WorkspaceStyle.Paper,ForeColor = WorkspaceStyle.Ink,
                 AccessibleName = title,Tag = DesktopUiSnapshot.PromptText};
             body.Visible = body.TextLength > 0;
             // A message shows a scroll bar only when its text is taller than the box.
-            if (!detail) body.Resize += delegate {
+            body.Resize += delegate {
                 int width = Math.Max(1,body.ClientSize.Width-SystemInformation.VerticalScrollBarWidth);
                 Size text = TextRenderer.MeasureText(body.Text,body.Font,new Size(width,int.MaxValue),TextFormatFlags.WordBreak|TextFormatFlags.TextBoxControl);
                 ScrollBars bars = text.Height > body.ClientSize.Height ? ScrollBars.Vertical : ScrollBars.None;
@@ -265,7 +228,7 @@ sealed class WorkspacePanels:IDisposable {
             };
             buttons = new FlowLayoutPanel{Dock = DockStyle.Fill,FlowDirection = FlowDirection.RightToLeft,WrapContents = false,
                 Margin = Padding.Empty,Padding = new Padding(0,8,0,0)};
-            layout.Controls.Add(body,0,0);layout.Controls.Add(buttons,0,2);
+            layout.Controls.Add(body,0,0);layout.Controls.Add(buttons,0,1);
             Controls.Add(layout);
         }
         /// <summary>
@@ -276,20 +239,5 @@ sealed class WorkspacePanels:IDisposable {
             buttons.Controls.Add(button);
             return button;
         }
-        internal void AddRow(Control row) { layout.Controls.Add(row,0,1); }
-    }
-    sealed class StatusView:MessageView {
-        internal readonly Label Items = WorkspaceStyle.Label("",9,false);
-        internal StatusView(string title,string text):base(title,text,false) {
-            var progress = new ProgressBar{Style = ProgressBarStyle.Marquee,Dock = DockStyle.Top,Height = 8,Margin = new Padding(0,6,0,6)};
-            var rows = new TableLayoutPanel{AutoSize = true,Dock = DockStyle.Fill,Margin = Padding.Empty,ColumnCount = 1,RowCount = 2};
-            rows.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));
-            Items.Dock = DockStyle.Top;Items.Height = 44;Items.ForeColor = WorkspaceStyle.Muted;Items.UseMnemonic = false;
-            rows.Controls.Add(progress,0,0);rows.Controls.Add(Items,0,1);
-            AddRow(rows);
-        }
-        internal override bool ShowBackButton { get { return false; } }
-        internal override bool TryLeave() { return false; }
-        internal override bool TryCloseWindow() { return true; }
     }
 }

@@ -6,7 +6,8 @@
 #   on 127.0.0.1 (the "中转服务器" address, or the account relay of the account stand-in);
 # - a render machine ("render") joins with the code the composer printed, or through the account
 #   relay, reports its state, confirms the assigned frame range on its selected MRQ job
-#   (confirm.json, as the desktop does) and sends the finished frames of its folder to the composer;
+#   (confirm.json, as the desktop does) and sends the finished frames of its folder, or of the job's
+#   output folders, to the composer;
 # - status.json in the state folder is rewritten every second in the shape InterconnectView,
 #   DispatchSnapshot and FleetPerformanceSnapshot read; commands/<guid>.json (pause, plan, dispatch)
 #   are answered with commands/<guid>.reply; `stop-<resume_id>` ends it with exit code 0.
@@ -532,8 +533,10 @@ def load_job(path):
     # Like RenderReview.TryFrameBounds: the intersection of every job's range, or none.
     if items and None not in starts and None not in ends and max(starts) <= min(ends):
         first, last = max(starts), min(ends)
+    # The output folders the job's run writes its frames to.
+    outputs = [item["output_root"] for item in items if isinstance(item, dict) and isinstance(item.get("output_root"), str)]
     return {"path": os.path.abspath(path), "folder": os.path.dirname(os.path.abspath(path)), "id": data["job_id"],
-            "sha": hashlib.sha256(raw).hexdigest().upper(), "first": first, "last": last}, None
+            "sha": hashlib.sha256(raw).hexdigest().upper(), "first": first, "last": last, "outputs": outputs}, None
 
 
 def frames_in(folder, first, last, settled):
@@ -1091,7 +1094,11 @@ class Backend(object):
                 work["timeline"] = integer(status.get("timeline_frame"))
                 if phase in ("failed", "partial", "cancelled") and status.get("message"):
                     work["error"] = str(status["message"])[:300]
-            local = frames_in(self.folder, work["first"], work["last"], True)
+            # The frames of the session's folder, then those the job's run wrote to its own output.
+            local = {}
+            for folder in [self.folder] + (self.job["outputs"] if self.job else []):
+                for frame, name in frames_in(folder, work["first"], work["last"], True).items():
+                    local.setdefault(frame, os.path.join(folder, name))
             work["frame_progress"] = len(local)
             work["received"] = len(self.acked)
             given_up = [frame for frame, count in self.failures.items() if count >= 3]
@@ -1114,8 +1121,8 @@ class Backend(object):
                 work = self.work
             if item is None or work is None:
                 continue
-            frame, name = item
-            path = os.path.join(self.folder, name)
+            frame, path = item
+            name = os.path.basename(path)
             try:
                 digest, size = file_sha256(path), os.path.getsize(path)
                 self.ack.clear()
