@@ -104,18 +104,14 @@ public sealed class LocalAiTests : IDisposable
     static void Option(Control view, string text, bool value) { All(view).OfType<CheckBox>().First(c => c.Text == text).Checked = value; }
 
     /// <summary>The client's python.exe processes: children of this process running the script.</summary>
-    static string[] Scripts()
+    static int[] Scripts()
     {
         string self = Process.GetCurrentProcess().Id.ToString();
-        return Directory.GetDirectories("/proc").Where(entry =>
+        return TestInstall.Processes(entry =>
         {
-            try
-            {
-                string stat = File.ReadAllText(Path.Combine(entry, "stat"));
-                return stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] == self
-                    && File.ReadAllText(Path.Combine(entry, "cmdline")).Contains("selvefen_local_ai.py");
-            }
-            catch (Exception gone) when (gone is IOException || gone is UnauthorizedAccessException) { return false; }
+            string stat = File.ReadAllText(Path.Combine(entry, "stat"));
+            return stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1] == self
+                && File.ReadAllText(Path.Combine(entry, "cmdline")).Contains("selvefen_local_ai.py");
         }).ToArray();
     }
 

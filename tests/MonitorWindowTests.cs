@@ -112,11 +112,7 @@ public sealed class MonitorWindowTests : IDisposable
     /// <summary>Whether a process runs the install's PriveTor.exe with the verb on the file, as the window starts it.</summary>
     static bool Started(string verb, string file)
     {
-        return Directory.GetDirectories("/proc").Any(entry =>
-        {
-            try { return File.ReadAllText(Path.Combine(entry, "cmdline")).EndsWith(TestInstall.Exe + "\0" + verb + "\0" + file + "\0"); }
-            catch (IOException) { return false; }
-        });
+        return Processes(entry => File.ReadAllText(Path.Combine(entry, "cmdline")).EndsWith(TestInstall.Exe + "\0" + verb + "\0" + file + "\0")).Any();
     }
 
     static void Badge(MonitorWindow window, string text, int milliseconds = 30000)

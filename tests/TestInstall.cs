@@ -86,22 +86,32 @@ static class TestInstall
         try { return ((IPEndPoint)probe.LocalEndpoint).Port; } finally { probe.Stop(); }
     }
 
+    /// <summary>
+    /// The ids of the running processes whose /proc folder matches; a process that ends or cannot
+    /// be read while match reads it does not match.
+    /// </summary>
+    internal static IEnumerable<int> Processes(Func<string, bool> match)
+    {
+        foreach (string entry in Directory.GetDirectories("/proc"))
+        {
+            int pid;
+            if (!int.TryParse(Path.GetFileName(entry), out pid)) continue;
+            bool found;
+            try { found = match(entry); }
+            catch (Exception gone) when (gone is IOException || gone is UnauthorizedAccessException) { found = false; }
+            if (found) yield return pid;
+        }
+    }
+
     /// <summary>Kills the processes other than this one whose command line or environment names the folder.</summary>
     internal static void Kill(string folder)
     {
         int self = Process.GetCurrentProcess().Id;
-        foreach (string entry in Directory.GetDirectories("/proc"))
+        foreach (int pid in Processes(entry => (File.ReadAllText(Path.Combine(entry, "cmdline")) + "\0" + File.ReadAllText(Path.Combine(entry, "environ")))
+            .Split('\0').Any(part => part.Contains(folder + "/") || part.EndsWith(folder))).Where(pid => pid != self))
         {
-            int pid;
-            if (!int.TryParse(Path.GetFileName(entry), out pid) || pid == self) continue;
-            try
-            {
-                string seen = File.ReadAllText(Path.Combine(entry, "cmdline")) + "\0" + File.ReadAllText(Path.Combine(entry, "environ"));
-                if (seen.Split('\0').Any(part => part.Contains(folder + "/") || part.EndsWith(folder)))
-                    using (Process left = Process.GetProcessById(pid)) left.Kill();
-            }
-            catch (Exception gone) when (gone is IOException || gone is UnauthorizedAccessException || gone is ArgumentException
-                || gone is InvalidOperationException || gone is System.ComponentModel.Win32Exception) { }
+            try { using (Process left = Process.GetProcessById(pid)) left.Kill(); }
+            catch (Exception gone) when (gone is ArgumentException || gone is InvalidOperationException || gone is System.ComponentModel.Win32Exception) { }
         }
     }
 

@@ -42,8 +42,9 @@ sealed class HardwareProbe {
             if (!File.Exists(smi))
                 smi = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"NVIDIA Corporation\NVSMI\nvidia-smi.exe");
             // Mono has no system directory; there the tool is looked up on PATH.
-            foreach (string folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
-                if (Environment.SystemDirectory.Length == 0 && !File.Exists(smi) && folder.Trim('"').Length > 0) smi = Path.Combine(folder.Trim('"'), "nvidia-smi.exe");
+            if (Environment.SystemDirectory.Length == 0)
+                foreach (string folder in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator))
+                    if (!File.Exists(smi) && folder.Trim('"').Length > 0) smi = Path.Combine(folder.Trim('"'), "nvidia-smi.exe");
             if (!File.Exists(smi)) { s.Detail = "找不到 NVIDIA 驱动的 nvidia-smi.exe"; return s; }
             int index = GpuIndex(project);
             string prefix = "-i " + index + @" --format=csv,noheader,nounits --query-gpu=";
