@@ -317,11 +317,10 @@ internal sealed class MrqSettingsView
         var overridden = Flag(values, "override_anti_aliasing");
         // Without an override, the project's method is shown instead of the job's.
         var method = Value(values, overridden ? "anti_aliasing_method" : "project_method").ToLowerInvariant();
-        // Strips an enum prefix, for example "AAM_TSR" becomes "_tsr"; that only matches a key
-        // when no underscore follows the prefix.
+        // Strips an enum prefix and the underscore after it, for example "AAM_TSR" becomes "tsr".
         if (method.StartsWith("aam", StringComparison.Ordinal))
         {
-            method = method.Substring(3);
+            method = method.Substring(3).TrimStart('_');
         }
         else if (method.StartsWith("aa", StringComparison.Ordinal))
         {

@@ -373,7 +373,7 @@ internal sealed class OnlineUpdateView : WorkspacePanel
 				catch (PluginUpdateBlockedException blocked) {
 					// The flag is cleared before the prompt so that Cancel and leaving work while
 					// the dialog waits.
-					writingPlugin = false;
+					writingPlugin = false; cancel.Enabled = true;
 					var owner = WorkspacePanels.Find(this);
 					if (owner == null || !await owner.Confirm("等待 UE 工程关闭", blocked.Message + Environment.NewLine + Environment.NewLine + "关闭工程后，点击「重试」使用已下载的插件包。", "重试", "取消")) break;
 				}

@@ -407,6 +407,7 @@ internal sealed class ProjectStatus
                 }
                 catch (ArgumentException) { }
                 catch (InvalidOperationException) { }
+                catch (Win32Exception) { }
             }
         }
         catch (ManagementException) { }

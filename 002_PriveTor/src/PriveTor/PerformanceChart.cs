@@ -93,7 +93,7 @@ namespace PriveTor
                         // stroked, so the line stays on top of the wash. A single isolated point
                         // is drawn as a 2-pixel dot.
                         if (points.Count >= 2) { var fill = new List<PointF>(points) { new PointF(points[points.Count - 1].X, rect.Bottom), new PointF(points[0].X, rect.Bottom) }; g.FillPolygon(wash, fill.ToArray()); g.DrawLines(pen, points.ToArray()); }
-                        else if (points.Count == 1) g.FillEllipse(pen.Brush, points[0].X - 1f, points[0].Y - 1f, 2f, 2f); points.Clear();
+                        else if (points.Count == 1) using (Brush dot = pen.Brush) g.FillEllipse(dot, points[0].X - 1f, points[0].Y - 1f, 2f, 2f); points.Clear();
                     };
                     foreach (var f in frames)
                         if (f.Time >= start && f.Time <= start + 60000L)
