@@ -11,8 +11,8 @@ internal sealed partial class MonitorWindow : Form
     static readonly string[] CaptureDirections = { "前", "右", "后", "左", "上", "下" };
     void UpdateRenderDetails(RenderItem entry, Receipt state, Receipt progress, string postProgress)
     {
-        var subsequence = SequenceName(entry);
-        SetStatus(sequenceValue, ValueOrDash(subsequence), entry == null ? "" : entry.sequence, false);
+        var sequence = SequenceName(entry);
+        SetStatus(sequenceValue, ValueOrDash(sequence), entry == null ? "" : entry.sequence, false);
         var running = progress == null ? null : progress.subsequence;
         var runningKnown = !string.IsNullOrWhiteSpace(running);
         var active = state != null && state.phase == "rendering";
@@ -202,8 +202,7 @@ internal sealed partial class MonitorWindow : Form
         {
             // Explorer opens the file with the program the shell associates with it, as a shell
             // launch does. The process handle is disposed right away, because only the launch is needed.
-            var start = new ProcessStartInfo("explorer.exe", Selvefen.Win.Quote(path));
-            using(Process.Start(start)) { }
+            using(Process.Start(new ProcessStartInfo("explorer.exe", Selvefen.Win.Quote(path)))) { }
         }
         catch(Exception error) { WorkspacePanels.Report(owner, "无法打开文件", error.Message); }
     }
@@ -586,9 +585,9 @@ internal sealed partial class MonitorWindow : Form
                 Checked = preferences.auto_make_mp4 };
             var row = 0;
             foreach(var option in new[] {
-                new { Box = (Control)autoOpen, Hint = "关闭时显示完成提示，由你决定何时打开工程。" },
-                new { Box = (Control)resume, Hint = "UE 后台进程意外退出时，从最近的断点自动重启渲染。" },
-                new { Box = (Control)mp4, Hint = "成品图像验收后，用这些图像合成 MP4。" } })
+                new { Box = autoOpen, Hint = "关闭时显示完成提示，由你决定何时打开工程。" },
+                new { Box = resume, Hint = "UE 后台进程意外退出时，从最近的断点自动重启渲染。" },
+                new { Box = mp4, Hint = "成品图像验收后，用这些图像合成 MP4。" } })
             {
                 var hint = StatusValue(option.Hint);
                 hint.ForeColor = WorkspaceStyle.Muted;

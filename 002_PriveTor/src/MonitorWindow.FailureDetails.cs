@@ -13,30 +13,30 @@ internal sealed partial class MonitorWindow : Form
         {
             return;
         }
-        FailureDetails d = new FailureDetails();
-        d.report = failureText;
+        FailureDetails failure = new FailureDetails();
+        failure.report = failureText;
         string logName = selectedFailure.LogName;
-        d.jobPath = SelectedJob();
+        failure.jobPath = SelectedJob();
         // The log path is resolved next to the job file, so it stays null when the failure names
         // no log or no job is selected; File.Exists returns false for null, which disables the
         // open-log button.
-        d.logPath = String.IsNullOrEmpty(logName) || d.jobPath == null
+        failure.logPath = String.IsNullOrEmpty(logName) || failure.jobPath == null
             ? null
-            : Path.Combine(Path.GetDirectoryName(d.jobPath), logName);
-        d.failedDirectory = ExistingDirectoryFor(selectedFailure.ProblemPath);
-        d.folders = outputFolders;
+            : Path.Combine(Path.GetDirectoryName(failure.jobPath), logName);
+        failure.failedDirectory = ExistingDirectoryFor(selectedFailure.ProblemPath);
+        failure.folders = outputFolders;
         // Repair is offered only for a failure in the panorama-stitching stage that names a
         // problem path and has a selected job, since the repair command needs the job file.
-        bool canRepair = d.jobPath != null
+        bool canRepair = failure.jobPath != null
             && selectedFailure.Stage == "全景拼接"
             && !String.IsNullOrEmpty(selectedFailure.ProblemPath);
         // The report is split at the evidence heading: the part before it goes to the reason page
         // and the rest, heading included, to the evidence page. Without the heading, the whole
         // report is the reason and the evidence comes from the failure record, or is empty.
-        int split = d.report.IndexOf("原始报错与日志证据", StringComparison.Ordinal);
-        string reasonText = split < 0 ? d.report : d.report.Substring(0, split).TrimEnd();
+        int split = failure.report.IndexOf("原始报错与日志证据", StringComparison.Ordinal);
+        string reasonText = split < 0 ? failure.report : failure.report.Substring(0, split).TrimEnd();
         string evidenceText = split >= 0
-            ? d.report.Substring(split)
+            ? failure.report.Substring(split)
             : (selectedFailure.Evidence ?? "");
 
         WorkspacePanel view = new WorkspacePanel { Text = "失败详情" };
@@ -48,7 +48,7 @@ internal sealed partial class MonitorWindow : Form
         layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
 
-        WorkspaceNavigation pages = new WorkspaceNavigation("失败详情导航", false, 0, true);
+        WorkspaceNavigation tabs = new WorkspaceNavigation("失败详情导航", false, 0, true);
         TextBox text = new TextBox();
         text.Text = reasonText;
         text.Dock = DockStyle.Fill;
@@ -72,7 +72,7 @@ internal sealed partial class MonitorWindow : Form
         Panel evidencePage = WorkspacePage("日志证据");
         reasonPage.Controls.Add(text);
         evidencePage.Controls.Add(evidence);
-        pages.SetPages(reasonPage, evidencePage);
+        tabs.SetPages(reasonPage, evidencePage);
 
         FlowLayoutPanel buttons = new FlowLayoutPanel();
         buttons.Dock = DockStyle.Fill;
@@ -80,11 +80,11 @@ internal sealed partial class MonitorWindow : Form
         buttons.AutoSize = true;
         WorkspaceButton copy = WorkspaceStyle.Button("复制详情", null);
         WorkspaceButton openLog = WorkspaceStyle.Button("打开原始日志", null);
-        openLog.Enabled = File.Exists(d.logPath);
+        openLog.Enabled = File.Exists(failure.logPath);
         WorkspaceButton openFailedDirectory = WorkspaceStyle.Button("打开切片目录", null);
-        openFailedDirectory.Visible = d.failedDirectory != null;
+        openFailedDirectory.Visible = failure.failedDirectory != null;
         WorkspaceButton files = WorkspaceStyle.Button("查看已有成品", null);
-        files.Enabled = RenderOutputs.CanOpen(d.folders);
+        files.Enabled = RenderOutputs.CanOpen(failure.folders);
         WorkspaceButton retryMp4 = WorkspaceStyle.Button("重试合成 MP4", null);
         retryMp4.Visible = selectedFailure.CanRetryMp4;
         WorkspaceButton handoff = WorkspaceStyle.Button("继续已交接任务", null);
@@ -100,32 +100,32 @@ internal sealed partial class MonitorWindow : Form
             retryMp4
         });
 
-        copy.Click += (EventHandler)delegate
+        copy.Click += delegate
         {
-            WorkspaceActionExecutor.CopyText(d.report);
+            WorkspaceActionExecutor.CopyText(failure.report);
         };
-        openLog.Click += (EventHandler)delegate { OpenFailureFile(view, d.logPath); };
-        openFailedDirectory.Click += (EventHandler)delegate
+        openLog.Click += delegate { OpenFailureFile(view, failure.logPath); };
+        openFailedDirectory.Click += delegate
         {
-            OpenFolder(d.failedDirectory);
+            OpenFolder(failure.failedDirectory);
         };
-        files.Click += (EventHandler)delegate
+        files.Click += delegate
         {
-            RenderOutputs.Open(files, d.folders);
+            RenderOutputs.Open(files, failure.folders);
         };
-        retryMp4.Click += (EventHandler)delegate
+        retryMp4.Click += delegate
         {
             // The details panel closes only when the retry was actually started; if it was not,
             // the panel stays open.
-            RunRenderCommand(d.jobPath, view, "retry-video", "MP4 重试未完成");
+            RunRenderCommand(failure.jobPath, view, "retry-video", "MP4 重试未完成");
         };
-        handoff.Click += (EventHandler)delegate
+        handoff.Click += delegate
         {
-            RunRenderCommand(d.jobPath, view, "retry-handoff", "继续交接任务未完成");
+            RunRenderCommand(failure.jobPath, view, "retry-handoff", "继续交接任务未完成");
         };
-        repair.Click += (EventHandler)delegate
+        repair.Click += delegate
         {
-            RepairFrames(d.jobPath, view, repair);
+            RepairFrames(failure.jobPath, view, repair);
         };
 
         TableLayoutPanel actionsBar = new TableLayoutPanel();
@@ -141,10 +141,10 @@ internal sealed partial class MonitorWindow : Form
         // is ever added to the form.
         actionsBar.Controls.Add(canRepair ? repair : handoff, 0, 0);
         actionsBar.Controls.Add(buttons, 1, 0);
-        layout.Controls.Add(pages, 0, 0);
+        layout.Controls.Add(tabs, 0, 0);
         layout.Controls.Add(actionsBar, 0, 1);
         view.Controls.Add(layout);
-        view.Load += (EventHandler)delegate
+        view.Load += delegate
         {
             WorkspaceActionExecutor.FocusPrimary(repair.Visible ? repair : files, text);
         };
@@ -176,17 +176,16 @@ internal sealed partial class MonitorWindow : Form
         {
             FrameRepairPlan plan =
                 await FrameRepair.Inspect(installDirectory, source);
-            FrameRepairPlan repairPlan = plan;
             // The panel can be closed while Inspect or the confirm prompt is pending, so
             // IsDisposed is checked both before and after the prompt. Cancelling returns without
             // creating a manifest.
-            if (view.IsDisposed || !(await panels.Confirm("确认补渲染", repairPlan.Describe(),
+            if (view.IsDisposed || !(await panels.Confirm("确认补渲染", plan.Describe(),
                     "确认补渲染", "取消")) ||
                 view.IsDisposed)
             {
                 return;
             }
-            string manifest = FrameRepair.Create(repairPlan);
+            string manifest = FrameRepair.Create(plan);
             using (Process process = Process.Start(new ProcessStartInfo(
                 Path.Combine(installDirectory, "PriveTor.exe"),
                 "repair-frames " + Selvefen.Win.Quote(manifest))

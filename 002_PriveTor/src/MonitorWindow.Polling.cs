@@ -123,18 +123,18 @@ sealed partial class MonitorWindow : Form
     {
         // Every call takes a new number. A read that finishes after a newer call started, or after
         // the project changed, is dropped, so an older result never overwrites a newer one.
-        var confirmed = ++cudaVersion;
+        var version = ++cudaVersion;
         var path = project;
         try
         {
             var status = await Task.Run(() => HardwareProbe.CheckCuda(installDirectory, path));
-            if (IsDisposed || confirmed != cudaVersion || path != project) return;
+            if (IsDisposed || version != cudaVersion || path != project) return;
             SetStatus(cudaValue, status.ok ? "CUDA " + status.runtime + " · NVRTC " + status.nvrtc + " · " + status.devices + " 个设备"
                 : "不可用 · " + status.error, status.ok ? "" : status.error, status.ok);
         }
         catch (Exception ex)
         {
-            if (IsDisposed || confirmed != cudaVersion || path != project) return;
+            if (IsDisposed || version != cudaVersion || path != project) return;
             SetStatus(cudaValue, readable(ex), ex.Message, false);
         }
     }
@@ -145,12 +145,12 @@ sealed partial class MonitorWindow : Form
         // is skipped, so the probe never samples twice at once.
         if (readingHardware) return;
         readingHardware = true;
-        var confirmed = ++hardwareVersion;
+        var version = ++hardwareVersion;
         var path = project;
         try
         {
             var report = await Task.Run(() => hardware.Read(path));
-            if (IsDisposed || confirmed != hardwareVersion) return;
+            if (IsDisposed || version != hardwareVersion) return;
             // The charts add the GPU temperature and board power of this reading.
             performanceWorkspace.Apply(report.GpuReading);
             SetStatus(performanceValue, report.Performance == null ? report.Gpu : report.Gpu + " · " + report.Performance, report.Detail, false);
@@ -163,7 +163,7 @@ sealed partial class MonitorWindow : Form
         }
         catch (Exception ex)
         {
-            if (IsDisposed || confirmed != hardwareVersion) return;
+            if (IsDisposed || version != hardwareVersion) return;
             SetStatus(performanceValue, readable(ex), ex.Message, false);
         }
         finally
@@ -215,15 +215,14 @@ sealed partial class MonitorWindow : Form
                     // Free space at or below the reserve reports 0 usable, never a negative
                     // number.
                     var usableBytes = freeBytes > reservedBytes ? freeBytes - reservedBytes : 0;
-                    detail = "可用 " + megabytes(usableBytes) + " · 磁盘剩余 " + megabytes(freeBytes);
+                    detail = "可用 " + FormatBytes(usableBytes) + " · 磁盘剩余 " + FormatBytes(freeBytes);
                 }
                 return detail;
             });
             // The result is discarded if the disk path changed while it was read.
             if (result == null || IsDisposed || path != diskPath)
                 return;
-            var full = Path.GetFullPath(path);
-            SetStatus(diskValue, result, full, false);
+            SetStatus(diskValue, result, Path.GetFullPath(path), false);
         }
         catch (Exception ex)
         {
@@ -344,7 +343,7 @@ sealed partial class MonitorWindow : Form
         {
             var task = new RenderTaskSnapshot(job);
             var folder = task.Review.Folder;
-            var value = task.Job;
+            var appliedJob = task.Job;
             var state = task.State;
             var phase = state == null ? "等待控制器" : PhaseText(state.phase);
             // The interconnect page returns here and skips disk, log and settings updates.
@@ -354,7 +353,7 @@ sealed partial class MonitorWindow : Form
                 return;
             }
             var progress = task.Progress;
-            outputFolders = RenderOutputs.Find(job, value, progress == null ? (int?)null :
+            outputFolders = RenderOutputs.Find(job, appliedJob, progress == null ? (int?)null :
                 progress.job_index ?? progress.jobs_completed);
             if (pages.SelectedPage == homePage)
             {
@@ -377,13 +376,13 @@ sealed partial class MonitorWindow : Form
             var settings = task.Item;
             // Describing render settings is cached. It is redone only when the job, the item index
             // or the manifest hash changes.
-            var settingsKey = job + "#" + selectedIndex + "#" + value.manifest_sha256;
+            var settingsKey = job + "#" + selectedIndex + "#" + appliedJob.manifest_sha256;
             if (settingsKey != renderSettingsKey)
             {
                 renderSettingsText = RenderSettings.Describe(folder, settings, selectedIndex);
                 renderSettingsKey = settingsKey;
             }
-            UpdateFailure(job, folder, value, settings, state, progress);
+            UpdateFailure(job, folder, appliedJob, settings, state, progress);
             if (selectedFailure != null && !String.IsNullOrEmpty(selectedFailure.Preserved))
                 taskSummaryRow.Height += 20;
             if (selectedFailure != null && !String.IsNullOrWhiteSpace(RenderFailure.DescribeResume(state, progress)))
@@ -413,13 +412,12 @@ sealed partial class MonitorWindow : Form
             SetStatus(antiAliasingValue, mrqView.AntiAliasing, "点击「Movie Render Queue 参数详情」查看采样与暖场。", false);
             SetStatus(gameOverridesValue, mrqView.GameOverrides, "点击「Movie Render Queue 参数详情」查看配置和运行核验。", false);
             SetStatus(highResolutionValue, mrqView.HighResolution, "点击「Movie Render Queue 参数详情」查看瓦片、重叠和历史设置。", false);
-            var estimated = estimate.Describe(value, state, progress, post, outputFolders.Any(location => location.Name == "视频"), DateTime.UtcNow);
+            var estimated = estimate.Describe(appliedJob, state, progress, post, outputFolders.Any(location => location.Name == "视频"), DateTime.UtcNow);
             SetStatus(estimatedValue, estimated, estimated, false);
             // Cancel is offered only for a live job that is not already cancelling.
             cancel.Enabled = state != null && !JobFiles.HasEnded(state.phase) && state.phase != "cancelling";
             var source = (LogSource)logs.SelectedItem;
-            var filePath = Path.Combine(folder, source.FileName);
-            UpdateLog(source, filePath);
+            UpdateLog(source, Path.Combine(folder, source.FileName));
         }
         catch (Exception ex)
         {
@@ -640,7 +638,7 @@ sealed partial class MonitorWindow : Form
     /// Decimal units, as the disk reserve above counts them: 80,000,000,000 bytes give "80.0 GB",
     /// and anything under a gigabyte is shown in whole megabytes.
     /// </summary>
-    static string megabytes(long bytes)
+    static string FormatBytes(long bytes)
     {
         return bytes >= 1_000_000_000
             ? (bytes / 1e9).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " GB"

@@ -385,7 +385,7 @@ internal sealed partial class MonitorWindow : Form
     private void SetProject(string path)
     {
         project = path;
-        selectedJob = null;
+        launchJob = null;
         requestedJob = null;
         nextProjectPoll = nextCudaPoll = nextDiskPoll = DateTime.MinValue;
         SetStatus(projectValue, path ?? "请选择 .uproject 工程文件", path ?? "", false);
@@ -421,7 +421,7 @@ internal sealed partial class MonitorWindow : Form
                 // Only a job named on the command line is opened on the render page.
                 if (selection != null)
                 {
-                    selectedJob = review.Path;
+                    launchJob = review.Path;
                 }
                 return;
             }
@@ -605,10 +605,10 @@ internal sealed partial class MonitorWindow : Form
         range.Dock = DockStyle.None;
         range.Anchor = AnchorStyles.Left;
         range.ForeColor = WorkspaceStyle.Muted;
-        ComboBox sequence = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, Anchor = AnchorStyles.Left, AccessibleName = "渲染顺序" };
-        sequence.Items.AddRange(new object[] { "正序", "倒序" });
-        sequence.SelectedIndex = 0;
-        sequence.Enabled = job.reverse_render != null && job.reverse_render.enabled;
+        ComboBox renderOrder = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220, Anchor = AnchorStyles.Left, AccessibleName = "渲染顺序" };
+        renderOrder.Items.AddRange(new object[] { "正序", "倒序" });
+        renderOrder.SelectedIndex = 0;
+        renderOrder.Enabled = job.reverse_render != null && job.reverse_render.enabled;
 
         // A job whose standard mode has an issue can only run as CUDA mono, which is then the
         // starting choice. A suggestion written for this exact job fills the controls instead;
@@ -620,7 +620,7 @@ internal sealed partial class MonitorWindow : Form
             tiles.SelectedIndex = Math.Max(0, Array.IndexOf(RenderReview.TileChoices, suggestion.frame_tiles ?? 0));
             stereo.Checked = suggestion.cuda_mode == "stereo";
             mono.Checked = suggestion.cuda_mode == "mono" || (suggestion.cuda_mode == null && monoOnly);
-            sequence.SelectedIndex = suggestion.render_order == "reverse" ? 1 : 0;
+            renderOrder.SelectedIndex = suggestion.render_order == "reverse" ? 1 : 0;
             first.Text = suggestion.frame_start.HasValue ? suggestion.frame_start.Value.ToString(CultureInfo.InvariantCulture) : "";
             last.Text = suggestion.frame_end.HasValue ? suggestion.frame_end.Value.ToString(CultureInfo.InvariantCulture) : "";
         }
@@ -638,7 +638,7 @@ internal sealed partial class MonitorWindow : Form
         FlowLayoutPanel frames = new FlowLayoutPanel { AutoSize = true, Anchor = AnchorStyles.Left, WrapContents = false, Margin = Padding.Empty };
         frames.Controls.AddRange(new Control[] { first, to, last, range });
         string[] names = { "单帧分块", "CUDA 全景", "帧范围", "渲染顺序" };
-        Control[] fields = { tiles, cuda, frames, sequence };
+        Control[] fields = { tiles, cuda, frames, renderOrder };
         AddValueRows(options, names, fields, 40);
         options.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
         // The reasons an option is unavailable are listed under the options.
@@ -662,6 +662,6 @@ internal sealed partial class MonitorWindow : Form
         cudaMono = mono;
         firstFrame = first;
         lastFrame = last;
-        order = sequence;
+        order = renderOrder;
     }
 }

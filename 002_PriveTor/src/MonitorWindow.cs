@@ -38,12 +38,12 @@ DateTime nextProjectPoll=DateTime.MinValue,nextCudaPoll=DateTime.MinValue,nextDi
 InterconnectView interconnect;AccountSyncView accountSync;LocalAiChat aiChat;
 OnlineUpdateView visibleUpdate;DateTime nextRequiredUpdateCheck;
 /// <summary>
-/// selectedJob is the job named on the command line, opened once the window shows; pollRunning
+/// launchJob is the job named on the command line, opened once the window shows; pollRunning
 /// keeps timer polls from overlapping, and the version numbers drop CUDA and hardware reads that
 /// a newer read has overtaken.
 /// </summary>
-string selectedJob;List<Process> unrealLaunches=new List<Process>();readonly StringBuilder unrealLaunchMessage=new StringBuilder();int pollRunning,cudaVersion,hardwareVersion;Task<bool> unrealPathCheck;
-readonly LaunchHandlers refreshBehavior;readonly IDisposable macContext;
+string launchJob;List<Process> unrealLaunches=new List<Process>();readonly StringBuilder unrealLaunchMessage=new StringBuilder();int pollRunning,cudaVersion,hardwareVersion;Task<bool> unrealPathCheck;
+readonly LaunchHandlers launch;readonly IDisposable commandBar;
 /// <summary>
 /// True while the render page shows its local performance tab rather than the task tab.
 /// </summary>

@@ -87,7 +87,7 @@ namespace Selvefen
 
         static string ImagePath(int pid)
         {
-            // The image path comes from WMI, as UeInspector reads the editors, so an editor run by
+            // The image path comes from WMI, as ProjectStatus reads the editors, so an editor run by
             // an interpreter is named by its own file rather than by the interpreter.
             using (var search = new ManagementObjectSearcher("SELECT ExecutablePath FROM Win32_Process WHERE ProcessId = '" + pid + "'"))
             using (var found = search.Get())

@@ -1,5 +1,5 @@
 # Stand-in for Post/selvefen_interconnect.py, the interconnect backend that InterconnectResume.Run
-# (PriveTor.cs) starts as `python.exe -B -X utf8 selvefen_interconnect.py --background <state dir>`
+# (InterconnectResume.cs) starts as `python.exe -B -X utf8 selvefen_interconnect.py --background <state dir>`
 # with the Post folder as working directory and the session profile as one JSON line on stdin.
 # A plain version of the backend that commands other machines, on this machine only (127.0.0.1):
 # - the composer ("compose") listens on 127.0.0.1 at the port of its LAN endpoint, or joins a relay
