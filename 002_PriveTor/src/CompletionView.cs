@@ -8,8 +8,7 @@ internal sealed class CompletionView : WorkspacePanel {
 	internal CompletionView(string jobPath, string installDirectory) {
 		var review = new RenderReview(jobPath);
 		RenderJob job = review.ReadAppliedJob();
-		string directory = review.Folder;
-		Receipt state = JobFiles.FindJobReceipt(directory, "status.json", job.job_id);
+		Receipt state = JobFiles.FindJobReceipt(review.Folder, "status.json", job.job_id);
 		// The panel refuses to build for a job whose status receipt is missing or not yet
 		// successful.
 		if (state == null || !JobFiles.HasSucceeded(state.phase)) {
@@ -35,16 +34,16 @@ internal sealed class CompletionView : WorkspacePanel {
 			WrapContents = false, Margin = Padding.Empty, Padding = new Padding(0, 3, 0, 0) };
 		WorkspaceButton open = WorkspaceStyle.Button("打开 UE 工程", null);
 		open.Visible = !state.editor_reopened;
-		WorkspaceButton directory2 = WorkspaceStyle.Button("打开输出文件夹", null);
-		directory2.Enabled = RenderOutputs.CanOpen(outputs);
-		buttons.Controls.AddRange(new Control[] { open, directory2 });
+		WorkspaceButton openFolder = WorkspaceStyle.Button("打开输出文件夹", null);
+		openFolder.Enabled = RenderOutputs.CanOpen(outputs);
+		buttons.Controls.AddRange(new Control[] { open, openFolder });
 		layout.Controls.Add(buttons, 0, 2);
 		open.Click += (object sender, EventArgs e) => {
 			// The panel closes only when the project opened; on failure the error is reported and
 			// it stays open.
 			if (TryOpenProject(this, jobPath, installDirectory)) Finish(DialogResult.Cancel);
 		};
-		directory2.Click += (object sender, EventArgs e) => RenderOutputs.Open(directory2, outputs);
+		openFolder.Click += (object sender, EventArgs e) => RenderOutputs.Open(openFolder, outputs);
 	}
 
 	// Opens the job's UE project, reporting any failure against the owner.

@@ -192,7 +192,7 @@ sealed class Controller
                 if (!p.WaitForExit(4000)) { if (!p.HasExited) p.Kill(); return null; }
                 // Output must be exactly "used, free" in MiB for one GPU. Anything else, such as
                 // several lines, is treated as no sample.
-                string text = p.StandardOutput.ReadToEnd().Trim(); var m = Regex.Match(text, @"^(\d+)\s*,\s*(\d+)$");
+                var m = Regex.Match(p.StandardOutput.ReadToEnd().Trim(), @"^(\d+)\s*,\s*(\d+)$");
                 if (p.ExitCode != 0 || !m.Success) return null;
                 return new GpuSample { used_mib = int.Parse(m.Groups[1].Value), free_mib = int.Parse(m.Groups[2].Value), index = job.gpu_index, utc = JobFiles.Utc() };
             }
@@ -246,7 +246,7 @@ sealed class Controller
                     : phase == "repairing" ? "UE 将推进到缺失位置并采集所需视图。"
                     : isWorker ? "UE 正在后台采集，可在渲染详情查看当前镜头和进度。" : "采集已验收，正在处理成品图像或视频。");
                 Stopwatch watch = Stopwatch.StartNew(), stop = null;
-                System.Nullable<double> lastPhaseTime = null; long lastSize = 0L; string last = "", lastMsg = null; bool hadWorkerProgress = false;
+                double? lastProgressTime = null; long lastSize = 0L; string lastProgressKey = "", lastDiagnostic = null; bool hadWorkerProgress = false;
                 while (!p.Wait(1000))
                 {
                     if (Cancelled && stop == null)
@@ -266,14 +266,14 @@ sealed class Controller
                     {
                         string workerDiagnostic;
                         Receipt record = JobFiles.FindWorkerProgress(folder, job.job_id, out workerDiagnostic);
-                        if (workerDiagnostic != null && workerDiagnostic != lastMsg) Log("Worker progress temporarily unavailable. Rendering continues. " + workerDiagnostic);
-                        lastMsg = workerDiagnostic;
+                        if (workerDiagnostic != null && workerDiagnostic != lastDiagnostic) Log("Worker progress temporarily unavailable. Rendering continues. " + workerDiagnostic);
+                        lastDiagnostic = workerDiagnostic;
                         if (record != null)
                         {
                             hadWorkerProgress = true;
                             // A new progress timestamp counts as a heartbeat and restarts the
                             // 30-minute watchdog.
-                            if (record.time_utc != lastPhaseTime) { watch.Restart(); lastPhaseTime = record.time_utc; }
+                            if (record.time_utc != lastProgressTime) { watch.Restart(); lastProgressTime = record.time_utc; }
                             // The repair phase switches to stitching only once, and never after a
                             // cancel has begun.
                             if (phase == "repairing" && record.phase == "repair_stitching" && stop == null)
@@ -284,7 +284,7 @@ sealed class Controller
                             string progressKey = record.phase + ": jobs " + record.jobs_completed + "/" + record.jobs_total + ", files " + record.files_written;
                             // The progress line is logged only when it changes, to avoid one log
                             // line per second.
-                            if (progressKey != last && stop == null) Log(progressKey); last = progressKey;
+                            if (progressKey != lastProgressKey && stop == null) Log(progressKey); lastProgressKey = progressKey;
                         }
                         // Growth of render.log counts as the heartbeat until progress records
                         // appear. With crash recovery on, it also counts during ordinary
@@ -615,19 +615,19 @@ sealed class Controller
     }
     static long ProcessingPosition(string tail)
     {
-        int renderedFrames = 0, ffmpegFrames = 0;
+        int stitchedFrames = 0, encodedFrames = 0;
         // Only the highest frame of each kind in the tail counts. With at most nine digits the
         // value always fits in an int.
         foreach (Match progress in Regex.Matches(tail, @"\b(Stitched|Encoded) (\d{1,9})/\d{1,9}:"))
         {
             int frame = int.Parse(progress.Groups[2].Value, CultureInfo.InvariantCulture);
-            if (progress.Groups[1].Value == "Stitched") renderedFrames = Math.Max(renderedFrames, frame);
-            else ffmpegFrames = Math.Max(ffmpegFrames, frame);
+            if (progress.Groups[1].Value == "Stitched") stitchedFrames = Math.Max(stitchedFrames, frame);
+            else encodedFrames = Math.Max(encodedFrames, frame);
         }
         // Encode progress is packed in the high bits and stitch progress in the low bits. Any gain
         // in encoded frames therefore counts as progress even if the stitch count in the newer
         // tail is lower.
-        return ((long)ffmpegFrames << 32) + renderedFrames;
+        return ((long)encodedFrames << 32) + stitchedFrames;
     }
     string ExportMp4(bool retry = false)
     {
@@ -798,7 +798,7 @@ sealed class Controller
                 var status = ReadReceipt("status.json");
                 if (status == null || status.phase != "repair_queued") throw new InvalidOperationException("补帧任务已启动、已取消或状态已变化。");
                 // The claim uses CreateNew, so a repair starts only once, even across processes.
-                using (var claim = File.Open(Here("run.claim"), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { }
+                using (File.Open(Here("run.claim"), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { }
                 try
                 {
                     Report("repair_queued", "正在核对补帧范围。"); CheckCancelled();
@@ -906,7 +906,7 @@ sealed class Controller
         RenderReview.Receipt approval = review.RequireReceipt("confirm.json");
         if (approval.cuda_mono) job = review.Job.WithCudaMono();
         if (!retryHandoff)
-            using (var claim = File.Open(Here("run.claim"), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { }
+            using (File.Open(Here("run.claim"), FileMode.CreateNew, FileAccess.Write, FileShare.None)) { }
         using (var guard = JobFiles.ProjectMutex(job.project))
         {
             if (!JobFiles.TryProjectLock(guard, 0)) throw new InvalidOperationException("此工程已有 Selvefen 后台渲染任务。");
@@ -923,7 +923,7 @@ sealed class Controller
     {
         // This flag stays false until the editor has actually handed over. A failure before that
         // leaves the user's open editor alone.
-        bool writeWasCommitted = false;
+        bool handedOver = false;
         string phase = "failed", message = "Render did not complete.";
         int exitCode = 1;
         try
@@ -946,14 +946,14 @@ sealed class Controller
             GpuSample before = null;
             if (interrupted != null)
             {
-                writeWasCommitted = true;
+                handedOver = true;
                 resumeStage = "rendering"; resumeAttempt = interrupted.resume_attempt ?? 0;
                 if (postEnabled) PreflightPost();
                 Log("从原任务断点恢复，保留已完成帧。");
             }
             else if (priorExit != null)
             {
-                failureStage = "handoff"; handoffExitCode = priorExit.Value; writeWasCommitted = true;
+                failureStage = "handoff"; handoffExitCode = priorExit.Value; handedOver = true;
                 Log("已核验原确认回执与交接快照，继续尚未开始的后台渲染。原 UE 退出代码 " + ExitLabel(priorExit.Value) + "。");
                 if (postEnabled) PreflightPost();
             }
@@ -985,7 +985,7 @@ sealed class Controller
                 if (!InterruptedExit(editorExit)) throw new OperationCanceledException("原 UE 编辑器退出时收到取消信号。");
                 // From this point, and on the retry and recovery paths, the editor has been handed
                 // over. The finally block may then reopen it or show completion.
-                writeWasCommitted = true;
+                handedOver = true;
                 if (editorExit != 0)
                 {
                     handoffExitCode = editorExit;
@@ -995,8 +995,8 @@ sealed class Controller
             CheckCancelled(); failureStage = "gpu";
             Report("checking_gpu", handoffExitCode == null ? "UE 已退出，正在检查显存。" : "原 UE 退出时异常，已核验交接。正在检查显存并启动后台渲染。");
             WaitForGpu(before);
-            CheckCancelled(); string arguments = WorkerArguments();
-            RenderQueue(arguments, interrupted);
+            CheckCancelled();
+            RenderQueue(WorkerArguments(), interrupted);
             Receipt result = ReadReceipt("result.json");
             if (result == null) throw new InvalidOperationException("UE 离屏进程退出时没有生成结果回执。请查看 UE 渲染日志。");
             if (!result.success)
@@ -1029,11 +1029,11 @@ sealed class Controller
         finally
         {
             bool stoppingForUpgrade = StoppingForUpgrade;
-            bool showLauncherCompletion = writeWasCommitted && exitCode == 0 && !job.editor_offscreen && !stoppingForUpgrade;
+            bool showLauncherCompletion = handedOver && exitCode == 0 && !job.editor_offscreen && !stoppingForUpgrade;
             // The editor is reopened on failure, or on success when no completion prompt will be
             // shown. When a prompt is shown, it is reopened only if the user chose automatic
             // opening. An upgrade stop never reopens it.
-            if (writeWasCommitted && job.reopen_editor && !stoppingForUpgrade && (!showLauncherCompletion || AutoOpenEditor()))
+            if (handedOver && job.reopen_editor && !stoppingForUpgrade && (!showLauncherCompletion || AutoOpenEditor()))
                 try { Reopen(); } catch (Exception ex) { message += " Editor relaunch failed: " + ex.Message; if (exitCode == 0) { phase = "completed_reopen_failed"; exitCode = 4; } }
             if (!string.IsNullOrEmpty(workerExitNote)) message += " " + workerExitNote;
             Report(phase, message);

@@ -56,11 +56,11 @@ internal static class FrameRepair
         if (!string.Equals(review.Sha256, plan.source_sha256, System.StringComparison.OrdinalIgnoreCase)
             || !string.Equals(review.Job.project, plan.project, System.StringComparison.OrdinalIgnoreCase))
             throw new System.IO.InvalidDataException("原任务发生变化，请重新检查缺帧。");
-        using (System.Threading.Mutex project = JobFiles.ProjectMutex(review.Job.project))
+        using (System.Threading.Mutex guard = JobFiles.ProjectMutex(review.Job.project))
         {
             // Timeout zero means the lock is tried once and never waited for; a busy project fails
             // immediately instead of blocking the UI.
-            if (!JobFiles.TryProjectLock(project, 0))
+            if (!JobFiles.TryProjectLock(guard, 0))
                 throw new System.InvalidOperationException("此工程正在执行其他 Selvefen 任务。");
             try
             {
@@ -108,7 +108,7 @@ internal static class FrameRepair
             {
                 // Runs only after the lock was taken, since a failed try throws before entering
                 // this block.
-                project.ReleaseMutex();
+                guard.ReleaseMutex();
             }
         }
     }

@@ -95,8 +95,7 @@ internal static class OnlineUpdateFeed {
     }
 
     private static string PublicKey() {
-        var assembly = typeof(OnlineUpdateFeed).Assembly;
-        using (Stream resource = assembly.GetManifestResourceStream(PublicKeyResource)) {
+        using (Stream resource = typeof(OnlineUpdateFeed).Assembly.GetManifestResourceStream(PublicKeyResource)) {
             if (resource == null) throw new InvalidOperationException("当前安装缺少在线更新验签公钥。");
             using (var reader = new StreamReader(resource, StrictUtf8)) return reader.ReadToEnd();
         }
@@ -177,8 +176,7 @@ internal static class OnlineUpdateFeed {
             asset.Size <= 0 || asset.Sha256 == null || !Sha256Pattern.IsMatch(asset.Sha256)) {
             throw new InvalidDataException("更新包元数据无效。");
         }
-        Uri manifestAddress = ManifestAddress(address);
-        Uri location = new Uri(manifestAddress, asset.Path);
+        Uri location = new Uri(ManifestAddress(address), asset.Path);
         // The local file name is the last path segment. For example,
         // ".../1.2.3/PriveTor-1.2.3-x64-setup.exe" gives "PriveTor-1.2.3-x64-setup.exe".
         string fileName = asset.Path.Substring(asset.Path.LastIndexOf('/') + 1);
@@ -496,13 +494,13 @@ internal static class OnlineUpdateFeed {
     }
 
     private static string AssetPath(Version version, Version engineVersion) {
-        string desktop = version.ToString(3);
+        string versionText = version.ToString(3);
         if (engineVersion == null) {
-            return "releases/desktop/" + desktop + "/PriveTor-" + desktop + "-x64-setup.exe";
+            return "releases/desktop/" + versionText + "/PriveTor-" + versionText + "-x64-setup.exe";
         }
         // The engine version uses only major.minor. For example, engine 5.3 with version 1.2.3
         // gives "releases/plugin/5.3/1.2.3/SelvefenCamera360Render-1.2.3-UE5.3.zip".
-        string plugin = engineVersion.ToString(2);
-        return "releases/plugin/" + plugin + "/" + desktop + "/SelvefenCamera360Render-" + desktop + "-UE" + plugin + ".zip";
+        string engineText = engineVersion.ToString(2);
+        return "releases/plugin/" + engineText + "/" + versionText + "/SelvefenCamera360Render-" + versionText + "-UE" + engineText + ".zip";
     }
 }

@@ -268,21 +268,21 @@ internal sealed class OnlineUpdateView : WorkspacePanel
 		// the new list has been verified.
 		if (pushed == null) { release = null; server = null; }
 		RefreshVersions();
-		var forcedAddress = pushed == null ? OnlineUpdateFeed.NormalizeAddress(address.Text) : DesktopUpdatePush.OfficialAddress;
+		var feedAddress = pushed == null ? OnlineUpdateFeed.NormalizeAddress(address.Text) : DesktopUpdatePush.OfficialAddress;
 		if (pushed == null) {
 			Directory.CreateDirectory(UpdateDirectory);
 			// The normalized address is saved before the request, so it is kept even when the
 			// check fails.
-			JobFiles.Write(SettingsPath, new UpdateSettings { address = forcedAddress.AbsoluteUri }, false);
+			JobFiles.Write(SettingsPath, new UpdateSettings { address = feedAddress.AbsoluteUri }, false);
 		}
 		status.Text = "正在获取并验证发布清单…";
-		var checked_release = pushed == null ? await OnlineUpdateFeed.CheckAsync(forcedAddress, cancellation) : await pushed.CheckNow(cancellation);
+		var checkedRelease = pushed == null ? await OnlineUpdateFeed.CheckAsync(feedAddress, cancellation) : await pushed.CheckNow(cancellation);
 		// The project is read before the cancel check and before release is assigned. A cancelled
 		// check therefore leaves release and server unset instead of half updated.
-		if (!requiredGate) await ReadProject(checked_release.Plugin);
+		if (!requiredGate) await ReadProject(checkedRelease.Plugin);
 		cancellation.ThrowIfCancellationRequested();
-		release = checked_release;
-		server = forcedAddress;
+		release = checkedRelease;
+		server = feedAddress;
 		status.Text = pushed != null ? PushMessage() : "发布清单签名已通过校验。软件更新会打开安装向导。插件安装需要保存并关闭对应 UE 工程。";
 	}
 
@@ -303,8 +303,7 @@ internal sealed class OnlineUpdateView : WorkspacePanel
 				// The hash is computed from the same open stream whose Length is compared below,
 				// so size and hash describe one opened file. BitConverter gives "AB-CD-…";
 				// removing the dashes leaves 64 hex characters.
-				Func<string> hash = delegate { return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""); };
-				var sha256 = await Task.Run(hash);
+				var sha256 = await Task.Run(delegate { return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""); });
 				var identity = FileVersionInfo.GetVersionInfo(downloaded);
 				// The installer runs only if the byte length, the SHA-256 (hex, case ignored), the
 				// file's product name and its product version all match the release entry. Any

@@ -174,12 +174,12 @@ internal static class PluginUpdater
         string editor = ResolveEditor(project);
         // Staging sits under Saved, on the same volume as the project in the usual layout, so
         // Directory.Move can rename it instead of copying.
-        string pending = Path.Combine(BackupRoot(project), Guid.NewGuid().ToString("N"), "staged");
-        RejectLinks(pending);
+        string stage = Path.Combine(BackupRoot(project), Guid.NewGuid().ToString("N"), "staged");
+        RejectLinks(stage);
         try
         {
-            extract(pending); VerifyPackage(editor, pending, onlinePlugin, buildId);
-            RejectLinks(pending);
+            extract(stage); VerifyPackage(editor, stage, onlinePlugin, buildId);
+            RejectLinks(stage);
             // Recheck after the extraction delay. A path created meanwhile fails at Directory.Move.
             RequireProjectPlugin(project, target); RequireIdle(project, null);
             ProjectStatus.PluginUpdate current = ProjectStatus.Inspect(project, false, onlinePlugin).Update;
@@ -188,16 +188,16 @@ internal static class PluginUpdater
             if (current == null || !current.FirstInstall || Directory.Exists(target) || File.Exists(target))
                 throw new IOException("插件位置已存在或工程插件状态已变化。请重新检测。" + Environment.NewLine + target);
             Directory.CreateDirectory(Path.GetDirectoryName(target));
-            Directory.Move(pending, target);
+            Directory.Move(stage, target);
             return new InstalledUpdate(project, target, null, version, onlinePlugin, buildId);
         }
         finally
         {
             // On success the staged folder has been moved away; on failure it is removed here.
-            if (Directory.Exists(pending)) Directory.Delete(pending, true);
+            if (Directory.Exists(stage)) Directory.Delete(stage, true);
             // Remove the now empty Guid folder. Directory.Delete without recursion fails if
             // anything unexpected remains in it.
-            string parent = Path.GetDirectoryName(pending);
+            string parent = Path.GetDirectoryName(stage);
             if (Directory.Exists(parent)) Directory.Delete(parent);
         }
     }
@@ -374,18 +374,18 @@ internal static class PluginUpdater
                 Environment.NewLine + "插件 Build ID " + (packageModules == null ?
                     "未知" : packageModules.BuildId) +
                 Environment.NewLine + "发布 Build ID " + buildId);
-        ModuleManifest targetModules = JobFiles.Find<ModuleManifest>(
+        ModuleManifest editorModules = JobFiles.Find<ModuleManifest>(
             Path.Combine(Path.GetDirectoryName(editor), "UnrealEditor.modules"));
         // The plugin's module build ID must equal the editor's own UnrealEditor.modules build ID.
         // A mismatch means the engine would not load the binaries.
         if (packageModules == null || string.IsNullOrWhiteSpace(packageModules.BuildId) ||
-            targetModules == null || !string.Equals(packageModules.BuildId, targetModules.BuildId,
+            editorModules == null || !string.Equals(packageModules.BuildId, editorModules.BuildId,
                 StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException(label + "与工程关联的 UE 二进制构建不匹配。" +
                 Environment.NewLine + "插件 Build ID " + (packageModules == null ?
                     "未知" : packageModules.BuildId) +
-                Environment.NewLine + "UE Build ID " + (targetModules == null ?
-                    "未知" : targetModules.BuildId) + Environment.NewLine + editor);
+                Environment.NewLine + "UE Build ID " + (editorModules == null ?
+                    "未知" : editorModules.BuildId) + Environment.NewLine + editor);
         if (onlinePlugin != null)
         {
             // The editor is at <engine>\Engine\Binaries\Win64, so going up three levels reaches

@@ -549,9 +549,9 @@ internal sealed class ProjectStatus
                 return new ProjectStatus("UE 插件加载失败" + version, editor.Log, false, update);
             if (loaded)
             {
-                string text2 = "已连接 " + Path.GetFileNameWithoutExtension(project) +
+                string summary = "已连接 " + Path.GetFileNameWithoutExtension(project) +
                     " · 已加载 " + (combined ? CombinedPlugin : "Selvefen 插件") + " · 已安装" + version;
-                return new ProjectStatus(text2, "UE PID " + editor.Pid +
+                return new ProjectStatus(summary, "UE PID " + editor.Pid +
                     Environment.NewLine + plugin + Environment.NewLine + editor.Log,
                     true, update);
             }

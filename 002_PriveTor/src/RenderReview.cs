@@ -242,10 +242,10 @@ sealed class RenderReview {
             int? frameStart = null, int? frameEnd = null, bool reverse = false) {
         ValidateOptions(frameTiles, cudaStereo, cudaMono, frameStart, frameEnd, reverse);
         var receipt = JobFiles.FindJobReceipt(Folder, "status.json", Job.job_id);
-        string out_file = System.IO.Path.Combine(Folder, Approval);
+        string approvalPath = System.IO.Path.Combine(Folder, Approval);
         // An existing confirmation blocks a second confirm, so a receipt is never overwritten.
         if (!Job.review_required || receipt == null || receipt.phase != Waiting
-                || File.Exists(out_file)
+                || File.Exists(approvalPath)
                 || File.Exists(System.IO.Path.Combine(Folder, "cancel.request"))
                 || File.Exists(System.IO.Path.Combine(Folder, "update-stop.request")))
             throw new InvalidOperationException("这项任务已确认、取消或状态已变化。请刷新后查看。");
@@ -257,7 +257,7 @@ sealed class RenderReview {
         if (!string.Equals(JobFiles.Sha256(File.ReadAllBytes(Path)),
                 Sha256, StringComparison.Ordinal))
             throw new InvalidDataException("任务清单已变化。请重新选择任务并核对参数。");
-        JobFiles.Write(out_file, new Receipt {
+        JobFiles.Write(approvalPath, new Receipt {
             job_id = Job.job_id, job_sha256 = Sha256, frame_tiles = frameTiles,
             cuda_stereo = cudaStereo, cuda_mono = cudaMono,
             frame_start = frameStart, frame_end = frameEnd,
