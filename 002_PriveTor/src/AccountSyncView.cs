@@ -28,13 +28,13 @@ sealed class AccountSyncView : UserControl
     readonly TextBox newPassword = new()
     {
         AccessibleName = "新密码",
-        MaxLength = 128,
+        MaxLength = RenderAccountClient.MaximumPasswordLength,
         UseSystemPasswordChar = true
     };
     readonly TextBox confirmation = new()
     {
         AccessibleName = "确认密码",
-        MaxLength = 128,
+        MaxLength = RenderAccountClient.MaximumPasswordLength,
         UseSystemPasswordChar = true
     };
     readonly Label passwordLabel;
@@ -391,8 +391,8 @@ sealed class AccountSyncView : UserControl
     {
         // TextLength counts UTF-16 code units, so a character outside the BMP counts as 2 toward
         // the 12 to 128 range.
-        if (newPassword.TextLength < 12 ||
-            newPassword.TextLength > 128)
+        if (newPassword.TextLength < RenderAccountClient.MinimumPasswordLength ||
+            newPassword.TextLength > RenderAccountClient.MaximumPasswordLength)
         {
             ShowMessage("请输入 12 至 128 个字符的新密码。");
             newPassword.Select();
@@ -488,7 +488,6 @@ sealed class AccountSyncView : UserControl
             return;
         }
         await roleRequests.WaitAsync();
-        var selection = primary;
         string? expired = null;
         try
         {
@@ -497,7 +496,7 @@ sealed class AccountSyncView : UserControl
             {
                 return;
             }
-            var state = await RenderAccountClient.Devices(requested, selection);
+            var state = await RenderAccountClient.Devices(requested, primary);
             // The session may have been replaced or ended while the request was in flight. A stale
             // reply must not overwrite the newer state.
             if (IsDisposed || !ReferenceEquals(session, requested))
@@ -537,7 +536,7 @@ sealed class AccountSyncView : UserControl
             {
                 // The third argument is true only when this call carried the user's own primary
                 // choice. A background poll passes false.
-                view.Bind(current, devices, selection != null);
+                view.Bind(current, devices, primary != null);
             }
         }
         catch (RenderEmailSessionExpiredException e)

@@ -152,7 +152,7 @@ internal static class DesktopUiSnapshot
         // Controls tagged PrivateText are masked whatever their type; text boxes and combo boxes
         // below recompute the flag and ignore this tag.
         bool masked = ReferenceEquals(control.Tag, PrivateText);
-        bool prompt = false;
+        bool empty = false;
         WorkspaceNavigation navigation = control as WorkspaceNavigation;
         if (control is TextBoxBase)
         {
@@ -163,7 +163,7 @@ internal static class DesktopUiSnapshot
             masked = !readableText;
             // An empty text box gets no mask rectangle, so its blank area stays visible in the
             // image, though its item is still flagged redacted.
-            prompt = box.TextLength == 0;
+            empty = box.TextLength == 0;
             role = readableText ? "prompt_text" : box.ReadOnly ? "text_view" : "input";
             if (readableText) text = box.Text;
         }
@@ -213,7 +213,7 @@ internal static class DesktopUiSnapshot
         else if (!string.IsNullOrEmpty(accessible)) { role = "region"; region = VisibleText(accessible); }
         // Masked regions are painted over in the screenshot even when no item is emitted for the
         // control.
-        if (masked && !prompt) masks.Add(area);
+        if (masked && !empty) masks.Add(area);
         // Labels with neither text nor accessible name are dropped to keep the element budget for
         // meaningful controls.
         if (role != null && (role != "label" || !string.IsNullOrWhiteSpace(text) || !string.IsNullOrWhiteSpace(accessible)))

@@ -143,10 +143,10 @@ sealed class DispatchPage : UserControl {
 		try {
 			var fleet = DispatchSnapshot.Read(statusPath, task.Review, utc, out error);
 			if (fleet == null) { ClearFleet(error); return; }
-			var computed = fleet.ready_job;
+			var readyJob = fleet.ready_job;
 			// Inclusive frame count, computed in long so a wide range cannot overflow; frames
 			// 1–240 give 240, and a missing end gives 0.
-			long all = computed.first == null || computed.last == null ? 0 : (long)computed.last - (long)computed.first + 1;
+			long all = readyJob.first == null || readyJob.last == null ? 0 : (long)readyJob.last - (long)readyJob.first + 1;
 			// The accepted total is shown only on the compose side and only when it lies within
 			// the job's range; anything else shows the pending text.
 			total.Text = fleet.role == "compose"

@@ -72,7 +72,7 @@ internal sealed class DispatchRouteView : UserControl
         {
             // Disposing a child removes it from the parent's Controls, so index 0 moves to the
             // next child on each pass; the loop stops once the collection is empty.
-            while (scroll.Controls.Count > 0) { var c = scroll.Controls[0]; c.Dispose(); }
+            while (scroll.Controls.Count > 0) scroll.Controls[0].Dispose();
             // The return still runs the finally block, so layout is always resumed.
             if (shown.Length == 0) { var empty = Caption(fallback); empty.Padding = new Padding(12); scroll.Controls.Add(empty); return; }
             var sheet = new TableLayoutPanel {

@@ -406,13 +406,13 @@ internal sealed class InterconnectView : UserControl {
     string value = pairing.Text.Trim();
     // Mode index 0 means this machine listens on its own LAN address instead of using the typed
     // relay address.
-    bool relay = IsComposer && mode.SelectedIndex == 0;
-    string endpoint = relay ? LocalRelayAddress() : address.Text.Trim();
+    bool listen = IsComposer && mode.SelectedIndex == 0;
+    string endpoint = listen ? LocalRelayAddress() : address.Text.Trim();
     if (!IsComposer && !InterconnectResume.LooksLikeCode(value)) {
       status.Text = "请粘贴主控电脑生成的连接码。"; ApplyControlState(); return;
     }
     if (IsComposer && String.IsNullOrEmpty(endpoint)) {
-      status.Text = relay ? "本机还没有可用的局域网地址。" : "请在高级设置中填写中转地址。";
+      status.Text = listen ? "本机还没有可用的局域网地址。" : "请在高级设置中填写中转地址。";
       ApplyControlState(); return;
     }
     // This check returns without calling ApplyControlState because no state has changed yet.
@@ -424,8 +424,8 @@ internal sealed class InterconnectView : UserControl {
     // connected.
     connectionGroup = null;
     var request = new { role = IsComposer ? "compose" : "render",
-      listen = relay, endpoint, code = IsComposer ? null : value,
-      relay_key = IsComposer && !relay ? relayKey.Text.Trim() : null, folder = directory, log_folder = logFolder,
+      listen, endpoint, code = IsComposer ? null : value,
+      relay_key = IsComposer && !listen ? relayKey.Text.Trim() : null, folder = directory, log_folder = logFolder,
       job = jobPath, allow_work = !IsComposer && allowWork.Checked, pause_work = holdWork.Checked,
       render_pool = renderPool.Text.Split(new[] { ',', '，', ';', '；', '\n' },
         StringSplitOptions.RemoveEmptyEntries).Select(name => name.Trim())
