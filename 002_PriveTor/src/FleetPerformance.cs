@@ -41,9 +41,9 @@ sealed class FleetVitals
         var utf8 = new UTF8Encoding(false);
         using (var input = new StreamReader(System.Console.OpenStandardInput(), utf8))
         using (var output = new StreamWriter(System.Console.OpenStandardOutput(), utf8) { AutoFlush = true })
-        using (var remote = new PerformanceSource())
+        using (var source = new PerformanceSource())
         {
-            while (input.ReadLine() == "sample") output.WriteLine(json.Serialize(Collect(remote)));
+            while (input.ReadLine() == "sample") output.WriteLine(json.Serialize(Collect(source)));
         }
         return 0;
     }
@@ -77,7 +77,7 @@ sealed class FleetPerformanceSnapshot
             // Adapters without a key or name, or with a key already taken, are dropped; at most 8
             // are examined.
             if (key.Length == 0 || name.Length == 0 || gpus.Any(x => x.key == key)) continue;
-            double? total = Clean(a.total_gib, 1048576.0); gpus.Add(new FleetGpu { key = key, name = name, percent = Clean(a.percent, 100), used_gib = Clean(a.used_gib, 1048576.0), total_gib = total });
+            gpus.Add(new FleetGpu { key = key, name = name, percent = Clean(a.percent, 100), used_gib = Clean(a.used_gib, 1048576.0), total_gib = Clean(a.total_gib, 1048576.0) });
         }
         var legacyGpus = new List<FleetGpu>();
         foreach (var g in (legacy ?? new FleetPerformanceSnapshot.LegacyGpu[0]).Where(x => x != null).Take(8))
@@ -100,7 +100,7 @@ sealed class FleetPerformanceSnapshot
             if (duplicate.Count() > stored.Length) { foreach (var old in stored) gpus.Remove(old); gpus.AddRange(duplicate); continue; }
             // Used and total memory are copied together so a stored adapter never pairs its own
             // total with a legacy used value.
-            if (stored.Length == 1 && duplicate.Count() == 1) { var now = duplicate.First(); stored[0].percent = stored[0].percent ?? now.percent; if (stored[0].used_gib == null && now.used_gib != null) { stored[0].used_gib = now.used_gib; stored[0].total_gib = now.total_gib; } }
+            if (stored.Length == 1 && duplicate.Count() == 1) { var legacyGpu = duplicate.First(); stored[0].percent = stored[0].percent ?? legacyGpu.percent; if (stored[0].used_gib == null && legacyGpu.used_gib != null) { stored[0].used_gib = legacyGpu.used_gib; stored[0].total_gib = legacyGpu.total_gib; } }
         }
         double? total_ram = Clean(raw.ram_total, 1048576.0);
         // RAM used is capped at total; when total is missing, only zero survives.

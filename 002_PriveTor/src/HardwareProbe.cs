@@ -69,7 +69,7 @@ sealed class HardwareProbe {
                 Watts = TryNumber(values[6], out double watts) ? (double?)watts : null
             };
             var cells = new List<string>();
-            var power = NvidiaCoreVoltage.Read(values[values.Length - 1], out NvidiaBoardPower boardPower);
+            var coreVolts = NvidiaCoreVoltage.Read(values[values.Length - 1], out NvidiaBoardPower boardPower);
             ReadGpuPower(s, boardPower);
             cells.Add(TryNumber(values[2], out double number) ? number.ToString("0") + "%" : "负载 —");
             cells.Add(TryNumber(values[3], out number) && TryNumber(values[4], out double total) ? String.Format("显存 {0:0.0}/{1:0.0} GiB", number / 1024, total / 1024) : "显存 —");
@@ -79,11 +79,11 @@ sealed class HardwareProbe {
             if (boardPower == null || boardPower.Board == null) {
                 cells.Add(TryNumber(values[6], out number) ? "整卡功耗 " + number.ToString("0") + " W" : "整卡功耗 —");
             }
-            string voltage = power.HasValue ? power.Value.ToString("0.000", CultureInfo.InvariantCulture) + " V" : ReadGpuVoltage(smi, index);
+            string voltage = coreVolts.HasValue ? coreVolts.Value.ToString("0.000", CultureInfo.InvariantCulture) + " V" : ReadGpuVoltage(smi, index);
             cells.Add(voltage == null ? "核心电压未提供" : "核心电压 " + voltage);
             s.Performance = String.Join(" · ", cells);
             if (values.Length == 11) ReadHealth(s, values);
-            s.Detail = "NVIDIA 驱动 " + values[1].Trim() + " · 采样时间 " + DateTime.Now.ToString("HH:mm:ss") + Environment.NewLine + "整卡功耗来自 NVIDIA 驱动。核心电压来自 " + (power.HasValue ? "NVAPI。" : voltage != null ? "nvidia-smi。" : "驱动接口，当前无读数。");
+            s.Detail = "NVIDIA 驱动 " + values[1].Trim() + " · 采样时间 " + DateTime.Now.ToString("HH:mm:ss") + Environment.NewLine + "整卡功耗来自 NVIDIA 驱动。核心电压来自 " + (coreVolts.HasValue ? "NVAPI。" : voltage != null ? "nvidia-smi。" : "驱动接口，当前无读数。");
         } catch (Exception ex) { s.Detail = ex.Message; }
         return s;
     }

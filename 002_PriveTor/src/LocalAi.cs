@@ -240,7 +240,7 @@ sealed class LocalAiClient
                 throw;
             }
             string response = await output.ConfigureAwait(false);
-            string diagnostic = await error.ConfigureAwait(false);
+            await error.ConfigureAwait(false);
             // A killed process still closes its pipes, so cancellation is checked again after both
             // reads have finished.
             cancellation.ThrowIfCancellationRequested();

@@ -142,10 +142,10 @@ internal sealed class LocalAiChat : UserControl
             base.OnPaint(args);
             // The corner diameter scales with DPI from 20 at 96 DPI, with a floor of 8. At 144 DPI
             // it is 30.
-            int radius = Math.Max(8, 20 * DeviceDpi / 96);
+            int diameter = Math.Max(8, 20 * DeviceDpi / 96);
             // When the panel is no larger than one corner plus the border inset, the arcs would
             // overlap, so only the base paint is kept.
-            if (Width <= radius + 2 || Height <= radius + 2)
+            if (Width <= diameter + 2 || Height <= diameter + 2)
             {
                 return;
             }
@@ -154,10 +154,10 @@ internal sealed class LocalAiChat : UserControl
             using (SolidBrush fill = new SolidBrush(WorkspaceStyle.Surface))
             using (Pen border = new Pen(ContainsFocus ? WorkspaceStyle.Accent : WorkspaceStyle.Line))
             {
-                path.AddArc(1, 1, radius, radius, 180, 90);
-                path.AddArc(Width - radius - 2, 1, radius, radius, 270, 90);
-                path.AddArc(Width - radius - 2, Height - radius - 2, radius, radius, 0, 90);
-                path.AddArc(1, Height - radius - 2, radius, radius, 90, 90);
+                path.AddArc(1, 1, diameter, diameter, 180, 90);
+                path.AddArc(Width - diameter - 2, 1, diameter, diameter, 270, 90);
+                path.AddArc(Width - diameter - 2, Height - diameter - 2, diameter, diameter, 0, 90);
+                path.AddArc(1, Height - diameter - 2, diameter, diameter, 90, 90);
                 path.CloseFigure();
                 args.Graphics.FillPath(fill, path);
                 args.Graphics.DrawPath(border, path);

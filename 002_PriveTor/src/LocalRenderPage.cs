@@ -211,19 +211,17 @@ internal sealed class LocalRenderPage : UserControl
         range.Text = first.HasValue && last.HasValue && last >= first ? first.Value.ToString("0000") + "–" + last.Value.ToString("0000")
             : (item == null ? "—" : "跟随 UE");
         // Reverse renders report their position in reverse_frame.
-        int? timeline = progress == null ? null : (progress.render_reverse ? progress.reverse_frame : progress.timeline_frame);
-        this.timeline.Text = FormatCount(timeline);
+        timeline.Text = FormatCount(progress == null ? null : (progress.render_reverse ? progress.reverse_frame : progress.timeline_frame));
         // Precedence is the final result, then live progress, then the stored state. The state
         // count is shown only when it is above zero, so a zero there reads as "—".
-        int? written = task.Result == null
+        written.Text = FormatCount(task.Result == null
             ? (progress == null ? (state != null && state.files_written > 0 ? (int?)state.files_written : null)
                 : (int?)progress.files_written)
-            : (int?)task.Result.files_written;
-        this.written.Text = FormatCount(written);
+            : (int?)task.Result.files_written);
         RenderProgress(task);
         // The first folder that already exists is preferred; otherwise the first listed one is
         // used. An empty array gives null and the waiting text.
-        var folder = folders.FirstOrDefault(item2 => Directory.Exists(item2.DirectoryPath)) ?? folders.FirstOrDefault();
+        var folder = folders.FirstOrDefault(candidate => Directory.Exists(candidate.DirectoryPath)) ?? folders.FirstOrDefault();
         outputKind.Text = folder == null ? "等待输出" : folder.Name;
         outputPath.Text = folder == null ? "任务建立输出目录后可从这里查看。" : OutputLocation(folder.DirectoryPath);
         tips.SetToolTip(outputPath, folder == null ? "" : folder.DirectoryPath);

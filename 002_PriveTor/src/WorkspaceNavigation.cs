@@ -498,7 +498,7 @@ sealed class WorkspaceNavigation:UserControl {
             }
             // The inset is 6 logical pixels, capped at a quarter of the tab width, so narrow tabs
             // keep a visible line.
-            float inset = Math.Min((float)LogicalToDeviceUnits(6),tab.Width/4f);
+            float inset = Math.Min(LogicalToDeviceUnits(6),tab.Width/4f);
             // The tab and the line have different parents, so the position is converted through
             // screen coordinates.
             float start = PointToClient(tab.PointToScreen(Point.Empty)).X+inset;

@@ -18,7 +18,7 @@ static class WorkspaceStyle {
     internal static readonly Color Selected = Color.FromArgb(238,226,209);
     static WorkspaceStyle() {
         // Menus that keep the default render mode take their renderer from the manager, so every
-        // context menu in the window follows the palette once the style is first used.
+        // context menu in the window uses WorkspaceMenuStyle.Current once the style is first used.
         ToolStripManager.Renderer = WorkspaceMenuStyle.Current;
     }
     /// <summary>

@@ -103,15 +103,15 @@ internal sealed class FleetPerformanceView : UserControl
             // Machine list grows 48 px per entry but is capped so the offline toggle and metrics
             // still fit below; never shorter than 80 px once space allows, or 48 px for an empty
             // list.
-            var boardHeight = Math.Min(Math.Max(80, side.Height - 351), Math.Max(48, machines.Controls.Count * 48));
-            machines.SetBounds(12, 89, sideWidth - 24, boardHeight);
+            var rosterHeight = Math.Min(Math.Max(80, side.Height - 351), Math.Max(48, machines.Controls.Count * 48));
+            machines.SetBounds(12, 89, sideWidth - 24, rosterHeight);
             var controlY = machines.Bottom + 4;
             offline.SetBounds(19, controlY, sideWidth - 31, 28);
             metricHeading.SetBounds(19, controlY + (offline.Visible ? 47 : 17), sideWidth - 31, 27);
             metrics.SetBounds(12, metricHeading.Bottom + 4, sideWidth - 24,
                 Math.Max(30, Math.Min(205, side.Height - metricHeading.Bottom - 9)));
             // Leaves room for the vertical scroll bar only when entries overflow the list height.
-            foreach (Control c in machines.Controls) c.Width = Math.Max(90, machines.Width - (machines.Controls.Count * 48 > boardHeight ? 20 : 1));
+            foreach (Control c in machines.Controls) c.Width = Math.Max(90, machines.Width - (machines.Controls.Count * 48 > rosterHeight ? 20 : 1));
             foreach (Control c in metrics.Controls) c.Width = Math.Max(90, metrics.Width - 3);
             var pageWidth = content.Width;
             var gutter = pageWidth > 850 ? 30 : 18;
@@ -122,9 +122,9 @@ internal sealed class FleetPerformanceView : UserControl
             var innerWidth = Math.Max(2, pageWidth - gutter * 2);
             // Interval text takes 59 percent of the row and the stamp the rest; at 1000 px inner
             // width that is 590 and 410.
-            var leftStampWidth = (int)(innerWidth * .59);
-            interval.SetBounds(gutter, 62, leftStampWidth, 25);
-            stamp.SetBounds(gutter + leftStampWidth, 62, innerWidth - leftStampWidth, 25);
+            var intervalWidth = (int)(innerWidth * .59);
+            interval.SetBounds(gutter, 62, intervalWidth, 25);
+            stamp.SetBounds(gutter + intervalWidth, 62, innerWidth - intervalWidth, 25);
             board.SetBounds(gutter, 93, innerWidth, Math.Max(1, content.Height - 108));
             DrawBoard();
         }

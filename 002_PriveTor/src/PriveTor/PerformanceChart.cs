@@ -165,8 +165,8 @@ namespace PriveTor
         {
             // If the total is absent it becomes 0. Trace then skips the graph, and the usage bar
             // below is left unfilled.
-            double total = f.Get("mem.total") ?? 0; bool compact = h < 255; float planH = Math.Max(36, Math.Min(242, h - y - (compact ? 54f : 100f))); Plot(g, "内存使用量", "mem.used", total, "GiB", 0, y, w, planH);
-            float metaY = y + planH + 6; double? used = f.Get("mem.used"); string meta = "可用 " + Number(f.Get("mem.free"), "0.0") + " / " + Number(total, "0.0") + " GiB"; Label(g, "内存构成", small, Muted, 0, metaY, w * .36f, 18); Label(g, meta, small, Ink, w * .33f, metaY, w * .67f, 18, true);
+            double total = f.Get("mem.total") ?? 0; bool compact = h < 255; float plotH = Math.Max(36, Math.Min(242, h - y - (compact ? 54f : 100f))); Plot(g, "内存使用量", "mem.used", total, "GiB", 0, y, w, plotH);
+            float metaY = y + plotH + 6; double? used = f.Get("mem.used"); string meta = "可用 " + Number(f.Get("mem.free"), "0.0") + " / " + Number(total, "0.0") + " GiB"; Label(g, "内存构成", small, Muted, 0, metaY, w * .36f, 18); Label(g, meta, small, Ink, w * .33f, metaY, w * .67f, 18, true);
             var bar = new RectangleF(1, metaY + 21, w - 2, compact ? 7f : 13f); using (SolidBrush b = new SolidBrush(Sand)) g.FillRectangle(b, bar); if (used != null && total > 0) using (SolidBrush b = new SolidBrush(Brown)) g.FillRectangle(b, bar.X, bar.Y, (float)(bar.Width * used.Value / total), bar.Height);
             if (!compact) { Caption(g, "已提交", Number(f.Get("mem.commit"), "0.0") + " GiB", 0, metaY + 40, w); Caption(g, "系统缓存", Number(f.Get("mem.cache"), "0.0") + " GiB", 0, metaY + 62, w); }
         }
