@@ -354,7 +354,7 @@ internal static class JobFiles
         return receipt != null && receipt.job_id == jobId ? receipt : null;
     }
 
-    // Keep the original public signature: it watches the live progress file.
+    // Reads the live progress file.
     public static Receipt FindWorkerProgress(string folder, string jobId, out string issue)
     {
         return FindWorkerReceipt(folder, "worker_progress.json", jobId, "progress", out issue);

@@ -46,7 +46,7 @@ internal sealed class MrqInventory
     private readonly MrqManifest manifest;
     private readonly string manifestIssue;
     private string catalogSource;
-    private string lastData;
+    private string lastFingerprint;
     private bool replacingScopes;
     private Receipt progress;
     private readonly TableLayoutPanel layout = new TableLayoutPanel
@@ -131,21 +131,21 @@ internal sealed class MrqInventory
         // the runtime error. If none of these change, the tree stays as it is. For example,
         // "0|…|mrq-runtime-001-a.json:…|3:True:" stays equal until a file or the live shot
         // changes.
-        string data = index + "|" + File.GetLastWriteTimeUtc(catalogPath).Ticks + "|"
+        string fingerprint = index + "|" + File.GetLastWriteTimeUtc(catalogPath).Ticks + "|"
             + string.Join("|", files.Select(file => file.Name + ":" + file.LastWriteTimeUtc.Ticks))
             + "|" + (live ? progress.shot_number + ":"
                 + (progress.mrq_runtime != null) + ":" + progress.mrq_runtime_error : "");
         // When nothing changed, the tree and grid are kept. A selected verification node is still
         // re-run, because its report also reads status.json, which can change without touching
         // this fingerprint.
-        if (data == lastData)
+        if (fingerprint == lastFingerprint)
         {
-            var cached = tree.SelectedNode == null ? null
+            var report = tree.SelectedNode == null ? null
                 : tree.SelectedNode.Tag as Func<MrqSettingsView, string>;
-            if (cached != null) ShowVerification(cached);
+            if (report != null) ShowVerification(report);
             return;
         }
-        lastData = data;
+        lastFingerprint = fingerprint;
         LoadCatalog();
         MrqRuntimeRecord[] records = files.Select(file => ReadOptional<MrqRuntimeRecord>(file.FullName))
             .Where(record => record != null && record.job_id == job.job_id
@@ -286,7 +286,7 @@ internal sealed class MrqInventory
         if (selected == null) return;
         // Selection survives rebuilds through the node Name, for example "class|0" or
         // "class|0:verification", which Find looks up again after refilling.
-        string selectedNode = tree.SelectedNode == null ? "" : tree.SelectedNode.Name;
+        string selectedName = tree.SelectedNode == null ? "" : tree.SelectedNode.Name;
         string query = search.Text.Trim();
         tree.BeginUpdate(); tree.Nodes.Clear(); source.Text = catalogSource;
         int index = task.SelectedIndex;
@@ -318,14 +318,12 @@ internal sealed class MrqInventory
             parent.Expand();
         }
         if (query.Length > 0 && preferred == null) overview.Tag = "没有匹配的设置或参数。";
-        TreeNode[] restored = tree.Nodes.Find(selectedNode, true);
-        TreeNode restoredSelection = restored.FirstOrDefault();
-        TreeNode selectedNode2 = restoredSelection ?? preferred ?? overview;
+        TreeNode selectedNode = tree.Nodes.Find(selectedName, true).FirstOrDefault() ?? preferred ?? overview;
         // A restored verification node sits under a setting node that would otherwise be
         // collapsed, so its parent is expanded to keep it visible.
-        if (selectedNode2.Parent != null && selectedNode2.Tag is Func<MrqSettingsView, string>)
-            selectedNode2.Parent.Expand();
-        tree.SelectedNode = selectedNode2;
+        if (selectedNode.Parent != null && selectedNode.Tag is Func<MrqSettingsView, string>)
+            selectedNode.Parent.Expand();
+        tree.SelectedNode = selectedNode;
         tree.EndUpdate();
         ShowNode(tree.SelectedNode);
     }

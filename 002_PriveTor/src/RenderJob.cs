@@ -83,8 +83,8 @@ sealed class RenderJob : RenderPlan
         // Only a CUDA mono plan with no issue can be applied; a missing cuda_mono block means the
         // plugin predates the option, so the message differs from a plan that carries its own
         // issue.
-        var p = cuda_mono == null ? null : cuda_mono.plan;
-        if (p == null)
+        var alternative = cuda_mono == null ? null : cuda_mono.plan;
+        if (alternative == null)
             throw new InvalidOperationException(
                 cuda_mono == null
                     ? "请更新 UE 插件后重新提交 CUDA 单目任务。"
@@ -93,16 +93,16 @@ sealed class RenderJob : RenderPlan
         // Only the RenderPlan fields are swapped in; identity, editor and recovery fields stay
         // those of the original job.
         var copy = (RenderJob)MemberwiseClone();
-        copy.map = p.map;
-        copy.manifest = p.manifest;
-        copy.manifest_sha256 = p.manifest_sha256;
-        copy.post_config = p.post_config;
-        // The jobs array is shared with p, not copied; editing an item through the copy also
-        // changes the plan's item.
-        copy.jobs = p.jobs;
-        copy.frame_tiling = p.frame_tiling;
-        copy.stereo_cuda = p.stereo_cuda;
-        copy.reverse_render = p.reverse_render;
+        copy.map = alternative.map;
+        copy.manifest = alternative.manifest;
+        copy.manifest_sha256 = alternative.manifest_sha256;
+        copy.post_config = alternative.post_config;
+        // The jobs array is shared with alternative, not copied; editing an item through the copy
+        // also changes the plan's item.
+        copy.jobs = alternative.jobs;
+        copy.frame_tiling = alternative.frame_tiling;
+        copy.stereo_cuda = alternative.stereo_cuda;
+        copy.reverse_render = alternative.reverse_render;
         return copy;
     }
 }
