@@ -171,7 +171,7 @@ public sealed class UpdateTests : IClassFixture<UpdateFeed>, IDisposable
         Assert.Equal("v1.0.0", ProjectStatus.Inspect(project, false).Update.Target);
         PluginUpdater.InstalledUpdate installed = PluginUpdater.Apply(project);
         Assert.Equal("v1.0.0", installed.Version);
-        Assert.Equal(File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "002_PriveTor", "Resources", "Selvefen.PackagedPlugin.uplugin")),
+        Assert.Equal(File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "PriveTor", "Resources", "Selvefen.PackagedPlugin.uplugin")),
             File.ReadAllText(Path.Combine(installed.Directory, "SelvefenCamera360Render.uplugin")));
         Assert.Equal("0.9.0", VersionName(installed.Backup));
         // The task page's link goes away: nothing more to install.
@@ -315,7 +315,7 @@ public sealed class UpdateTests : IClassFixture<UpdateFeed>, IDisposable
     // A demo project whose plug-in is 0.9.0 (revision 0), older than the packaged one.
     string OlderProject(string name)
     {
-        string descriptor = File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "002_PriveTor", "Resources", "Selvefen.PackagedPlugin.uplugin"))
+        string descriptor = File.ReadAllText(Path.Combine(TestInstall.RepoRoot(), "PriveTor", "Resources", "Selvefen.PackagedPlugin.uplugin"))
             .Replace("\"Version\": 1,", "\"Version\": 0,").Replace("\"VersionName\": \"1.0.0\"", "\"VersionName\": \"0.9.0\"");
         string old = Path.Combine(root, name + ".uplugin");
         File.WriteAllText(old, descriptor);
