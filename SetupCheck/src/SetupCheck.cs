@@ -154,15 +154,15 @@ internal static class SetupCheck {
         // or environment.
         Type shellType = Type.GetTypeFromCLSID(new Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39"), true);
         dynamic shell = Activator.CreateInstance(shellType);
-        object cls = 0, hwnd = null;
-        int error;
-        dynamic windows = shell.FindWindowSW(ref cls, ref hwnd, 8, out error, 1);
-        // A null window or a zero handle in error means no desktop window was found, so nothing is
+        object location = 0, root = null;
+        int hwnd;
+        dynamic desktop = shell.FindWindowSW(ref location, ref root, 8, out hwnd, 1);
+        // A null window or a zero handle means no desktop window was found, so nothing is
         // launched.
-        if (windows == null || error == 0)
+        if (desktop == null || hwnd == 0)
             return 3;
         string folder = Path.GetDirectoryName(target);
-        windows.Document.Application.ShellExecute(target, "", folder, "open", 1);
+        desktop.Document.Application.ShellExecute(target, "", folder, "open", 1);
         return 0;
     }
 
